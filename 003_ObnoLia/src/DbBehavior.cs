@@ -1,0 +1,19 @@
+using System;
+
+namespace ObnoLia
+{
+    /// <summary>
+    /// Flags, so close conditions combine; Default sets all three bits, giving a value of 7.
+    /// </summary>
+    [Flags]
+    public enum DbBehavior
+    {
+        None = 0,
+
+        CloseOnSuccess = 1,
+        CloseOnFault = 2,
+        CloseOnCancel = 4,
+
+        Default = CloseOnSuccess | CloseOnFault | CloseOnCancel
+    }
+}

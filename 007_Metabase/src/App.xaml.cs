@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace Metabase
+{
+	public partial class App : Application { }
+}

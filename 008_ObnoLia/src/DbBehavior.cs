@@ -1,0 +1,17 @@
+using System;
+
+namespace ObnoLia
+{
+	/// <summary>
+	/// Bit flags; Default combines all three close conditions.
+	/// </summary>
+	[Flags]
+	public enum DbBehavior
+	{
+		None = 0,
+		CloseOnSuccess = 1,
+		CloseOnFault = 2,
+		CloseOnCancel = 4,
+		Default = CloseOnSuccess | CloseOnFault | CloseOnCancel
+	}
+}

@@ -1,0 +1,61 @@
+namespace ObnoLia
+{
+    using System;
+    using System.Runtime.InteropServices;
+
+    internal static class Timer
+    {
+        [DllImport("kernel32.dll")]
+        private static extern bool QueryPerformanceCounter(out long lpPerformanceCount);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool QueryPerformanceFrequency(out long lpFrequency);
+
+        /// <summary>
+        /// This is the factor from counter units to 100 ns ticks. At 3,000,000 counts per second it
+        /// is 3.33, so 3,000,000 counts give one second.
+        /// </summary>
+        static Timer()
+        {
+            long frequency;
+            if(!QueryPerformanceFrequency(out frequency))
+            {
+                // Zero means no counter, and both methods then fall back to DateTime.UtcNow ticks.
+                m_Frequency = 0;
+                return;
+            }
+            m_Frequency = ((double)10000000);
+            m_Frequency /= frequency;
+        }
+
+        /// <summary>
+        /// Returns counter units, not ticks, so pass the result only to Duration.
+        /// </summary>
+        public static long Current()
+        {
+            if (m_Frequency == 0)
+            {
+                return DateTime.UtcNow.Ticks;
+            }
+
+            long value;   
+            QueryPerformanceCounter(out value);
+            return value;
+        }
+
+        public static long Duration(long start)
+        {
+            if (m_Frequency == 0)
+            {
+                return DateTime.UtcNow.Ticks - start;
+            }
+
+            long value;   
+            QueryPerformanceCounter(out value);
+            double current = value - start;
+            return (long)(current * m_Frequency);
+        }
+
+        private static double m_Frequency;
+    }
+}
