@@ -10,6 +10,7 @@ namespace ObnoLia
         ExecuteNonQuery         = 2,
         ExecuteQuery            = 3,
         ExecuteReader           = 4,
-        ExecuteReaderWithFillSchema = 5
+        ExecuteReaderWithFillSchema = 5,
+        ExecuteXmlReader        = 6
     }
 }

@@ -9,6 +9,9 @@ namespace ObnoLia
 
         Begin       = 1,
         Commit      = 2,
-        Rollback    = 3
+        Rollback    = 3,
+        Metabase    = 4,
+        Independent = 5,
+        MultipleCommit = 6
     }
 }

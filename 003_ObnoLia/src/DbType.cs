@@ -55,6 +55,15 @@ namespace ObnoLia
         NClob,
         Xml,
 
-        Cursor
+        Cursor,
+
+        Unknown,
+        VarNumeric,
+        Variant,
+        Time2,
+        DateTime2,
+        DateTimeOffset,
+        RowVersion,
+        ByteArray
     }
 }

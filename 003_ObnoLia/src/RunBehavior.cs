@@ -10,6 +10,7 @@ namespace ObnoLia
         Open        = 2,
         Execute     = 4,
         Commit      = 8,
-        Rollback    = 16
+        Rollback    = 16,
+        OnIdle      = 32
     }
 }

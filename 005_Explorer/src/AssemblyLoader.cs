@@ -78,7 +78,7 @@ namespace Explorer
 
 		public AssemblyLoader(AppDomain domain, string wsdl, string proxyNamespace, string language, string dumpProxy, FormatModeOptions formatMode)
 		{
-			System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ObnoLia.Meta.RemoteCertificateValidationCallback);
+			System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(Explorer.Meta.RemoteCertificateValidationCallback);
 			m_Service = true;
             m_Domain = domain;
 			// A null or empty language means C#.

@@ -17,7 +17,7 @@ namespace Explorer
 	/// <summary>
 	/// Provides commands generating functions.
 	/// </summary>
-	public static class Commands
+	public static partial class Commands
 	{
 		/// <summary>
 		/// Maps given database type to CLR-type.

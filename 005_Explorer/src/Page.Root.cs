@@ -31,4 +31,11 @@ namespace Explorer
             this.PageACL.Load(node);
         }
     }
+
+    /// <summary>
+    /// A data source reference: its name and rights, as for a folder; its connections are the nodes below it.
+    /// </summary>
+    public class PageRefDataSource : PageRoot
+    {
+    }
 }

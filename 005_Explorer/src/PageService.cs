@@ -42,7 +42,7 @@ namespace Explorer
 			RegisterName("Select", Select);
 			RegisterName("Page", this);
 
-			Select.Data = Select.Owner = Select.Owner = Delete.Data = Delete.Owner = this;
+			Select.Data = Select.Owner = Switch.Data = Switch.Owner = Delete.Data = Delete.Owner = this;
 			
 			Select.ExecuteCompleted += SelectCompleted;
 			Delete.ExecuteCompleted += DeleteCompleted;

@@ -10,6 +10,10 @@ using System.Windows.Controls;
 namespace Explorer {
     public class Node : INotifyPropertyChanged {
 
+        // In the order of ConnectDatabase's lists.
+        public enum AuthenticationOptions { Windows, SQLServer }
+        public enum DatabaseOptions { Oracle, SQLServer }
+
         private Root m_Root;
         private Node m_Parent;
         private DataRowView m_Row;
