@@ -130,7 +130,7 @@ namespace  ObnoLia
 				// Impersonation happens only when the connection's identity differs from the
 				// current thread's user; the finally block always undoes it, even if Invoke
 				// throws.
-				if ((identity != null) && !identity.User.Equals(System.Security.Principal.WindowsIdentity.GetCurrent().User))
+				if ((identity != null) && !identity.Name.Equals(System.Security.Principal.WindowsIdentity.GetCurrent().Name))
 				{
 					impersonationContext = identity.Impersonate();
 				}
@@ -144,7 +144,7 @@ namespace  ObnoLia
 				int parameterCount = m_Parameters.Count;
 
 				command.Names = new string[parameterCount];
-				command.Types = new DbType[parameterCount];
+				command.Types = new System.Data.DbType[parameterCount];
 				command.Values = new object[parameterCount];
 				command.Directions = new ParameterDirection[parameterCount];
 
@@ -152,7 +152,7 @@ namespace  ObnoLia
 				// parameter's position, and the loader's returned values use the same positions.
 				for (int i = parameterCount - 1; i >= 0; i--)
 				{
-					DbParameter parameter = m_Parameters[i];
+					System.Data.Common.DbParameter parameter = m_Parameters[i];
 
 					command.Names[i] = parameter.ParameterName;
 					command.Types[i] = parameter.DbType;
@@ -169,7 +169,7 @@ namespace  ObnoLia
 				// parameters, or this throws.
 				for (int i = parameterCount - 1; i >= 0; i--)
 				{
-					DbParameter parameter = m_Parameters[i];
+					System.Data.Common.DbParameter parameter = m_Parameters[i];
 
 					if (parameter.Direction != ParameterDirection.Input)
 					{

@@ -297,7 +297,7 @@ namespace ObnoLia
 			AddAssemblyReference(typeof(DataContractAttribute).Assembly, parameters.ReferencedAssemblies);
 			AddAssemblyReference(typeof(XmlElement).Assembly, parameters.ReferencedAssemblies);
 			AddAssemblyReference(typeof(Uri).Assembly, parameters.ReferencedAssemblies);
-			AddAssemblyReference(typeof(DataSet).Assembly, parameters.ReferencedAssemblies);
+			AddAssemblyReference(typeof(System.Data.DataSet).Assembly, parameters.ReferencedAssemblies);
 			CompilerResults results = codeProvider.CompileAssemblyFromSource(parameters, proxyCode);
 			if (results.Errors != null && results.Errors.HasErrors)
 			{
@@ -622,11 +622,14 @@ namespace ObnoLia
 					setup.DisallowBindingRedirects = currentSetup.DisallowBindingRedirects;
 					setup.DisallowCodeDownload = currentSetup.DisallowCodeDownload;
 					setup.DisallowPublisherPolicy = currentSetup.DisallowPublisherPolicy;
-					setup.DynamicBase = currentSetup.DynamicBase;
+					if (currentSetup.DynamicBase != null) // Mono refuses a null DynamicBase, and any without an ApplicationName.
+						setup.DynamicBase = currentSetup.DynamicBase;
 					setup.LoaderOptimization = LoaderOptimization.MultiDomainHost;
 					setup.PrivateBinPath = currentSetup.PrivateBinPath;
 					setup.PrivateBinPathProbe = currentSetup.PrivateBinPathProbe;
-					setup.SandboxInterop = currentSetup.SandboxInterop;
+					PropertyInfo sandboxInterop = typeof(AppDomainSetup).GetProperty("SandboxInterop"); // Mono lacks it.
+					if (sandboxInterop != null)
+						sandboxInterop.SetValue(setup, sandboxInterop.GetValue(currentSetup, null), null);
 					setup.ShadowCopyDirectories = currentSetup.ShadowCopyDirectories;
 					setup.ShadowCopyFiles = "true";
 					m_Domains[domainName] = domain = AppDomain.CreateDomain(domainName, null, setup);
@@ -730,14 +733,7 @@ namespace ObnoLia
 						switch (command.Directions[i])
 						{
 							case ParameterDirection.Input:
-								if (i == 0 && obnoLia != null)
-								{
-									types.Add(typeof(ObnoLiaService));
-								}
-								else
-								{
-									types.Add(MapType(command.Types[i]));
-								}
+								types.Add(MapType(command.Types[i]));
 								break;
 							case ParameterDirection.Output:
 							case ParameterDirection.InputOutput:
@@ -866,6 +862,7 @@ namespace ObnoLia
 				if (member.DynamicMethod != null)
 				{
 					returnValue = this.GetValue(member.DynamicMethod.Invoke(channel, parameters));
+					shifts = 0;
 					for (int i = start; i < length2; i++)
 					{
 						ParameterInfo parameter = member.Parameters[i];
@@ -984,7 +981,7 @@ namespace ObnoLia
 				IXmlSerializable isv = value as IXmlSerializable;
 				if (isv != null)
 				{
-					if (value is DataSet || type == typeof(DataTable))
+					if (value is System.Data.DataSet || type == typeof(DataTable))
 					{
 						return value;
 					}
@@ -1126,7 +1123,7 @@ namespace ObnoLia
 			AddAssemblyReference(typeof(Membership).Assembly, parameters.ReferencedAssemblies);
 			AddAssemblyReference(typeof(Uri).Assembly, parameters.ReferencedAssemblies);
 			AddAssemblyReference(typeof(XmlDocument).Assembly, parameters.ReferencedAssemblies);
-			AddAssemblyReference(typeof(DataSet).Assembly, parameters.ReferencedAssemblies);
+			AddAssemblyReference(typeof(System.Data.DataSet).Assembly, parameters.ReferencedAssemblies);
 			AddAssemblyReference(typeof(ObnoLiaService).Assembly, parameters.ReferencedAssemblies);
 			AddAssemblyReference(typeof(Enumerable).Assembly, parameters.ReferencedAssemblies);
 			AddAssemblyReference(typeof(XAttribute).Assembly, parameters.ReferencedAssemblies);
@@ -1187,52 +1184,52 @@ namespace ObnoLia
 		/// <summary>
 		/// Maps the type.
 		/// </summary>
-		public static Type MapType(DbType type)
+		public static Type MapType(System.Data.DbType type)
 		{
 			switch (type)
 			{
-				case DbType.Boolean:
+				case System.Data.DbType.Boolean:
 					return typeof(bool);
-				case DbType.SByte:
+				case System.Data.DbType.SByte:
 					return typeof(sbyte);
-				case DbType.Byte:
+				case System.Data.DbType.Byte:
 					return typeof(byte);
-				case DbType.Int16:
+				case System.Data.DbType.Int16:
 					return typeof(short);
-				case DbType.Int32:
+				case System.Data.DbType.Int32:
 					return typeof(int);
-				case DbType.Int64:
+				case System.Data.DbType.Int64:
 					return typeof(long);
-				case DbType.UInt16:
+				case System.Data.DbType.UInt16:
 					return typeof(ushort);
-				case DbType.UInt32:
+				case System.Data.DbType.UInt32:
 					return typeof(uint);
-				case DbType.UInt64:
+				case System.Data.DbType.UInt64:
 					return typeof(ulong);
-				case DbType.Single:
+				case System.Data.DbType.Single:
 					return typeof(float);
-				case DbType.Double:
+				case System.Data.DbType.Double:
 					return typeof(double);
-				case DbType.Currency:
-				case DbType.Decimal:
-				case DbType.VarNumeric:
+				case System.Data.DbType.Currency:
+				case System.Data.DbType.Decimal:
+				case System.Data.DbType.VarNumeric:
 					return typeof(decimal);
-				case DbType.AnsiString:
-				case DbType.String:
-				case DbType.AnsiStringFixedLength:
-				case DbType.StringFixedLength:
+				case System.Data.DbType.AnsiString:
+				case System.Data.DbType.String:
+				case System.Data.DbType.AnsiStringFixedLength:
+				case System.Data.DbType.StringFixedLength:
 					return typeof(string);
-				case DbType.Date:
-				case DbType.DateTime:
-				case DbType.Time:
+				case System.Data.DbType.Date:
+				case System.Data.DbType.DateTime:
+				case System.Data.DbType.Time:
 					return typeof(DateTime);
-				case DbType.Object:
+				case System.Data.DbType.Object:
 					return typeof(object);
-				case DbType.Binary:
+				case System.Data.DbType.Binary:
 					return typeof(byte[]);
-				case DbType.Guid:
+				case System.Data.DbType.Guid:
 					return typeof(string);
-				case DbType.Xml:
+				case System.Data.DbType.Xml:
 					return typeof(string);
 				default:
 					return typeof(object);

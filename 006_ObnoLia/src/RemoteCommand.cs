@@ -17,7 +17,7 @@ namespace ObnoLia
         /// </summary>
         public string[] Names;
         public ParameterDirection[] Directions;
-        public DbType[] Types;
+        public System.Data.DbType[] Types;
         public object[] Values;
     }
 }

@@ -208,14 +208,14 @@ namespace ObnoLia
             WindowsIdentity newId = m_Connection.Identity;
             // Impersonation is skipped when the connection has no identity or already runs as the
             // current user.
-            if (newId != null && !newId.User.Equals(WindowsIdentity.GetCurrent().User))
+            if (newId != null && !newId.Name.Equals(WindowsIdentity.GetCurrent().Name))
                impersonationContext = newId.Impersonate();
 
             RemoteCommand command = new RemoteCommand();
             command.Text = "ObnoLia.Script.Run";
             int paramLen = m_Parameters.Count;
             command.Names = new String[paramLen];
-            command.Types = new DbType[paramLen];
+            command.Types = new System.Data.DbType[paramLen];
             command.Values = new Object[paramLen];
             command.Directions = new ParameterDirection[paramLen];
             // Parameters are passed by position, so index i here must match index i in the

@@ -1,0 +1,104 @@
+using System;
+using System.Data;
+using System.Threading;
+using Xunit;
+
+namespace ObnoLia.Tests
+{
+	public class ObjectLoaderTests
+	{
+		private static readonly Lazy<ObjectLoader> m_Loader = new Lazy<ObjectLoader>(() => new ObjectLoader(AppDomain.CurrentDomain, AppDomain.CurrentDomain, "cs",
+			"namespace Sample { public static class Methods {\n" +
+			"public static string Echo(global::ObnoLia.ObnoLiaService obnolia, int x) { return \"int\"; }\n" +
+			"public static string Echo(global::ObnoLia.ObnoLiaService obnolia, string x) { return \"string \" + x; }\n" +
+			"public static int Half(global::ObnoLia.ObnoLiaService obnolia, out int rest, int value) { rest = value % 2; return value / 2; } } }"));
+
+		private static object[] Invoke(string text, ParameterDirection[] directions, System.Data.DbType[] types, object[] values)
+		{
+			return m_Loader.Value.Invoke(new RemoteCommand { Text = text, Names = new string[values.Length], Directions = directions, Types = types, Values = values });
+		}
+
+		[Fact]
+		public void DynamicFactoryCallsAndWritesBackRefAndOut()
+		{
+			object[] args = { "42", null };
+			Assert.Equal(true, DynamicFactory.Create(typeof(int).GetMethod("TryParse", new[] { typeof(string), typeof(int).MakeByRefType() }))(null, args));
+			Assert.Equal(42, args[1]);
+			object[] counter = { 1 };
+			Assert.Equal(2, DynamicFactory.Create(typeof(Interlocked).GetMethod("Increment", new[] { typeof(int).MakeByRefType() }))(null, counter));
+			Assert.Equal(2, counter[0]);
+			Assert.Equal(new Version(1, 2), DynamicFactory.Create(typeof(Version).GetConstructor(new[] { typeof(int), typeof(int) }))(null, new object[] { 1, 2 }));
+			Assert.Equal(3, DynamicFactory.Create((System.Reflection.MemberInfo)typeof(string).GetProperty("Length"))("abc"));
+		}
+
+		[Fact]
+		public void OverloadIsChosenByTheInputTypesAfterTheServiceObject()
+		{
+			object[] result = Invoke("Sample.Methods.Echo", new[] { ParameterDirection.Input, ParameterDirection.ReturnValue },
+				new[] { System.Data.DbType.String, System.Data.DbType.String }, new object[] { "a", null });
+			Assert.Equal("string a", result[1]);
+		}
+
+		[Fact]
+		public void OutValueBeforeTheReturnValueIsReturned()
+		{
+			object[] result = Invoke("Sample.Methods.Half", new[] { ParameterDirection.Output, ParameterDirection.ReturnValue, ParameterDirection.Input },
+				new[] { System.Data.DbType.Int32, System.Data.DbType.Int32, System.Data.DbType.Int32 }, new object[] { null, null, 7 });
+			Assert.Equal(1, result[0]);
+			Assert.Equal(3, result[1]);
+		}
+	}
+}
+
+namespace ObnoLia.Tests
+{
+	/// <summary>
+	/// Named commands whose data sources use the assembly and script providers (stubs/mariadb/assembly.sql).
+	/// </summary>
+	[Collection(ServiceCollection.Name)]
+	public class AssemblyServiceTests
+	{
+		private const string ScriptFile = "/tmp/obnolia-sample-script.cs";
+
+		public AssemblyServiceTests(ServiceFixture service)
+		{
+		}
+
+		private static MetaRequest Run(string connection, string text, string name, object value)
+		{
+			MetaRequest request = new MetaRequest(new MetaConnection(connection), text);
+			request[name] = value;
+			Assert.True(request.ExecuteNonQuery(), request.Error == null ? null : request.Error.Message);
+			return request;
+		}
+
+		[Fact]
+		public void AssemblyMethodReturnsResultAndOutParameter()
+		{
+			MetaRequest request = Run("*.*.sample.assembly.methods", "parse", "text", "123");
+			Assert.True(Convert.ToBoolean(request["parsed"]));
+			Assert.Equal(123, Convert.ToInt32(request["value"]));
+		}
+
+		[Fact]
+		public void InlineCodeRuns()
+		{
+			Assert.Equal(42, Convert.ToInt32(Run("*.*.sample.assembly.methods", "twice", "value", 21)["result"]));
+		}
+
+		[Fact]
+		public void ScriptFileRunsAndIsCompiledAgainAfterAnEdit()
+		{
+			System.IO.File.WriteAllText(ScriptFile, "return \"first \" + value;");
+			Assert.Equal("first 1", Run("*.*.sample.script.files", "run", "value", 1)["result"]);
+			System.IO.File.WriteAllText(ScriptFile, "return \"second \" + value;");
+			object result = null;
+			for (int i = 0; i < 50 && !"second 2".Equals(result); i++)
+			{
+				Thread.Sleep(200);
+				result = Run("*.*.sample.script.files", "run", "value", 2)["result"];
+			}
+			Assert.Equal("second 2", result);
+		}
+	}
+}
