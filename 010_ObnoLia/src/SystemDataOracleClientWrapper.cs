@@ -106,8 +106,8 @@ namespace ObnoLia
 					// size from the first value bound.
 					parameter.Size = 4000;
 					break;
-				case DbType.Text:
-				case DbType.NText:
+				case DbType.Clob:
+				case DbType.NClob:
 					string s = value as string;
 					// An empty string for a LOB parameter is sent as DBNull rather than as an
 					// empty LOB.
@@ -148,14 +148,14 @@ namespace ObnoLia
 			{
 				//Map general types.
 				case DbType.Binary:
-				case DbType.VarBinary:
-				case DbType.Image:
+				case DbType.Array:
+				case DbType.Blob:
 				case DbType.Object:
 					return OracleType.Blob;
 				case DbType.Xml:
-				case DbType.Text:
+				case DbType.Clob:
 					return OracleType.Clob;
-				case DbType.NText:
+				case DbType.NClob:
 					return OracleType.NClob;
 				case DbType.Cursor:
 					return OracleType.Cursor;
@@ -163,7 +163,7 @@ namespace ObnoLia
 				case DbType.Date:
 				case DbType.Time:
 					return OracleType.DateTime;
-				case DbType.DateTimeOffset:
+				case DbType.Timestamp:
 					return OracleType.Timestamp;
 				case DbType.Int16:
 				case DbType.Int32:
@@ -177,13 +177,11 @@ namespace ObnoLia
 					return OracleType.Double;
 				case DbType.Single:
 					return OracleType.Float;
-				case DbType.SByte:
 				case DbType.Boolean:
-				case DbType.Byte:
 					return OracleType.Byte;
-				case DbType.Int8:
+				case DbType.SByte:
 					return OracleType.Int16;
-				case DbType.Uint8:
+				case DbType.Byte:
 					return OracleType.Int32;
 				case DbType.Guid:
 					return OracleType.Raw;

@@ -71,10 +71,10 @@ namespace ObnoLia
 
             switch (type)
             {
-                case DbType.NVarChar:
-                case DbType.VarChar:
-                case DbType.NChar:
-                case DbType.Char:
+                case DbType.String:
+                case DbType.AnsiString:
+                case DbType.StringFixedLength:
+                case DbType.AnsiStringFixedLength:
                     // Every string parameter gets the same fixed size, so it is declared the same
                     // way whatever the value's length. SqlParameter cuts longer values to this
                     // size when sending.
@@ -92,29 +92,29 @@ namespace ObnoLia
         {
             switch (type)
             {
-                case DbType.Variant: return SqlDbType.Variant;
-                case DbType.VarBinary: case DbType.Blob: return SqlDbType.Image;
+                case DbType.Object: return SqlDbType.Variant;
+                case DbType.Array: case DbType.Blob: return SqlDbType.Image;
                 case DbType.Binary: return SqlDbType.Binary;
-                case DbType.Text: return SqlDbType.Text;
-                case DbType.NText: return SqlDbType.NText;
-                case DbType.Bit: return SqlDbType.Bit;
+                case DbType.Clob: return SqlDbType.Text;
+                case DbType.NClob: return SqlDbType.NText;
+                case DbType.Boolean: return SqlDbType.Bit;
                 // All date kinds collapse to DateTime, so any offset or extra precision in the
                 // value is not carried by the declared type.
-                case DbType.Date: case DbType.DateTime: case DbType.DateTime2: case DbType.DateTimeOffset: return SqlDbType.DateTime;
+                case DbType.Date: case DbType.DateTime: case DbType.Time: case DbType.Timestamp: return SqlDbType.DateTime;
                 case DbType.UInt64: case DbType.Number: 
-                case DbType.Decimal: case DbType.Range: case DbType.Range2: return SqlDbType.Decimal;
-                case DbType.Money: return SqlDbType.Money;
-                case DbType.Real: return SqlDbType.Float;
+                case DbType.Decimal: case DbType.UInt16: case DbType.UInt32: return SqlDbType.Decimal;
+                case DbType.Currency: return SqlDbType.Money;
+                case DbType.Single: return SqlDbType.Float;
                 case DbType.Double: return SqlDbType.Real;
-                case DbType.UInt8: return SqlDbType.TinyInt;
-                case DbType.SInt8: case DbType.Int16: return SqlDbType.SmallInt;
+                case DbType.Byte: return SqlDbType.TinyInt;
+                case DbType.SByte: case DbType.Int16: return SqlDbType.SmallInt;
                 case DbType.Int32: return SqlDbType.Int;
                 case DbType.Int64: return SqlDbType.BigInt;
-                case DbType.UniqueId: return SqlDbType.UniqueIdentifier;
-                case DbType.NVarChar: return SqlDbType.NVarChar;
-                case DbType.VarChar: return SqlDbType.VarChar;
-                case DbType.NChar: return SqlDbType.NChar;
-                case DbType.Char: return SqlDbType.Char;
+                case DbType.Guid: return SqlDbType.UniqueIdentifier;
+                case DbType.String: return SqlDbType.NVarChar;
+                case DbType.AnsiString: return SqlDbType.VarChar;
+                case DbType.StringFixedLength: return SqlDbType.NChar;
+                case DbType.AnsiStringFixedLength: return SqlDbType.Char;
                 case DbType.Xml: return SqlDbType.Xml;
                 // Unlisted types fall back to NVarChar rather than failing.
                 default: return SqlDbType.NVarChar;

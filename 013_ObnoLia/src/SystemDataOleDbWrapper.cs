@@ -78,13 +78,13 @@ public class SystemDataOleDbWrapper : IDbProvider {
             case DbType.Object:
                 return OleDbType.Variant;
             case DbType.Binary:
-            case DbType.Image:
+            case DbType.Blob:
                 return OleDbType.LongVarBinary;
-            case DbType.VarBinary:
+            case DbType.Array:
                 return OleDbType.VarBinary;
-            case DbType.AnsiText:
+            case DbType.Clob:
                 return OleDbType.LongVarChar;
-            case DbType.Text:
+            case DbType.NClob:
                 return OleDbType.LongVarWChar;
             case DbType.Boolean:
                 return OleDbType.Boolean;
@@ -93,11 +93,11 @@ public class SystemDataOleDbWrapper : IDbProvider {
             case DbType.Date:
                 return OleDbType.DBDate;
             case DbType.DateTime:
-            case DbType.DateTime2:
+            case DbType.Timestamp:
                 return OleDbType.DBTimeStamp;
             case DbType.Decimal:
                 return OleDbType.Decimal;
-            case DbType.VarNumeric:
+            case DbType.Number:
                 return OleDbType.VarNumeric;
             case DbType.Currency:
                 return OleDbType.Currency;
@@ -124,7 +124,7 @@ public class SystemDataOleDbWrapper : IDbProvider {
             case DbType.Guid:
                 return OleDbType.Guid;
             case DbType.String:
-            case DbType.NText:
+            case DbType.Xml:
                 return OleDbType.VarWChar;
             case DbType.AnsiString:
                 return OleDbType.VarChar;

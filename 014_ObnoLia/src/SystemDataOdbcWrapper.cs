@@ -76,23 +76,23 @@ namespace ObnoLia
         {
             switch (type)
             {
-                case DbType.Image:
+                case DbType.Blob:
                     return OdbcType.Image;
 
                 case DbType.Binary:
-                case DbType.VarBinary:
+                case DbType.Array:
                     return OdbcType.VarBinary;
 
-                case DbType.RowHandle:
+                case DbType.Cursor:
                     return OdbcType.Binary;
 
-                case DbType.Text:
+                case DbType.Clob:
                     return OdbcType.Text;
 
-                case DbType.NText:
+                case DbType.NClob:
                     return OdbcType.NText;
 
-                case DbType.Bool:
+                case DbType.Boolean:
                     return OdbcType.Bit;
 
                 case DbType.Time:
@@ -102,26 +102,25 @@ namespace ObnoLia
                     return OdbcType.Date;
 
                 case DbType.DateTime:
-                case DbType.C_Timestamp:
+                case DbType.Timestamp:
                     return OdbcType.DateTime;
 
                 case DbType.Decimal:
-                case DbType.Money:
+                case DbType.UInt64:
                     return OdbcType.Decimal;
 
-                // Currency, S_Money, Single and VarNumeric all map to Numeric, while Decimal and
-                // Money map to Decimal.
+                // Currency, UInt32 and Number all map to Numeric, while Decimal and UInt64 map to
+                // Decimal.
                 case DbType.Currency:
-                case DbType.S_Money:
-                case DbType.Single:
-                case DbType.VarNumeric:
+                case DbType.UInt32:
+                case DbType.Number:
                     return OdbcType.Numeric;
 
                 case DbType.Double:
                     return OdbcType.Double;
 
-                // Float maps to Real and Double to Double, so the two keep different precision.
-                case DbType.Float:
+                // Single maps to Real and Double to Double, so the two keep different precision.
+                case DbType.Single:
                     return OdbcType.Real;
 
                 case DbType.Byte:
@@ -141,7 +140,7 @@ namespace ObnoLia
                     return OdbcType.UniqueIdentifier;
 
                 case DbType.String:
-                case DbType.DB_VIEW_NAME:
+                case DbType.Xml:
                     return OdbcType.NVarChar;
 
                 case DbType.AnsiString:
