@@ -3,7 +3,6 @@ using System.Text;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.ServiceProcess;
-using ObnoLia.Service;
 using System.ServiceModel.Dispatcher;
 using System.Diagnostics;
 
@@ -34,6 +33,7 @@ namespace ObnoLia
 				}
 			}
 
+			Setup();
 			m_ServiceHost = new ServiceHost(typeof(DbService));
 			// Setting the namespace before Open keeps published metadata under "ObnoLia" rather
 			// than the WCF default; changes after Open are not applied.
@@ -46,6 +46,7 @@ namespace ObnoLia
 			}
 
 			m_ServiceHost.Open();
+			Log(m_ServiceHost);
 		}
 		protected override void OnStop()
 		{

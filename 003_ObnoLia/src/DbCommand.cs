@@ -13,6 +13,7 @@ namespace ObnoLia
 [XmlInclude(typeof(DbCommand))]
 [KnownType(typeof(DbParameter))]
 [KnownType(typeof(DbCommand))]
+[XmlType(Namespace = "ObnoLia")]
 public class MetaCommand : System.ICloneable
 {
 	private string m_Text;
@@ -205,6 +206,7 @@ public class MetaCommand : System.ICloneable
 [DataContract]
 [XmlInclude(typeof(DbParameter))]
 [KnownType(typeof(DbParameter))]
+[XmlType(Namespace = "ObnoLia")]
 public class DbCommand : MetaCommand
 {
 	private System.Data.CommandType m_Type;

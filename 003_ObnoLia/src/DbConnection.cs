@@ -11,6 +11,7 @@ namespace ObnoLia
 [DataContract]
 [XmlInclude(typeof(DbConnection))]
 [KnownType(typeof(DbConnection))]
+[XmlType(Namespace = "ObnoLia")]
 public class MetaConnection : System.ICloneable
 {
 	private string m_Provider;
@@ -108,6 +109,7 @@ public class MetaConnection : System.ICloneable
 	}
 }
 [DataContract]
+[XmlType(Namespace = "ObnoLia")]
 public class DbConnection : MetaConnection
 {
 	private bool m_Impersonate;

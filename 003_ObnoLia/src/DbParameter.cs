@@ -10,6 +10,7 @@ namespace ObnoLia
 [DataContract]
 [XmlInclude(typeof(System.DBNull))]
 [KnownType(typeof(System.DBNull))]
+[XmlType(Namespace = "ObnoLia")]
 public class DbParameter : MetaParameter
 {
 	private int m_Size;

@@ -20,6 +20,7 @@ namespace ObnoLia
         /// Each Begin/End pair shares its Action and ReplyAction with the matching synchronous
         /// operation below, so both forms map to the same message on the wire.
         /// </summary>
+        [XmlSerializerFormat]
         [OperationContract(
             AsyncPattern = true,
             Action = "ObnoLia/IDbService/CheckAccess",
@@ -31,6 +32,7 @@ namespace ObnoLia
 
         bool EndCheckAccess(IAsyncResult result);
     
+        [XmlSerializerFormat]
         [OperationContract(
             AsyncPattern = true,
             Action = "ObnoLia/IDbService/Open",
@@ -45,6 +47,7 @@ namespace ObnoLia
         /// </summary>
         ulong EndOpen(IAsyncResult result);
         
+        [XmlSerializerFormat]
         [OperationContract(
             AsyncPattern = true,
             Action = "ObnoLia/IDbService/GetState",
@@ -56,6 +59,7 @@ namespace ObnoLia
     
         DbState EndGetState(IAsyncResult result);
 
+        [XmlSerializerFormat]
         [OperationContract(
             AsyncPattern = true,
             Action = "ObnoLia/IDbService/Execute",
@@ -68,6 +72,7 @@ namespace ObnoLia
         
         DbResult EndExecute(IAsyncResult result);
         
+        [XmlSerializerFormat]
         [OperationContract(
             AsyncPattern = true,
             Action = "ObnoLia/IDbService/OpenExecute",
@@ -80,6 +85,7 @@ namespace ObnoLia
         
         DbResult EndOpenExecute(IAsyncResult result);
 
+        [XmlSerializerFormat]
         [OperationContract(
             AsyncPattern = true,
             Action = "ObnoLia/IDbService/Read",
@@ -95,6 +101,7 @@ namespace ObnoLia
         /// One-way: the client gets no reply, so failures on the service side are never reported to
         /// the caller.
         /// </summary>
+        [XmlSerializerFormat]
         [OperationContract(
             AsyncPattern = true,
             IsOneWay = true,
@@ -107,6 +114,7 @@ namespace ObnoLia
         
         void EndCancel(IAsyncResult result);
 
+        [XmlSerializerFormat]
         [OperationContract(
             AsyncPattern = true,
             IsOneWay = true,
@@ -124,16 +132,19 @@ namespace ObnoLia
         /// <summary>
         /// Synchronous forms of the operations above, using the same Action names.
         /// </summary>
+        [XmlSerializerFormat]
         [OperationContract(
             Action = "ObnoLia/IDbService/CheckAccess",
             ReplyAction = "ObnoLia/IDbService/CheckAccessResponse")]
         bool CheckAccess(string command);
 
+        [XmlSerializerFormat]
         [OperationContract(
             Action = "ObnoLia/IDbService/Open",
             ReplyAction = "ObnoLia/IDbService/OpenResponse")]
         ulong Open(MetaConnection connection);
         
+        [XmlSerializerFormat]
         [OperationContract(
             Action = "ObnoLia/IDbService/GetState",
             ReplyAction = "ObnoLia/IDbService/GetStateResponse")]
@@ -143,16 +154,19 @@ namespace ObnoLia
         /// Execute needs an id obtained from Open; OpenExecute opens and runs a command in one
         /// call.
         /// </summary>
+        [XmlSerializerFormat]
         [OperationContract(
             Action = "ObnoLia/IDbService/Execute",
             ReplyAction = "ObnoLia/IDbService/ExecuteResponse")]
         DbResult Execute(ulong id, MetaCommand command);
         
+        [XmlSerializerFormat]
         [OperationContract(
             Action = "ObnoLia/IDbService/OpenExecute",
             ReplyAction = "ObnoLia/IDbService/OpenExecuteResponse")]
         DbResult OpenExecute(MetaConnection connection, MetaCommand command);
 
+        [XmlSerializerFormat]
         [OperationContract(
             Action = "ObnoLia/IDbService/Read",
             ReplyAction = "ObnoLia/IDbService/ReadResponse")]
@@ -162,21 +176,25 @@ namespace ObnoLia
         /// Cancel and Close are one-way and return nothing, even though a returnData flag is
         /// passed.
         /// </summary>
+        [XmlSerializerFormat]
         [OperationContract(
             IsOneWay = true,
             Action = "ObnoLia/IDbService/Cancel")]
         void Cancel(ulong id, bool returnData);
 
+        [XmlSerializerFormat]
         [OperationContract(
             IsOneWay = true,
             Action = "ObnoLia/IDbService/Close")]
         void Close(ulong id, bool returnData);
         
+        [XmlSerializerFormat]
         [OperationContract(
             Action = "ObnoLia/IDbService/GetRoles",
             ReplyAction = "ObnoLia/IDbService/GetRolesResponse")]
         string[] GetRoles();
         
+        [XmlSerializerFormat]
         [OperationContract(
             Action = "ObnoLia/IDbService/GetProviders",
             ReplyAction = "ObnoLia/IDbService/GetProvidersResponse")]

@@ -14,6 +14,7 @@ namespace ObnoLia
 	[DataContract]
 	[KnownType(typeof(DBNull))]
 	[XmlInclude(typeof(DBNull))]
+	[XmlType(Namespace = "ObnoLia")]
     public class MetaParameter:  INotifyPropertyChanged, ICloneable
 	{
 		#region Contructors

@@ -310,6 +310,14 @@ namespace ObnoLia
       }
     }
 
+    /// <summary>
+    /// Gets the table a reader run filled; its DataSet holds the further tables of the result.
+    /// </summary>
+    public System.Data.DataTable Table
+    {
+      get { return m_Table; }
+    }
+
     #endregion
 
     #region Data Property
@@ -596,6 +604,8 @@ namespace ObnoLia
     /// </summary>
     internal virtual void Fill(DbResult result)
     {
+      // The first chunk's table; later chunks are merged into it by Progress.
+      m_Table = result.Table;
     }
 
     /// <summary>
@@ -603,6 +613,7 @@ namespace ObnoLia
     /// </summary>
     internal virtual void Clear()
     {
+      m_Table = null;
     }
 
     /// <summary>
@@ -610,6 +621,7 @@ namespace ObnoLia
     /// </summary>
     internal virtual void NotifyFill()
     {
+      this.NotifyPropertyChanged("Table");
     }
 
     #region Asynchronous 
@@ -825,7 +837,7 @@ namespace ObnoLia
                   m_Error = new ExecuteException(result.Exception.Message, result.Exception.ExtendedErrorMessage);
                 }
 
-                if (result.ResultSet != null)
+                if (result.ResultSet != null || result.DataSet != null)
                 {
                   if (fill || this.ExecuteProgress != null)
                   {
@@ -912,7 +924,7 @@ namespace ObnoLia
 
                 this.IsCanceled = canceled = m_CancellationPending || canceled;
 
-                if (result.ResultSet != null && this.ExecuteProgress != null)
+                if ((result.ResultSet != null || result.DataSet != null) && this.ExecuteProgress != null)
                 {
                   object argument = this.GetProgressState(false, result, state);
                   if (context == null)
@@ -1206,7 +1218,7 @@ namespace ObnoLia
 
             this.IsCanceled = m_CancellationPending ? true : canceled;
 
-            if (result.ResultSet != null)
+            if (result.ResultSet != null || result.DataSet != null)
             {
               if (this.ExecuteProgress != null)
               {
@@ -1251,7 +1263,7 @@ namespace ObnoLia
                     m_Error = new ExecuteException(result.Exception.Message, result.Exception.ExtendedErrorMessage);
                   }
 
-                  if (result.ResultSet == null)
+                  if (result.ResultSet == null && result.DataSet == null)
                   {
                     break;
                   }
@@ -1475,7 +1487,7 @@ namespace ObnoLia
     /// <param name="state">The state to pass to progress.</param>
     internal virtual object GetProgressState(bool fill, DbResult result, object state)
     {
-      return new ProgressState(state);
+      return new ProgressState(state) { Packet = result.Table, Fill = fill };
     }
 
     /// <summary>
@@ -1486,8 +1498,20 @@ namespace ObnoLia
       // Overrides of GetProgressState must return a ProgressState or a derived type, because of
       // this cast.
       ProgressState state = (ProgressState)arg;
+      // Chunks read after the first are added to Table when filling.
+      if (state.Fill && state.Packet != null)
+      {
+        if (m_Table == null)
+        {
+          m_Table = state.Packet;
+        }
+        else if (m_Table != state.Packet)
+        {
+          m_Table.Merge(state.Packet);
+        }
+      }
       this.OnProgressStateChanged(new ExecuteProgressChangedEventArgs(
-        null, state.State));
+        state.Packet, state.State));
     }
 
     /// <summary>
@@ -1750,6 +1774,8 @@ namespace ObnoLia
     private class ProgressState
     {
       public object State;
+      public System.Data.DataTable Packet;
+      public bool Fill;
 
       public ProgressState(object state)
       {
@@ -1949,6 +1975,64 @@ namespace ObnoLia
       }
     }
 
+    /// <summary>
+    /// Runs on the calling thread: progress and completion are raised before it returns. Returns
+    /// false when the run was refused, failed or was canceled.
+    /// </summary>
+    internal bool Execute(
+      RunBehavior runBehavior, DbTransaction transaction, DbOperation operation,
+      DbBehavior behavior, bool fill, int startRecord, int maxRecords, int maxRecordsPerCall,
+      int readerTimeout, AsyncCallback callback, object state)
+    {
+      lock (this)
+      {
+        int count = this.Initialize(runBehavior, fill, null);
+        if (count < 0)
+        {
+          return false;
+        }
+
+        try
+        {
+          if (BeforeExecute != null)
+          {
+            BeforeExecute(this, new CommandExecuteEventArgs(this, count, state));
+          }
+        }
+        catch (Exception e)
+        {
+          m_Error = e;
+          this.Completion(new CompletionState(0, runBehavior, state));
+          return false;
+        }
+
+        if (m_ResetEvent == null)
+        {
+          m_ResetEvent = new ManualResetEvent(false);
+        }
+        else
+        {
+          m_ResetEvent.Reset();
+        }
+      }
+
+      try
+      {
+        this.Run(runBehavior, transaction, operation, behavior, fill, startRecord, maxRecords,
+          maxRecordsPerCall, readerTimeout, state, null);
+      }
+      finally
+      {
+        m_ResetEvent.Set();
+        if (callback != null)
+        {
+          callback(new AsyncResult(m_ResetEvent, state, true));
+        }
+      }
+
+      return m_Error == null && !m_IsCanceled;
+    }
+
     #region Operation Overloads
 
     // ExecuteScalar
@@ -1991,6 +2075,42 @@ namespace ObnoLia
     {
       return this.BeginExecute(RunBehavior.Execute, DbTransaction.None, DbOperation.ExecuteNonQuery,
         behavior, false, 0, 0, 0, 0, callback, state, context);
+    }
+
+    // ExecuteReader: the rows come as a DataTable (Table, and the progress packets); fillSchema
+    // asks the service for the schema too.
+    public IAsyncResult BeginExecuteReader()
+    {
+      return this.BeginExecuteReader(true, false, null, null, SynchronizationContext);
+    }
+    public IAsyncResult BeginExecuteReader(bool fill, bool fillSchema, AsyncCallback callback, object state)
+    {
+      return this.BeginExecuteReader(fill, fillSchema, callback, state, SynchronizationContext);
+    }
+    public IAsyncResult BeginExecuteReader(bool fill, bool fillSchema, AsyncCallback callback, object state, SynchronizationContext context)
+    {
+      return this.BeginExecute(RunBehavior.Execute, DbTransaction.None,
+        fillSchema ? DbOperation.ExecuteReaderWithFillSchema : DbOperation.ExecuteReader,
+        DbBehavior.Default, fill, 0, 0, 0, 0, callback, state, context);
+    }
+    public IAsyncResult BeginExecuteReader(DbBehavior behavior, bool fill, bool fillSchema, int startRecord, int maxRecords,
+      int maxRecordsPerCall, int readerTimeout, AsyncCallback callback, object state)
+    {
+      return this.BeginExecute(RunBehavior.Execute, DbTransaction.None,
+        fillSchema ? DbOperation.ExecuteReaderWithFillSchema : DbOperation.ExecuteReader,
+        behavior, fill, startRecord, maxRecords, maxRecordsPerCall, readerTimeout, callback, state, SynchronizationContext);
+    }
+
+    // Synchronous
+    public bool ExecuteReader()
+    {
+      return this.Execute(RunBehavior.Execute, DbTransaction.None, DbOperation.ExecuteReader,
+        DbBehavior.Default, true, 0, 0, 0, 0, null, null);
+    }
+    public bool ExecuteNonQuery()
+    {
+      return this.Execute(RunBehavior.Execute, DbTransaction.None, DbOperation.ExecuteNonQuery,
+        DbBehavior.Default, false, 0, 0, 0, 0, null, null);
     }
 
     // Ping
@@ -2195,6 +2315,12 @@ namespace ObnoLia
             {
               DbServiceClient client = m_DefaultClient;
               m_DefaultClient = new DbServiceClient(client.Endpoint.Binding, client.Endpoint.Address);
+              // The user's credentials go over to the new client too.
+              m_DefaultClient.ClientCredentials.UserName.UserName = client.ClientCredentials.UserName.UserName;
+              m_DefaultClient.ClientCredentials.UserName.Password = client.ClientCredentials.UserName.Password;
+              // The new client signs in with the old one's credentials.
+              m_DefaultClient.Endpoint.Behaviors.Remove<System.ServiceModel.Description.ClientCredentials>();
+              m_DefaultClient.Endpoint.Behaviors.Add(client.ClientCredentials.Clone());
             }
             else
             { m_DefaultClient = new DbServiceClient(); }
@@ -2338,6 +2464,7 @@ namespace ObnoLia
     private object m_Data;
     private object m_Owner;
     private object m_Result;
+    private System.Data.DataTable m_Table;
     private bool? m_IsAccessible;    
     private volatile bool m_IsOpen;
     private volatile bool m_IsInTransaction;

@@ -12,6 +12,9 @@ namespace ObnoLia
 		CloseOnSuccess = 1,
 		CloseOnFault = 2,
 		CloseOnCancel = 4,
+		Empty = 8,
+		Unlock = 16,
+		OpenOnIdle = 32,
 		Default = CloseOnSuccess | CloseOnFault | CloseOnCancel
 	}
 }

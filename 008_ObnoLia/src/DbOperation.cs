@@ -14,6 +14,8 @@ namespace ObnoLia {
         ExecuteQuery,
 
         ExecuteReader,
-        ExecuteReaderWithFillSchema
+        ExecuteReaderWithFillSchema,
+        ExecuteXmlReader,
+        None
     }
 }

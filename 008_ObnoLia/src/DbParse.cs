@@ -73,14 +73,14 @@ namespace ObnoLia
 			return value;
 		}
 
-		public static string ParseString(XmlNode node, string name)
+		public static string ParseString(this XmlNode node, string name)
 		{ return ParseString(node, name, string.Empty); }
 
 		/// <summary>
 		/// A null node or a missing attribute yields defaultValue. An attribute that is present but
 		/// empty yields the empty string.
 		/// </summary>
-		public static string ParseString(XmlNode node, string name, string defaultValue)
+		public static string ParseString(this XmlNode node, string name, string defaultValue)
 		{
 			XmlAttribute attribute = (node == null) ? null : node.Attributes[name];
 			if (attribute != null)
@@ -88,10 +88,10 @@ namespace ObnoLia
 			return defaultValue;
 		}
 
-		public static byte ParseByte(XmlNode node, string name)
+		public static byte ParseByte(this XmlNode node, string name)
 		{ return ParseByte(node, name, (byte)0); }
 
-		public static byte ParseByte(XmlNode node, string name, byte defaultValue)
+		public static byte ParseByte(this XmlNode node, string name, byte defaultValue)
 		{
 			XmlAttribute attribute = (node == null) ? null : node.Attributes[name];
 			if (attribute != null)
@@ -111,10 +111,10 @@ namespace ObnoLia
 			return result;
 		}
 
-		public static int ParseInt32(XmlNode node, string name)
+		public static int ParseInt32(this XmlNode node, string name)
 		{ return ParseInt32(node, name, 0); }
 
-		public static int ParseInt32(XmlNode node, string name, int defaultValue)
+		public static int ParseInt32(this XmlNode node, string name, int defaultValue)
 		{
 			XmlAttribute attribute = (node == null) ? null : node.Attributes[name];
 			if (attribute != null)
@@ -130,7 +130,7 @@ namespace ObnoLia
 			return result;
 		}
 
-		public static T ParseEnum<T>(XmlNode node, string name, T defaultValue)
+		public static T ParseEnum<T>(this XmlNode node, string name, T defaultValue)
 		{
 			XmlAttribute attribute = (node == null) ? null : node.Attributes[name];
 			if (attribute != null)

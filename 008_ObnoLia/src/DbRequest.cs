@@ -1465,7 +1465,7 @@ namespace ObnoLia
                                     // The connection's own impersonation flag counts only for
                                     // direct requests; commands from metadata use their cached
                                     // setting.
-                                    MetaConnection connection = m_CachedCommand == null ? m_Connection as DbConnection : null;
+                                    DbConnection connection = m_CachedCommand == null ? m_Connection as DbConnection : null;
                                     if ((m_CachedCommand != null && m_CachedCommand.m_Impersonate) || (connection != null && connection.Impersonate))
                                     {
                                         WindowsIdentity identity = null;

@@ -9,6 +9,9 @@ namespace ObnoLia {
         None,
         Begin,
         Commit,
-        Rollback
+        Rollback,
+        Metabase,
+        Independent,
+        MultipleCommit
     }
 }

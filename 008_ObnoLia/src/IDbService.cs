@@ -7,45 +7,45 @@ namespace ObnoLia {
     [ServiceContract(Namespace = "ObnoLia",SessionMode = SessionMode.Allowed)]
     [XmlSerializerFormat]
     public interface IDbService {
-        [OperationContract]
+        [OperationContract, XmlSerializerFormat]
         bool CheckAccess(string command);
 
-        [OperationContract]
+        [OperationContract, XmlSerializerFormat]
         long Open(MetaConnection connection);
 
-        [OperationContract]
+        [OperationContract, XmlSerializerFormat]
         DbState GetState(long id);
 
-        [OperationContract]
+        [OperationContract, XmlSerializerFormat]
         DbResult Execute(long id, MetaCommand command);
 
         /// <summary>
         /// Opens and executes in a single call, with no session id returned to read further
         /// batches.
         /// </summary>
-        [OperationContract]
+        [OperationContract, XmlSerializerFormat]
         DbResult OpenExecute(MetaConnection connection, MetaCommand command);
 
         /// <summary>
         /// Fetches the next batch of results for an open session.
         /// </summary>
-        [OperationContract]
+        [OperationContract, XmlSerializerFormat]
         DbResult Read(long id);
 
         /// <summary>
         /// One-way: the client gets no reply or fault, so it has to call GetState or Read to see
         /// the outcome.
         /// </summary>
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true), XmlSerializerFormat]
         void Cancel(long id, bool returnData);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true), XmlSerializerFormat]
         void Close(long id, bool returnData);
 
-        [OperationContract]
+        [OperationContract, XmlSerializerFormat]
         string[] GetRoles();
 
-        [OperationContract]
+        [OperationContract, XmlSerializerFormat]
         string[] GetProviders();
 
     }

@@ -134,6 +134,7 @@ namespace ObnoLia
   [XmlInclude(typeof(DbParameter))]
   [KnownType(typeof(DBNull))]
   [KnownType(typeof(DbParameter))]
+  [XmlType(Namespace = "ObnoLia")]
   public class MetaParameter
   {
     [DataMember]
@@ -155,6 +156,7 @@ namespace ObnoLia
   [DataContract]
   [XmlInclude(typeof(DBNull))]
   [KnownType(typeof(DBNull))]
+  [XmlType(Namespace = "ObnoLia")]
   public class DbParameter : MetaParameter
   {
     [DataMember]
@@ -200,6 +202,7 @@ namespace ObnoLia
   [DataContract]
   [XmlInclude(typeof(DbConnection))]
   [KnownType(typeof(DbConnection))]
+  [XmlType(Namespace = "ObnoLia")]
   public class MetaConnection
   {
     [DataMember]
@@ -238,6 +241,7 @@ namespace ObnoLia
 
   [Serializable]
   [DataContract]
+  [XmlType(Namespace = "ObnoLia")]
   public class DbConnection : MetaConnection
   {
     [DataMember]
@@ -271,6 +275,7 @@ namespace ObnoLia
   [XmlInclude(typeof(DbParameter))]
   [KnownType(typeof(DbCommand))]
   [KnownType(typeof(DbParameter))]
+  [XmlType(Namespace = "ObnoLia")]
   public class MetaCommand
   {
     [DataMember]
@@ -340,6 +345,7 @@ namespace ObnoLia
   [DataContract]
   [XmlInclude(typeof(DbParameter))]
   [KnownType(typeof(DbParameter))]
+  [XmlType(Namespace = "ObnoLia")]
   public class DbCommand : MetaCommand
   {
     [DataMember]

@@ -18,7 +18,11 @@ namespace ObnoLia
         static Timer()
         {
             long frequency;
-            if(!QueryPerformanceFrequency(out frequency))
+            // Without kernel32 (Mono on Linux) the import throws and the fallback is used.
+            bool counter;
+            try { counter = QueryPerformanceFrequency(out frequency); }
+            catch (TypeLoadException) { counter = false; frequency = 0; }
+            if(!counter)
             {
                 // Zero means no counter, and both methods then fall back to DateTime.UtcNow ticks.
                 m_Frequency = 0;

@@ -1,0 +1,22 @@
+// Client example, a script for Mono's csharp (see README): asks the running service for its providers
+// and roles, then runs the named command *.*.sample.demo.items.top and prints its rows.
+using System.Data;
+using System.ServiceModel;
+using ObnoLia;
+
+var binding = new BasicHttpBinding(BasicHttpSecurityMode.TransportCredentialOnly);
+binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
+var client = new DbServiceClient(binding, new EndpointAddress("http://127.0.0.1:8732/ObnoLia"));
+client.ClientCredentials.UserName.UserName = "user";
+print("Providers: " + string.Join(", ", client.GetProviders()));
+print("Roles: " + string.Join(", ", client.GetRoles()));
+
+MetaRequest.DefaultClient = client;
+var top = new MetaRequest(new MetaConnection("*.*.sample.demo.items"), "top");
+top["count"] = 3;
+if (top.ExecuteReader()) {
+	foreach (DataRow row in top.Table.Rows)
+		print(string.Join(" | ", row.ItemArray));
+} else {
+	print(top.Error);
+}
