@@ -2315,9 +2315,6 @@ namespace ObnoLia
             {
               DbServiceClient client = m_DefaultClient;
               m_DefaultClient = new DbServiceClient(client.Endpoint.Binding, client.Endpoint.Address);
-              // The user's credentials go over to the new client too.
-              m_DefaultClient.ClientCredentials.UserName.UserName = client.ClientCredentials.UserName.UserName;
-              m_DefaultClient.ClientCredentials.UserName.Password = client.ClientCredentials.UserName.Password;
               // The new client signs in with the old one's credentials.
               m_DefaultClient.Endpoint.Behaviors.Remove<System.ServiceModel.Description.ClientCredentials>();
               m_DefaultClient.Endpoint.Behaviors.Add(client.ClientCredentials.Clone());
