@@ -278,7 +278,7 @@ namespace Service {
 				IDbConnection connection = null;
 				IDbCommand command = null;
 
-				int authentication = 1;
+				int authentication = Frame == SQLConnect ? SQLConnect.Authentication : 1;
 
 				string host = Frame == SQLConnect ? SQLConnect.Connection : OracleConnect.Connection;
 				string catalog = Frame == SQLConnect ? SQLConnect.Catalog.Trim() : string.Empty;
@@ -311,7 +311,7 @@ namespace Service {
 				ConnectionString += ";Pooling=true";
 
 				try {
-					connection = Welcome.Database == 0 ? new System.Data.OracleClient.OracleConnection(ConnectionString) : new System.Data.SqlClient.SqlConnection(ConnectionString);
+					connection = Welcome.Database == 0 ? (IDbConnection)new System.Data.OracleClient.OracleConnection(ConnectionString) : new System.Data.SqlClient.SqlConnection(ConnectionString);
 
 					connection.Open();
 
@@ -462,7 +462,7 @@ namespace Service {
 									if (machine.SchemaClassName == "IIsWebServer") {
 										DirectoryEntry document = new DirectoryEntry(machine.Path + "/Root");
 
-										Sites.Add(new Site(machine.Properties["ServerComment"].Value.ToString(), document.Properties["Path"].Value.ToString(), document.Path + " - " + machine.Properties["ServerComment"].Value.ToString(), machine.Path));
+										Sites.Add(new Site(machine.Properties["ServerComment"].Value.ToString(), document.Path + " - " + machine.Properties["ServerComment"].Value.ToString(), document.Properties["Path"].Value.ToString(), machine.Path));
 									}
 								}
 							} catch {
@@ -503,6 +503,9 @@ namespace Service {
 						process.StartInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "service\\setup.cmd"));
 
 						process.StartInfo.WorkingDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "service");
+
+						// setup.cmd installs the service with the account chosen on the Host page.
+						process.StartInfo.Arguments = Host.Account + " \"" + Host.User.Trim() + "\"";
 
 						try {
 							// setup.cmd is started but not waited for. The wizard moves on as soon
