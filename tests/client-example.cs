@@ -6,7 +6,7 @@ using ObnoLia;
 
 var binding = new BasicHttpBinding(BasicHttpSecurityMode.TransportCredentialOnly);
 binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
-var client = new DbServiceClient(binding, new EndpointAddress("http://127.0.0.1:8732/ObnoLia"));
+var client = new DbServiceClient(binding, new EndpointAddress("http://127.0.0.1:5558/ObnoLia"));
 client.ClientCredentials.UserName.UserName = "user";
 print("Providers: " + string.Join(", ", client.GetProviders()));
 print("Roles: " + string.Join(", ", client.GetRoles()));

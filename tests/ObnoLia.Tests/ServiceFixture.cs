@@ -37,17 +37,20 @@ namespace ObnoLia.Tests
 			m_LockFile = Path.Combine(m_Temp, "obnolia.lock");
 
 			// A copy of the built service on a port of its own, so that test runs side by side don't
-			// meet: only the endpoint address of ObnoLia.exe.config changes.
+			// meet: only the endpoint addresses of ObnoLia.exe.config change.
 			string bin = Path.Combine(m_Temp, "service");
 			Directory.CreateDirectory(bin);
 			foreach (string file in Directory.GetFiles(Path.Combine(root, "002_ObnoLia", "bin", "Debug")))
 				File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
-			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0), free2 = new TcpListener(IPAddress.Loopback, 0);
 			free.Start();
+			free2.Start();
 			Address = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/ObnoLia";
+			string tcp = "net.tcp://127.0.0.1:" + ((IPEndPoint)free2.LocalEndpoint).Port + "/ObnoLia";
 			free.Stop();
+			free2.Stop();
 			string config = Path.Combine(bin, "ObnoLia.exe.config");
-			File.WriteAllText(config, File.ReadAllText(config).Replace("http://127.0.0.1:8732/ObnoLia", Address));
+			File.WriteAllText(config, File.ReadAllText(config).Replace("http://127.0.0.1:5558/ObnoLia", Address).Replace("net.tcp://127.0.0.1:5555/ObnoLia", tcp));
 
 			ProcessStartInfo info = new ProcessStartInfo("mono-service", "-d:" + bin + " -l:" + m_LockFile + " -m:ObnoLia ObnoLia.exe");
 			info.UseShellExecute = false;
