@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Threading;
 using Xunit;
 
@@ -76,7 +77,11 @@ namespace ObnoLia.Tests
 			BasicHttpBinding binding = new BasicHttpBinding(BasicHttpSecurityMode.TransportCredentialOnly);
 			binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
 			binding.MaxReceivedMessageSize = 64 * 1024 * 1024;
-			DbServiceClient client = new DbServiceClient(binding, new EndpointAddress(Address));
+			// Mono's client reuses kept-alive connections that its listener has already dropped
+			// (ReceiveFailure): each call gets a connection of its own.
+			CustomBinding custom = new CustomBinding(binding);
+			custom.Elements.Find<HttpTransportBindingElement>().KeepAliveEnabled = false;
+			DbServiceClient client = new DbServiceClient(custom, new EndpointAddress(Address));
 			client.ClientCredentials.UserName.UserName = user;
 			client.ClientCredentials.UserName.Password = String.Empty;
 			return client;
@@ -104,8 +109,10 @@ namespace ObnoLia.Tests
 				client.Close();
 				return true;
 			}
-			catch (CommunicationException)
+			catch (Exception)
 			{
+				// Mono drops the first connections while the host is still opening (a plain
+				// WebException, not a CommunicationException).
 				client.Abort();
 				return false;
 			}
