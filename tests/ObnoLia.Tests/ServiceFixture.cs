@@ -64,7 +64,11 @@ namespace ObnoLia.Tests
 				if (i < 300)
 					Thread.Sleep(100);
 				else
+				{
+					// xunit does not dispose a fixture whose constructor threw: stop the service here.
+					Dispose();
 					throw new InvalidOperationException("The service did not answer on " + Address + ".");
+				}
 			MetaRequest.DefaultClient = CreateClient();
 		}
 
