@@ -21,8 +21,8 @@ create table objects (
 	note varchar2(1000) null,
 	type number(10) not null,
 	url varchar2(800) null,
-	is_audit char(1) default 'N' not null,
-	is_stat char(1) default 'N' not null,
+	is_audit char(1) default '0' not null,
+	is_stat char(1) default '0' not null,
 	ref_acl number(10) null,
 	ref_object number(10) null
 );
@@ -236,6 +236,18 @@ create or replace function mb_find_command(p_request varchar2) return number is
 		return v_id;
 	end;
 
+create or replace function mb_find_login(p_request varchar2) return number is
+	-- The login (type 5) a request "ds.login.solution[.project[.entity]]" names: Explorer's connection test,
+	-- which names no command.
+	v_id number;
+	begin
+		select min(l.id_object) into v_id
+			from objects r join objects l on l.parent = r.id_object
+			where r.parent = mb_find(p_request, mb_parts(p_request) - 1) and r.type = 4 and r.name = mb_part(p_request, 1)
+				and l.type = 5 and l.name = mb_part(p_request, 2);
+		return v_id;
+	end;
+
 create or replace function mb_find_datasource(p_object number, p_name varchar2) return number is
 	-- The nearest data source reference (type 4) at or above the object, by name unless p_name is '*'.
 	v_id number;
@@ -313,7 +325,7 @@ create or replace procedure mb_remove_user_credits(p_id_session number) is
 
 create or replace procedure mb_check_access(p_param_string varchar2, p_id_credits number, p_result out varchar2) is
 	begin
-		p_result := mb_can(p_id_credits, mb_find_command(p_param_string), 'X');
+		p_result := mb_can(p_id_credits, nvl(mb_find_command(p_param_string), mb_find_login(p_param_string)), 'X');
 	end;
 
 create or replace procedure mb_get_command(p_id_credits number, p_param_string varchar2,
@@ -326,15 +338,18 @@ create or replace procedure mb_get_command(p_id_credits number, p_param_string v
 	p_cache_lifetime out number, p_max_cached_results out number, p_max_cached_rows out number, p_cache_triggers out varchar2,
 	p_cursor out sys_refcursor) is
 	-- The definition of a named command for a session: outs describe where and how it runs, rows its parameters.
-	-- A command whose url names another command runs that command's definition under its own rights.
+	-- A command whose url names another command runs that command's definition under its own rights. A login's
+	-- name opens its data source with no command. Audit and statistics are on ('Y') when the flag ('1') is set
+	-- on the command, an object above it or one of the caller's users.
 	v_command number;
 	v_definition number;
 	v_ref number;
 	v_datasource number;
 	v_login varchar2(1000);
 	v_url varchar2(800);
+	v_object number;
 	begin
-		v_command := mb_find_command(p_param_string);
+		v_command := nvl(mb_find_command(p_param_string), mb_find_login(p_param_string));
 		if mb_can(p_id_credits, v_command, 'X') = '1' then
 			v_definition := v_command;
 			select max(url) into v_url from objects where id_object = v_command;
@@ -378,16 +393,23 @@ create or replace procedure mb_get_command(p_id_credits number, p_param_string v
 				p_max_cached_rows := c.cache_max_rows;
 				p_cache_triggers := replace(c.cache_triggers, chr(10), ';');
 			end loop;
-			select case when o.is_audit = 'Y' or exists (select 1 from session_users s join objects u on u.id_object = s.id_user
-						where s.id_session = p_id_credits and u.is_audit = 'Y') then 'Y' else 'N' end,
-					case when o.is_stat = 'Y' or exists (select 1 from session_users s join objects u on u.id_object = s.id_user
-						where s.id_session = p_id_credits and u.is_stat = 'Y') then 'Y' else 'N' end
-				into p_audit, p_stat
+			select case when o.is_audit = '1' or exists (select 1 from session_users s join objects u on u.id_object = s.id_user
+						where s.id_session = p_id_credits and u.is_audit = '1') then 'Y' else 'N' end,
+					case when o.is_stat = '1' or exists (select 1 from session_users s join objects u on u.id_object = s.id_user
+						where s.id_session = p_id_credits and u.is_stat = '1') then 'Y' else 'N' end,
+					o.parent
+				into p_audit, p_stat, v_object
 				from objects o where o.id_object = v_command;
+			while v_object is not null loop
+				select case when is_audit = '1' then 'Y' else p_audit end, case when is_stat = '1' then 'Y' else p_stat end, parent
+					into p_audit, p_stat, v_object
+					from objects where id_object = v_object;
+			end loop;
 		end if;
 		open p_cursor for
 			select p.s_name, o.name, p.type as param_type, p.direction, p.default_value, p.p_size as param_size, p.scale, p.prec,
-					p.sys_value, o.is_audit, case when instr(mb_privs(p_id_credits, o.ref_acl), 'X') > 0 then 'Y' else 'N' end as acl
+					p.sys_value, case when o.is_audit = '1' then 'Y' else 'N' end as is_audit,
+					case when instr(mb_privs(p_id_credits, o.ref_acl), 'X') > 0 then 'Y' else 'N' end as acl
 				from objects o join parameters p on p.ref_object = o.id_object
 				where o.parent = v_definition and o.type = 9
 				order by o.id_object;
@@ -493,7 +515,7 @@ create or replace procedure mb_object_insert(p_credits number, p_parent number, 
 		end if;
 		select objects_seq.nextval into p_result from dual;
 		insert into objects (id_object, parent, name, note, type, url, is_audit, is_stat, ref_acl, ref_object)
-			select p_result, p_parent, p_name, p_note, v_type, p_url, nvl(p_audit, 'N'), nvl(p_stat, 'N'), ref_acl, p_ref_object
+			select p_result, p_parent, p_name, p_note, v_type, p_url, nvl(p_audit, '0'), nvl(p_stat, '0'), ref_acl, p_ref_object
 				from objects where id_object = p_parent;
 	end;
 
@@ -505,8 +527,8 @@ create or replace procedure mb_object_update(p_credits number, p_object number, 
 	begin
 		mb_check(p_credits, p_object, 'W');
 		update objects set name = p_name, note = p_note, url = p_url,
-				is_audit = case when v_log = '1' then nvl(p_audit, 'N') else is_audit end,
-				is_stat = case when v_stat = '1' then nvl(p_stat, 'N') else is_stat end
+				is_audit = case when v_log = '1' then nvl(p_audit, '0') else is_audit end,
+				is_stat = case when v_stat = '1' then nvl(p_stat, '0') else is_stat end
 			where id_object = p_object;
 	end;
 
@@ -548,7 +570,7 @@ create or replace procedure mb_command_insert(p_credits number, p_parent number,
 		end if;
 		select objects_seq.nextval into p_result from dual;
 		insert into objects (id_object, parent, name, note, type, url, is_audit, is_stat, ref_acl)
-			select p_result, p_parent, p_name, p_note, 8, p_url, nvl(p_audit, 'N'), nvl(p_stat, 'N'), ref_acl from objects where id_object = p_parent;
+			select p_result, p_parent, p_name, p_note, 8, p_url, nvl(p_audit, '0'), nvl(p_stat, '0'), ref_acl from objects where id_object = p_parent;
 		insert into commands (ref_object, type, text, mapping, start_record, max_records, cache, cache_in_memory, cache_lifetime,
 				cache_max_results, cache_max_rows, cache_triggers)
 			values (p_result, nvl(p_type, 'StoredProcedure'), p_text, p_mapping, nvl(p_start_record, 0), nvl(p_max_records, 0),
@@ -559,7 +581,7 @@ create or replace procedure mb_command_insert(p_credits number, p_parent number,
 create or replace procedure mb_parameter_list(p_credits number, p_command number, p_cursor out sys_refcursor) is
 	begin
 		open p_cursor for
-			select o.id_object, o.name, o.note, o.url, o.is_audit, mb_privs(p_credits, o.ref_acl) as priv_str,
+			select o.id_object, o.name, o.note, o.url, o.is_audit, o.is_stat, mb_privs(p_credits, o.ref_acl) as priv_str,
 					mb_can(p_credits, 7, 'W') as log_access, o.ref_acl, o.ref_object,
 					p.s_name, p.type, p.direction, p.default_value, p.p_size, p.scale, p.prec, p.sys_value
 				from objects o join parameters p on p.ref_object = o.id_object
@@ -602,7 +624,7 @@ create or replace procedure mb_parameter_insert(p_credits number, p_parent numbe
 		end if;
 		select objects_seq.nextval into p_result from dual;
 		insert into objects (id_object, parent, name, note, type, is_audit, ref_acl)
-			select p_result, p_parent, p_name, p_note, 9, nvl(p_audit, 'N'), ref_acl from objects where id_object = p_parent;
+			select p_result, p_parent, p_name, p_note, 9, nvl(p_audit, '0'), ref_acl from objects where id_object = p_parent;
 		insert into parameters (ref_object, s_name, type, direction, default_value, p_size, scale, prec, sys_value)
 			values (p_result, p_s_name, nvl(p_type, 'String'), nvl(p_direction, 'Input'), p_default_value, nvl(p_size, 0),
 				nvl(p_scale, 0), nvl(p_prec, 0), p_sys_value);
@@ -656,7 +678,7 @@ create or replace procedure mb_datasource_insert(p_credits number, p_parent numb
 		end if;
 		select objects_seq.nextval into p_result from dual;
 		insert into objects (id_object, parent, name, note, type, url, is_audit, is_stat, ref_acl)
-			select p_result, v_parent, p_name, p_note, 2, p_url, nvl(p_audit, 'N'), nvl(p_stat, 'N'), ref_acl from objects where id_object = v_parent;
+			select p_result, v_parent, p_name, p_note, 2, p_url, nvl(p_audit, '0'), nvl(p_stat, '0'), ref_acl from objects where id_object = v_parent;
 		insert into datasource (ref_object) values (p_result);
 		update datasource set connection = p_connection, provider = p_provider, overridable_keys = p_user_keys, default_login = p_login,
 				impersonate = nvl(p_impersonate, 'N'), min_timeout = nvl(p_min_timeout, -1), max_timeout = nvl(p_max_timeout, 0),
@@ -702,7 +724,7 @@ create or replace procedure mb_user_insert(p_credits number, p_name varchar2, p_
 		mb_check(p_credits, v_parent, 'W');
 		select objects_seq.nextval into p_result from dual;
 		insert into objects (id_object, parent, name, note, type, is_audit, is_stat, ref_acl)
-			select p_result, v_parent, p_name, p_note, 12, nvl(p_audit, 'N'), nvl(p_stat, 'N'), ref_acl from objects where id_object = v_parent;
+			select p_result, v_parent, p_name, p_note, 12, nvl(p_audit, '0'), nvl(p_stat, '0'), ref_acl from objects where id_object = v_parent;
 	end;
 
 create or replace procedure mb_log_stat(p_credits number, p_start date, p_end date, p_user varchar2, p_request varchar2, p_cursor out sys_refcursor) is

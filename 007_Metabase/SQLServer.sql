@@ -21,8 +21,8 @@ create table objects (
 	note varchar(1000) null,
 	type int not null,
 	url varchar(800) null,
-	is_audit char(1) not null default 'N',
-	is_stat char(1) not null default 'N',
+	is_audit char(1) not null default '0',
+	is_stat char(1) not null default '0',
 	ref_acl int null,
 	ref_object int null
 )
@@ -154,6 +154,7 @@ if object_id('mb_can') is not null drop function mb_can
 if object_id('mb_check') is not null drop procedure mb_check
 if object_id('mb_find') is not null drop function mb_find
 if object_id('mb_find_command') is not null drop function mb_find_command
+if object_id('mb_find_login') is not null drop function mb_find_login
 if object_id('mb_find_datasource') is not null drop function mb_find_datasource
 if object_id('mb_def_command') is not null drop procedure mb_def_command
 if object_id('mb_def_param') is not null drop procedure mb_def_param
@@ -296,6 +297,17 @@ begin
 	return @v_id
 end
 go
+-- The login (type 5) a request "ds.login.solution[.project[.entity]]" names: Explorer's connection test, which
+-- names no command.
+create function dbo.mb_find_login(@p_request varchar(800)) returns int
+as
+begin
+	return (select min(l.id_object)
+		from objects r join objects l on l.parent = r.id_object
+		where r.parent = dbo.mb_find(@p_request, dbo.mb_parts(@p_request) - 1) and r.type = 4 and r.name = dbo.mb_part(@p_request, 1)
+			and l.type = 5 and l.name = dbo.mb_part(@p_request, 2))
+end
+go
 -- The nearest data source reference (type 4) at or above the object, by name unless p_name is '*'.
 create function dbo.mb_find_datasource(@p_object int, @p_name varchar(255)) returns int
 as
@@ -377,11 +389,13 @@ go
 create procedure mb_check_access @p_param_string varchar(800), @p_id_credits bigint, @p_result varchar(1) output
 as
 begin
-	set @p_result = dbo.mb_can(@p_id_credits, dbo.mb_find_command(@p_param_string), 'X')
+	set @p_result = dbo.mb_can(@p_id_credits, coalesce(dbo.mb_find_command(@p_param_string), dbo.mb_find_login(@p_param_string)), 'X')
 end
 go
 -- The definition of a named command for a session: outs describe where and how it runs, rows its parameters.
--- A command whose url names another command runs that command's definition under its own rights.
+-- A command whose url names another command runs that command's definition under its own rights. A login's
+-- name opens its data source with no command. Audit and statistics are on ('Y') when the flag ('1') is set on
+-- the command, an object above it or one of the caller's users.
 create procedure mb_get_command @p_id_credits bigint, @p_param_string varchar(800),
 	@p_provider varchar(255) output, @p_connection varchar(3000) output, @p_user_keys varchar(1000) output, @p_mapping varchar(max) output,
 	@p_command_text varchar(max) output, @p_command_type varchar(30) output, @p_audit varchar(1) output, @p_stat varchar(1) output,
@@ -392,8 +406,8 @@ create procedure mb_get_command @p_id_credits bigint, @p_param_string varchar(80
 	@p_cache_lifetime int output, @p_max_cached_results int output, @p_max_cached_rows int output, @p_cache_triggers varchar(max) output
 as
 begin
-	declare @v_command int, @v_definition int, @v_ref int, @v_datasource int, @v_login varchar(1000), @v_url varchar(800)
-	set @v_command = dbo.mb_find_command(@p_param_string)
+	declare @v_command int, @v_definition int, @v_ref int, @v_datasource int, @v_login varchar(1000), @v_url varchar(800), @v_object int
+	set @v_command = coalesce(dbo.mb_find_command(@p_param_string), dbo.mb_find_login(@p_param_string))
 	if dbo.mb_can(@p_id_credits, @v_command, 'X') = '1'
 	begin
 		set @v_definition = @v_command
@@ -422,14 +436,20 @@ begin
 				@p_max_cached_results = c.cache_max_results, @p_max_cached_rows = c.cache_max_rows,
 				@p_cache_triggers = replace(c.cache_triggers, char(10), ';')
 			from commands c where c.ref_object = @v_definition
-		select @p_audit = case when o.is_audit = 'Y' or exists (select 1 from session_users s join objects u on u.id_object = s.id_user
-					where s.id_session = @p_id_credits and u.is_audit = 'Y') then 'Y' else 'N' end,
-				@p_stat = case when o.is_stat = 'Y' or exists (select 1 from session_users s join objects u on u.id_object = s.id_user
-					where s.id_session = @p_id_credits and u.is_stat = 'Y') then 'Y' else 'N' end
+		select @p_audit = case when o.is_audit = '1' or exists (select 1 from session_users s join objects u on u.id_object = s.id_user
+					where s.id_session = @p_id_credits and u.is_audit = '1') then 'Y' else 'N' end,
+				@p_stat = case when o.is_stat = '1' or exists (select 1 from session_users s join objects u on u.id_object = s.id_user
+					where s.id_session = @p_id_credits and u.is_stat = '1') then 'Y' else 'N' end,
+				@v_object = o.parent
 			from objects o where o.id_object = @v_command
+		while @v_object is not null
+			select @p_audit = case when is_audit = '1' then 'Y' else @p_audit end, @p_stat = case when is_stat = '1' then 'Y' else @p_stat end,
+					@v_object = parent
+				from objects where id_object = @v_object
 	end
 	select p.s_name, o.name, p.type as param_type, p.direction, p.default_value, p.p_size as param_size, p.scale, p.prec,
-			p.sys_value, o.is_audit, case when charindex('X', dbo.mb_privs(@p_id_credits, o.ref_acl)) > 0 then 'Y' else 'N' end as acl
+			p.sys_value, case when o.is_audit = '1' then 'Y' else 'N' end as is_audit,
+			case when charindex('X', dbo.mb_privs(@p_id_credits, o.ref_acl)) > 0 then 'Y' else 'N' end as acl
 		from objects o join parameters p on p.ref_object = o.id_object
 		where o.parent = @v_definition and o.type = 9
 		order by o.id_object
@@ -538,7 +558,7 @@ begin
 		return 1
 	end
 	insert into objects (parent, name, note, type, url, is_audit, is_stat, ref_acl, ref_object)
-		select @p_parent, @p_name, @p_note, @v_type, @p_url, coalesce(@p_audit, 'N'), coalesce(@p_stat, 'N'), ref_acl, @p_ref_object
+		select @p_parent, @p_name, @p_note, @v_type, @p_url, coalesce(@p_audit, '0'), coalesce(@p_stat, '0'), ref_acl, @p_ref_object
 			from objects where id_object = @p_parent
 	set @p_result = scope_identity()
 end
@@ -552,8 +572,8 @@ begin
 	exec @v_rc = mb_check @p_credits, @p_object, 'W'
 	if @v_rc <> 0 return 1
 	update objects set name = @p_name, note = @p_note, url = @p_url,
-			is_audit = case when dbo.mb_can(@p_credits, 7, 'W') = '1' then coalesce(@p_audit, 'N') else is_audit end,
-			is_stat = case when dbo.mb_can(@p_credits, 8, 'W') = '1' then coalesce(@p_stat, 'N') else is_stat end
+			is_audit = case when dbo.mb_can(@p_credits, 7, 'W') = '1' then coalesce(@p_audit, '0') else is_audit end,
+			is_stat = case when dbo.mb_can(@p_credits, 8, 'W') = '1' then coalesce(@p_stat, '0') else is_stat end
 		where id_object = @p_object
 	return 0
 end
@@ -601,7 +621,7 @@ begin
 		return 1
 	end
 	insert into objects (parent, name, note, type, url, is_audit, is_stat, ref_acl)
-		select @p_parent, @p_name, @p_note, 8, @p_url, coalesce(@p_audit, 'N'), coalesce(@p_stat, 'N'), ref_acl from objects where id_object = @p_parent
+		select @p_parent, @p_name, @p_note, 8, @p_url, coalesce(@p_audit, '0'), coalesce(@p_stat, '0'), ref_acl from objects where id_object = @p_parent
 	set @p_result = scope_identity()
 	insert into commands (ref_object, type, text, mapping, start_record, max_records, cache, cache_in_memory, cache_lifetime,
 			cache_max_results, cache_max_rows, cache_triggers)
@@ -613,7 +633,7 @@ go
 create procedure mb_parameter_list @p_credits bigint, @p_command int
 as
 begin
-	select o.id_object, o.name, o.note, o.url, o.is_audit, dbo.mb_privs(@p_credits, o.ref_acl) as priv_str,
+	select o.id_object, o.name, o.note, o.url, o.is_audit, o.is_stat, dbo.mb_privs(@p_credits, o.ref_acl) as priv_str,
 			dbo.mb_can(@p_credits, 7, 'W') as log_access, o.ref_acl, o.ref_object,
 			p.s_name, p.type, p.direction, p.default_value, p.p_size, p.scale, p.prec, p.sys_value
 		from objects o join parameters p on p.ref_object = o.id_object
@@ -660,7 +680,7 @@ begin
 		return 1
 	end
 	insert into objects (parent, name, note, type, is_audit, ref_acl)
-		select @p_parent, @p_name, @p_note, 9, coalesce(@p_audit, 'N'), ref_acl from objects where id_object = @p_parent
+		select @p_parent, @p_name, @p_note, 9, coalesce(@p_audit, '0'), ref_acl from objects where id_object = @p_parent
 	set @p_result = scope_identity()
 	insert into parameters (ref_object, s_name, type, direction, default_value, p_size, scale, prec, sys_value)
 		values (@p_result, @p_s_name, coalesce(@p_type, 'String'), coalesce(@p_direction, 'Input'), @p_default_value, coalesce(@p_size, 0),
@@ -719,7 +739,7 @@ begin
 		return 1
 	end
 	insert into objects (parent, name, note, type, url, is_audit, is_stat, ref_acl)
-		select @v_parent, @p_name, @p_note, 2, @p_url, coalesce(@p_audit, 'N'), coalesce(@p_stat, 'N'), ref_acl from objects where id_object = @v_parent
+		select @v_parent, @p_name, @p_note, 2, @p_url, coalesce(@p_audit, '0'), coalesce(@p_stat, '0'), ref_acl from objects where id_object = @v_parent
 	set @p_result = scope_identity()
 	insert into datasource (ref_object) values (@p_result)
 	update datasource set connection = @p_connection, provider = @p_provider, overridable_keys = @p_user_keys, default_login = @p_login,
@@ -768,7 +788,7 @@ begin
 	exec @v_rc = mb_check @p_credits, @v_parent, 'W'
 	if @v_rc <> 0 return 1
 	insert into objects (parent, name, note, type, is_audit, is_stat, ref_acl)
-		select @v_parent, @p_name, @p_note, 12, coalesce(@p_audit, 'N'), coalesce(@p_stat, 'N'), ref_acl from objects where id_object = @v_parent
+		select @v_parent, @p_name, @p_note, 12, coalesce(@p_audit, '0'), coalesce(@p_stat, '0'), ref_acl from objects where id_object = @v_parent
 	set @p_result = scope_identity()
 end
 go

@@ -164,10 +164,14 @@ namespace ObnoLia
                 request.m_DbConnection = m_Provider.CreateConnection();
                 request.m_DbConnection.ConnectionString = connection;
             }
-            IDbCommand dbCommand = request.m_DbCommand = m_Provider.CreateCommand();
-            dbCommand.Connection = request.m_DbConnection;
-            dbCommand.CommandText = m_Text;
-            dbCommand.CommandType = m_Type;
+            // A login's name carries no command text: the connection is only opened (Explorer's test).
+            IDbCommand dbCommand = request.m_DbCommand = String.IsNullOrEmpty(m_Text) ? null : m_Provider.CreateCommand();
+            if (dbCommand != null)
+            {
+                dbCommand.Connection = request.m_DbConnection;
+                dbCommand.CommandText = m_Text;
+                dbCommand.CommandType = m_Type;
+            }
 
             StringBuilder input = null;
             List<object> values = new List<object>();

@@ -19,8 +19,8 @@ create table objects (
 	note varchar(1000) null,
 	type int not null,
 	url varchar(800) null,
-	is_audit char(1) not null default 'N',
-	is_stat char(1) not null default 'N',
+	is_audit char(1) not null default '0',
+	is_stat char(1) not null default '0',
 	ref_acl int null,
 	ref_object int null,
 	foreign key (parent) references objects (id_object)
@@ -250,6 +250,18 @@ begin
 	return null;
 end //
 
+-- The login (type 5) a request "ds.login.solution[.project[.entity]]" names: Explorer's connection test, which
+-- names no command.
+create function mb_find_login(p_request varchar(800)) returns int reads sql data
+begin
+	declare v_id int;
+	select min(l.id_object) into v_id
+		from objects r join objects l on l.parent = r.id_object
+		where r.parent = mb_find(p_request, mb_parts(p_request) - 1) and r.type = 4 and r.name = mb_part(p_request, 1)
+			and l.type = 5 and l.name = mb_part(p_request, 2);
+	return v_id;
+end //
+
 -- Rows of the metabase itself: a command (type 8) under an entity, and a parameter (type 9) of the command
 -- added last. Used below and by the other stand-in scripts (odbc.sql, assembly.sql).
 create procedure mb_def_command(p_entity int, p_name varchar(255), p_type varchar(30), p_text varchar(4000))
@@ -307,11 +319,13 @@ end //
 
 create procedure mb_check_access(p_param_string varchar(800), p_id_credits bigint, out p_result varchar(1))
 begin
-	set p_result = mb_can(p_id_credits, mb_find_command(p_param_string), 'X');
+	set p_result = mb_can(p_id_credits, coalesce(mb_find_command(p_param_string), mb_find_login(p_param_string)), 'X');
 end //
 
 -- The definition of a named command for a session: outs describe where and how it runs, rows its parameters.
--- A command whose url names another command runs that command's definition under its own rights.
+-- A command whose url names another command runs that command's definition under its own rights. A login's
+-- name opens its data source with no command. Audit and statistics are on ('Y') when the flag ('1') is set on
+-- the command, an object above it or one of the caller's users.
 create procedure mb_get_command(p_id_credits bigint, p_param_string varchar(800),
 	out p_provider varchar(255), out p_connection varchar(3000), out p_user_keys varchar(1000), out p_mapping varchar(4000),
 	out p_command_text varchar(4000), out p_command_type varchar(30), out p_audit varchar(1), out p_stat varchar(1),
@@ -327,7 +341,8 @@ begin
 	declare v_datasource int;
 	declare v_login varchar(1000);
 	declare v_url varchar(800);
-	set v_command = mb_find_command(p_param_string);
+	declare v_object int;
+	set v_command = coalesce(mb_find_command(p_param_string), mb_find_login(p_param_string));
 	if mb_can(p_id_credits, v_command, 'X') = '1' then
 		set v_definition = v_command;
 		select url into v_url from objects where id_object = v_command;
@@ -358,15 +373,22 @@ begin
 			into p_mapping, p_command_text, p_command_type, p_cache, p_cache_in_memory, p_start_record,
 				p_max_records, p_cache_lifetime, p_max_cached_results, p_max_cached_rows, p_cache_triggers
 			from commands c where c.ref_object = v_definition;
-		select case when o.is_audit = 'Y' or exists (select 1 from session_users s join objects u on u.id_object = s.id_user
-					where s.id_session = p_id_credits and u.is_audit = 'Y') then 'Y' else 'N' end,
-				case when o.is_stat = 'Y' or exists (select 1 from session_users s join objects u on u.id_object = s.id_user
-					where s.id_session = p_id_credits and u.is_stat = 'Y') then 'Y' else 'N' end
-			into p_audit, p_stat
+		select case when o.is_audit = '1' or exists (select 1 from session_users s join objects u on u.id_object = s.id_user
+					where s.id_session = p_id_credits and u.is_audit = '1') then 'Y' else 'N' end,
+				case when o.is_stat = '1' or exists (select 1 from session_users s join objects u on u.id_object = s.id_user
+					where s.id_session = p_id_credits and u.is_stat = '1') then 'Y' else 'N' end,
+				o.parent
+			into p_audit, p_stat, v_object
 			from objects o where o.id_object = v_command;
+		while v_object is not null do
+			select case when is_audit = '1' then 'Y' else p_audit end, case when is_stat = '1' then 'Y' else p_stat end, parent
+				into p_audit, p_stat, v_object
+				from objects where id_object = v_object;
+		end while;
 	end if;
 	select p.s_name, o.name, p.type as param_type, p.direction, p.default_value, p.p_size as param_size, p.scale, p.prec,
-			p.sys_value, o.is_audit, case when locate('X', mb_privs(p_id_credits, o.ref_acl)) > 0 then 'Y' else 'N' end as acl
+			p.sys_value, case when o.is_audit = '1' then 'Y' else 'N' end as is_audit,
+			case when locate('X', mb_privs(p_id_credits, o.ref_acl)) > 0 then 'Y' else 'N' end as acl
 		from objects o join parameters p on p.ref_object = o.id_object
 		where o.parent = v_definition and o.type = 9
 		order by o.id_object;
@@ -468,7 +490,7 @@ begin
 		signal sqlstate '45000' set message_text = 'This object can not be added here.';
 	end if;
 	insert into objects (parent, name, note, type, url, is_audit, is_stat, ref_acl, ref_object)
-		select p_parent, p_name, p_note, v_type, p_url, coalesce(p_audit, 'N'), coalesce(p_stat, 'N'), ref_acl, p_ref_object
+		select p_parent, p_name, p_note, v_type, p_url, coalesce(p_audit, '0'), coalesce(p_stat, '0'), ref_acl, p_ref_object
 			from objects where id_object = p_parent;
 	set p_result = last_insert_id();
 end //
@@ -479,8 +501,8 @@ create procedure mb_object_update(p_credits bigint, p_object int, p_name varchar
 begin
 	call mb_check(p_credits, p_object, 'W');
 	update objects set name = p_name, note = p_note, url = p_url,
-			is_audit = case when mb_can(p_credits, 7, 'W') = '1' then coalesce(p_audit, 'N') else is_audit end,
-			is_stat = case when mb_can(p_credits, 8, 'W') = '1' then coalesce(p_stat, 'N') else is_stat end
+			is_audit = case when mb_can(p_credits, 7, 'W') = '1' then coalesce(p_audit, '0') else is_audit end,
+			is_stat = case when mb_can(p_credits, 8, 'W') = '1' then coalesce(p_stat, '0') else is_stat end
 		where id_object = p_object;
 end //
 
@@ -518,7 +540,7 @@ begin
 		signal sqlstate '45000' set message_text = 'A command is added to an entity.';
 	end if;
 	insert into objects (parent, name, note, type, url, is_audit, is_stat, ref_acl)
-		select p_parent, p_name, p_note, 8, p_url, coalesce(p_audit, 'N'), coalesce(p_stat, 'N'), ref_acl from objects where id_object = p_parent;
+		select p_parent, p_name, p_note, 8, p_url, coalesce(p_audit, '0'), coalesce(p_stat, '0'), ref_acl from objects where id_object = p_parent;
 	set p_result = last_insert_id();
 	insert into commands (ref_object, type, text, mapping, start_record, max_records, cache, cache_in_memory, cache_lifetime,
 			cache_max_results, cache_max_rows, cache_triggers)
@@ -529,7 +551,7 @@ end //
 
 create procedure mb_parameter_list(p_credits bigint, p_command int)
 begin
-	select o.id_object, o.name, o.note, o.url, o.is_audit, mb_privs(p_credits, o.ref_acl) as priv_str,
+	select o.id_object, o.name, o.note, o.url, o.is_audit, o.is_stat, mb_privs(p_credits, o.ref_acl) as priv_str,
 			mb_can(p_credits, 7, 'W') as log_access, o.ref_acl, o.ref_object,
 			p.s_name, p.type, p.direction, p.default_value, p.p_size, p.scale, p.prec, p.sys_value
 		from objects o join parameters p on p.ref_object = o.id_object
@@ -568,7 +590,7 @@ begin
 		signal sqlstate '45000' set message_text = 'A parameter is added to a command.';
 	end if;
 	insert into objects (parent, name, note, type, is_audit, ref_acl)
-		select p_parent, p_name, p_note, 9, coalesce(p_audit, 'N'), ref_acl from objects where id_object = p_parent;
+		select p_parent, p_name, p_note, 9, coalesce(p_audit, '0'), ref_acl from objects where id_object = p_parent;
 	set p_result = last_insert_id();
 	insert into parameters (ref_object, s_name, type, direction, default_value, p_size, scale, prec, sys_value)
 		values (p_result, p_s_name, coalesce(p_type, 'String'), coalesce(p_direction, 'Input'), p_default_value, coalesce(p_size, 0),
@@ -619,7 +641,7 @@ begin
 		signal sqlstate '45000' set message_text = 'A data source is added to the data sources.';
 	end if;
 	insert into objects (parent, name, note, type, url, is_audit, is_stat, ref_acl)
-		select v_parent, p_name, p_note, 2, p_url, coalesce(p_audit, 'N'), coalesce(p_stat, 'N'), ref_acl from objects where id_object = v_parent;
+		select v_parent, p_name, p_note, 2, p_url, coalesce(p_audit, '0'), coalesce(p_stat, '0'), ref_acl from objects where id_object = v_parent;
 	set p_result = last_insert_id();
 	insert into datasource (ref_object) values (p_result);
 	update datasource set connection = p_connection, provider = p_provider, overridable_keys = p_user_keys, default_login = p_login,
@@ -663,7 +685,7 @@ begin
 	select min(id_object) into v_parent from objects where type = 10;
 	call mb_check(p_credits, v_parent, 'W');
 	insert into objects (parent, name, note, type, is_audit, is_stat, ref_acl)
-		select v_parent, p_name, p_note, 12, coalesce(p_audit, 'N'), coalesce(p_stat, 'N'), ref_acl from objects where id_object = v_parent;
+		select v_parent, p_name, p_note, 12, coalesce(p_audit, '0'), coalesce(p_stat, '0'), ref_acl from objects where id_object = v_parent;
 	set p_result = last_insert_id();
 end //
 

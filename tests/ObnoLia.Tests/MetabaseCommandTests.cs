@@ -84,7 +84,7 @@ namespace ObnoLia.Tests
 
 		private object NewEntity(string name)
 		{
-			object result = Write(Request("metabase.object.insert", "admin", "parent", Demo(), "name", name, "note", "test", "audit", "N", "stat", "N"))["result"];
+			object result = Write(Request("metabase.object.insert", "admin", "parent", Demo(), "name", name, "note", "test", "audit", "0", "stat", "0"))["result"];
 			Assert.NotNull(result);
 			return result;
 		}
@@ -108,7 +108,7 @@ namespace ObnoLia.Tests
 			Assert.Equal(7, Convert.ToInt32(row["type"]));
 			Assert.Equal("RWPXDA", row["priv_str"]);
 
-			Write(Request("metabase.object.update", "admin", "object", id, "name", name + "b", "audit", "N", "stat", "N", "note", "changed", "url", null));
+			Write(Request("metabase.object.update", "admin", "object", id, "name", name + "b", "audit", "0", "stat", "0", "note", "changed", "url", null));
 			row = Read(Request("metabase.object.info", "admin", "object", id)).Table.Rows[0];
 			Assert.Equal(name + "b", row["name"]);
 			Assert.Equal("changed", row["note"]);
@@ -118,7 +118,7 @@ namespace ObnoLia.Tests
 		[Fact]
 		public void CommandInfoInsertUpdate()
 		{
-			object id = NewCommand(NewEntity("cmd" + Guid.NewGuid().ToString("N").Substring(0, 8)), "count", "items_count", "N");
+			object id = NewCommand(NewEntity("cmd" + Guid.NewGuid().ToString("N").Substring(0, 8)), "count", "items_count", "0");
 			MetaRequest select = Request("metabase.command.info", "admin", "command", id);
 			select.BeginExecuteReader(true, false, null, true);
 			select.EndExecute();
@@ -127,7 +127,7 @@ namespace ObnoLia.Tests
 			Assert.Equal("StoredProcedure", row["type"]);
 			Assert.Equal(1, Convert.ToInt32(row["cache_max_results"]));
 
-			Write(Request("metabase.command.update", "admin", "command", id, "name", "count", "note", null, "url", null, "audit", "N", "stat", "N",
+			Write(Request("metabase.command.update", "admin", "command", id, "name", "count", "note", null, "url", null, "audit", "0", "stat", "0",
 				"type", "Text", "text", "select count(*) from items", "mapping", null, "start_record", 0, "max_records", 10, "cached", "Y",
 				"cache_in_memory", "Y", "cache_lifetime", 60, "max_cached_results", 2, "max_cached_rows", 0, "cache_triggers", null));
 			row = Read(Request("metabase.command.info", "admin", "command", id)).Table.Rows[0];
@@ -140,15 +140,18 @@ namespace ObnoLia.Tests
 		[Fact]
 		public void ParameterListInfoInsertUpdate()
 		{
-			object command = NewCommand(NewEntity("par" + Guid.NewGuid().ToString("N").Substring(0, 8)), "count", "items_count", "N");
-			object id = Write(Request("metabase.parameter.insert", "admin", "parent", command, "name", "min_price", "audit", "N", "note", null,
+			object command = NewCommand(NewEntity("par" + Guid.NewGuid().ToString("N").Substring(0, 8)), "count", "items_count", "0");
+			object id = Write(Request("metabase.parameter.insert", "admin", "parent", command, "name", "min_price", "audit", "0", "note", null,
 				"default_value", "1", "s_name", "p_min_price", "type", "Decimal", "direction", "Input", "size", 0, "scale", 0, "prec", 0, "sys_value", null))["result"];
 			DataRow row = Read(Request("metabase.parameter.list", "admin", "command", command)).Table.Rows.Cast<DataRow>().Single();
 			Assert.Equal("p_min_price", row["s_name"]);
 			Assert.Equal("Decimal", row["type"]);
 			Assert.Equal("Input", row["direction"]);
+			// Export (Migrate.FillObjectAttributes, FillParameterAttributes) reads these columns of every row.
+			foreach (string column in new[] { "id_object", "name", "note", "url", "is_audit", "is_stat", "ref_acl", "s_name", "type", "direction", "sys_value", "default_value", "p_size", "scale", "prec" })
+				Assert.True(row.Table.Columns.Contains(column), column);
 
-			Write(Request("metabase.parameter.update", "admin", "parameter", id, "name", "min_price", "audit", "N", "note", "lowest",
+			Write(Request("metabase.parameter.update", "admin", "parameter", id, "name", "min_price", "audit", "0", "note", "lowest",
 				"default_value", "5", "s_name", "p_min_price", "type", "Double", "direction", "Input", "size", 0, "scale", 2, "prec", 10, "sys_value", null));
 			row = Read(Request("metabase.parameter.info", "admin", "parameter", id)).Table.Rows[0];
 			Assert.Equal("Double", row["type"]);
@@ -168,11 +171,11 @@ namespace ObnoLia.Tests
 			object[] limits = { "min_timeout", -1, "max_timeout", 0, "min_access_timeout", -1, "max_access_timeout", 0, "min_lifetime", -1,
 				"max_lifetime", 0, "min_records_per_call", -1, "max_records_per_call", 0, "max_records", 0, "min_reader_timeout", -1, "max_reader_timeout", 0 };
 			MetaRequest insert = Request("metabase.datasource.insert", "admin", new object[] { "parent", area, "name", "ds" + Guid.NewGuid().ToString("N").Substring(0, 8),
-				"audit", "N", "stat", "N", "url", null, "note", null, "connection", "Server=127.0.0.1;Database=obnolia_sample", "provider", "MySqlConnector",
+				"audit", "0", "stat", "0", "url", null, "note", null, "connection", "Server=127.0.0.1;Database=obnolia_sample", "provider", "MySqlConnector",
 				"user_keys", null, "login", "User ID=obnolia;Password=obnolia", "impersonate", "N" }.Concat(limits).ToArray());
 			object id = Write(insert)["result"];
 			MetaRequest update = Request("metabase.datasource.update", "admin", new object[] { "datasource", id, "name", "changed",
-				"audit", "N", "stat", "N", "url", null, "note", null, "connection", "Server=localhost;Database=obnolia_sample", "provider", "MySqlConnector",
+				"audit", "0", "stat", "0", "url", null, "note", null, "connection", "Server=localhost;Database=obnolia_sample", "provider", "MySqlConnector",
 				"user_keys", "usr=User ID", "login", "User ID=obnolia;Password=obnolia", "impersonate", "N" }.Concat(limits).ToArray());
 			update["max_records"] = 100;
 			Write(update);
@@ -193,12 +196,12 @@ namespace ObnoLia.Tests
 			insert.Client = m_Service.CreateClient("admin");
 			insert["name"] = "Role " + Guid.NewGuid().ToString("N").Substring(0, 8);
 			insert["note"] = "imported";
-			insert["audit"] = "N";
-			insert["stat"] = "N";
+			insert["audit"] = "0";
+			insert["stat"] = "0";
 			Assert.True(insert.ExecuteNonQuery(), insert.Error == null ? null : insert.Error.Message);
 			object id = insert["result"];
 
-			Write(Request("metabase.user.update", "admin", "user", id, "name", "Renamed role", "audit", "N", "stat", "N", "note", "changed"));
+			Write(Request("metabase.user.update", "admin", "user", id, "name", "Renamed role", "audit", "0", "stat", "0", "note", "changed"));
 			DataRow row = Read(Request("metabase.user.info", "admin", "user", id)).Table.Rows[0];
 			Assert.Equal("Renamed role", row["name"]);
 			Assert.Equal("changed", row["note"]);
@@ -224,7 +227,7 @@ namespace ObnoLia.Tests
 
 			// Back to read only for users: the update is refused, the info call still answers.
 			Write(Request("metabase.object.acl", "admin", "object", id, "acl", adminsId + ";RWPA|" + usersId + ";R"));
-			MetaRequest update = Request("metabase.object.update", "user", "object", id, "name", "renamed", "audit", "N", "stat", "N", "note", null, "url", null);
+			MetaRequest update = Request("metabase.object.update", "user", "object", id, "name", "renamed", "audit", "0", "stat", "0", "note", null, "url", null);
 			update.BeginExecuteNonQuery();
 			update.EndExecute();
 			Assert.NotNull(update.Error);
@@ -258,11 +261,66 @@ namespace ObnoLia.Tests
 			Assert.Contains("Insufficient privileges.", clear.Error.Message);
 		}
 
+		/// <summary>
+		/// Log rows of a request, as Explorer's log page reads them; the service writes the log on a pool thread.
+		/// </summary>
+		private DataRow[] Log(string request)
+		{
+			DataRow[] log = new DataRow[0];
+			for (int i = 0; i < 50 && log.Length == 0; i++)
+			{
+				Thread.Sleep(200);
+				log = Rows(Read(Request("metabase.log.stat", "admin", "start", DateTime.Today, "end", DateTime.Today.AddDays(1), "user", "%", "request", request)));
+			}
+			return log;
+		}
+
+		[Fact]
+		public void AuditSavedOnTheEntityLogsItsCommands()
+		{
+			string entity = "au" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			object id = NewEntity(entity);
+			NewCommand(id, "count", "items_list", "0");
+			// PageEntity sends the Yes item's Tag.
+			Write(Request("metabase.object.update", "admin", "object", id, "name", entity, "audit", "1", "stat", "0", "note", null, "url", null));
+			Assert.Equal("1", Read(Request("metabase.object.info", "admin", "object", id)).Table.Rows[0]["is_audit"]);
+
+			MetaRequest count = new MetaRequest(new MetaConnection("*.*.sample"), "demo." + entity + ".count");
+			count.Client = m_Service.CreateClient("admin");
+			Assert.True(count.ExecuteNonQuery(), count.Error == null ? null : count.Error.Message);
+			Assert.Equal("admin", Log("*.*.sample.demo." + entity + ".count").Single()["user"]);
+		}
+
+		[Fact]
+		public void ConnectionTestOpensTheDataSourceWithTheLogin()
+		{
+			// PageConnection adds logins under the sample's data source reference and tests "reference.login.solution".
+			DataTable top = Read(Request("metabase.object.list", "admin")).Table;
+			object sample = Child(top.Rows.Cast<DataRow>().First(row => Convert.ToInt32(row["type"]) == 0)["id_object"], "sample")["id_object"];
+			object reference = Child(sample, "Sample")["id_object"];
+			string good = "ok" + Guid.NewGuid().ToString("N").Substring(0, 8), bad = "bad" + Guid.NewGuid().ToString("N").Substring(0, 8);
+			Write(Request("metabase.object.insert", "admin", "parent", reference, "name", good, "note", null, "url", "User ID=obnolia;Password=obnolia", "audit", "0", "stat", "0"));
+			Write(Request("metabase.object.insert", "admin", "parent", reference, "name", bad, "note", null, "url", "User ID=obnolia;Password=wrong", "audit", "0", "stat", "0"));
+
+			MetaRequest test = new MetaRequest(new MetaConnection("Sample." + good + ".sample"));
+			test.Client = m_Service.CreateClient("admin");
+			test.BeginExecuteNonQuery();
+			test.EndExecute();
+			Assert.True(test.Error == null, test.Error == null ? null : test.Error.Message);
+
+			test = new MetaRequest(new MetaConnection("Sample." + bad + ".sample"));
+			test.Client = m_Service.CreateClient("admin");
+			test.BeginExecuteNonQuery();
+			test.EndExecute();
+			Assert.NotNull(test.Error);
+			Assert.Contains("Access denied", test.Error.Message);
+		}
+
 		[Fact]
 		public void StatisticsFromTheLog()
 		{
 			string entity = "st" + Guid.NewGuid().ToString("N").Substring(0, 8);
-			NewCommand(NewEntity(entity), "count", "items_list", "Y");
+			NewCommand(NewEntity(entity), "count", "items_list", "1");
 			string request = "*.*.sample.demo." + entity + ".count";
 			MetaRequest count = new MetaRequest(new MetaConnection("*.*.sample"), "demo." + entity + ".count");
 			count.Client = m_Service.CreateClient("admin");
