@@ -523,7 +523,17 @@ namespace ObnoLia
     private void InitDelegates()
     {
       m_ProgressMethod = new SendOrPostCallback(this.Progress);
-      m_CompletionMethod = new SendOrPostCallback(this.Completion);
+      // A posted completion can run before Finalize has set the reset event; it waits for it, so a
+      // handler that starts a new run on this request is not refused.
+      m_CompletionMethod = new SendOrPostCallback(delegate(object arg)
+      {
+        ManualResetEvent resetEvent = m_ResetEvent;
+        if (resetEvent != null)
+        {
+          resetEvent.WaitOne();
+        }
+        this.Completion(arg);
+      });
     }
 
     #region Synchronization Context Members
@@ -1055,7 +1065,8 @@ namespace ObnoLia
           }
         }
 
-        CompletionState state_ = new CompletionState(id, runBehavior, state);
+        // An open that succeeded leaves the request open and idle: it completes as OnIdle.
+        CompletionState state_ = new CompletionState(id, runBehavior == RunBehavior.Open && m_IsOpen ? RunBehavior.OnIdle : runBehavior, state);
         if (context != null)
         {
           context.Post(m_CompletionMethod, state_);
@@ -1337,7 +1348,8 @@ namespace ObnoLia
           }
         }
 
-        CompletionState state_ = new CompletionState(id, runBehavior, state);
+        // An open that succeeded leaves the request open and idle: it completes as OnIdle.
+        CompletionState state_ = new CompletionState(id, runBehavior == RunBehavior.Open && m_IsOpen ? RunBehavior.OnIdle : runBehavior, state);
         if (context != null)
         {
           context.Post(m_CompletionMethod, state_);

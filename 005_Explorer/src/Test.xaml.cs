@@ -332,8 +332,8 @@ namespace Explorer
 			{
 				// While the request is open, an OnIdle completion means the open finished, so the
 				// command is started. Any other completion means the command finished;
-				// MultipleCommit commits, and every other mode rolls back. The stopwatch is passed
-				// on so the time is shown after the close.
+				// MultipleCommit commits, and every other mode rolls back; either closes the request, so
+				// its completion ends the run. The stopwatch is passed on so the time is shown after the close.
 				if (e.Behavior == RunBehavior.OnIdle)
 					Execute();
 				else
@@ -341,7 +341,7 @@ namespace Explorer
 					switch (Transaction)
 					{
 					case DbTransaction.MultipleCommit: Request.BeginCommit(DbBehavior.OpenOnIdle, null, e.UserState); break;
-					default: Request.BeginRollback(DbBehavior.OpenOnIdle, null, e.UserState); break;
+					default: Request.BeginRollback(DbBehavior.OpenOnIdle | DbBehavior.CloseOnSuccess, null, e.UserState); break;
 					}
 				}
 				return;

@@ -196,6 +196,37 @@ namespace ObnoLia.Tests
 			}
 		}
 
+		[Fact]
+		public void TransactionModeRunsTheCommandWhenTheOpenCompletes()
+		{
+			// Explorer's Test page (Test.xaml.cs RequestExecuted): open in a transaction, start the command when the
+			// open completes idle, then roll back; the rollback's completion ends it.
+			string name = "idle " + Guid.NewGuid().ToString("N");
+			MetaRequest request = Named("add");
+			request["name"] = name;
+			var completions = new System.Collections.Generic.List<RunBehavior>();
+			ManualResetEvent done = new ManualResetEvent(false);
+			request.ExecuteCompleted += delegate(object sender, ExecuteCompletedEventArgs e)
+			{
+				completions.Add(e.Behavior);
+				request.Client = m_Service.CreateClient();
+				if (request.IsOpen && completions.Count < 5)
+				{
+					if (e.Behavior == RunBehavior.OnIdle)
+						request.BeginExecuteReader();
+					else
+						request.BeginRollback(DbBehavior.OpenOnIdle | DbBehavior.CloseOnSuccess, null, e.UserState);
+					return;
+				}
+				done.Set();
+			};
+			request.BeginOpen(true);
+			Assert.True(done.WaitOne(30000));
+			Assert.Equal("OnIdle Execute Rollback", String.Join(" ", completions));
+			Assert.True(Convert.ToInt32(request["id"]) > 0);
+			Assert.False(ItemExists(name));
+		}
+
 		private int CacheHits(string user)
 		{
 			MetaRequest info = new MetaRequest(new MetaConnection("*.*.obnolia"), "metabase.cache.info");
