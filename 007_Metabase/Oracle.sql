@@ -3,6 +3,7 @@ prompt (the stand-in used where Oracle can't be had). Run by the metabase wizard
 prompt as the metabase user, statement by statement: a statement starts at a line that begins with create,
 prompt alter, declare or begin (so the lines inside a unit are indented); prompt lines and empty lines are
 prompt dropped, and plain DDL loses its semicolons. Procedures that return rows open the cursor p_cursor.
+prompt Run again for an existing user, it keeps the tables, sequences and rows and replaces the procedures.
 prompt
 prompt The metabase is a tree of objects (table objects). Types: 0 solutions area, 1 data sources area,
 prompt 2 data source, 3 solution, 4 data source reference, 5 connection (login), 6 project, 7 entity,
@@ -14,41 +15,54 @@ prompt the letters are R read, W write, P see permissions, X execute, D delete/c
 prompt A caller's users are the roles the service found him in (AddUserCredits); they are kept per session.
 prompt PRIVILEGES and MODE are reserved words in Oracle: that table and column are quoted.
 
-create table objects (
+create or replace procedure mb_ddl(p_text varchar2) is
+	-- Runs a create statement; an object that already exists (ORA-00955) is kept, so a second run of the
+	-- script keeps the tables, their rows and the sequences.
+	begin
+		execute immediate p_text;
+	exception
+		when others then
+			if sqlcode <> -955 then
+				raise;
+			end if;
+	end;
+
+begin
+	mb_ddl('create table objects (
 	id_object number(10) not null primary key,
 	parent number(10) null references objects (id_object),
 	name varchar2(255) not null,
 	note varchar2(1000) null,
 	type number(10) not null,
 	url varchar2(800) null,
-	is_audit char(1) default '0' not null,
-	is_stat char(1) default '0' not null,
+	is_audit char(1) default ''0'' not null,
+	is_stat char(1) default ''0'' not null,
 	ref_acl number(10) null,
 	ref_object number(10) null
-);
-create index objects_parent on objects (parent, type, name);
-create sequence objects_seq start with 100;
+)');
+	mb_ddl('create index objects_parent on objects (parent, type, name)');
+	mb_ddl('create sequence objects_seq start with 100');
 
-create table "PRIVILEGES" (
+	mb_ddl('create table "PRIVILEGES" (
 	priv char(1) not null primary key,
 	ord number(10) not null,
 	note varchar2(100) not null
-);
+)');
 
-create table acl (
+	mb_ddl('create table acl (
 	id_acl number(10) not null,
 	id_user number(10) not null,
 	priv char(1) not null,
 	primary key (id_acl, id_user, priv)
-);
+)');
 
-create table datasource (
+	mb_ddl('create table datasource (
 	ref_object number(10) not null primary key,
 	provider varchar2(255) null,
 	connection varchar2(2000) null,
 	default_login varchar2(1000) null,
 	overridable_keys varchar2(1000) null,
-	impersonate char(1) default 'N' not null,
+	impersonate char(1) default ''N'' not null,
 	min_timeout number(10) default -1 not null,
 	max_timeout number(10) default 0 not null,
 	min_access_timeout number(10) default -1 not null,
@@ -60,48 +74,48 @@ create table datasource (
 	max_records number(10) default 0 not null,
 	min_reader_timeout number(10) default -1 not null,
 	max_reader_timeout number(10) default 0 not null
-);
+)');
 
-create table commands (
+	mb_ddl('create table commands (
 	ref_object number(10) not null primary key,
-	type varchar2(30) default 'StoredProcedure' not null,
+	type varchar2(30) default ''StoredProcedure'' not null,
 	text varchar2(4000) null,
 	mapping varchar2(4000) null,
 	start_record number(10) default 0 not null,
 	max_records number(10) default 0 not null,
 	cache char(1) null,
-	cache_in_memory char(1) default 'Y' not null,
+	cache_in_memory char(1) default ''Y'' not null,
 	cache_lifetime number(10) default 0 not null,
 	cache_max_results number(10) default 1 not null,
 	cache_max_rows number(10) default 0 not null,
 	cache_triggers varchar2(2000) null
-);
+)');
 
-create table parameters (
+	mb_ddl('create table parameters (
 	ref_object number(10) not null primary key,
 	s_name varchar2(255) null,
-	type varchar2(30) default 'String' not null,
-	direction varchar2(30) default 'Input' not null,
+	type varchar2(30) default ''String'' not null,
+	direction varchar2(30) default ''Input'' not null,
 	default_value varchar2(4000) null,
 	p_size number(10) default 0 not null,
 	scale number(10) default 0 not null,
 	prec number(10) default 0 not null,
 	sys_value char(1) null
-);
+)');
 
-create table sessions (
+	mb_ddl('create table sessions (
 	id_session number(19) not null primary key,
 	created date not null
-);
-create sequence sessions_seq;
+)');
+	mb_ddl('create sequence sessions_seq');
 
-create table session_users (
+	mb_ddl('create table session_users (
 	id_session number(19) not null,
 	id_user number(10) not null,
 	primary key (id_session, id_user)
-);
+)');
 
-create table log (
+	mb_ddl('create table log (
 	id_log number(19) not null primary key,
 	id_request number(19) null,
 	start_date date not null,
@@ -118,11 +132,11 @@ create table log (
 	result varchar2(2500) null,
 	cache number(10) null,
 	"MODE" number(10) null
-);
-create index log_date on log (start_date);
-create sequence log_seq;
+)');
+	mb_ddl('create index log_date on log (start_date)');
+	mb_ddl('create sequence log_seq');
 
-create table stat (
+	mb_ddl('create table stat (
 	id_stat number(19) not null primary key,
 	start_date date not null,
 	request varchar2(800) null,
@@ -131,9 +145,10 @@ create table stat (
 	records number(10) null,
 	failed number(10) default 0 not null,
 	cache number(10) default 0 not null
-);
-create index stat_date on stat (start_date);
-create sequence stat_seq;
+)');
+	mb_ddl('create index stat_date on stat (start_date)');
+	mb_ddl('create sequence stat_seq');
+end;
 
 prompt ---------------------------------------------------------------------------------------------------
 prompt Helpers
@@ -768,10 +783,16 @@ create or replace procedure mb_stat_clear(p_credits number, p_start date, p_end 
 	end;
 
 prompt ---------------------------------------------------------------------------------------------------
-prompt Rows. The sample solution of the stand-in (obnolia_sample) is left out.
+prompt Rows (only into a new metabase). The sample solution of the stand-in (obnolia_sample) is left out.
 prompt ---------------------------------------------------------------------------------------------------
 
+declare
+	v_count number;
 begin
+	select count(*) into v_count from "PRIVILEGES";
+	if v_count > 0 then
+		return;
+	end if;
 	insert into "PRIVILEGES" (priv, ord, note) values ('R', 1, 'Read');
 	insert into "PRIVILEGES" (priv, ord, note) values ('W', 2, 'Write');
 	insert into "PRIVILEGES" (priv, ord, note) values ('P', 3, 'Permissions');

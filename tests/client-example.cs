@@ -2,11 +2,15 @@
 // and roles, then runs the named command *.*.sample.demo.items.top and prints its rows.
 using System.Data;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using ObnoLia;
 
 var binding = new BasicHttpBinding(BasicHttpSecurityMode.TransportCredentialOnly);
 binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
-var client = new DbServiceClient(binding, new EndpointAddress("http://127.0.0.1:5558/ObnoLia"));
+// One connection a call: Mono's client reuses kept-alive connections that its listener has dropped.
+var custom = new CustomBinding(binding);
+custom.Elements.Find<HttpTransportBindingElement>().KeepAliveEnabled = false;
+var client = new DbServiceClient(custom, new EndpointAddress("http://127.0.0.1:5558/ObnoLia"));
 client.ClientCredentials.UserName.UserName = "user";
 print("Providers: " + string.Join(", ", client.GetProviders()));
 print("Roles: " + string.Join(", ", client.GetRoles()));
