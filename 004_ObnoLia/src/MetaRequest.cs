@@ -523,17 +523,7 @@ namespace ObnoLia
     private void InitDelegates()
     {
       m_ProgressMethod = new SendOrPostCallback(this.Progress);
-      // A posted completion can run before Finalize has set the reset event; it waits for it, so a
-      // handler that starts a new run on this request is not refused.
-      m_CompletionMethod = new SendOrPostCallback(delegate(object arg)
-      {
-        ManualResetEvent resetEvent = m_ResetEvent;
-        if (resetEvent != null)
-        {
-          resetEvent.WaitOne();
-        }
-        this.Completion(arg);
-      });
+      m_CompletionMethod = new SendOrPostCallback(this.Completion);
     }
 
     #region Synchronization Context Members

@@ -212,6 +212,8 @@ namespace ObnoLia.Tests
 				request.Client = m_Service.CreateClient();
 				if (request.IsOpen && completions.Count < 5)
 				{
+					// The page's dispatcher runs this once the run has ended; the thread pool may run it sooner.
+					request.EndExecute();
 					if (e.Behavior == RunBehavior.OnIdle)
 						request.BeginExecuteReader();
 					else
