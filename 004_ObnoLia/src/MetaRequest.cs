@@ -1055,8 +1055,7 @@ namespace ObnoLia
           }
         }
 
-        // An open that succeeded leaves the request open and idle: it completes as OnIdle.
-        CompletionState state_ = new CompletionState(id, runBehavior == RunBehavior.Open && m_IsOpen ? RunBehavior.OnIdle : runBehavior, state);
+        CompletionState state_ = new CompletionState(id, runBehavior, state);
         if (context != null)
         {
           context.Post(m_CompletionMethod, state_);
@@ -1338,8 +1337,7 @@ namespace ObnoLia
           }
         }
 
-        // An open that succeeded leaves the request open and idle: it completes as OnIdle.
-        CompletionState state_ = new CompletionState(id, runBehavior == RunBehavior.Open && m_IsOpen ? RunBehavior.OnIdle : runBehavior, state);
+        CompletionState state_ = new CompletionState(id, runBehavior, state);
         if (context != null)
         {
           context.Post(m_CompletionMethod, state_);
@@ -1600,8 +1598,9 @@ namespace ObnoLia
 
         if (this.ExecuteCompleted != null)
         {
+          // An open that succeeded leaves the request open and idle: it completes as OnIdle.
           ExecuteCompletedEventArgs eventArgs = new ExecuteCompletedEventArgs(
-            state.Id, state.Behavior, m_Error, m_IsCanceled, state.State);
+            state.Id, state.Behavior == RunBehavior.Open && m_IsOpen ? RunBehavior.OnIdle : state.Behavior, m_Error, m_IsCanceled, state.State);
 
           // IsExecuting is cleared before ExecuteCompleted is raised, so a handler can start a new
           // run on this same request. Initialize would otherwise refuse it.
