@@ -73,13 +73,18 @@ namespace ObnoLia.Tests
 		}
 
 		/// <summary>
-		/// The tree below "sample.demo", as Explorer walks it from the top.
+		/// The solution "sample", as Explorer walks the tree from the top.
 		/// </summary>
-		private object Demo()
+		private object Sample()
 		{
 			DataTable top = Read(Request("metabase.object.list", "admin")).Table;
 			object solutions = top.Rows.Cast<DataRow>().First(row => Convert.ToInt32(row["type"]) == 0)["id_object"];
-			return Child(Child(solutions, "sample")["id_object"], "demo")["id_object"];
+			return Child(solutions, "sample")["id_object"];
+		}
+
+		private object Demo()
+		{
+			return Child(Sample(), "demo")["id_object"];
 		}
 
 		private object NewEntity(string name)
@@ -262,17 +267,18 @@ namespace ObnoLia.Tests
 		}
 
 		/// <summary>
-		/// Log rows of a request, as Explorer's log page reads them; the service writes the log on a pool thread.
+		/// The rows of a read of the log or the statistics, which the service writes on a pool thread: read again
+		/// until there are some, for up to 10 s.
 		/// </summary>
-		private DataRow[] Log(string request)
+		private DataRow[] Wait(string text, params object[] parameters)
 		{
-			DataRow[] log = new DataRow[0];
-			for (int i = 0; i < 50 && log.Length == 0; i++)
+			DataRow[] rows = new DataRow[0];
+			for (int i = 0; i < 50 && rows.Length == 0; i++)
 			{
 				Thread.Sleep(200);
-				log = Rows(Read(Request("metabase.log.stat", "admin", "start", DateTime.Today, "end", DateTime.Today.AddDays(1), "user", "%", "request", request)));
+				rows = Rows(Read(Request(text, "admin", parameters)));
 			}
-			return log;
+			return rows;
 		}
 
 		[Fact]
@@ -288,32 +294,31 @@ namespace ObnoLia.Tests
 			MetaRequest count = new MetaRequest(new MetaConnection("*.*.sample"), "demo." + entity + ".count");
 			count.Client = m_Service.CreateClient("admin");
 			Assert.True(count.ExecuteNonQuery(), count.Error == null ? null : count.Error.Message);
-			Assert.Equal("admin", Log("*.*.sample.demo." + entity + ".count").Single()["user"]);
+			DataRow[] log = Wait("metabase.log.stat", "start", DateTime.Today, "end", DateTime.Today.AddDays(1), "user", "%", "request", "*.*.sample.demo." + entity + ".count");
+			Assert.Equal("admin", log.Single()["user"]);
 		}
 
 		[Fact]
 		public void ConnectionTestOpensTheDataSourceWithTheLogin()
 		{
 			// PageConnection adds logins under the sample's data source reference and tests "reference.login.solution".
-			DataTable top = Read(Request("metabase.object.list", "admin")).Table;
-			object sample = Child(top.Rows.Cast<DataRow>().First(row => Convert.ToInt32(row["type"]) == 0)["id_object"], "sample")["id_object"];
-			object reference = Child(sample, "Sample")["id_object"];
-			string good = "ok" + Guid.NewGuid().ToString("N").Substring(0, 8), bad = "bad" + Guid.NewGuid().ToString("N").Substring(0, 8);
-			Write(Request("metabase.object.insert", "admin", "parent", reference, "name", good, "note", null, "url", "User ID=obnolia;Password=obnolia", "audit", "0", "stat", "0"));
-			Write(Request("metabase.object.insert", "admin", "parent", reference, "name", bad, "note", null, "url", "User ID=obnolia;Password=wrong", "audit", "0", "stat", "0"));
+			object reference = Child(Sample(), "Sample")["id_object"];
+			MetaRequest Test(string url)
+			{
+				string login = "login" + Guid.NewGuid().ToString("N").Substring(0, 8);
+				Write(Request("metabase.object.insert", "admin", "parent", reference, "name", login, "note", null, "url", url, "audit", "0", "stat", "0"));
+				MetaRequest test = new MetaRequest(new MetaConnection("Sample." + login + ".sample"));
+				test.Client = m_Service.CreateClient("admin");
+				test.BeginExecuteNonQuery();
+				test.EndExecute();
+				return test;
+			}
 
-			MetaRequest test = new MetaRequest(new MetaConnection("Sample." + good + ".sample"));
-			test.Client = m_Service.CreateClient("admin");
-			test.BeginExecuteNonQuery();
-			test.EndExecute();
-			Assert.True(test.Error == null, test.Error == null ? null : test.Error.Message);
-
-			test = new MetaRequest(new MetaConnection("Sample." + bad + ".sample"));
-			test.Client = m_Service.CreateClient("admin");
-			test.BeginExecuteNonQuery();
-			test.EndExecute();
-			Assert.NotNull(test.Error);
-			Assert.Contains("Access denied", test.Error.Message);
+			MetaRequest good = Test("User ID=obnolia;Password=obnolia");
+			Assert.True(good.Error == null, good.Error == null ? null : good.Error.Message);
+			MetaRequest bad = Test("User ID=obnolia;Password=wrong");
+			Assert.NotNull(bad.Error);
+			Assert.Contains("Access denied", bad.Error.Message);
 		}
 
 		[Fact]
@@ -326,14 +331,8 @@ namespace ObnoLia.Tests
 			count.Client = m_Service.CreateClient("admin");
 			Assert.True(count.ExecuteNonQuery(), count.Error == null ? null : count.Error.Message);
 
-			// The service writes the log on a pool thread.
-			DataRow[] log = new DataRow[0], stat = new DataRow[0];
-			for (int i = 0; i < 50 && (log.Length == 0 || stat.Length == 0); i++)
-			{
-				Thread.Sleep(200);
-				log = Rows(Read(Request("metabase.log.stat", "admin", "start", DateTime.Today, "end", DateTime.Today.AddDays(1), "user", "%", "request", request)));
-				stat = Rows(Read(Request("metabase.stat.list", "admin", "start", DateTime.Today, "end", DateTime.Today, "request", request)));
-			}
+			DataRow[] log = Wait("metabase.log.stat", "start", DateTime.Today, "end", DateTime.Today.AddDays(1), "user", "%", "request", request);
+			DataRow[] stat = Wait("metabase.stat.list", "start", DateTime.Today, "end", DateTime.Today, "request", request);
 			DataRow row = log.Single();
 			Assert.Equal("admin", row["user"]);
 			Assert.Equal(0, Convert.ToInt32(row["canceled"]));
