@@ -955,7 +955,7 @@ namespace ObnoLia
 				// Deserialize the binary data.
 				using (MemoryStream ms = new MemoryStream(bytes))
 				{
-					return new BinaryFormatter { Binder = new DeserializationBinder(this.m_Assembly) }.Deserialize(ms);
+					return new BinaryFormatter { Binder = new DeserializationBinder(this.m_Assembly, type) }.Deserialize(ms);
 				}
 			}
 			string text = value as string;
@@ -1239,14 +1239,50 @@ namespace ObnoLia
         sealed class DeserializationBinder : SerializationBinder
         {
             private Assembly m_Assembly;
-            public DeserializationBinder(Assembly assembly)
+            private HashSet<Type> m_Types = new HashSet<Type>();
+            public DeserializationBinder(Assembly assembly, Type type)
             {
                 m_Assembly = assembly;
+                Expect(type);
+            }
+            /// <summary>
+            /// Expects the type, the types it is made of and the types of its fields.
+            /// </summary>
+            private void Expect(Type type)
+            {
+                if (type == null || !m_Types.Add(type))
+                {
+                    return;
+                }
+                Expect(type.GetElementType());
+                if (type.IsGenericType)
+                {
+                    foreach (Type argument in type.GetGenericArguments())
+                    {
+                        Expect(argument);
+                    }
+                }
+                for (Type t = type; t != null; t = t.BaseType)
+                {
+                    foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        Expect(field.FieldType);
+                    }
+                }
             }
             public override Type BindToType(string assemblyName, string typeName)
             {
                 Type type = m_Assembly.GetType(typeName, false);
-                return type == null ? Type.GetType(string.Format("{0}, {1}", typeName, assemblyName), true) : type;
+                if (type == null)
+                {
+                    type = Type.GetType(string.Format("{0}, {1}", typeName, assemblyName), true);
+                    if (!m_Types.Contains(type))
+                    {
+                        // Only the command's own types and the types that the parameter is made of are read.
+                        throw new SerializationException(string.Format("The type {0} is not expected.", type.FullName));
+                    }
+                }
+                return type;
             }
         }
 	}

@@ -1,5 +1,8 @@
 using System;
 using System.Data;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
 using Xunit;
 
@@ -11,7 +14,9 @@ namespace ObnoLia.Tests
 			"namespace Sample { public static class Methods {\n" +
 			"public static string Echo(global::ObnoLia.ObnoLiaService obnolia, int x) { return \"int\"; }\n" +
 			"public static string Echo(global::ObnoLia.ObnoLiaService obnolia, string x) { return \"string \" + x; }\n" +
-			"public static int Half(global::ObnoLia.ObnoLiaService obnolia, out int rest, int value) { rest = value % 2; return value / 2; } } }"));
+			"public static int Half(global::ObnoLia.ObnoLiaService obnolia, out int rest, int value) { rest = value % 2; return value / 2; }\n" +
+			"public static string Show(global::ObnoLia.ObnoLiaService obnolia, Box box) { return box.Value.ToString(); } }\n" +
+			"[System.Serializable] public class Box { public object Value; } }"));
 
 		private static object[] Invoke(string text, ParameterDirection[] directions, System.Data.DbType[] types, object[] values)
 		{
@@ -37,6 +42,23 @@ namespace ObnoLia.Tests
 			object[] result = Invoke("Sample.Methods.Echo", new[] { ParameterDirection.Input, ParameterDirection.ReturnValue },
 				new[] { System.Data.DbType.String, System.Data.DbType.String }, new object[] { "a", null });
 			Assert.Equal("string a", result[1]);
+		}
+
+		[Fact]
+		public void BinaryArgumentIsReadOnlyAsTheParameterType()
+		{
+			Func<object, object[]> show = value =>
+			{
+				Type box = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("Sample.Box")).First(t => t != null);
+				object instance = Activator.CreateInstance(box);
+				box.GetField("Value").SetValue(instance, value);
+				MemoryStream ms = new MemoryStream();
+				new BinaryFormatter().Serialize(ms, instance);
+				return Invoke("Sample.Methods.Show", new[] { ParameterDirection.Input, ParameterDirection.ReturnValue },
+					new[] { System.Data.DbType.Binary, System.Data.DbType.String }, new object[] { ms.ToArray(), null });
+			};
+			Assert.Equal("boxed", show("boxed")[1]);
+			Assert.Contains("System.Version is not expected", Assert.ThrowsAny<Exception>(() => show(new Version(1, 2))).Message);
 		}
 
 		[Fact]
