@@ -102,10 +102,11 @@ namespace  ObnoLia
 
 			if (m_CommandType != CommandType.StoredProcedure)
 			{
-				// The cache key joins the connection string and the script text, so the same
-				// script on two connections compiles twice. A string that ends one value and
-				// starts the other can collide: "ab"+"c" and "a"+"bc" give the same key.
-				string key = m_Connection.ConnectionString + m_CommandText;
+				// The cache key joins the connection string and the generated source (the script
+				// text and the signature its parameters give), so the same script on two
+				// connections, or with other parameters, compiles again.
+				string source = GenerateSource(this, m_Connection.ObjectLoader.Language, m_CommandText);
+				string key = m_Connection.ConnectionString + source;
 
 				lock (m_ObjectLoaderCache)
 				{
@@ -116,7 +117,7 @@ namespace  ObnoLia
 						// The whole lookup and insert sit inside the lock, so two threads with the
 						// same key never both compile; the second waits and then finds the first
 						// one's loader.
-						m_ObjectLoaderCache[key] = objectLoader = ObjectLoader.Create(AssemblyConnection.Domain, AppDomain.CurrentDomain, m_Connection.ObjectLoader, GenerateSource(this, m_Connection.ObjectLoader.Language, m_CommandText));
+						m_ObjectLoaderCache[key] = objectLoader = ObjectLoader.Create(AssemblyConnection.Domain, AppDomain.CurrentDomain, m_Connection.ObjectLoader, source);
 					}
 				}
 			}
@@ -251,8 +252,7 @@ namespace  ObnoLia
 
 
 			// Arguments follow the collection order, so reordering the parameters changes the
-			// generated signature and, with it, the cache entry's meaning only if the script text
-			// differs too.
+			// generated signature and, with it, the cache key.
 			foreach (IDataParameter commandParameter in command.Parameters)
 			{
 				// A ReturnValue parameter sets the method's return type rather than adding an

@@ -62,6 +62,32 @@ namespace ObnoLia.Tests
 		}
 
 		[Fact]
+		public void InlineCodeIsCompiledForEachParameterSignature()
+		{
+			AssemblyConnection connection = new AssemblyConnection { ConnectionString = "Assembly=mscorlib" };
+			connection.Open();
+			Func<System.Data.DbType, object, object> run = (type, value) =>
+			{
+				IDbCommand command = connection.CreateCommand();
+				command.CommandType = CommandType.Text;
+				command.CommandText = "return value;";
+				foreach (ParameterDirection direction in new[] { ParameterDirection.ReturnValue, ParameterDirection.Input })
+				{
+					IDbDataParameter parameter = command.CreateParameter();
+					parameter.ParameterName = direction == ParameterDirection.Input ? "value" : "result";
+					parameter.DbType = type;
+					parameter.Direction = direction;
+					parameter.Value = value;
+					command.Parameters.Add(parameter);
+				}
+				command.ExecuteNonQuery();
+				return ((IDataParameter)command.Parameters[0]).Value;
+			};
+			Assert.Equal(7, run(System.Data.DbType.Int32, 7));
+			Assert.Equal("seven", run(System.Data.DbType.String, "seven"));
+		}
+
+		[Fact]
 		public void OutValueBeforeTheReturnValueIsReturned()
 		{
 			object[] result = Invoke("Sample.Methods.Half", new[] { ParameterDirection.Output, ParameterDirection.ReturnValue, ParameterDirection.Input },
