@@ -21,10 +21,12 @@ namespace Explorer
 		{
 			int counter;
 			names.TryGetValue(name, out counter);
+			// A suffixed name already held by a member or an earlier result is passed over.
+			while (counter != 0 && names.ContainsKey(name + counter)) { counter++; }
 			names[name] = counter + 1;
-			// The first request keeps the bare name; later ones get the prior count, so "Id" then
-			// "Id1", "Id2".
-			if (counter != 0) { name = name + counter; }
+			// The first request keeps the bare name; later ones get the next free count, so "Id"
+			// then "Id1", "Id2"; a suffixed name is recorded as in use too.
+			if (counter != 0) { name = name + counter; names[name] = 1; }
 			return name;	
 		}
 	}
