@@ -291,9 +291,9 @@ namespace Explorer
 			List<AssemblyClass> classList = new List<AssemblyClass>();
 			foreach (Type type in types)
 			{
-				// A library offers public concrete non-enum classes; a service offers any public
-				// type that passes the contract checks below.
-				if ((!m_Service && type.IsPublic && !type.IsInterface && !type.IsAbstract && !type.IsEnum)
+				// A library offers public concrete or static (abstract and sealed) non-enum classes;
+				// a service offers any public type that passes the contract checks below.
+				if ((!m_Service && type.IsPublic && !type.IsInterface && (!type.IsAbstract || type.IsSealed) && !type.IsEnum)
 						|| (m_Service && type.IsPublic))
 				{
 					if (m_Service)
