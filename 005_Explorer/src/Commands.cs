@@ -406,7 +406,7 @@ namespace Explorer
 										command0 = GetNode(root.Root, url, 5);
 										if(command0 == null)
 										{
-											context.Post((arg) => MessageBox.Show(Application.Current.MainWindow, "Command '" + url + "' not found.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning), null);
+											context.Post((arg) => MessageBox.Show(Application.Current.MainWindow, "Command '" + arg + "' not found.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning), url);
 											continue;
 										}
 									}
@@ -560,7 +560,7 @@ namespace Explorer
 											var direction = par["direction"].ToString();
 											// Repeats the filter applied by the Select, so the row
 											// set and the loop agree on what is emitted.
-											if(par["type"].ToString() == "Cursor" || (par["sys_value"] != null && par["sys_value"] != DBNull.Value && direction == "Input"))
+											if(par["type"].ToString() == "Cursor" || (par["sys_value"].ToString() != String.Empty && direction == "Input"))
 												continue;
 											cmp = new CodeMemberProperty();
 											cmp.Comments.AddRange(SummaryComment("Parameter " + par["name"], par["note"], "Type: " + par["type"] + ", Direction: " + direction + '.'));
