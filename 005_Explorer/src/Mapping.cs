@@ -103,8 +103,9 @@ namespace Explorer
                     if (!string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(str))
                     {
                         // Splitting into at most three parts keeps any further colons inside the
-                        // note, so "a:int:x:y" gives the note "x:y".
-                        string[] props = key.Split(new char[]{':'}, 3, System.StringSplitOptions.RemoveEmptyEntries);
+                        // note, so "a:int:x:y" gives the note "x:y"; empty parts keep their place, so
+                        // "a::x" gives no type and the note "x".
+                        string[] props = key.Split(new char[]{':'}, 3, System.StringSplitOptions.None);
                         string type = props.Length > 1 ? props[1] : string.Empty;
                         string note = props.Length > 2 ? props[2] : string.Empty;
                         items.Add(new MapItem(props[0], type, note, str));
