@@ -810,7 +810,7 @@ namespace Explorer
 									insertCommand["start_record"] = DbParse.ParseInt32(command, "StartRecord", 0);
 									insertCommand["max_records"] = DbParse.ParseInt32(command, "MaxRecords", 0);
 									insertCommand["cached"] = DbParse.ParseString(command, "Cache");
-									insertCommand["cache_in_memory"] = DbParse.ParseString(command, "CacheInMemory");
+									insertCommand["cache_in_memory"] = DbParse.ParseString(command, "CacheInMemory", "Y");
 									insertCommand["cache_lifetime"] = DbParse.ParseInt32(command, "CacheLifetime", 0);
 									insertCommand["max_cached_results"] = DbParse.ParseInt32(command, "CacheMaxResults", 1);
 									insertCommand["max_cached_rows"] = DbParse.ParseInt32(command, "CacheMaxRecords", 0);
