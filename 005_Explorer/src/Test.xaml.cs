@@ -358,7 +358,7 @@ namespace Explorer
 				TextMessage.Text = e.Error.Message;
 			TextState.Text = Request.IsOpen ? "Open" : "Closed";
 			if (Request.IsCanceled || Request.Error != null)
-				TextState.Text += " | Canceled";
+				TextState.Text += Request.IsCanceled ? " | Canceled" : " | Failed";
 			if (OutputParameters != null)
 			{
 				// Clears all values first, so a parameter not returned by this run shows empty
