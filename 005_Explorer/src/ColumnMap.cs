@@ -70,7 +70,7 @@ namespace Explorer
 					{
 						// At most three parts, so a comment may itself contain colons; "Id:int:Row
 						// key" gives name Id, tag int, comment "Row key".
-						string[] KeyType = Key.Split(new char[] {':'}, 3, StringSplitOptions.RemoveEmptyEntries);
+						string[] KeyType = Key.Split(new char[] {':'}, 3, StringSplitOptions.None);
 						string Tag = KeyType.Length > 1 ? KeyType[1] : null;
 						string Comment = KeyType.Length > 2 ? KeyType[2] : string.Empty;
 

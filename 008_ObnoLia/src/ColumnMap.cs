@@ -50,7 +50,7 @@ namespace ObnoLia
                 index = DbParse.GetKeyValuePair(mapping, index, buffer, false, out key, out value, out quoted);
                 if (index < 0 || String.IsNullOrEmpty(key) || String.IsNullOrEmpty(value))
                     continue;
-                string[] keyType = key.Split(new char[] { ':' }, 3, StringSplitOptions.RemoveEmptyEntries);
+                string[] keyType = key.Split(new char[] { ':' }, 3, StringSplitOptions.None);
                 string tag = keyType.Length > 1 ? keyType[1] : null;
                 int column = !quoted && Char.IsDigit(value[0]) ? DbParse.ToInt32(value, -1) : -1;
                 result[keyType[0]] = new ColumnMap(column >= 0 ? (object)column : value, tag);

@@ -38,8 +38,8 @@ namespace ObnoLia.Tests
 		[Fact]
 		public void MappingGivesColumnsByPositionOrName()
 		{
-			var columns = ColumnMap.GetMappedColumns("Id:int:Row key = 0; Title = \"2nd\"; Note:string = 7x");
-			Assert.Equal(3, columns.Count);
+			var columns = ColumnMap.GetMappedColumns("Id:int:Row key = 0; Title = \"2nd\"; Note:string = 7x; Tag::int = 1");
+			Assert.Equal(4, columns.Count);
 			Assert.Equal(0, columns["Id"].Name);
 			Assert.Equal(typeof(int?), columns["Id"].Type);
 			Assert.Equal("Row key", columns["Id"].Comment);
@@ -48,6 +48,9 @@ namespace ObnoLia.Tests
 			Assert.Equal(typeof(object), columns["Title"].Type);
 			Assert.Equal("7x", columns["Note"].Name);
 			Assert.Equal(typeof(string), columns["Note"].Type);
+			// A comment with no type stays a comment.
+			Assert.Equal(typeof(object), columns["Tag"].Type);
+			Assert.Equal("int", columns["Tag"].Comment);
 		}
 	}
 
