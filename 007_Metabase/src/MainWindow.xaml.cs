@@ -332,12 +332,13 @@ namespace Metabase
 
                             // Stores the schema connection in the datasource row with ref_object
                             // 2, which the script just created or kept. Quotes are doubled for the
-                            // T-SQL literal; the password is already escaped once.
+                            // T-SQL literal (the password's are already) and the password's double
+                            // quotes for the connection string value.
                             command.CommandText =
                                 "update datasource set connection = '" + SQLConnection.Replace("'", "''") +
                                 ";Initial Catalog=\"" + database.Replace("'", "''") + "\";Pooling=true', " +
                                 "default_login='" + (SQLSchema.Authentication == 0 ? "Integrated Security=SSPI" :
-                                "User Id=\"" + user.Replace("'", "''") + "\";Password=\"" + SQLSchemaPassword + "\"") + "'" +
+                                "User Id=\"" + user.Replace("'", "''") + "\";Password=\"" + SQLSchemaPassword.Replace("\"", "\"\"") + "\"") + "'" +
                                 ", provider='System.Data.SqlClient' where ref_object = 2";
                             command.ExecuteNonQuery();
 
