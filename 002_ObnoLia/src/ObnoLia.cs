@@ -23,13 +23,17 @@ namespace ObnoLia
 
 		protected override void OnStart(string[] args)
 		{
-			// A host left open by an earlier start is closed before a new one is built, so two
-			// hosts never hold the same addresses.
+			// A host left open by an earlier start is closed, and a faulted one aborted, before a
+			// new one is built, so two hosts never hold the same addresses.
 			if (m_ServiceHost != null)
 			{
 				if (m_ServiceHost.State == CommunicationState.Opened || m_ServiceHost.State == CommunicationState.Opening)
 				{
 					m_ServiceHost.Close();
+				}
+				else if (m_ServiceHost.State == CommunicationState.Faulted)
+				{
+					m_ServiceHost.Abort();
 				}
 			}
 

@@ -62,13 +62,15 @@ namespace ObnoLia
 				m_ProcessInstaller.Account = ServiceAccount.LocalSystem;
 			}
 
-			// Install errors are swallowed, so setup reports success even when registration fails.
+			// Install errors reach the caller, which rolls the installation back.
 			try
 			{
 				base.Install(stateSaver);
 			}
 			catch
-			{ }
+			{
+				throw;
+			}
 		}
 		public override void Uninstall(IDictionary savedState)
 		{
