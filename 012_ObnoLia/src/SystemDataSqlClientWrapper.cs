@@ -75,10 +75,10 @@ namespace ObnoLia
                 case DbType.AnsiString:
                 case DbType.StringFixedLength:
                 case DbType.AnsiStringFixedLength:
-                    // Every string parameter gets the same fixed size, so it is declared the same
-                    // way whatever the value's length. SqlParameter cuts longer values to this
-                    // size when sending.
-                    parameter.Size = 4000;
+                    // Every string parameter up to 4000 characters gets the same fixed size, so it
+                    // is declared the same way whatever the value's length; a longer value is sent
+                    // whole, as (n)varchar(max).
+                    parameter.Size = value is string && ((string)value).Length > 4000 ? -1 : 4000;
                     break;
             }
 

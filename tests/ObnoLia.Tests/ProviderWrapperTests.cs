@@ -58,6 +58,7 @@ namespace ObnoLia.Tests
 			Assert.Equal(SqlDbType.NText, ((SqlParameter)provider.CreateParameter(SDbType.NClob, "x")).SqlDbType);
 			Assert.Equal(SqlDbType.Image, ((SqlParameter)provider.CreateParameter(SDbType.Array, new byte[1])).SqlDbType);
 			Assert.Equal(4000, provider.CreateParameter(SDbType.AnsiStringFixedLength, "x").Size);
+			Assert.Equal(-1, provider.CreateParameter(SDbType.String, new string('x', 4001)).Size);
 		}
 
 		[Fact]
