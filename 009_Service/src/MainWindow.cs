@@ -420,7 +420,7 @@ namespace Service {
 						try {
 							string user = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
 
-							users.Invoke("Add", new object[] { "WinNT://" + System.Environment.MachineName + "/" + user.Replace('\\', '/')});
+							users.Invoke("Add", new object[] { "WinNT://" + user.Replace('\\', '/')});
 
 							users.CommitChanges();
 						} catch {
@@ -428,7 +428,10 @@ namespace Service {
 					}
 
 					machine.Close();
-				} catch {
+				} catch (Exception exception) {
+					MessageBox.Show(this, exception.Message, exception.Source, MessageBoxButton.OK, MessageBoxImage.Error);
+
+					return;
 				}
 
 				if (Host.HostType == 0) {
@@ -463,9 +466,15 @@ namespace Service {
 										DirectoryEntry document = new DirectoryEntry(machine.Path + "/Root");
 
 										Sites.Add(new Site(machine.Properties["ServerComment"].Value.ToString(), document.Path + " - " + machine.Properties["ServerComment"].Value.ToString(), document.Properties["Path"].Value.ToString(), machine.Path));
+
+										document.Close();
 									}
 								}
 							} catch {
+								if (iis != null) {
+									iis.Close();
+								}
+
 								MessageBox.Show(this, "IIS is not installed.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
 
 								return;
@@ -559,6 +568,7 @@ namespace Service {
 								}
 							}
 						} catch {
+							throw;
 						}
 					} else {
 						// Metabase path, used when the IIS 7 API found no sites.
@@ -619,6 +629,7 @@ namespace Service {
 
 						configuration.Save();
 					} catch {
+						throw;
 					}
 
 					// The sample Web.config gets the wsHttp address, and its appSettings entry and
