@@ -73,6 +73,7 @@ namespace Setup
             }
             catch
             {
+                throw;
             }
         }
 
