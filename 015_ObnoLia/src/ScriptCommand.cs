@@ -266,12 +266,15 @@ namespace ObnoLia
          // held together here. ClearAllPools and Execute take them in the opposite order.
          lock (m_Watcher)
          {
-            if (m_Watcher.TryGetValue(key, out fwatcher))
+            // A late event of an earlier watcher leaves the entry of the newer one in place.
+            if (m_Watcher.TryGetValue(key, out fwatcher) && fwatcher.Watcher == w)
                m_Watcher.Remove(key);
+            else
+               fwatcher = null;
          }
 
-         // fwatcher is null when ClearAllPools has already removed the entry, and then there is
-         // nothing to drop.
+         // fwatcher is null when ClearAllPools has already removed the entry, or when the entry is
+         // a newer watcher's, and then there is nothing to drop.
          if (fwatcher != null)
          {
             lock (m_ObjectLoaderCache)
