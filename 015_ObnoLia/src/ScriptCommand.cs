@@ -266,15 +266,14 @@ namespace ObnoLia
          // held together here. ClearAllPools and Execute take them in the opposite order.
          lock (m_Watcher)
          {
-            // A late event of an earlier watcher leaves the entry of the newer one in place.
+            // A late event of an earlier watcher leaves the entry of the newer one in place; the
+            // loaders are dropped all the same, since the file may have changed after they were built.
             if (m_Watcher.TryGetValue(key, out fwatcher) && fwatcher.Watcher == w)
                m_Watcher.Remove(key);
-            else
-               fwatcher = null;
          }
 
-         // fwatcher is null when ClearAllPools has already removed the entry, or when the entry is
-         // a newer watcher's, and then there is nothing to drop.
+         // fwatcher is null when ClearAllPools has already removed the entry, and then there is
+         // nothing to drop.
          if (fwatcher != null)
          {
             lock (m_ObjectLoaderCache)
