@@ -897,8 +897,8 @@ namespace ObnoLia
                         }
                         if (removed > 0)
                             DbLog.Log(EventLogEntryType.Information,
-                                String.Format("{0} requests alive, {1} removed, {2} active" +
-                                    (message == null ? String.Empty : message.ToString()), remain, removed, executing), 10);
+                                String.Format("{0} requests alive, {1} removed, {2} active{3}", remain, removed, executing,
+                                    message == null ? String.Empty : message.ToString()), 10);
                     }
                 }
             }

@@ -278,15 +278,21 @@ namespace ObnoLia.Tests
 			DbServiceClient client = m_Service.CreateClient();
 			MetaConnection connection = new MetaConnection(Items.Connection);
 			connection.AccessTimeout = 1;
-			ulong id = client.Open(connection);
+			// A direct request whose text holds braces goes into the same removal message.
+			DbConnection direct = new DbConnection("MySqlConnector", Sample);
+			direct.AccessTimeout = 1;
+			ulong[] ids = { client.Open(connection), client.Open(direct) };
 			MetaCommand command = new MetaCommand("list", DbOperation.ExecuteReader);
-			command.MaxRecordsPerCall = 100;
-			Assert.True(client.Execute(id, command).HasRows);
+			DbCommand text = new DbCommand("select concat('{', name, '}') as name from items", CommandType.Text, DbOperation.ExecuteReader);
+			command.MaxRecordsPerCall = text.MaxRecordsPerCall = 100;
+			Assert.True(client.Execute(ids[0], command).HasRows);
+			Assert.True(client.Execute(ids[1], text).HasRows);
 			// The profile's cleanup runs every 5 seconds.
-			for (int i = 0; i < 150 && client.GetState(id) != DbState.Closed; i++)
+			for (int i = 0; i < 150 && ids.Any(id => client.GetState(id) != DbState.Closed); i++)
 				Thread.Sleep(100);
-			Assert.Equal(DbState.Closed, client.GetState(id));
+			Assert.All(ids, id => Assert.Equal(DbState.Closed, client.GetState(id)));
 			Assert.Contains("Removed requests:", m_Service.ReadEventLog());
+			Assert.Contains("concat('{', name, '}')", m_Service.ReadEventLog());
 			client.Close();
 		}
 	}
