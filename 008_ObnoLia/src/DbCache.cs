@@ -912,6 +912,8 @@ namespace ObnoLia
         /// </summary>
         public static void SwitchMetabase(bool primary)
         {
+            // m_SyncRoot is taken before m_SyncMeta, the order Reset takes them in.
+            lock (m_SyncRoot)
             lock (m_SyncMeta)
                 if (m_PrimaryMetabase != primary)
                 {
