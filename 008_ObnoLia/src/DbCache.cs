@@ -1626,9 +1626,11 @@ namespace ObnoLia
                     // be removed from the metabase.
                     credits = new List<ulong>(m_Credits.Values);
                     m_Credits.Clear();
-                    ClearCredits(credits, wait);
                 }
             }
+            // Outside m_Command: the removal takes m_SyncClear, which the provider reset thread
+            // holds while it waits for m_Command.
+            ClearCredits(credits, wait);
             if (wait)
                 lock (m_Providers)
                     foreach (IDbProvider provider in m_Providers.Values)
