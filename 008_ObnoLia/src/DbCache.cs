@@ -1599,13 +1599,14 @@ namespace ObnoLia
                 m_DirectAccess.Clear();
             lock (m_Users)
                 m_Users.Clear();
+            List<IDbProvider> providers;
             lock (m_Providers)
             {
                 // Without wait, the old providers are reset later on a thread that first waits for
-                // active requests to finish. With wait, the reset runs afterwards on the providers
-                // that are then in the now emptied dictionary.
+                // active requests to finish. With wait, they are reset at the end of this call.
+                providers = new List<IDbProvider>(m_Providers.Values);
                 if (!wait)
-                    ClearProviders(new List<IDbProvider>(m_Providers.Values));
+                    ClearProviders(providers);
                 m_Providers.Clear();
             }
             lock (m_SyncMeta)
@@ -1633,7 +1634,7 @@ namespace ObnoLia
             ClearCredits(credits, wait);
             if (wait)
                 lock (m_Providers)
-                    foreach (IDbProvider provider in m_Providers.Values)
+                    foreach (IDbProvider provider in providers)
                         provider.Reset();
             DbLog.Log(EventLogEntryType.Information, "Cache is empty.", 2);
         }
