@@ -1325,8 +1325,8 @@ namespace ObnoLia
 
         internal static void LogAccess(string message, bool access)
         {
-            // LogAccess requires OperationContext.Current to be set, because the channel address
-            // is read from it. Credits are also looked up for the user.
+            // The channel address is read from OperationContext.Current when there is one.
+            // Credits are also looked up for the user.
             string name = User;
             if (message != null)
                 message = String.Format("SID: {0}{1}", message, Environment.NewLine);
@@ -1345,7 +1345,7 @@ namespace ObnoLia
                 catch { }
 
             LogParams log = new LogParams(DateTime.Now, 0L, name,
-                OperationContext.Current.Channel.LocalAddress.Uri.AbsoluteUri, null, message, null, null, 2, 0);
+                context == null ? null : context.Channel.LocalAddress.Uri.AbsoluteUri, null, message, null, null, 2, 0);
             log.State = access ? "OZ" : "CZ";
             DbRequest.GetCredits(name, m_PrimaryMetabase);
             DbLog.Log(log);
