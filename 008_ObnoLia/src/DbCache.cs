@@ -972,7 +972,8 @@ namespace ObnoLia
 
         /// <summary>
         /// Only Allow and Deny elements become rules; Roles entries are added before Users entries.
-        /// A "." in a name is replaced with the machine name.
+        /// A ".\" in a name (the local machine) is replaced with the machine name and "\"; other
+        /// dots stay.
         /// </summary>
         private static void AddRule(List<AuthorizationRule> list, XmlNode node, bool map)
         {
@@ -989,7 +990,7 @@ namespace ObnoLia
                     role = attr.Name == "Roles";
                     foreach (string item in attr.Value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        name = item.Trim().Replace(".", Environment.MachineName);
+                        name = item.Trim().Replace(@".\", Environment.MachineName + @"\");
                         list.Add(rule = new AuthorizationRule(allow, role, name));
                         // A SID is resolved for names other than "*" and "?", and skipped for
                         // authorization names already mapped to rule lists unless map is set.
@@ -1052,7 +1053,7 @@ namespace ObnoLia
                             List<AuthorizationRule> rules = new List<AuthorizationRule>();
                             foreach (XmlNode use in item.SelectNodes("*"))
                                 AddRule(rules, use, true);
-                            map[item.ParseString("Name").Trim().Replace(".", Environment.MachineName)] = rules;
+                            map[item.ParseString("Name").Trim().Replace(@".\", Environment.MachineName + @"\")] = rules;
                         }
                         // m_MapRole is assigned before the rules are built, so AddRule for the
                         // authorization lists checks names against the new map.
@@ -1480,8 +1481,8 @@ namespace ObnoLia
                         {
                             item = row["name"].ToString().Trim();
                             // The role is listed with its original name, while the SID lookup uses
-                            // the name with "." replaced by the machine name.
-                            name = item.IndexOf('.') >= 0 ? item.Replace(".", Environment.MachineName) : item;
+                            // the name with ".\" replaced by the machine name and "\".
+                            name = item.IndexOf('.') >= 0 ? item.Replace(@".\", Environment.MachineName + @"\") : item;
                             roles.Add(item);
                             if (!m_MapRole.ContainsKey(name))
                                 try

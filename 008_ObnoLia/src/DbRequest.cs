@@ -281,9 +281,9 @@ namespace ObnoLia
                         principal = HttpContext.Current.User;
                     foreach (String role in roles)
                     {
-                        // A dot in a role name is replaced by the machine name before the role
-                        // check.
-                        if (DbCache.IsInRole(securityContext, principal, role.IndexOf('.') >= 0 ? role.Replace(".", Environment.MachineName) : role))
+                        // A ".\" in a role name is replaced by the machine name and "\" before
+                        // the role check.
+                        if (DbCache.IsInRole(securityContext, principal, role.IndexOf('.') >= 0 ? role.Replace(@".\", Environment.MachineName + @"\") : role))
                         {
                             // Roles are sent in batches below 2000 characters; the session id
                             // returned by the first batch is passed with the following ones.
