@@ -101,7 +101,7 @@ namespace ObnoLia
       m_MapXsiTypes[@"xsd:integer"] = typeof(decimal);
       m_MapXsiTypes[@"xsd:language"] = typeof(string);
       m_MapXsiTypes[@"xsd:long"] = typeof(long);
-      m_MapXsiTypes[@"xsd:gMmonth"] = typeof(DateTime);
+      m_MapXsiTypes[@"xsd:gMonth"] = typeof(DateTime);
       m_MapXsiTypes[@"xsd:Name"] = typeof(string);
       m_MapXsiTypes[@"xsd:NCName"] = typeof(string);
       m_MapXsiTypes[@"xsd:negativeInteger"] = typeof(decimal);
