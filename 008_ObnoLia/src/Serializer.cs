@@ -275,7 +275,8 @@ namespace ObnoLia
         if(value != null && value != System.DBNull.Value)
         {
           Type type = m_ColumnTypes[pos];
-          switch(Type.GetTypeCode(type))
+          // An enum's type code is its underlying integer's, so enums are sent to the default branch.
+          switch(type.IsEnum ? TypeCode.Object : Type.GetTypeCode(type))
           {
             // Strings go through WriteElementString because their text may need escaping. The
             // numeric branches below write raw XmlConvert text, which never does.
