@@ -897,8 +897,8 @@ namespace ObnoLia
                         }
                         if (removed > 0)
                             DbLog.Log(EventLogEntryType.Information,
-                                String.Format("{0} requests alive, {1} removed, {2} active" +
-                                    (message == null ? String.Empty : message.ToString()), remain, removed, executing), 10);
+                                String.Format("{0} requests alive, {1} removed, {2} active{3}", remain, removed, executing,
+                                    message == null ? String.Empty : message.ToString()), 10);
                     }
                 }
             }
@@ -912,6 +912,8 @@ namespace ObnoLia
         /// </summary>
         public static void SwitchMetabase(bool primary)
         {
+            // m_SyncRoot is taken before m_SyncMeta, the order Reset takes them in.
+            lock (m_SyncRoot)
             lock (m_SyncMeta)
                 if (m_PrimaryMetabase != primary)
                 {
@@ -970,7 +972,8 @@ namespace ObnoLia
 
         /// <summary>
         /// Only Allow and Deny elements become rules; Roles entries are added before Users entries.
-        /// A "." in a name is replaced with the machine name.
+        /// A ".\" in a name (the local machine) is replaced with the machine name and "\"; other
+        /// dots stay.
         /// </summary>
         private static void AddRule(List<AuthorizationRule> list, XmlNode node, bool map)
         {
@@ -987,7 +990,7 @@ namespace ObnoLia
                     role = attr.Name == "Roles";
                     foreach (string item in attr.Value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        name = item.Trim().Replace(".", Environment.MachineName);
+                        name = item.Trim().Replace(@".\", Environment.MachineName + @"\");
                         list.Add(rule = new AuthorizationRule(allow, role, name));
                         // A SID is resolved for names other than "*" and "?", and skipped for
                         // authorization names already mapped to rule lists unless map is set.
@@ -1050,7 +1053,7 @@ namespace ObnoLia
                             List<AuthorizationRule> rules = new List<AuthorizationRule>();
                             foreach (XmlNode use in item.SelectNodes("*"))
                                 AddRule(rules, use, true);
-                            map[item.ParseString("Name").Trim().Replace(".", Environment.MachineName)] = rules;
+                            map[item.ParseString("Name").Trim().Replace(@".\", Environment.MachineName + @"\")] = rules;
                         }
                         // m_MapRole is assigned before the rules are built, so AddRule for the
                         // authorization lists checks names against the new map.
@@ -1323,8 +1326,8 @@ namespace ObnoLia
 
         internal static void LogAccess(string message, bool access)
         {
-            // LogAccess requires OperationContext.Current to be set, because the channel address
-            // is read from it. Credits are also looked up for the user.
+            // The channel address is read from OperationContext.Current when there is one.
+            // Credits are also looked up for the user.
             string name = User;
             if (message != null)
                 message = String.Format("SID: {0}{1}", message, Environment.NewLine);
@@ -1343,7 +1346,7 @@ namespace ObnoLia
                 catch { }
 
             LogParams log = new LogParams(DateTime.Now, 0L, name,
-                OperationContext.Current.Channel.LocalAddress.Uri.AbsoluteUri, null, message, null, null, 2, 0);
+                context == null ? null : context.Channel.LocalAddress.Uri.AbsoluteUri, null, message, null, null, 2, 0);
             log.State = access ? "OZ" : "CZ";
             DbRequest.GetCredits(name, m_PrimaryMetabase);
             DbLog.Log(log);
@@ -1478,8 +1481,8 @@ namespace ObnoLia
                         {
                             item = row["name"].ToString().Trim();
                             // The role is listed with its original name, while the SID lookup uses
-                            // the name with "." replaced by the machine name.
-                            name = item.IndexOf('.') >= 0 ? item.Replace(".", Environment.MachineName) : item;
+                            // the name with ".\" replaced by the machine name and "\".
+                            name = item.IndexOf('.') >= 0 ? item.Replace(@".\", Environment.MachineName + @"\") : item;
                             roles.Add(item);
                             if (!m_MapRole.ContainsKey(name))
                                 try
@@ -1597,13 +1600,14 @@ namespace ObnoLia
                 m_DirectAccess.Clear();
             lock (m_Users)
                 m_Users.Clear();
+            List<IDbProvider> providers;
             lock (m_Providers)
             {
                 // Without wait, the old providers are reset later on a thread that first waits for
-                // active requests to finish. With wait, the reset runs afterwards on the providers
-                // that are then in the now emptied dictionary.
+                // active requests to finish. With wait, they are reset at the end of this call.
+                providers = new List<IDbProvider>(m_Providers.Values);
                 if (!wait)
-                    ClearProviders(new List<IDbProvider>(m_Providers.Values));
+                    ClearProviders(providers);
                 m_Providers.Clear();
             }
             lock (m_SyncMeta)
@@ -1624,12 +1628,14 @@ namespace ObnoLia
                     // be removed from the metabase.
                     credits = new List<ulong>(m_Credits.Values);
                     m_Credits.Clear();
-                    ClearCredits(credits, wait);
                 }
             }
+            // Outside m_Command: the removal takes m_SyncClear, which the provider reset thread
+            // holds while it waits for m_Command.
+            ClearCredits(credits, wait);
             if (wait)
                 lock (m_Providers)
-                    foreach (IDbProvider provider in m_Providers.Values)
+                    foreach (IDbProvider provider in providers)
                         provider.Reset();
             DbLog.Log(EventLogEntryType.Information, "Cache is empty.", 2);
         }
