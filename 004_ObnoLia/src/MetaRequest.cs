@@ -811,12 +811,12 @@ namespace ObnoLia
             AsyncCallback readCallback, _readCallback = null;
             _readCallback = readCallback = new AsyncCallback(delegate(IAsyncResult ar)
             {
+              // Each callback has its own flag, set only when it issues another read; the shared
+              // async belongs to the issuing frame, whose finally may still be to come. A callback
+              // that issues no further read therefore finalizes the run in its finally.
+              bool reading = false;
               try
               {
-                // async is cleared at the start of every callback and set again only when another
-                // read is issued. A callback that issues no further read therefore finalizes the
-                // run in its finally.
-                async = false;
                 DbResult result = m_Channel.EndRead(ar);
 
                 // open stays false once the request was closed locally, even when the server still
@@ -853,7 +853,7 @@ namespace ObnoLia
                   }
 
                   // A chunk without rows ends the chain. Returning here still runs the finally,
-                  // which finalizes because async is false.
+                  // which finalizes because reading is false.
                   if (!result.HasRows)
                   {
                     return;
@@ -864,7 +864,7 @@ namespace ObnoLia
                   this.IsCanceled = canceled = m_CancellationPending || m_IsCanceled;
                   if (result.HasRows && !canceled && open)
                   {
-                    async = true;
+                    reading = true;
                     ar = m_Channel.BeginRead(m_Id, _readCallback, null);
                   }
                 }
@@ -879,7 +879,7 @@ namespace ObnoLia
               }
               finally
               {
-                if (!async)
+                if (!reading)
                 {
                   this.Finalize(asyncResult, id, runBehavior, behavior,
                     fill, callback, state, context);
@@ -889,9 +889,9 @@ namespace ObnoLia
 
             AsyncCallback executeCallback = new AsyncCallback(delegate(IAsyncResult ar)
             {
+              bool reading = false;
               try
               {
-                async = false;
                 // The End call must match the Begin call chosen at the end of this case:
                 // EndExecute for an open id, EndOpenExecute otherwise.
                 DbResult result = m_IsOpen ? m_Channel.EndExecute(ar) : m_Channel.EndOpenExecute(ar);
@@ -943,7 +943,7 @@ namespace ObnoLia
                 // and the connection is still open.
                 if (result.HasRows && !canceled && open)
                 {
-                  async = true;
+                  reading = true;
                   ar = m_Channel.BeginRead(m_Id, readCallback, null);
                 }
               }
@@ -957,7 +957,7 @@ namespace ObnoLia
               }
               finally
               {
-                if (!async)
+                if (!reading)
                 {
                   this.Finalize(asyncResult, id, runBehavior, behavior,
                     fill, callback, state, context);
