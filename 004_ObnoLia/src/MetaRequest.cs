@@ -552,17 +552,19 @@ namespace ObnoLia
     #endregion
 
     /// <summary>
-    /// Gets the client set on this instance or the default client if none has been set.
+    /// Gets a channel of its own from the client set on this instance, or from the default client
+    /// if none has been set.
     /// </summary>
     private IDbService CreateChannel()
     {
-      // Whatever this returns is closed at the end of the run that used it.
+      // Whatever this returns is closed at the end of the run that used it, or aborted by Cancel
+      // and Close; the client stays open for later runs and for their cancels.
       if (m_Client == null)
       {
-        return MetaRequest.DefaultClient;
+        return MetaRequest.DefaultClient.ChannelFactory.CreateChannel();
       }
 
-      return m_Client;
+      return m_Client.ChannelFactory.CreateChannel();
     }
 
     /// <summary>
@@ -2302,8 +2304,8 @@ namespace ObnoLia
         lock (m_SyncRoot)
         {
           // The cached client is rebuilt when it or its channel factory is closed, closing or
-          // faulted, reusing the old binding and address. Finalize closes the channel after every
-          // run, so this happens whenever the default client was used.
+          // faulted, reusing the old binding and address. Runs close only the channels they take
+          // from its factory, so the client itself stays open.
           if (m_DefaultClient == null
             || m_DefaultClient.State == CommunicationState.Closed
             || m_DefaultClient.State == CommunicationState.Closing

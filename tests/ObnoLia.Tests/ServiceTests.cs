@@ -229,6 +229,16 @@ namespace ObnoLia.Tests
 			Assert.False(ItemExists(name));
 		}
 
+		[Fact]
+		public void RequestRunsAgainOnItsClient()
+		{
+			// The client set once serves every run of the request.
+			MetaRequest request = Named("count");
+			request["min_price"] = 50;
+			for (int i = 0; i < 2; i++)
+				Assert.True(request.ExecuteNonQuery(), request.Error == null ? null : request.Error.Message);
+		}
+
 		private int CacheHits(string user)
 		{
 			MetaRequest info = new MetaRequest(new MetaConnection("*.*.obnolia"), "metabase.cache.info");
