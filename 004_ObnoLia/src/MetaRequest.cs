@@ -473,6 +473,17 @@ namespace ObnoLia
       this.Result = null;
 
       this.Clear();
+
+      // The wait handle is released under the lock EndExecute waits in; a later run makes a new
+      // one.
+      lock (this)
+      {
+        if (m_ResetEvent != null)
+        {
+          m_ResetEvent.Close();
+          m_ResetEvent = null;
+        }
+      }
     }
 
     #endregion
@@ -1673,7 +1684,7 @@ namespace ObnoLia
           {
             if (error != null && !m_IsExecuting && m_Error == null)
             {
-              this.NotifyPropertyChanged("Error");
+              this.Error = error;
             }
 
             // An error goes to UnhandledExceptionFilter first, which may cancel routing, and then
@@ -2342,7 +2353,8 @@ namespace ObnoLia
     {
       MetaRequest request;
 
-      m_Requests.TryGetValue(data, out request);
+      lock (m_Requests)
+      { m_Requests.TryGetValue(data, out request); }
 
       return request;
     }
@@ -2351,7 +2363,8 @@ namespace ObnoLia
     {
       MetaRequest request;
 
-      m_Requests.TryGetValue(data, out request);
+      lock (m_Requests)
+      { m_Requests.TryGetValue(data, out request); }
       if (request != null)
       {
         request.Cancel();
@@ -2362,7 +2375,8 @@ namespace ObnoLia
     {
       MetaRequest request;
 
-      m_Requests.TryGetValue(data, out request);
+      lock (m_Requests)
+      { m_Requests.TryGetValue(data, out request); }
       if (request != null)
       {
         request.Close();
@@ -2373,7 +2387,8 @@ namespace ObnoLia
     {
       MetaRequest request;
 
-      m_Requests.TryGetValue(data, out request);
+      lock (m_Requests)
+      { m_Requests.TryGetValue(data, out request); }
       if (request != null)
       {
         request.EndExecute();
