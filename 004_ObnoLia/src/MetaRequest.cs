@@ -473,6 +473,17 @@ namespace ObnoLia
       this.Result = null;
 
       this.Clear();
+
+      // The wait handle is released under the lock EndExecute waits in; a later run makes a new
+      // one.
+      lock (this)
+      {
+        if (m_ResetEvent != null)
+        {
+          m_ResetEvent.Close();
+          m_ResetEvent = null;
+        }
+      }
     }
 
     #endregion
@@ -552,17 +563,19 @@ namespace ObnoLia
     #endregion
 
     /// <summary>
-    /// Gets the client set on this instance or the default client if none has been set.
+    /// Gets a channel of its own from the client set on this instance, or from the default client
+    /// if none has been set.
     /// </summary>
     private IDbService CreateChannel()
     {
-      // Whatever this returns is closed at the end of the run that used it.
+      // Whatever this returns is closed at the end of the run that used it, or aborted by Cancel
+      // and Close; the client stays open for later runs and for their cancels.
       if (m_Client == null)
       {
-        return MetaRequest.DefaultClient;
+        return MetaRequest.DefaultClient.ChannelFactory.CreateChannel();
       }
 
-      return m_Client;
+      return m_Client.ChannelFactory.CreateChannel();
     }
 
     /// <summary>
@@ -811,12 +824,12 @@ namespace ObnoLia
             AsyncCallback readCallback, _readCallback = null;
             _readCallback = readCallback = new AsyncCallback(delegate(IAsyncResult ar)
             {
+              // Each callback has its own flag, set only when it issues another read; the shared
+              // async belongs to the issuing frame, whose finally may still be to come. A callback
+              // that issues no further read therefore finalizes the run in its finally.
+              bool reading = false;
               try
               {
-                // async is cleared at the start of every callback and set again only when another
-                // read is issued. A callback that issues no further read therefore finalizes the
-                // run in its finally.
-                async = false;
                 DbResult result = m_Channel.EndRead(ar);
 
                 // open stays false once the request was closed locally, even when the server still
@@ -853,7 +866,7 @@ namespace ObnoLia
                   }
 
                   // A chunk without rows ends the chain. Returning here still runs the finally,
-                  // which finalizes because async is false.
+                  // which finalizes because reading is false.
                   if (!result.HasRows)
                   {
                     return;
@@ -864,7 +877,7 @@ namespace ObnoLia
                   this.IsCanceled = canceled = m_CancellationPending || m_IsCanceled;
                   if (result.HasRows && !canceled && open)
                   {
-                    async = true;
+                    reading = true;
                     ar = m_Channel.BeginRead(m_Id, _readCallback, null);
                   }
                 }
@@ -879,7 +892,7 @@ namespace ObnoLia
               }
               finally
               {
-                if (!async)
+                if (!reading)
                 {
                   this.Finalize(asyncResult, id, runBehavior, behavior,
                     fill, callback, state, context);
@@ -889,9 +902,9 @@ namespace ObnoLia
 
             AsyncCallback executeCallback = new AsyncCallback(delegate(IAsyncResult ar)
             {
+              bool reading = false;
               try
               {
-                async = false;
                 // The End call must match the Begin call chosen at the end of this case:
                 // EndExecute for an open id, EndOpenExecute otherwise.
                 DbResult result = m_IsOpen ? m_Channel.EndExecute(ar) : m_Channel.EndOpenExecute(ar);
@@ -943,7 +956,7 @@ namespace ObnoLia
                 // and the connection is still open.
                 if (result.HasRows && !canceled && open)
                 {
-                  async = true;
+                  reading = true;
                   ar = m_Channel.BeginRead(m_Id, readCallback, null);
                 }
               }
@@ -957,7 +970,7 @@ namespace ObnoLia
               }
               finally
               {
-                if (!async)
+                if (!reading)
                 {
                   this.Finalize(asyncResult, id, runBehavior, behavior,
                     fill, callback, state, context);
@@ -1671,7 +1684,7 @@ namespace ObnoLia
           {
             if (error != null && !m_IsExecuting && m_Error == null)
             {
-              this.NotifyPropertyChanged("Error");
+              this.Error = error;
             }
 
             // An error goes to UnhandledExceptionFilter first, which may cancel routing, and then
@@ -2302,8 +2315,8 @@ namespace ObnoLia
         lock (m_SyncRoot)
         {
           // The cached client is rebuilt when it or its channel factory is closed, closing or
-          // faulted, reusing the old binding and address. Finalize closes the channel after every
-          // run, so this happens whenever the default client was used.
+          // faulted, reusing the old binding and address. Runs close only the channels they take
+          // from its factory, so the client itself stays open.
           if (m_DefaultClient == null
             || m_DefaultClient.State == CommunicationState.Closed
             || m_DefaultClient.State == CommunicationState.Closing
@@ -2340,7 +2353,8 @@ namespace ObnoLia
     {
       MetaRequest request;
 
-      m_Requests.TryGetValue(data, out request);
+      lock (m_Requests)
+      { m_Requests.TryGetValue(data, out request); }
 
       return request;
     }
@@ -2349,7 +2363,8 @@ namespace ObnoLia
     {
       MetaRequest request;
 
-      m_Requests.TryGetValue(data, out request);
+      lock (m_Requests)
+      { m_Requests.TryGetValue(data, out request); }
       if (request != null)
       {
         request.Cancel();
@@ -2360,7 +2375,8 @@ namespace ObnoLia
     {
       MetaRequest request;
 
-      m_Requests.TryGetValue(data, out request);
+      lock (m_Requests)
+      { m_Requests.TryGetValue(data, out request); }
       if (request != null)
       {
         request.Close();
@@ -2371,7 +2387,8 @@ namespace ObnoLia
     {
       MetaRequest request;
 
-      m_Requests.TryGetValue(data, out request);
+      lock (m_Requests)
+      { m_Requests.TryGetValue(data, out request); }
       if (request != null)
       {
         request.EndExecute();
