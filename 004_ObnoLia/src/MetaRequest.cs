@@ -2361,10 +2361,8 @@ namespace ObnoLia
 
     public static void Cancel(object data)
     {
-      MetaRequest request;
+      MetaRequest request = Get(data);
 
-      lock (m_Requests)
-      { m_Requests.TryGetValue(data, out request); }
       if (request != null)
       {
         request.Cancel();
@@ -2373,10 +2371,8 @@ namespace ObnoLia
 
     public static void Close(object data)
     {
-      MetaRequest request;
+      MetaRequest request = Get(data);
 
-      lock (m_Requests)
-      { m_Requests.TryGetValue(data, out request); }
       if (request != null)
       {
         request.Close();
@@ -2385,10 +2381,8 @@ namespace ObnoLia
 
     public static void EndExecute(object data)
     {
-      MetaRequest request;
+      MetaRequest request = Get(data);
 
-      lock (m_Requests)
-      { m_Requests.TryGetValue(data, out request); }
       if (request != null)
       {
         request.EndExecute();
