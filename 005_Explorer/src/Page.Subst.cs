@@ -130,21 +130,21 @@ namespace Explorer
                 Insert["parent"] = node.Parent.Row["id_object"];
                 if (Table == null)
                 {
-                    System.Data.DataTable _1 = new System.Data.DataTable();
+                    System.Data.DataTable table = new System.Data.DataTable();
                     // Column names are upper case because the XAML binds [NAME] and so on. Lookups
                     // such as "name" elsewhere rely on DataTable column names matching without
                     // regard to case.
-                    _1.Columns.Add("ID_OBJECT", typeof(object));
-                    _1.Columns.Add("NAME", typeof(string));
-                    _1.Columns.Add("NOTE", typeof(string));
-                    _1.Columns.Add("IS_AUDIT", typeof(string));
-                    _1.Columns.Add("IS_STAT", typeof(string));
-                    _1.Columns.Add("URL", typeof(string));
-                    _1.Rows.Add();
+                    table.Columns.Add("ID_OBJECT", typeof(object));
+                    table.Columns.Add("NAME", typeof(string));
+                    table.Columns.Add("NOTE", typeof(string));
+                    table.Columns.Add("IS_AUDIT", typeof(string));
+                    table.Columns.Add("IS_STAT", typeof(string));
+                    table.Columns.Add("URL", typeof(string));
+                    table.Rows.Add();
                     // The empty row becomes Unchanged, so Apply is enabled only by the DBNull id
                     // test and not by a row state change.
-                    _1.AcceptChanges();
-                    Table = _1;
+                    table.AcceptChanges();
+                    Table = table;
                 }
                 // A node that is not yet saved has no ACL, so Permissions stays hidden until the
                 // insert returns an id.
@@ -184,8 +184,8 @@ namespace Explorer
             Table = Select.Table;
             if (e.Cancelled == false && e.Error == null && Select.Table != null && Select.Table.Rows.Count > 0)
             {
-                System.Data.DataRow _1 = Select.Table.Rows[0];
-                this.m_Node.Update(_1);
+                System.Data.DataRow row = Select.Table.Rows[0];
+                this.m_Node.Update(row);
             }
             CommandManager.InvalidateRequerySuggested();
         }
@@ -222,26 +222,26 @@ namespace Explorer
         {
             if (this.Table == null || Table.Rows.Count <= 0)
                 return;
-            System.Data.DataRow _1 = Table.Rows[0];
+            System.Data.DataRow row = Table.Rows[0];
             // A row with an id is updated. A row without one is inserted under the parent set in
             // Load.
-            if (_1["id_object"] != DBNull.Value)
+            if (row["id_object"] != DBNull.Value)
             {
-                Update["object"] = _1["id_object"];
-                Update["name"] = _1["name"];
-                Update["audit"] = _1["is_audit"];
-                Update["stat"] = _1["is_stat"];
-                Update["note"] = _1["note"];
-                Update["url"] = _1["url"];
+                Update["object"] = row["id_object"];
+                Update["name"] = row["name"];
+                Update["audit"] = row["is_audit"];
+                Update["stat"] = row["is_stat"];
+                Update["note"] = row["note"];
+                Update["url"] = row["url"];
                 Update.BeginExecuteNonQuery();
             }
             else
             {
-                Insert["name"] = _1["name"];
-                Insert["audit"] = _1["is_audit"];
-                Insert["stat"] = _1["is_stat"];
-                Insert["note"] = _1["note"];
-                Insert["url"] = _1["url"];
+                Insert["name"] = row["name"];
+                Insert["audit"] = row["is_audit"];
+                Insert["stat"] = row["is_stat"];
+                Insert["note"] = row["note"];
+                Insert["url"] = row["url"];
                 Insert.BeginExecuteNonQuery();
             }
             CommandManager.InvalidateRequerySuggested();
@@ -388,28 +388,28 @@ namespace Explorer
                 Insert["parent"] = node.Parent.Row["id_object"];
                 if (Table == null)
                 {
-                    System.Data.DataTable _1 = new System.Data.DataTable();
-                    _1.Columns.Add("ID_OBJECT", typeof(object));
-                    _1.Columns.Add("NAME", typeof(string));
-                    _1.Columns.Add("NOTE", typeof(string));
-                    _1.Columns.Add("IS_AUDIT", typeof(string));
-                    _1.Columns.Add("URL", typeof(string));
-                    _1.Columns.Add("DEFAULT_VALUE", typeof(string));
-                    _1.Columns.Add("S_NAME", typeof(string));
-                    _1.Columns.Add("TYPE", typeof(string));
-                    _1.Columns.Add("DIRECTION", typeof(string));
-                    _1.Columns.Add("SYS_VALUE", typeof(string));
-                    _1.Columns.Add("P_SIZE", typeof(int));
-                    _1.Columns.Add("PREC", typeof(byte));
-                    _1.Columns.Add("SCALE", typeof(byte));
-                    System.Data.DataRow _2 = _1.NewRow();
+                    System.Data.DataTable table = new System.Data.DataTable();
+                    table.Columns.Add("ID_OBJECT", typeof(object));
+                    table.Columns.Add("NAME", typeof(string));
+                    table.Columns.Add("NOTE", typeof(string));
+                    table.Columns.Add("IS_AUDIT", typeof(string));
+                    table.Columns.Add("URL", typeof(string));
+                    table.Columns.Add("DEFAULT_VALUE", typeof(string));
+                    table.Columns.Add("S_NAME", typeof(string));
+                    table.Columns.Add("TYPE", typeof(string));
+                    table.Columns.Add("DIRECTION", typeof(string));
+                    table.Columns.Add("SYS_VALUE", typeof(string));
+                    table.Columns.Add("P_SIZE", typeof(int));
+                    table.Columns.Add("PREC", typeof(byte));
+                    table.Columns.Add("SCALE", typeof(byte));
+                    System.Data.DataRow row = table.NewRow();
                     // The int 0 is converted by the row to the int and byte column types.
-                    _2["p_size"] = _2["prec"] = _2["scale"] = 0;
-                    _2["direction"] = "Input";
-                    _2["type"] = "String";
-                    _1.Rows.Add(_2);
-                    _1.AcceptChanges();
-                    Table = _1;
+                    row["p_size"] = row["prec"] = row["scale"] = 0;
+                    row["direction"] = "Input";
+                    row["type"] = "String";
+                    table.Rows.Add(row);
+                    table.AcceptChanges();
+                    Table = table;
                 }
                 FrameACL.Content = null;
                 TabPermission.Visibility = Visibility.Collapsed;
@@ -441,8 +441,8 @@ namespace Explorer
             Table = Select.Table;
             if (e.Cancelled == false && e.Error == null && Select.Table != null && Select.Table.Rows.Count > 0)
             {
-                System.Data.DataRow _1 = Select.Table.Rows[0];
-                this.m_Node.Update(_1);
+                System.Data.DataRow row = Select.Table.Rows[0];
+                this.m_Node.Update(row);
             }
             CommandManager.InvalidateRequerySuggested();
         }
@@ -473,38 +473,38 @@ namespace Explorer
         {
             if (this.Table == null || Table.Rows.Count <= 0)
                 return;
-            System.Data.DataRow _1 = Table.Rows[0];
-            if (_1["id_object"] != DBNull.Value)
+            System.Data.DataRow row = Table.Rows[0];
+            if (row["id_object"] != DBNull.Value)
             {
-                Update["parameter"] = _1["id_object"];
-                Update["name"] = _1["name"];
-                Update["audit"] = _1["is_audit"];
-                Update["note"] = _1["note"];
+                Update["parameter"] = row["id_object"];
+                Update["name"] = row["name"];
+                Update["audit"] = row["is_audit"];
+                Update["note"] = row["note"];
                 // An empty default becomes DBNull. Carriage returns are removed, so "a\r\nb" is
                 // sent as "a\nb", and a value of just "\r" is sent as an empty string.
-                Update["default_value"] = _1["default_value"].ToString().Length != 0 ? (object)_1["default_value"].ToString().Replace("\r", string.Empty) : DBNull.Value;
-                Update["s_name"] = _1["s_name"];
-                Update["type"] = _1["type"];
-                Update["direction"] = _1["direction"];
-                Update["size"] = _1["p_size"];
-                Update["scale"] = _1["scale"];
-                Update["prec"] = _1["prec"];
-                Update["sys_value"] = _1["sys_value"];
+                Update["default_value"] = row["default_value"].ToString().Length != 0 ? (object)row["default_value"].ToString().Replace("\r", string.Empty) : DBNull.Value;
+                Update["s_name"] = row["s_name"];
+                Update["type"] = row["type"];
+                Update["direction"] = row["direction"];
+                Update["size"] = row["p_size"];
+                Update["scale"] = row["scale"];
+                Update["prec"] = row["prec"];
+                Update["sys_value"] = row["sys_value"];
                 Update.BeginExecuteNonQuery();
             }
             else
             {
-                Insert["name"] = _1["name"];
-                Insert["audit"] = _1["is_audit"];
-                Insert["note"] = _1["note"];
-                Insert["default_value"] = _1["default_value"].ToString().Length != 0 ? (object)_1["default_value"].ToString().Replace("\r", string.Empty) : DBNull.Value;
-                Insert["s_name"] = _1["s_name"];
-                Insert["type"] = _1["type"];
-                Insert["direction"] = _1["direction"];
-                Insert["size"] = _1["p_size"];
-                Insert["scale"] = _1["scale"];
-                Insert["prec"] = _1["prec"];
-                Insert["sys_value"] = _1["sys_value"];
+                Insert["name"] = row["name"];
+                Insert["audit"] = row["is_audit"];
+                Insert["note"] = row["note"];
+                Insert["default_value"] = row["default_value"].ToString().Length != 0 ? (object)row["default_value"].ToString().Replace("\r", string.Empty) : DBNull.Value;
+                Insert["s_name"] = row["s_name"];
+                Insert["type"] = row["type"];
+                Insert["direction"] = row["direction"];
+                Insert["size"] = row["p_size"];
+                Insert["scale"] = row["scale"];
+                Insert["prec"] = row["prec"];
+                Insert["sys_value"] = row["sys_value"];
                 Insert.BeginExecuteNonQuery();
             }
             CommandManager.InvalidateRequerySuggested();
