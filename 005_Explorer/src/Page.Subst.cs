@@ -85,7 +85,7 @@ namespace Explorer
             this.RegisterName("Page", this);
             // The page is the owner of all three requests, so CountByOwner and CloseByOwner treat
             // them as one group.
-            Select.Owner = Update.Owner = Insert.Owner = Select.Data = Update.Data = Insert.Data = Insert.Data = this;
+            Select.Owner = Update.Owner = Insert.Owner = Select.Data = Update.Data = Insert.Data = this;
             Select.ExecuteCompleted += SelectCompleted;
             Update.ExecuteCompleted += UpdateCompleted;
             Insert.ExecuteCompleted += InsertCompleted;
@@ -357,7 +357,7 @@ namespace Explorer
             Update = new MetaRequest(Meta.Connection,"metabase.parameter.update");
             Insert = new MetaRequest(Meta.Connection,"metabase.parameter.insert");
             this.RegisterName("Page", this);
-            Select.Owner = Update.Owner = Insert.Owner = Select.Data = Update.Data = Insert.Data = Insert.Data = this;
+            Select.Owner = Update.Owner = Insert.Owner = Select.Data = Update.Data = Insert.Data = this;
             Select.ExecuteCompleted += SelectCompleted;
             Update.ExecuteCompleted += UpdateCompleted;
             Insert.ExecuteCompleted += InsertCompleted;
