@@ -228,8 +228,8 @@ namespace Explorer
                     t.Columns.Add("CACHE_TRIGGERS", typeof(string));
                     DataRow c = t.NewRow();
                     c["type"] = "StoredProcedure";
-                    c["start_record"] = c["max_records"] = c["cache_lifetime"] = c["cache_max_rows"] = (int)0;
-                    c["cache_max_results"] = (int)1;
+                    c["start_record"] = c["max_records"] = c["cache_lifetime"] = c["cache_max_rows"] = 0;
+                    c["cache_max_results"] = 1;
                     t.Rows.Add(c);
                     // After this the row is Unchanged, but Apply and Cancel stay enabled because
                     // the id is still DBNull.
@@ -299,10 +299,9 @@ namespace Explorer
         {
             if (!e.Cancelled && e.Error == null && Insert["result"] != null && Insert["result"] != DBNull.Value)
             {
-                Node n = m_Node;
                 // The new id goes into both the tree node and the select parameter. The reload
                 // that follows then fills the test page through SelectCompleted.
-                n.Row["id_object"] = Select["command"] = Insert["result"];
+                m_Node.Row["id_object"] = Select["command"] = Insert["result"];
                 Select.BeginExecuteReader();
                 PageACL.Load(m_Node);
                 FrameACL.Content = PageACL;
