@@ -226,11 +226,11 @@ namespace Explorer
                     t.Columns.Add("CACHE_MAX_RESULTS", typeof(int));
                     t.Columns.Add("CACHE_MAX_ROWS", typeof(int));
                     t.Columns.Add("CACHE_TRIGGERS", typeof(string));
-                    DataRow c = t.NewRow();
-                    c["type"] = "StoredProcedure";
-                    c["start_record"] = c["max_records"] = c["cache_lifetime"] = c["cache_max_rows"] = 0;
-                    c["cache_max_results"] = 1;
-                    t.Rows.Add(c);
+                    DataRow row = t.NewRow();
+                    row["type"] = "StoredProcedure";
+                    row["start_record"] = row["max_records"] = row["cache_lifetime"] = row["cache_max_rows"] = 0;
+                    row["cache_max_results"] = 1;
+                    t.Rows.Add(row);
                     // After this the row is Unchanged, but Apply and Cancel stay enabled because
                     // the id is still DBNull.
                     t.AcceptChanges();
