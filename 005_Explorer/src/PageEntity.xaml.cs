@@ -223,26 +223,26 @@ namespace Explorer
       }
       // update object
       // (1) get row
-      DataRow p = Table.Rows[0];
+      DataRow row = Table.Rows[0];
       // (2) modify
-      if (p["id_object"] != DBNull.Value)
+      if (row["id_object"] != DBNull.Value)
       {
         // A stored entity is updated. An unsaved one is inserted under the parent set in Load.
-        Update["object"] = p["id_object"];
-        Update["name"] = p["name"];
-        Update["audit"] = p["is_audit"];
-        Update["stat"] = p["is_stat"];
-        Update["note"] = p["note"];
-        Update["url"] = p["url"];
+        Update["object"] = row["id_object"];
+        Update["name"] = row["name"];
+        Update["audit"] = row["is_audit"];
+        Update["stat"] = row["is_stat"];
+        Update["note"] = row["note"];
+        Update["url"] = row["url"];
         Update.BeginExecuteNonQuery();
       }
       else
       {
-        Insert["name"] = p["name"];
-        Insert["audit"] = p["is_audit"];
-        Insert["stat"] = p["is_stat"];
-        Insert["note"] = p["note"];
-        Insert["url"] = p["url"];
+        Insert["name"] = row["name"];
+        Insert["audit"] = row["is_audit"];
+        Insert["stat"] = row["is_stat"];
+        Insert["note"] = row["note"];
+        Insert["url"] = row["url"];
         Insert.BeginExecuteNonQuery();
       }
       // disable input
@@ -251,7 +251,7 @@ namespace Explorer
       SynchronizationContext ctx = SynchronizationContext.Current;
       // Capture url, root and the UI context on the UI thread. The lookup runs on the thread pool,
       // and the warning is posted back to the UI thread.
-      String url = p["url"].ToString();
+      String url = row["url"].ToString();
       Root root = m_Node.Root;
       // An empty reference is not checked. The check runs whether or not the save succeeds.
       if (!String.IsNullOrEmpty(url))
