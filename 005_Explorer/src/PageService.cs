@@ -22,7 +22,7 @@ namespace Explorer
 
 		private MetaRequest Select;
 
-		private MetaRequest Delete;
+		private MetaRequest Reset;
 
 		private MetaRequest Switch;
 
@@ -34,7 +34,7 @@ namespace Explorer
 			InitializeComponent();
 
 			Select = new MetaRequest(Meta.Connection, "metabase.service.info");
-			Delete = new MetaRequest(Meta.Connection, "metabase.service.reset");
+			Reset = new MetaRequest(Meta.Connection, "metabase.service.reset");
 			Switch = new MetaRequest(Meta.Connection, "metabase.service.switch");
 			
 			// Registered under these names so the page markup can refer to the request and the
@@ -42,10 +42,10 @@ namespace Explorer
 			RegisterName("Select", Select);
 			RegisterName("Page", this);
 
-			Select.Data = Select.Owner = Switch.Data = Switch.Owner = Delete.Data = Delete.Owner = this;
+			Select.Data = Select.Owner = Switch.Data = Switch.Owner = Reset.Data = Reset.Owner = this;
 			
 			Select.ExecuteCompleted += SelectCompleted;
-			Delete.ExecuteCompleted += DeleteCompleted;
+			Reset.ExecuteCompleted += ResetCompleted;
 			Switch.ExecuteCompleted += SwitchCompleted;
 
 			PageACL = new PageACL();
@@ -99,7 +99,7 @@ namespace Explorer
 			CommandManager.InvalidateRequerySuggested();
 		}
 
-		private void DeleteCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
+		private void ResetCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
 		{
 			// Reset and switch both reread the state afterwards so the page shows their effect.
 			Select.BeginExecuteReader();
@@ -115,7 +115,7 @@ namespace Explorer
 				return;
 			}
 
-			Delete.BeginExecuteNonQuery();
+			Reset.BeginExecuteNonQuery();
 
 			CommandManager.InvalidateRequerySuggested();
 		}
