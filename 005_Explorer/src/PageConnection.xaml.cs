@@ -9,7 +9,7 @@ namespace Explorer
     using System.Windows.Input;
     using ObnoLia;
 
-    public partial class PageConnection : Page, IContent, System.Windows.Markup.IComponentConnector
+    public partial class PageConnection : Page, IContent
     {
         /// <summary>
         /// As in PageUser, these flags enable the bound fields and are set only in ApplyCanExecute.

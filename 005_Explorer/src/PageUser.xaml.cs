@@ -16,7 +16,7 @@ namespace Explorer
     using System.Globalization;
     using ObnoLia;
 
-    public partial class PageUser : Page, IContent, System.Windows.Markup.IComponentConnector
+    public partial class PageUser : Page, IContent
     {
         /// <summary>
         /// Bound by the XAML through ElementName=Page to enable the fields; these flags are set
