@@ -10,7 +10,7 @@ namespace Explorer
     /// ListView that stripes GridView rows and paints a row red when its "failed" field parses
     /// above zero.
     /// </summary>
-    public class StatListView2 : ListView
+    public class StatAllListView : ListView
     {
         protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
         {
@@ -34,5 +34,5 @@ namespace Explorer
                 }
             }
         }
-    } // class StatListView2
+    } // class StatAllListView
 } // namespace Explorer
