@@ -38,8 +38,7 @@ namespace ObnoLia
 			// "password"; anything else falls back to LocalSystem.
 			if (Context.Parameters.ContainsKey("account"))
 			{
-				string iAcount = Context.Parameters["account"];
-				switch (iAcount)
+				switch (Context.Parameters["account"])
 				{
 					case "1":
 						m_ProcessInstaller.Account = ServiceAccount.LocalService;
