@@ -83,7 +83,7 @@ namespace ObnoLia
 				// later are not created on machines that already have the category.
 				if (!PerformanceCounterCategory.Exists("ObnoLia"))
 				{
-					CounterCreationDataCollection iCounters = new System.Diagnostics.CounterCreationDataCollection();
+					CounterCreationDataCollection iCounters = new CounterCreationDataCollection();
 
 					iCounters.Add(new CounterCreationData("Requests Total", "The total number of requests since the service was started.", PerformanceCounterType.NumberOfItems64));
 					iCounters.Add(new CounterCreationData("Requests", "The number of requests.", PerformanceCounterType.NumberOfItems32));
@@ -117,7 +117,7 @@ namespace ObnoLia
 			{
 				using (System.Diagnostics.EventLog lLogger = new System.Diagnostics.EventLog("ObnoLia", ".", "ObnoLia"))
 				{
-					StringBuilder lMessage = new System.Text.StringBuilder();
+					StringBuilder lMessage = new StringBuilder();
 
 					lMessage.AppendLine("ObnoLia Service is listening...\n");
 					lMessage.Append("Number of base addresses: ");
