@@ -86,10 +86,10 @@ namespace ObnoLia
 		{
 			OracleParameter parameter = new
 			OracleParameter();
-			System.Data.DbType sdt;
-			if( DbProvider.MapNetDbType( type, out sdt ) )
+			System.Data.DbType netDbType;
+			if( DbProvider.MapNetDbType( type, out netDbType ) )
 			{
-				parameter.DbType = sdt;
+				parameter.DbType = netDbType;
 			}
 			else
 			{
