@@ -59,9 +59,8 @@ namespace ObnoLia
 						// If the second line does not itself start with an "ORA-nnnnn: " prefix,
 						// this cut may go out of range; the catch then leaves message partly
 						// rewritten.
-						string errmessage = message.Substring
+						message = message.Substring
 						( 11, last - 11 );
-						message = errmessage;
 					}
 				}
 			}
@@ -129,8 +128,7 @@ namespace ObnoLia
 			OracleLob lob = result as OracleLob;
 			if( lob != null )
 			{
-				OracleType type = lob.LobType;
-				if( type == OracleType.Blob )
+				if( lob.LobType == OracleType.Blob )
 				{
 					result = lob.Value as byte[];
 				}
