@@ -35,14 +35,14 @@ namespace ObnoLia
                 return null;
 
             var parameter = new OdbcParameter();
-            System.Data.DbType ddbType;
+            System.Data.DbType netDbType;
 
             // Types with a direct System.Data.DbType equivalent are set through DbType so the
             // provider picks its own ODBC type; only the rest fall back to the explicit OdbcType
             // mapping below.
-            if (DbProvider.MapNetDbType(type, out ddbType))
+            if (DbProvider.MapNetDbType(type, out netDbType))
             {
-                parameter.DbType = ddbType;
+                parameter.DbType = netDbType;
             }
             else
             {
