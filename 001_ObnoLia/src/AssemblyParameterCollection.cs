@@ -1,7 +1,7 @@
 namespace ObnoLia
 {
 	/// <summary>
-	/// The parameters of a assembly command, in the order they are passed to the called method.
+	/// The parameters of an assembly command, in the order they are passed to the called method.
 	/// </summary>
 	public class AssemblyParameterCollection : ObjectLoaderParameterCollection<AssemblyParameter>
 	{
