@@ -635,13 +635,13 @@ namespace ObnoLia
 					m_Domains[domainName] = domain = AppDomain.CreateDomain(domainName, null, setup);
 				}
 			}
-			object[] args2 = new object[args.Length + 1];
-			args2[0] = domain;
-			Array.Copy(args, 0, args2, 1, args.Length);
+			object[] constructorArgs = new object[args.Length + 1];
+			constructorArgs[0] = domain;
+			Array.Copy(args, 0, constructorArgs, 1, args.Length);
 			try
 			{
 				ObjectLoader loader = (ObjectLoader)domain.CreateInstanceAndUnwrap(Assembly.GetExecutingAssembly().FullName, typeof(ObjectLoader).FullName, true,
-					BindingFlags.Instance | BindingFlags.Public | BindingFlags.CreateInstance, null, args2, null, null, null);
+					BindingFlags.Instance | BindingFlags.Public | BindingFlags.CreateInstance, null, constructorArgs, null, null, null);
 				lock (m_Domains)
 				{
 					lock (m_Loaders)
