@@ -808,19 +808,19 @@ namespace ObnoLia
 			try
 			{
 				// Fast matching.
-				int length2 = member.Parameters.Length;
+				int parameterCount = member.Parameters.Length;
 				int start = member.MethodInfo == null ? 0 : (this.m_Loader != null ? (this.m_Loader.m_ProxyType == null ? 1 : 2) : (this.m_ObnoLia == null ? 0 : 1));
-				object[] parameters = length2 > 0 ? new object[length2] : null;
-				if (start > 0 && length2 > 0)
+				object[] parameters = parameterCount > 0 ? new object[parameterCount] : null;
+				if (start > 0 && parameterCount > 0)
 				{
 					parameters[0] = obnoLia;
-					if (start > 1 && length2 > 1)
+					if (start > 1 && parameterCount > 1)
 					{
 						parameters[1] = channel;
 					}
 				}
 				int shifts = 0;
-				for (int i = start; i < length2; i++)
+				for (int i = start; i < parameterCount; i++)
 				{
 					ParameterInfo parameter = member.Parameters[i];
 					if (!parameter.IsOut || parameter.IsIn)
@@ -863,7 +863,7 @@ namespace ObnoLia
 				{
 					returnValue = this.GetValue(member.DynamicMethod.Invoke(channel, parameters));
 					shifts = 0;
-					for (int i = start; i < length2; i++)
+					for (int i = start; i < parameterCount; i++)
 					{
 						ParameterInfo parameter = member.Parameters[i];
 						if (this.m_NamedParameters)
