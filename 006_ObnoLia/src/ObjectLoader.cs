@@ -743,7 +743,7 @@ namespace ObnoLia
 					}
 					if (types.Count > 0)
 					{
-						MethodInfo method = type.GetMethod(name, types.Count == 0 ? Type.EmptyTypes : types.ToArray());
+						MethodInfo method = type.GetMethod(name, types.ToArray());
 						if (method != null)
 						{
 							member = new Member();
