@@ -541,7 +541,7 @@ namespace ObnoLia
 			}
 		}
 
-		// Do not instantiate directly.
+		// A loader without code: it only carries the settings (Language, NamedParameters), as for a script connection without an assembly.
 		public ObjectLoader()
 		{
 		}
