@@ -20,7 +20,7 @@ namespace ObnoLia
       /// itself.
       /// </summary>
       private static Dictionary<String, ObjectLoader> m_ObjectLoaderCache = new Dictionary<String, ObjectLoader>();
-      private static Dictionary<String, FileWatcher> m_Watcher = new Dictionary<string, FileWatcher>();
+      private static Dictionary<String, FileWatcher> m_Watchers = new Dictionary<string, FileWatcher>();
 
       private String m_CommandText;
       private int m_CommandTimeout;
@@ -53,10 +53,10 @@ namespace ObnoLia
             m_ObjectLoaderCache.Clear();
          }
          List<FileWatcher> watchers;
-         lock (m_Watcher)
+         lock (m_Watchers)
          {
-            watchers = new List<FileWatcher>(m_Watcher.Values);
-            m_Watcher.Clear();
+            watchers = new List<FileWatcher>(m_Watchers.Values);
+            m_Watchers.Clear();
          }
 
          // dispose watchers after locks are released because it can fire (WatcherChanged) 
@@ -174,10 +174,10 @@ namespace ObnoLia
                   // different case shares one watcher. WatcherChanged looks it up by the
                   // lowercased path it reports.
                   String lowerPath = fullPath.ToLower();
-                  lock (m_Watcher)
+                  lock (m_Watchers)
                   {
                      FileWatcher fwatcher;
-                     if (!m_Watcher.TryGetValue(lowerPath, out fwatcher))
+                     if (!m_Watchers.TryGetValue(lowerPath, out fwatcher))
                      {
                         fwatcher = new FileWatcher();
                         fwatcher.Watcher = new FileSystemWatcher();
@@ -189,7 +189,7 @@ namespace ObnoLia
                         fwatcher.Watcher.Deleted += new FileSystemEventHandler(WatcherChanged);
                         fwatcher.Watcher.Created += new FileSystemEventHandler(WatcherChanged);
                         fwatcher.Keys = new List<String>();
-                        m_Watcher[lowerPath] = fwatcher;
+                        m_Watchers[lowerPath] = fwatcher;
                         // Events are enabled only after the watcher is in the dictionary, so a
                         // change that fires at once finds its entry.
                         fwatcher.Watcher.EnableRaisingEvents = true;
@@ -264,12 +264,12 @@ namespace ObnoLia
 
          // The watcher lock is released before the cache lock is taken, so the two locks are never
          // held together here. ClearAllPools and Execute take them in the opposite order.
-         lock (m_Watcher)
+         lock (m_Watchers)
          {
             // A late event of an earlier watcher leaves the entry of the newer one in place; the
             // loaders are dropped all the same, since the file may have changed after they were built.
-            if (m_Watcher.TryGetValue(key, out fwatcher) && fwatcher.Watcher == w)
-               m_Watcher.Remove(key);
+            if (m_Watchers.TryGetValue(key, out fwatcher) && fwatcher.Watcher == w)
+               m_Watchers.Remove(key);
          }
 
          // fwatcher is null when ClearAllPools has already removed the entry, and then there is
