@@ -260,7 +260,7 @@ namespace ObnoLia
          w.Dispose();
 
          FileWatcher fwatcher;
-         String key = e.FullPath.ToLower();
+         String lowerPath = e.FullPath.ToLower();
 
          // The watcher lock is released before the cache lock is taken, so the two locks are never
          // held together here. ClearAllPools and Execute take them in the opposite order.
@@ -268,8 +268,8 @@ namespace ObnoLia
          {
             // A late event of an earlier watcher leaves the entry of the newer one in place; the
             // loaders are dropped all the same, since the file may have changed after they were built.
-            if (m_Watchers.TryGetValue(key, out fwatcher) && fwatcher.Watcher == w)
-               m_Watchers.Remove(key);
+            if (m_Watchers.TryGetValue(lowerPath, out fwatcher) && fwatcher.Watcher == w)
+               m_Watchers.Remove(lowerPath);
          }
 
          // fwatcher is null when ClearAllPools has already removed the entry, and then there is
