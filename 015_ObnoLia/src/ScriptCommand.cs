@@ -256,8 +256,8 @@ namespace ObnoLia
       /// </summary>
       private static void WatcherChanged(object sender, FileSystemEventArgs e)
       {
-         FileSystemWatcher w = (FileSystemWatcher)sender;
-         w.Dispose();
+         FileSystemWatcher watcher = (FileSystemWatcher)sender;
+         watcher.Dispose();
 
          FileWatcher fwatcher;
          String lowerPath = e.FullPath.ToLower();
@@ -268,7 +268,7 @@ namespace ObnoLia
          {
             // A late event of an earlier watcher leaves the entry of the newer one in place; the
             // loaders are dropped all the same, since the file may have changed after they were built.
-            if (m_Watchers.TryGetValue(lowerPath, out fwatcher) && fwatcher.Watcher == w)
+            if (m_Watchers.TryGetValue(lowerPath, out fwatcher) && fwatcher.Watcher == watcher)
                m_Watchers.Remove(lowerPath);
          }
 
