@@ -316,8 +316,8 @@ namespace ObnoLia
       private static String GenerateSource(IDbCommand command, String language, String code)
       {
          CodeDomProvider prov = CodeDomProvider.CreateProvider(language);
-         TextWriter outFile = new StringWriter();
-         ICodeGenerator gen = prov.CreateGenerator(outFile);
+         TextWriter textWriter = new StringWriter();
+         ICodeGenerator gen = prov.CreateGenerator(textWriter);
 
          CodeCompileUnit ccu = new CodeCompileUnit();
          CodeNamespace ns = new CodeNamespace("ObnoLia");
@@ -379,9 +379,9 @@ namespace ObnoLia
 
          CodeGeneratorOptions opts = new CodeGeneratorOptions();
          opts.BracingStyle = "C";
-         gen.GenerateCodeFromCompileUnit(ccu, outFile, opts);
-         outFile.Flush();
-         return outFile.ToString();
+         gen.GenerateCodeFromCompileUnit(ccu, textWriter, opts);
+         textWriter.Flush();
+         return textWriter.ToString();
       }
    }
    #endregion
