@@ -364,11 +364,11 @@ namespace ObnoLia
             param = new CodeParameterDeclarationExpression(
                new CodeTypeReference(ObjectLoader.MapType(p.DbType)),
                p.ParameterName);
+            // Any other direction leaves the parameter passed in by value.
             switch (p.Direction)
             {
                case ParameterDirection.Input: param.Direction = FieldDirection.In; break;
                case ParameterDirection.InputOutput: param.Direction = FieldDirection.Ref; break;
-               // Any other direction leaves the parameter passed in by value.
                case ParameterDirection.Output: param.Direction = FieldDirection.Out; break;
             }
             method.Parameters.Add(param);
