@@ -541,7 +541,7 @@ namespace ObnoLia
 			}
 		}
 
-		// Do not instantiate directly.
+		// A loader without code: it only carries the settings (Language, NamedParameters), as for a script connection without an assembly.
 		public ObjectLoader()
 		{
 		}
@@ -635,13 +635,13 @@ namespace ObnoLia
 					m_Domains[domainName] = domain = AppDomain.CreateDomain(domainName, null, setup);
 				}
 			}
-			object[] args2 = new object[args.Length + 1];
-			args2[0] = domain;
-			Array.Copy(args, 0, args2, 1, args.Length);
+			object[] constructorArgs = new object[args.Length + 1];
+			constructorArgs[0] = domain;
+			Array.Copy(args, 0, constructorArgs, 1, args.Length);
 			try
 			{
 				ObjectLoader loader = (ObjectLoader)domain.CreateInstanceAndUnwrap(Assembly.GetExecutingAssembly().FullName, typeof(ObjectLoader).FullName, true,
-					BindingFlags.Instance | BindingFlags.Public | BindingFlags.CreateInstance, null, args2, null, null, null);
+					BindingFlags.Instance | BindingFlags.Public | BindingFlags.CreateInstance, null, constructorArgs, null, null, null);
 				lock (m_Domains)
 				{
 					lock (m_Loaders)
@@ -743,7 +743,7 @@ namespace ObnoLia
 					}
 					if (types.Count > 0)
 					{
-						MethodInfo method = type.GetMethod(name, types.Count == 0 ? Type.EmptyTypes : types.ToArray());
+						MethodInfo method = type.GetMethod(name, types.ToArray());
 						if (method != null)
 						{
 							member = new Member();
@@ -808,19 +808,19 @@ namespace ObnoLia
 			try
 			{
 				// Fast matching.
-				int length2 = member.Parameters.Length;
+				int parameterCount = member.Parameters.Length;
 				int start = member.MethodInfo == null ? 0 : (this.m_Loader != null ? (this.m_Loader.m_ProxyType == null ? 1 : 2) : (this.m_ObnoLia == null ? 0 : 1));
-				object[] parameters = length2 > 0 ? new object[length2] : null;
-				if (start > 0 && length2 > 0)
+				object[] parameters = parameterCount > 0 ? new object[parameterCount] : null;
+				if (start > 0 && parameterCount > 0)
 				{
 					parameters[0] = obnoLia;
-					if (start > 1 && length2 > 1)
+					if (start > 1 && parameterCount > 1)
 					{
 						parameters[1] = channel;
 					}
 				}
 				int shifts = 0;
-				for (int i = start; i < length2; i++)
+				for (int i = start; i < parameterCount; i++)
 				{
 					ParameterInfo parameter = member.Parameters[i];
 					if (!parameter.IsOut || parameter.IsIn)
@@ -863,7 +863,7 @@ namespace ObnoLia
 				{
 					returnValue = this.GetValue(member.DynamicMethod.Invoke(channel, parameters));
 					shifts = 0;
-					for (int i = start; i < length2; i++)
+					for (int i = start; i < parameterCount; i++)
 					{
 						ParameterInfo parameter = member.Parameters[i];
 						if (this.m_NamedParameters)
