@@ -29,7 +29,7 @@ public class MetaCommand : System.ICloneable
 	/// <summary>
 	/// Default operation is ExecuteNonQuery with an empty, non-null parameter array.
 	/// </summary>
-	public MetaCommand() : this((string)null, DbOperation.ExecuteNonQuery, new MetaParameter[] {})
+	public MetaCommand() : this(null, DbOperation.ExecuteNonQuery, new MetaParameter[] {})
 	{
 	}
 	public MetaCommand(string text, params MetaParameter[] parameters) : this(text, DbOperation.ExecuteNonQuery, parameters)
@@ -214,7 +214,7 @@ public class DbCommand : MetaCommand
 	/// DbCommand defaults to StoredProcedure, unlike plain text, with ExecuteNonQuery and no
 	/// transaction.
 	/// </summary>
-	public DbCommand() : this((string)null, System.Data.CommandType.StoredProcedure, DbOperation.ExecuteNonQuery, DbTransaction.None, new DbParameter[] {})
+	public DbCommand() : this(null, System.Data.CommandType.StoredProcedure, DbOperation.ExecuteNonQuery, DbTransaction.None, new DbParameter[] {})
 	{
 	}
 	public DbCommand(string text, params DbParameter[] parameters) : this(text, System.Data.CommandType.StoredProcedure, DbOperation.ExecuteNonQuery, DbTransaction.None, parameters)

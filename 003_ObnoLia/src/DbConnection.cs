@@ -19,10 +19,10 @@ public class MetaConnection : System.ICloneable
 	private int m_Lifetime;
 	private int m_AccessTimeout;
 	private System.Data.IsolationLevel m_IsolationLevel;
-	public MetaConnection() : this((string)null, (string)null, 0, 0)
+	public MetaConnection() : this(null, null, 0, 0)
 	{
 	}
-	public MetaConnection(string connection) : this(connection, (string)null, 0, 0)
+	public MetaConnection(string connection) : this(connection, null, 0, 0)
 	{
 	}
 	public MetaConnection(string connection, string provider) : this(connection, provider, 0, 0)

@@ -22,34 +22,34 @@ public class DbParameter : MetaParameter
 	/// Every shorter constructor defaults to DbType.String, Input direction, null value, and zero
 	/// for size, scale and precision.
 	/// </summary>
-	public DbParameter() : this((string)null, DbType.String, ParameterDirection.Input, (object)null, 0, (byte)0, (byte)0)
+	public DbParameter() : this(null, DbType.String, ParameterDirection.Input, null, 0, 0, 0)
 	{
 	}
-	public DbParameter(string name) : this(name, DbType.String, ParameterDirection.Input, (object)null, 0, (byte)0, (byte)0)
+	public DbParameter(string name) : this(name, DbType.String, ParameterDirection.Input, null, 0, 0, 0)
 	{
 	}
-	public DbParameter(string name, DbType type) : this(name, type, ParameterDirection.Input, (object)null, 0, (byte)0, (byte)0)
+	public DbParameter(string name, DbType type) : this(name, type, ParameterDirection.Input, null, 0, 0, 0)
 	{
 	}
-	public DbParameter(string name, ParameterDirection direction) : this(name, DbType.String, direction, (object)null, 0, (byte)0, (byte)0)
+	public DbParameter(string name, ParameterDirection direction) : this(name, DbType.String, direction, null, 0, 0, 0)
 	{
 	}
-	public DbParameter(string name, object value) : this(name, DbType.String, ParameterDirection.Input, value, 0, (byte)0, (byte)0)
+	public DbParameter(string name, object value) : this(name, DbType.String, ParameterDirection.Input, value, 0, 0, 0)
 	{
 	}
-	public DbParameter(string name, DbType type, ParameterDirection direction) : this(name, type, direction, (object)null, 0, (byte)0, (byte)0)
+	public DbParameter(string name, DbType type, ParameterDirection direction) : this(name, type, direction, null, 0, 0, 0)
 	{
 	}
-	public DbParameter(string name, ParameterDirection direction, object value) : this(name, DbType.String, direction, value, 0, (byte)0, (byte)0)
+	public DbParameter(string name, ParameterDirection direction, object value) : this(name, DbType.String, direction, value, 0, 0, 0)
 	{
 	}
-	public DbParameter(string name, DbType type, object value) : this(name, type, ParameterDirection.Input, value, 0, (byte)0, (byte)0)
+	public DbParameter(string name, DbType type, object value) : this(name, type, ParameterDirection.Input, value, 0, 0, 0)
 	{
 	}
-	public DbParameter(string name, DbType type, ParameterDirection direction, object value) : this(name, type, direction, value, 0, (byte)0, (byte)0)
+	public DbParameter(string name, DbType type, ParameterDirection direction, object value) : this(name, type, direction, value, 0, 0, 0)
 	{
 	}
-	public DbParameter(string name, DbType type, ParameterDirection direction, object value, int size) : this(name, type, direction, value, size, (byte)0, (byte)0)
+	public DbParameter(string name, DbType type, ParameterDirection direction, object value, int size) : this(name, type, direction, value, size, 0, 0)
 	{
 	}
 	/// <summary>

@@ -14,11 +14,11 @@ namespace ObnoLia
         #region Constructors
 
         public DbQRequest() :
-            this((DbConnection)null, string.Empty, CommandType.Text)
+            this(null, string.Empty, CommandType.Text)
         {
         }
         public DbQRequest(string text) :
-            this((DbConnection)null, text, CommandType.Text)
+            this(null, text, CommandType.Text)
         {
         }
         public DbQRequest(DbConnection connection) :

@@ -16,11 +16,11 @@ namespace ObnoLia
         /// Parameterless forms default to no connection, empty text and CommandType.Text.
         /// </summary>
         public DbRequest() :
-            this((DbConnection)null, string.Empty, CommandType.Text)
+            this(null, string.Empty, CommandType.Text)
         {
         }
         public DbRequest(string text) :
-            this((DbConnection)null, text, CommandType.Text)
+            this(null, text, CommandType.Text)
         {
         }
         public DbRequest(DbConnection connection) :
