@@ -11,12 +11,12 @@ namespace ObnoLia
         private CommandType m_Type;
 
         public DbQRequest()
-            : this((DbConnection)null, string.Empty, CommandType.Text)
+            : this(null, string.Empty, CommandType.Text)
         {
         }
 
         public DbQRequest(string text)
-            : this((DbConnection)null, text, CommandType.Text)
+            : this(null, text, CommandType.Text)
         {
         }
 

@@ -11,12 +11,12 @@ namespace ObnoLia
         private CommandType m_Type;
 
         public DbRequest()
-            : this((DbConnection)null, string.Empty, CommandType.Text)
+            : this(null, string.Empty, CommandType.Text)
         {
         }
 
         public DbRequest(string text)
-            : this((DbConnection)null, text, CommandType.Text)
+            : this(null, text, CommandType.Text)
         {
         }
 

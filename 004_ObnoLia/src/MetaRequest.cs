@@ -585,8 +585,8 @@ namespace ObnoLia
     protected virtual MetaCommand GetCommand(DbTransaction transaction, DbOperation operation,
       DbBehavior behavior, int readerTimeout, int startRecord, int maxRecordsPerCall, int maxRecords)
     {
-      return new MetaCommand(m_Text, operation, behavior, transaction, (int)m_Timeout, (int)readerTimeout,
-        (int)startRecord, (int)maxRecordsPerCall, (int)maxRecords, m_Parameters.GetParameters());
+      return new MetaCommand(m_Text, operation, behavior, transaction, m_Timeout, readerTimeout,
+        startRecord, maxRecordsPerCall, maxRecords, m_Parameters.GetParameters());
     }
 
     /// <summary>
@@ -716,7 +716,7 @@ namespace ObnoLia
               {
                 try
                 {
-                  this.IsAccessible = (bool)m_Channel.EndCheckAccess(ar);
+                  this.IsAccessible = m_Channel.EndCheckAccess(ar);
                 }
                 catch (Exception ex)
                 {
@@ -782,7 +782,7 @@ namespace ObnoLia
             m_Channel.BeginExecute(m_Id,
               runBehavior == RunBehavior.Commit ? null :
                 new MetaCommand(null, DbOperation.ExecuteNonQuery,
-                behavior, DbTransaction.Rollback, (int)m_Timeout, 0, 0, 0, 0, null),
+                behavior, DbTransaction.Rollback, m_Timeout, 0, 0, 0, 0, null),
               new AsyncCallback(delegate(IAsyncResult ar)
               {
                 try
@@ -1179,7 +1179,7 @@ namespace ObnoLia
             DbResult commitResult = this.m_Channel.EndExecute(
                 this.m_Channel.BeginExecute(m_Id, runBehavior == RunBehavior.Commit ?
                   null : new MetaCommand(null, DbOperation.ExecuteNonQuery,
-                    behavior, DbTransaction.Rollback, (int)m_Timeout, 0, 0, 0, 0, null)
+                    behavior, DbTransaction.Rollback, m_Timeout, 0, 0, 0, 0, null)
                   , null, null));
 
             this.IsOpen = (commitResult.State & DbState.Open) == DbState.Open;
