@@ -165,8 +165,7 @@ public class DbResult : System.ICloneable
 		{
 			if (Parameters != null && index != null)
 			{
-				MetaParameter[] array = m_Parameters;
-				foreach (MetaParameter parameter in array)
+				foreach (MetaParameter parameter in m_Parameters)
 				{
 					if (string.Compare(parameter.Name,index) == 0)
 					{
