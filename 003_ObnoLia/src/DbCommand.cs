@@ -195,9 +195,9 @@ public class MetaCommand : System.ICloneable
 		if (m_Parameters != null)
 		{
 			result.Parameters = new MetaParameter[m_Parameters.Length];
-			for (int z = 0; z < m_Parameters.Length; z++)
+			for (int i = 0; i < m_Parameters.Length; i++)
 			{
-				result.Parameters[z] = (MetaParameter)m_Parameters[z].Clone();
+				result.Parameters[i] = (MetaParameter)m_Parameters[i].Clone();
 			}
 		}
 		return result;
