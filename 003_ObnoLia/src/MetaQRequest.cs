@@ -7,8 +7,6 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Xml.Serialization;
 
-using ObnoLia ;
-
 namespace ObnoLia
 {
 	public class MetaQRequest<T> : MetaRequest
