@@ -70,15 +70,15 @@ namespace ObnoLia
 					// Only a class named Entity that derives straight from object keeps its
 					// default mapping. Every other T is read from elements of type Entity, with an
 					// empty namespace if T derives from object and "ObnoLia" otherwise.
-					bool none = (typeof(T).BaseType == typeof(object));
-					if(typeof(T).Name == "Entity" && none)
+					bool noNamespace = (typeof(T).BaseType == typeof(object));
+					if(typeof(T).Name == "Entity" && noNamespace)
 					{
 						serializer = new XmlSerializer(typeof(List<T>)); 
 					}
 					else
 					{
 						XmlAttributeOverrides overrides = new XmlAttributeOverrides(); 
-						overrides.Add(typeof(T), new XmlAttributes(){XmlType = new XmlTypeAttribute("Entity"){Namespace = none ? string.Empty : "ObnoLia"}}); 
+						overrides.Add(typeof(T), new XmlAttributes(){XmlType = new XmlTypeAttribute("Entity"){Namespace = noNamespace ? string.Empty : "ObnoLia"}}); 
 						serializer = new XmlSerializer(typeof(List<T>),overrides);
 					}
 					m_XmlSerializer[typeof(List<T>)] = serializer;
