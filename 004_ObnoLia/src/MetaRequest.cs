@@ -819,10 +819,10 @@ namespace ObnoLia
               operation, behavior, readerTimeout, startRecord, maxRecordsPerCall, maxRecords);
 
             // The read callback refers to itself to start the next BeginRead for each chunk. A
-            // lambda cannot capture a variable that is not yet assigned, so _readCallback is set
-            // to null first and then given the same delegate.
-            AsyncCallback readCallback, _readCallback = null;
-            _readCallback = readCallback = new AsyncCallback(delegate(IAsyncResult ar)
+            // lambda cannot capture a variable that is not yet assigned, so readCallback is set
+            // to null first and then given the delegate.
+            AsyncCallback readCallback = null;
+            readCallback = new AsyncCallback(delegate(IAsyncResult ar)
             {
               // Each callback has its own flag, set only when it issues another read; the shared
               // async belongs to the issuing frame, whose finally may still be to come. A callback
@@ -878,7 +878,7 @@ namespace ObnoLia
                   if (result.HasRows && !canceled && open)
                   {
                     reading = true;
-                    ar = m_Channel.BeginRead(m_Id, _readCallback, null);
+                    ar = m_Channel.BeginRead(m_Id, readCallback, null);
                   }
                 }
               }
