@@ -1068,16 +1068,16 @@ namespace ObnoLia
           }
         }
 
-        CompletionState state_ = new CompletionState(id, runBehavior, state);
+        CompletionState completionState = new CompletionState(id, runBehavior, state);
         if (context != null)
         {
-          context.Post(m_CompletionMethod, state_);
+          context.Post(m_CompletionMethod, completionState);
           // OperationCompleted balances the OperationStarted in BeginExecute.
           context.OperationCompleted();
         }
         else
         {
-          this.Completion(state_);
+          this.Completion(completionState);
         }
       }
       finally
@@ -1350,15 +1350,15 @@ namespace ObnoLia
           }
         }
 
-        CompletionState state_ = new CompletionState(id, runBehavior, state);
+        CompletionState completionState = new CompletionState(id, runBehavior, state);
         if (context != null)
         {
-          context.Post(m_CompletionMethod, state_);
+          context.Post(m_CompletionMethod, completionState);
           context.OperationCompleted();
         }
         else
         {
-          this.Completion(state_);
+          this.Completion(completionState);
         }
       }
 
@@ -1954,15 +1954,15 @@ namespace ObnoLia
         {
           m_Error = e;
 
-          CompletionState state_ = new CompletionState(0, runBehavior, state);
+          CompletionState completionState = new CompletionState(0, runBehavior, state);
           if (context != null)
           {
-            context.Post(m_CompletionMethod, state_);
+            context.Post(m_CompletionMethod, completionState);
             context.OperationCompleted();
           }
           else
           {
-            this.Completion(state_);
+            this.Completion(completionState);
           }
 
           if (m_ResetEvent == null)
