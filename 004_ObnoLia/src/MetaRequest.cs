@@ -1229,7 +1229,7 @@ namespace ObnoLia
               this.Fill(result);
             }
 
-            this.IsCanceled = m_CancellationPending ? true : canceled;
+            this.IsCanceled = m_CancellationPending || canceled;
 
             if (result.ResultSet != null || result.DataSet != null)
             {
@@ -1264,13 +1264,13 @@ namespace ObnoLia
                     ar = m_Channel.BeginRead(m_Id, null, null);
                   }
 
-                  this.IsOpen = m_IsOpen ? open : false;
+                  this.IsOpen = m_IsOpen && open;
                   this.Result = result.Value;
                   if (result.Parameters != null)
                   {
                     this.GetParameters(result);
                   }
-                  this.IsCanceled = m_CancellationPending ? true : canceled;
+                  this.IsCanceled = m_CancellationPending || canceled;
                   if (result.Exception != null)
                   {
                     m_Error = new ExecuteException(result.Exception.Message, result.Exception.ExtendedErrorMessage);
