@@ -29,7 +29,7 @@ public class MetaCommand : System.ICloneable
 	/// <summary>
 	/// Default operation is ExecuteNonQuery with an empty, non-null parameter array.
 	/// </summary>
-	public MetaCommand() : this((string)null, DbOperation.ExecuteNonQuery, new MetaParameter[] {})
+	public MetaCommand() : this(null, DbOperation.ExecuteNonQuery, new MetaParameter[] {})
 	{
 	}
 	public MetaCommand(string text, params MetaParameter[] parameters) : this(text, DbOperation.ExecuteNonQuery, parameters)
@@ -195,9 +195,9 @@ public class MetaCommand : System.ICloneable
 		if (m_Parameters != null)
 		{
 			result.Parameters = new MetaParameter[m_Parameters.Length];
-			for (int z = 0; z < m_Parameters.Length; z++)
+			for (int i = 0; i < m_Parameters.Length; i++)
 			{
-				result.Parameters[z] = (MetaParameter)m_Parameters[z].Clone();
+				result.Parameters[i] = (MetaParameter)m_Parameters[i].Clone();
 			}
 		}
 		return result;
@@ -214,7 +214,7 @@ public class DbCommand : MetaCommand
 	/// DbCommand defaults to StoredProcedure, unlike plain text, with ExecuteNonQuery and no
 	/// transaction.
 	/// </summary>
-	public DbCommand() : this((string)null, System.Data.CommandType.StoredProcedure, DbOperation.ExecuteNonQuery, DbTransaction.None, new DbParameter[] {})
+	public DbCommand() : this(null, System.Data.CommandType.StoredProcedure, DbOperation.ExecuteNonQuery, DbTransaction.None, new DbParameter[] {})
 	{
 	}
 	public DbCommand(string text, params DbParameter[] parameters) : this(text, System.Data.CommandType.StoredProcedure, DbOperation.ExecuteNonQuery, DbTransaction.None, parameters)

@@ -147,9 +147,9 @@ public class DbResult : System.ICloneable
 		if (m_Parameters != null)
 		{
 			result.m_Parameters = new MetaParameter[m_Parameters.Length];
-			for (int z = 0; z < m_Parameters.Length; z++)
+			for (int i = 0; i < m_Parameters.Length; i++)
 			{
-				result.Parameters[z] = (MetaParameter)m_Parameters[z].Clone();
+				result.Parameters[i] = (MetaParameter)m_Parameters[i].Clone();
 			}
 		}
 		return result;
@@ -165,8 +165,7 @@ public class DbResult : System.ICloneable
 		{
 			if (Parameters != null && index != null)
 			{
-				MetaParameter[] array = m_Parameters;
-				foreach (MetaParameter parameter in array)
+				foreach (MetaParameter parameter in m_Parameters)
 				{
 					if (string.Compare(parameter.Name,index) == 0)
 					{

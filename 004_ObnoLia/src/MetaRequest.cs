@@ -585,8 +585,8 @@ namespace ObnoLia
     protected virtual MetaCommand GetCommand(DbTransaction transaction, DbOperation operation,
       DbBehavior behavior, int readerTimeout, int startRecord, int maxRecordsPerCall, int maxRecords)
     {
-      return new MetaCommand(m_Text, operation, behavior, transaction, (int)m_Timeout, (int)readerTimeout,
-        (int)startRecord, (int)maxRecordsPerCall, (int)maxRecords, m_Parameters.GetParameters());
+      return new MetaCommand(m_Text, operation, behavior, transaction, m_Timeout, readerTimeout,
+        startRecord, maxRecordsPerCall, maxRecords, m_Parameters.GetParameters());
     }
 
     /// <summary>
@@ -716,7 +716,7 @@ namespace ObnoLia
               {
                 try
                 {
-                  this.IsAccessible = (bool)m_Channel.EndCheckAccess(ar);
+                  this.IsAccessible = m_Channel.EndCheckAccess(ar);
                 }
                 catch (Exception ex)
                 {
@@ -782,7 +782,7 @@ namespace ObnoLia
             m_Channel.BeginExecute(m_Id,
               runBehavior == RunBehavior.Commit ? null :
                 new MetaCommand(null, DbOperation.ExecuteNonQuery,
-                behavior, DbTransaction.Rollback, (int)m_Timeout, 0, 0, 0, 0, null),
+                behavior, DbTransaction.Rollback, m_Timeout, 0, 0, 0, 0, null),
               new AsyncCallback(delegate(IAsyncResult ar)
               {
                 try
@@ -819,10 +819,10 @@ namespace ObnoLia
               operation, behavior, readerTimeout, startRecord, maxRecordsPerCall, maxRecords);
 
             // The read callback refers to itself to start the next BeginRead for each chunk. A
-            // lambda cannot capture a variable that is not yet assigned, so _readCallback is set
-            // to null first and then given the same delegate.
-            AsyncCallback readCallback, _readCallback = null;
-            _readCallback = readCallback = new AsyncCallback(delegate(IAsyncResult ar)
+            // lambda cannot capture a variable that is not yet assigned, so readCallback is set
+            // to null first and then given the delegate.
+            AsyncCallback readCallback = null;
+            readCallback = new AsyncCallback(delegate(IAsyncResult ar)
             {
               // Each callback has its own flag, set only when it issues another read; the shared
               // async belongs to the issuing frame, whose finally may still be to come. A callback
@@ -878,7 +878,7 @@ namespace ObnoLia
                   if (result.HasRows && !canceled && open)
                   {
                     reading = true;
-                    ar = m_Channel.BeginRead(m_Id, _readCallback, null);
+                    ar = m_Channel.BeginRead(m_Id, readCallback, null);
                   }
                 }
               }
@@ -1068,16 +1068,16 @@ namespace ObnoLia
           }
         }
 
-        CompletionState state_ = new CompletionState(id, runBehavior, state);
+        CompletionState completionState = new CompletionState(id, runBehavior, state);
         if (context != null)
         {
-          context.Post(m_CompletionMethod, state_);
+          context.Post(m_CompletionMethod, completionState);
           // OperationCompleted balances the OperationStarted in BeginExecute.
           context.OperationCompleted();
         }
         else
         {
-          this.Completion(state_);
+          this.Completion(completionState);
         }
       }
       finally
@@ -1179,7 +1179,7 @@ namespace ObnoLia
             DbResult commitResult = this.m_Channel.EndExecute(
                 this.m_Channel.BeginExecute(m_Id, runBehavior == RunBehavior.Commit ?
                   null : new MetaCommand(null, DbOperation.ExecuteNonQuery,
-                    behavior, DbTransaction.Rollback, (int)m_Timeout, 0, 0, 0, 0, null)
+                    behavior, DbTransaction.Rollback, m_Timeout, 0, 0, 0, 0, null)
                   , null, null));
 
             this.IsOpen = (commitResult.State & DbState.Open) == DbState.Open;
@@ -1229,7 +1229,7 @@ namespace ObnoLia
               this.Fill(result);
             }
 
-            this.IsCanceled = m_CancellationPending ? true : canceled;
+            this.IsCanceled = m_CancellationPending || canceled;
 
             if (result.ResultSet != null || result.DataSet != null)
             {
@@ -1264,13 +1264,13 @@ namespace ObnoLia
                     ar = m_Channel.BeginRead(m_Id, null, null);
                   }
 
-                  this.IsOpen = m_IsOpen ? open : false;
+                  this.IsOpen = m_IsOpen && open;
                   this.Result = result.Value;
                   if (result.Parameters != null)
                   {
                     this.GetParameters(result);
                   }
-                  this.IsCanceled = m_CancellationPending ? true : canceled;
+                  this.IsCanceled = m_CancellationPending || canceled;
                   if (result.Exception != null)
                   {
                     m_Error = new ExecuteException(result.Exception.Message, result.Exception.ExtendedErrorMessage);
@@ -1350,15 +1350,15 @@ namespace ObnoLia
           }
         }
 
-        CompletionState state_ = new CompletionState(id, runBehavior, state);
+        CompletionState completionState = new CompletionState(id, runBehavior, state);
         if (context != null)
         {
-          context.Post(m_CompletionMethod, state_);
+          context.Post(m_CompletionMethod, completionState);
           context.OperationCompleted();
         }
         else
         {
-          this.Completion(state_);
+          this.Completion(completionState);
         }
       }
 
@@ -1954,15 +1954,15 @@ namespace ObnoLia
         {
           m_Error = e;
 
-          CompletionState state_ = new CompletionState(0, runBehavior, state);
+          CompletionState completionState = new CompletionState(0, runBehavior, state);
           if (context != null)
           {
-            context.Post(m_CompletionMethod, state_);
+            context.Post(m_CompletionMethod, completionState);
             context.OperationCompleted();
           }
           else
           {
-            this.Completion(state_);
+            this.Completion(completionState);
           }
 
           if (m_ResetEvent == null)
