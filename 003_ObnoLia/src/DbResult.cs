@@ -156,7 +156,7 @@ public class DbResult : System.ICloneable
 	}
 	/// <summary>
 	/// Returns the value of the first parameter whose name matches exactly, case-sensitively, by
-	/// ordinal-insensitive culture compare; null if there are no parameters, the index is null or
+	/// a culture compare; null if there are no parameters, the index is null or
 	/// nothing matches, so a null result cannot tell a missing name from a null value.
 	/// </summary>
 	public object this[string index]
