@@ -54,7 +54,7 @@ namespace Explorer
 		public static Dictionary<string, ColumnMap> GetMappedColumns(string mapping)
 		{
 			Dictionary<string, ColumnMap> Result = new Dictionary<string, ColumnMap>();
-			bool Value_is_column;
+			bool quoted;
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
 			if (!string.IsNullOrEmpty(mapping))
 			{
@@ -63,7 +63,7 @@ namespace Explorer
 				while (index < len)
 				{
 					string Key, Value;
-					index = DbParse.GetKeyValuePair(mapping, index, sb, false, out Key, out Value, out Value_is_column);
+					index = DbParse.GetKeyValuePair(mapping, index, sb, false, out Key, out Value, out quoted);
 					// A negative index from the parser ends the scan.
 					if (index < 0) { break; }
 					if (!string.IsNullOrEmpty(Key) && !string.IsNullOrEmpty(Value))
@@ -76,7 +76,7 @@ namespace Explorer
 
 						// A plain value starting with a digit is taken as a column position; if it
 						// does not parse to a non-negative number it falls back to a column name.
-						if (!Value_is_column && char.IsDigit(Value[0]))
+						if (!quoted && char.IsDigit(Value[0]))
 						{
 							int Column = DbParse.ToInt32(Value, -1);
 							if (Column >= 0)

@@ -85,7 +85,7 @@ namespace Explorer
         {
             ObservableCollection<MapItem> items = new ObservableCollection<MapItem>();
             bool quote;
-            System.Text.StringBuilder value = new System.Text.StringBuilder();
+            System.Text.StringBuilder buffer = new System.Text.StringBuilder();
             if (!string.IsNullOrEmpty(mapping))
             {
                 int end = mapping.Length;
@@ -93,14 +93,14 @@ namespace Explorer
                 while (pos < end)
                 {
                     string key;
-                    string str;
-                    pos = DbParse.GetKeyValuePair(mapping, pos, value, false, out key, out str, out quote);
+                    string column;
+                    pos = DbParse.GetKeyValuePair(mapping, pos, buffer, false, out key, out column, out quote);
                     // A negative position from the parser ends parsing and keeps the items already
                     // read.
                     if (pos < 0)
                         break;
                     // Pairs whose key or value is empty are skipped.
-                    if (!string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(str))
+                    if (!string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(column))
                     {
                         // Splitting into at most three parts keeps any further colons inside the
                         // note, so "a:int:x:y" gives the note "x:y"; empty parts keep their place, so
@@ -108,7 +108,7 @@ namespace Explorer
                         string[] props = key.Split(new char[]{':'}, 3, System.StringSplitOptions.None);
                         string type = props.Length > 1 ? props[1] : string.Empty;
                         string note = props.Length > 2 ? props[2] : string.Empty;
-                        items.Add(new MapItem(props[0], type, note, str));
+                        items.Add(new MapItem(props[0], type, note, column));
                     }
                 }
             }
