@@ -103,17 +103,17 @@ namespace Explorer
             // and behaves as a service in Connect.
             switch (type)
             {
-                case 0:
+                case AddFromType.Metadata:
                     this.Title = "Add Command from Database";
                     this.ConnectBtn.ToolTip = "Connect to Database";
                     break;
 
-                case 1:
+                case AddFromType.Dll:
                     this.Title = "Add Command from Assembly";
                     this.ConnectBtn.ToolTip = "Open Assembly";
                     break;
 
-                case 2:
+                case AddFromType.WebService:
                     this.Title = "Add Command from Service";
                     this.ConnectBtn.ToolTip = "Open Service";
                     this.ProxyCode.Visibility = Visibility.Visible;
@@ -134,9 +134,9 @@ namespace Explorer
         {
             // With no source chosen yet for the current type, Refresh opens the connect step
             // instead of building an empty tree.
-            if ((m_Type == 0 && string.IsNullOrEmpty(m_ConnectionString)) ||
-                (m_Type == 1 && string.IsNullOrEmpty(m_FileName)) ||
-                (m_Type == 2 && string.IsNullOrEmpty(m_Wsdl)))
+            if ((m_Type == AddFromType.Metadata && string.IsNullOrEmpty(m_ConnectionString)) ||
+                (m_Type == AddFromType.Dll && string.IsNullOrEmpty(m_FileName)) ||
+                (m_Type == AddFromType.WebService && string.IsNullOrEmpty(m_Wsdl)))
             {
                 this.Connect();
                 return;
@@ -152,23 +152,23 @@ namespace Explorer
         {
             switch (m_Type)
             {
-                case 0:
+                case AddFromType.Metadata:
                     // Oracle (0) or SQL login (authentication 1) shows the stored user; otherwise
                     // the Windows account, e.g. "Oracle - [scott@srv1]" or "SQL Server -
                     // [DOMAIN\jdoe@srv1]".
                     this.Title = string.Format("Add Command from {0} - [{1}@{2}]",
-                        m_Database == 0 ? "Oracle" : "SQL Server",
-                        (m_Database == 0 || m_Authentication == 1) ? m_User : Environment.UserDomainName + '\\' + Environment.UserName,
+                        m_Database == DataBase.Oracle ? "Oracle" : "SQL Server",
+                        (m_Database == DataBase.Oracle || m_Authentication == (int)Node.AuthenticationOptions.SQLServer) ? m_User : Environment.UserDomainName + '\\' + Environment.UserName,
                         m_Server
                         );
                     break;
 
-                case 1:
+                case AddFromType.Dll:
                     this.Title = string.Format("Add Command from Assembly - {0}",
                         m_FileName);
                     break;
 
-                case 2:
+                case AddFromType.WebService:
                     this.Title = string.Format("Add Command from Service - {0}",
                         m_Wsdl);
                     break;
@@ -199,7 +199,7 @@ namespace Explorer
         {
             // Proxy code exists only for the service source and only once m_Proxy has been filled
             // elsewhere.
-            e.CanExecute = m_Type == 2 && !string.IsNullOrEmpty(m_Proxy);
+            e.CanExecute = m_Type == AddFromType.WebService && !string.IsNullOrEmpty(m_Proxy);
         }
 
         private void ApplyExecuted(object sender, ExecutedRoutedEventArgs e)
@@ -285,7 +285,7 @@ namespace Explorer
 
         private void Connect()
         {
-            if (m_Type == 0)
+            if (m_Type == AddFromType.Metadata)
             {
                 ConnectDatabase connectDatabase = new ConnectDatabase();
 
@@ -314,7 +314,7 @@ namespace Explorer
                     this.SetTitle();
                 }
             }
-            else if (m_Type == 1)
+            else if (m_Type == AddFromType.Dll)
             {
                 OpenFileDialog fileDlg = new OpenFileDialog();
 
