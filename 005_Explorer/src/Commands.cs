@@ -225,7 +225,7 @@ namespace Explorer
 			{
 				// Only top-level items whose "type" is 0 are searched. Names are matched by exact,
 				// case-sensitive comparison, and the first match at each level wins.
-				if(Convert.ToInt32(item.Row["type"]) != 0)
+				if(Convert.ToInt32(item.Row["type"]) != SYS.OBJ_METABASE)
 					continue;
 				var insts = item.Items;
 				ObnoLia.MetaRequest.EndExecuteByOwner(owner);
@@ -299,7 +299,7 @@ namespace Explorer
 				ObnoLia.MetaRequest.EndExecuteByOwner(owner);
 				foreach(Node item in invosts)
 				{
-					if(Convert.ToInt32(item.Row["type"]) != 0)
+					if(Convert.ToInt32(item.Row["type"]) != SYS.OBJ_METABASE)
 						continue;
 					var solutions = item.Items;
 					var gen = codeProvider.CreateGenerator(fileName);

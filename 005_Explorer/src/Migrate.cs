@@ -320,7 +320,7 @@ namespace Explorer
 				// the loop body stops the loop after it.
 				foreach (Node solution in solutionCollection)
 				{
-					if (DbParse.ToInt32(solution.Row["type"]) != 0)
+					if (DbParse.ToInt32(solution.Row["type"]) != (Int32)SystemTypes.SolutionsArea)
 						continue;
 
 					var projectCollection = solution.Items;

@@ -51,9 +51,9 @@ namespace Explorer {
         public FontStyle FontStyle {
             get {
                 int type = Convert.ToInt32(m_Row["type"]);
-                // Italic marks type 7 or 8 entries that carry a non-blank url.
+                // Italic marks entity or command entries that carry a non-blank url.
                 return 
-                    ((type == 7 || type == 8) && 
+                    ((type == SYS.OBJ_ENTITY || type == SYS.OBJ_COMMAND) && 
                         !String.IsNullOrEmpty(m_Row["url"].ToString().Trim())) ? 
                             FontStyles.Italic : 
                             FontStyles.Normal;
@@ -70,7 +70,7 @@ namespace Explorer {
                 int type = Convert.ToInt32(m_Row["type"]);
                 string note = m_Row["note"].ToString().Trim();
                 string link =
-                    (type == 2 || type == 3 || type == 6 || type == 7 || type == 8) ? m_Row["url"].ToString().Trim() :
+                    (type == SYS.OBJ_DATASOURCE || type == SYS.OBJ_SUBST || type == SYS.OBJ_ARM || type == SYS.OBJ_ENTITY || type == SYS.OBJ_COMMAND) ? m_Row["url"].ToString().Trim() :
                         String.Empty;
                 // Note and link are separated by a newline only when both are present.
                 if (note.Length > 0 && link.Length > 0) {
@@ -510,8 +510,8 @@ namespace Explorer {
                 // The sub-item option is hidden for the listed type codes. It is unticked for
                 // every new object.
                 UpdateSubitems.Visibility = 
-                    (type == 2 || type == 5 || type == 9 || type == 10 || 
-                     type == 11 || type == 13 || type == 14 || type == 15) ? 
+                    (type == SYS.OBJ_DATASOURCE || type == SYS.OBJ_CONNECTION || type == SYS.OBJ_PARAMETER || type == SYS.OBJ_GROUP || 
+                     type == SYS.OBJ_SERVICE || type == SYS.OBJ_CACHE || type == SYS.OBJ_LOG || type == SYS.OBJ_STAT) ? 
                         Visibility.Collapsed : Visibility.Visible;
                 this.Load();
                 CommandManager.InvalidateRequerySuggested();
