@@ -314,85 +314,82 @@ namespace Explorer
 
 				exportParameters.Privs.Owner = parameterList.Owner = commandInfo.Owner = exportParameters.DataSourceInfo.Owner = exportParameters.RoleInfo.Owner = owner;
 
-				var solutionCollection = root.Items;
+				var rootItems = root.Items;
 				MetaRequest.EndExecuteByOwner(owner);
 				// Only the first root item of type 0 is exported, because the break at the end of
 				// the loop body stops the loop after it.
-				foreach (Node solution in solutionCollection)
+				foreach (Node area in rootItems)
 				{
-					if (DbParse.ToInt32(solution.Row["type"]) != (Int32)SystemTypes.SolutionsArea)
+					if (DbParse.ToInt32(area.Row["type"]) != (Int32)SystemTypes.SolutionsArea)
 						continue;
 
-					var projectCollection = solution.Items;
+					var solutionCollection = area.Items;
 					MetaRequest.EndExecuteByOwner(owner);
-					foreach (Node project in projectCollection)
+					foreach (Node solution in solutionCollection)
 					{
-						// Node levels map to elements one level down: a project node becomes
-						// Solution, an entity becomes Project, a command becomes Entity, and a
-						// child becomes Command.
-						if (!(project is CheckedNode))
+						if (!(solution is CheckedNode))
 							continue;
 						// Only an explicit false skips a node. A null IsChecked, meaning partly
 						// checked, is exported like a checked node.
-						if (((CheckedNode)project).IsChecked == false)
+						if (((CheckedNode)solution).IsChecked == false)
 							continue;
 
-						var entityCollection = project.Items;
+						var projectCollection = solution.Items;
 						XmlElement solutionElement = xml.CreateElement("Solution");
-						FillObjectAttributes(exportParameters, solutionElement, project.Row.Row);
+						FillObjectAttributes(exportParameters, solutionElement, solution.Row.Row);
 						solutions.AppendChild(solutionElement);
 						XmlElement projectsElement = xml.CreateElement("Projects");
 						solutionElement.AppendChild(projectsElement);
 						MetaRequest.EndExecuteByOwner(owner);
-						foreach (Node entity in entityCollection)
+						foreach (Node project in projectCollection)
 						{
 							// Non-checkable nodes and unchecked nodes are not exported as objects.
 							// If their type is DataSourceRef, they are written as references of
 							// the enclosing element instead.
-							if (entity is CheckedNode && ((CheckedNode)entity).IsChecked != false)
+							if (project is CheckedNode && ((CheckedNode)project).IsChecked != false)
 							{
-								var commandCollection = entity.Items;
-								XmlElement entityElement = xml.CreateElement("Project");
-								FillObjectAttributes(exportParameters, entityElement, entity.Row.Row);
-								projectsElement.AppendChild(entityElement);
+								var entityCollection = project.Items;
+								XmlElement projectElement = xml.CreateElement("Project");
+								FillObjectAttributes(exportParameters, projectElement, project.Row.Row);
+								projectsElement.AppendChild(projectElement);
 								XmlElement entitiesElement = xml.CreateElement("Entities");
-								entityElement.AppendChild(entitiesElement);
+								projectElement.AppendChild(entitiesElement);
 								MetaRequest.EndExecuteByOwner(owner);
-								foreach (Node command in commandCollection)
+								foreach (Node entity in entityCollection)
 								{
-									if (command is CheckedNode && ((CheckedNode)command).IsChecked != false)
+									if (entity is CheckedNode && ((CheckedNode)entity).IsChecked != false)
 									{
-										var children = command.Items;
-										XmlElement commandElement = xml.CreateElement("Entity");
-										FillObjectAttributes(exportParameters, commandElement, command.Row.Row);
-										entitiesElement.AppendChild(commandElement);
+										var commandCollection = entity.Items;
+										XmlElement entityElement = xml.CreateElement("Entity");
+										FillObjectAttributes(exportParameters, entityElement, entity.Row.Row);
+										entitiesElement.AppendChild(entityElement);
 
 										XmlElement commandsElement = xml.CreateElement("Commands");
-										commandElement.AppendChild(commandsElement);
+										entityElement.AppendChild(commandsElement);
 										MetaRequest.EndExecuteByOwner(owner);
-										foreach (Node child in children)
+										foreach (Node command in commandCollection)
 										{
-											if (child is CheckedNode && ((CheckedNode)child).IsChecked != false)
+											if (command is CheckedNode && ((CheckedNode)command).IsChecked != false)
 											{
-												var referenceCollection = child.Items;
-												parameterList["command"] = child.Row["id_object"];
+												var referenceCollection = command.Items;
+												parameterList["command"] = command.Row["id_object"];
 												// The parameter list starts asynchronously while the
 												// command info is read. The EndExecuteByOwner call
 												// below comes before parameterList.Table is used.
 												parameterList.BeginExecuteReader(true, false,null,null,root.Root.SynchronizationContext);
-												XmlElement childElement = xml.CreateElement("Command");
-												FillObjectAttributes(exportParameters, childElement, child.Row.Row);
-												commandInfo["command"] = child.Id;
+												XmlElement commandElement = xml.CreateElement("Command");
+												FillObjectAttributes(exportParameters, commandElement, command.Row.Row);
+												commandInfo["command"] = command.Id;
 												commandInfo.ExecuteReader();
 												if (commandInfo.Table != null && commandInfo.Table.Rows.Count > 0)
-													FillCommandAttributes(childElement, commandInfo.Table.Rows[0]);
-												commandsElement.AppendChild(childElement);
+													FillCommandAttributes(commandElement, commandInfo.Table.Rows[0]);
+												commandsElement.AppendChild(commandElement);
 												MetaRequest.EndExecuteByOwner(owner);
 
 												if (parameterList.Table != null && parameterList.Table.Rows.Count > 0)
 												{
 													XmlElement parametersElement = xml.CreateElement("Parameters");
-													childElement.AppendChild(parametersElement);
+													commandElement.AppendChild(parametersElement);
 													foreach (DataRow r in parameterList.Table.Rows)
 													{
 														XmlElement parameterElement = xml.CreateElement("Parameter");
@@ -404,27 +401,27 @@ namespace Explorer
 
 												foreach (Node n in referenceCollection)
 													if (DbParse.ToInt32(n.Row["type"]) == (Int32)SystemTypes.DataSourceRef)
-														FillDataSourceRefs(exportParameters, n, childElement);
+														FillDataSourceRefs(exportParameters, n, commandElement);
 
 												// A node exported as a command is not also tested as
 												// a data source reference.
 												continue;
 											}
 
-											if (DbParse.ToInt32(child.Row["type"]) == (Int32)SystemTypes.DataSourceRef)
-												FillDataSourceRefs(exportParameters, child, commandElement);
+											if (DbParse.ToInt32(command.Row["type"]) == (Int32)SystemTypes.DataSourceRef)
+												FillDataSourceRefs(exportParameters, command, entityElement);
 										}
 										continue;
 									}
 
-									if (DbParse.ToInt32(command.Row["type"]) == (Int32)SystemTypes.DataSourceRef)
-										FillDataSourceRefs(exportParameters, command, entityElement);
+									if (DbParse.ToInt32(entity.Row["type"]) == (Int32)SystemTypes.DataSourceRef)
+										FillDataSourceRefs(exportParameters, entity, projectElement);
 								}
 								continue;
 							}
 
-							if (DbParse.ToInt32(entity.Row["type"]) == (Int32)SystemTypes.DataSourceRef)
-								FillDataSourceRefs(exportParameters, entity, solutionElement);
+							if (DbParse.ToInt32(project.Row["type"]) == (Int32)SystemTypes.DataSourceRef)
+								FillDataSourceRefs(exportParameters, project, solutionElement);
 						}
 					}
 					break;
