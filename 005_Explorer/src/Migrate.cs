@@ -462,18 +462,18 @@ namespace Explorer
 		/// </summary>
 		static void ImportDataSourceRefs(MetaRequest insertObject, MetaRequest updateACL, Object parent, XmlElement element, Dictionary<Int64, Object> datasources, Dictionary<Int64, string> acls)
 		{
-			foreach (XmlElement refenrenceElement in element.SelectNodes("DataSourceRefs/DataSourceRef"))
+			foreach (XmlElement referenceElement in element.SelectNodes("DataSourceRefs/DataSourceRef"))
 			{
 				Object datasource;
-				if (!datasources.TryGetValue(DbParse.ParseInt64(refenrenceElement, "DataSource"), out datasource))
+				if (!datasources.TryGetValue(DbParse.ParseInt64(referenceElement, "DataSource"), out datasource))
 					continue;
 
-				Object refObject = ImportObject(insertObject, updateACL, parent, datasource, refenrenceElement, acls);
+				Object refObject = ImportObject(insertObject, updateACL, parent, datasource, referenceElement, acls);
 
 				if (refObject == null || Convert.IsDBNull(refObject))
 					continue;
 
-				foreach (XmlElement connectionElement in refenrenceElement.SelectNodes("Connections/Connection"))
+				foreach (XmlElement connectionElement in referenceElement.SelectNodes("Connections/Connection"))
 					ImportObject(insertObject, updateACL, refObject, null, connectionElement,acls);
 			}
 		}
@@ -549,7 +549,7 @@ namespace Explorer
 				Object solutionAreaId = null;
 				var roles = new Dictionary<string, object>();
 				var datasources = new Dictionary<string, object>();
-				var aclIndex = new Dictionary<string, object>();
+				var objectIds = new Dictionary<string, object>();
 				var rootItems = root.Items;
 				MetaRequest.EndExecuteByOwner(owner);
 				// Indexes existing names by lower-cased dotted path, such as
@@ -567,7 +567,7 @@ namespace Explorer
 							foreach (Node solution in solutionCollection)
 							{
 								string solutionName = solution.Name.ToLower();
-								aclIndex[solutionName] = solution.Id;
+								objectIds[solutionName] = solution.Id;
 								var projectCollection = solution.Items;
 								MetaRequest.EndExecuteByOwner(owner);
 								foreach (Node project in projectCollection)
@@ -576,7 +576,7 @@ namespace Explorer
 									if (type != (Int32)SystemTypes.ProjectFolder)
 										continue;
 									string projectFolder = solutionName + '.' + project.Name.ToLower();
-									aclIndex[projectFolder] = project.Id;
+									objectIds[projectFolder] = project.Id;
 
 									var entityCollection = project.Items;
 									MetaRequest.EndExecuteByOwner(owner);
@@ -586,7 +586,7 @@ namespace Explorer
 										if (type != (Int32)SystemTypes.EntityFolder)
 											continue;
 										string entityFolder = projectFolder + '.' + entity.Name.ToLower();
-										aclIndex[entityFolder] = entity.Id;
+										objectIds[entityFolder] = entity.Id;
 									}
 
 								}
@@ -756,12 +756,12 @@ namespace Explorer
 						Object solutionId;
 						// Data source references are imported only for newly created solutions,
 						// projects and entities. Existing ones still receive their children.
-						if (!aclIndex.TryGetValue(solutionName, out solutionId))
+						if (!objectIds.TryGetValue(solutionName, out solutionId))
 						{
 							solutionId = ImportObject(insertObject, updateACL, solutionAreaId, null, solution, aclIds);
 							if (solutionId == null || Convert.IsDBNull(solutionId))
 								continue;
-							aclIndex[solutionName] = solutionId;
+							objectIds[solutionName] = solutionId;
 							ImportDataSourceRefs(insertObject, updateACL, solutionId, solution, dataSourceIds, aclIds);
 						}
 
@@ -769,12 +769,12 @@ namespace Explorer
 						{
 							string projectFolder = solutionName + '.' + DbParse.ParseString(project, "Name").ToLower();
 							Object projectId;
-							if (!aclIndex.TryGetValue(projectFolder, out projectId))
+							if (!objectIds.TryGetValue(projectFolder, out projectId))
 							{
 								projectId = ImportObject(insertObject, updateACL, solutionId, null, project, aclIds);
 								if (projectId == null || Convert.IsDBNull(projectId))
 									continue;
-								aclIndex[projectFolder] = projectId;
+								objectIds[projectFolder] = projectId;
 								ImportDataSourceRefs(insertObject, updateACL, projectId, project, dataSourceIds, aclIds);
 							}
 
@@ -782,12 +782,12 @@ namespace Explorer
 							{
 								string entityFolder = projectFolder + '.' + DbParse.ParseString(entity, "Name").ToLower();
 								Object entityId;
-								if (!aclIndex.TryGetValue(entityFolder, out entityId))
+								if (!objectIds.TryGetValue(entityFolder, out entityId))
 								{
 									entityId = ImportObject(insertObject, updateACL, projectId, null, entity, aclIds);
 									if (entityId == null || Convert.IsDBNull(entityId))
 										continue;
-									aclIndex[entityFolder] = entityId;
+									objectIds[entityFolder] = entityId;
 									ImportDataSourceRefs(insertObject, updateACL, entityId, entity, dataSourceIds, aclIds);
 								}
 
