@@ -270,7 +270,7 @@ namespace Explorer
 		/// <summary>
 		/// The connection field name used by the generation method.
 		/// </summary>
-		static private readonly string m_ConnectionProperty = "m_Connection";
+		static private readonly string m_ConnectionField = "m_Connection";
 
 		/// <summary>
 		/// Generates META classes from meta information.
@@ -295,9 +295,9 @@ namespace Explorer
 				var mr = new ObnoLia.MetaRequest(Meta.Connection, "metabase.parameter.list");
 				var owner = root.Root.Owner;
 				mr.Owner = owner;
-				var invosts = root.Items;
+				var areas = root.Items;
 				ObnoLia.MetaRequest.EndExecuteByOwner(owner);
-				foreach(Node item in invosts)
+				foreach(Node item in areas)
 				{
 					if(Convert.ToInt32(item.Row["type"]) != SYS.OBJ_METABASE)
 						continue;
@@ -315,48 +315,48 @@ namespace Explorer
 						if(!(solution is CheckedNode) || !((CheckedNode)solution).IsChecked.GetValueOrDefault(true))
 							continue;
 						var projects = solution.Items;
-						var ctd__ = new CodeTypeDeclaration(solutionPrefix + GetName(solution.Row));
-						ctd__.Attributes = MemberAttributes.Static | MemberAttributes.Public;
-						ctd__.Comments.AddRange(SummaryComment("Solution " + solution.Row["name"], solution.Row["note"]));
-						cn.Types.Add(ctd__);
-						var cmfConnection = new CodeMemberField(new CodeTypeReference(typeof(MetaConnection)), m_ConnectionProperty);
+						var ctdSolution = new CodeTypeDeclaration(solutionPrefix + GetName(solution.Row));
+						ctdSolution.Attributes = MemberAttributes.Static | MemberAttributes.Public;
+						ctdSolution.Comments.AddRange(SummaryComment("Solution " + solution.Row["name"], solution.Row["note"]));
+						cn.Types.Add(ctdSolution);
+						var cmfConnection = new CodeMemberField(new CodeTypeReference(typeof(MetaConnection)), m_ConnectionField);
 						cmfConnection.Attributes = MemberAttributes.Static | MemberAttributes.Private;
 						// Every generated solution class owns its own static connection, created
 						// with the "*.*" argument. Command constructors pass this field to their
 						// base class.
 						cmfConnection.InitExpression = new CodeObjectCreateExpression(new CodeTypeReference(typeof(MetaConnection)), new CodePrimitiveExpression("*.*"));
-						ctd__.Members.Add(cmfConnection);
+						ctdSolution.Members.Add(cmfConnection);
 						var cmpConnection = new CodeMemberProperty();
 						cmpConnection.Comments.AddRange(SummaryComment("Gets the ObnoLia.MetaConnection used by this Solution"));
 						cmpConnection.Name = "Connection";
 						cmpConnection.Type = new CodeTypeReference(typeof(MetaConnection));
 						cmpConnection.Attributes = MemberAttributes.Static | MemberAttributes.Public;
-						cmpConnection.GetStatements.Add(new CodeMethodReturnStatement(new CodeFieldReferenceExpression(null, m_ConnectionProperty)));
-						ctd__.Members.Add(cmpConnection);
+						cmpConnection.GetStatements.Add(new CodeMethodReturnStatement(new CodeFieldReferenceExpression(null, m_ConnectionField)));
+						ctdSolution.Members.Add(cmpConnection);
 						var cmp = new CodeMemberProperty();
 						cmp.Name = "Name";
 						cmp.Type = new CodeTypeReference(typeof(string));
 						cmp.Attributes = MemberAttributes.Static | MemberAttributes.Public;
 						cmp.Comments.AddRange(SummaryComment("Gets the Solution name"));
 						cmp.GetStatements.Add(new CodeMethodReturnStatement(new CodePrimitiveExpression(solution.Row["name"].ToString())));
-						ctd__.Members.Add(cmp);
+						ctdSolution.Members.Add(cmp);
 						ObnoLia.MetaRequest.EndExecuteByOwner(owner);
 						foreach(Node project in projects)
 						{
 							if(!(project is CheckedNode) || !((CheckedNode)project).IsChecked.GetValueOrDefault(true))
 								continue;
 							var entities = project.Items;
-							var ctd_ = new CodeTypeDeclaration(projectPrefix + GetName(project.Row));
-							ctd_.Comments.AddRange(SummaryComment("Project " + project.Row["name"], project.Row["note"]));
-							ctd_.Attributes = MemberAttributes.Static | MemberAttributes.Public;
-							ctd__.Members.Add(ctd_);
+							var ctdProject = new CodeTypeDeclaration(projectPrefix + GetName(project.Row));
+							ctdProject.Comments.AddRange(SummaryComment("Project " + project.Row["name"], project.Row["note"]));
+							ctdProject.Attributes = MemberAttributes.Static | MemberAttributes.Public;
+							ctdSolution.Members.Add(ctdProject);
 							cmp = new CodeMemberProperty();
 							cmp.Name = "Name";
 							cmp.Type = new CodeTypeReference(typeof(string));
 							cmp.Attributes = MemberAttributes.Static | MemberAttributes.Public;
 							cmp.Comments.AddRange(SummaryComment("Gets the Project name"));
 							cmp.GetStatements.Add(new CodeMethodReturnStatement(new CodePrimitiveExpression(project.Row["name"].ToString())));
-							ctd_.Members.Add(cmp);
+							ctdProject.Members.Add(cmp);
 							ObnoLia.MetaRequest.EndExecuteByOwner(owner);
 							foreach(Node entity in entities)
 							{
@@ -377,17 +377,17 @@ namespace Explorer
 									}
 								}
 								var commands = entity0.Items;
-								var ctd0 = new CodeTypeDeclaration(entityPrefix + GetName(entity.Row));
-								ctd0.Comments.AddRange(SummaryComment("Entity " + entity.Row["name"], entity.Row["note"]));
-								ctd0.Attributes = MemberAttributes.Static | MemberAttributes.Public;
-								ctd_.Members.Add(ctd0);
+								var ctdEntity = new CodeTypeDeclaration(entityPrefix + GetName(entity.Row));
+								ctdEntity.Comments.AddRange(SummaryComment("Entity " + entity.Row["name"], entity.Row["note"]));
+								ctdEntity.Attributes = MemberAttributes.Static | MemberAttributes.Public;
+								ctdProject.Members.Add(ctdEntity);
 								cmp = new CodeMemberProperty();
 								cmp.Name = "Name";
 								cmp.Type = new CodeTypeReference(typeof(string));
 								cmp.Attributes = MemberAttributes.Static | MemberAttributes.Public;
 								cmp.Comments.AddRange(SummaryComment("Gets the Entity name"));
 								cmp.GetStatements.Add(new CodeMethodReturnStatement(new CodePrimitiveExpression(entity.Row["name"].ToString())));
-								ctd0.Members.Add(cmp);
+								ctdEntity.Members.Add(cmp);
 								ObnoLia.MetaRequest.EndExecuteByOwner(owner);
 								foreach(Node command in commands)
 								{
@@ -427,20 +427,20 @@ namespace Explorer
 									ctd.BaseTypes.Add(typeof(ObnoLia.MetaQRequest<>));
 									ctd.BaseTypes[0].TypeArguments.Add("T");
 									ctd.TypeParameters.Add("T");
-									ctd0.Members.Add(ctd);
-									var ctd2 = new CodeTypeDeclaration(ctd.Name);
-									ctd2.Comments.AddRange(comments);
-									ctd2.BaseTypes.Add(ctd.Name);
-									ctd2.BaseTypes[0].TypeArguments.Add(ctd.Name + ".Entity");
-									var ctd3 = new CodeTypeDeclaration("Entity");
+									ctdEntity.Members.Add(ctd);
+									var ctdCommand = new CodeTypeDeclaration(ctd.Name);
+									ctdCommand.Comments.AddRange(comments);
+									ctdCommand.BaseTypes.Add(ctd.Name);
+									ctdCommand.BaseTypes[0].TypeArguments.Add(ctd.Name + ".Entity");
+									var ctdRow = new CodeTypeDeclaration("Entity");
 									if(notify)
 									{
-										ctd3.BaseTypes.Add(typeof(INotifyPropertyChanged));
+										ctdRow.BaseTypes.Add(typeof(INotifyPropertyChanged));
 										var cme = new CodeMemberEvent();
 										cme.Type = new CodeTypeReference(typeof(PropertyChangedEventHandler));
 										cme.Attributes = MemberAttributes.Public | MemberAttributes.Final;
 										cme.Name = "PropertyChanged";
-										ctd3.Members.Add(cme);
+										ctdRow.Members.Add(cme);
 										var cmm = new CodeMemberMethod();
 										cmm.Name = "NotifyPropertyChanged";
 										cmm.Attributes = MemberAttributes.Family | MemberAttributes.Final;
@@ -449,45 +449,45 @@ namespace Explorer
 											new CodeBinaryOperatorExpression(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cme.Name), CodeBinaryOperatorType.IdentityInequality, new CodePrimitiveExpression(null)),
 											new CodeExpressionStatement(new CodeDelegateInvokeExpression(new CodeEventReferenceExpression(new CodeThisReferenceExpression(), cme.Name), new CodeExpression[] { new CodeThisReferenceExpression(), new CodeObjectCreateExpression(new CodeTypeReference(typeof(PropertyChangedEventArgs)), new CodeExpression[] { new CodeVariableReferenceExpression("property") }) }))
 										));
-										ctd3.Members.Add(cmm);
+										ctdRow.Members.Add(cmm);
 									}
-									ctd3.Comments.AddRange(SummaryComment("The type of elements in the result set"));
+									ctdRow.Comments.AddRange(SummaryComment("The type of elements in the result set"));
 									// Every generated result type is serialised under the XML type
 									// name "Entity" with an empty namespace, whatever command it
 									// belongs to.
-									ctd3.CustomAttributes.Add(new CodeAttributeDeclaration(new CodeTypeReference(typeof(System.Xml.Serialization.XmlTypeAttribute)),
+									ctdRow.CustomAttributes.Add(new CodeAttributeDeclaration(new CodeTypeReference(typeof(System.Xml.Serialization.XmlTypeAttribute)),
 										new CodeAttributeArgument("TypeName", new CodePrimitiveExpression("Entity")),
 										new CodeAttributeArgument("Namespace", new CodePrimitiveExpression(""))));
 									// The columns come from the "mapping" column when the
 									// catalogue table has one. Otherwise a null mapping is passed
 									// to ColumnMap.
-									foreach(var item_ in ColumnMap.GetMappedColumns(command0.Row.DataView.Table.Columns.Contains("mapping") ? command0.Row["mapping"].ToString() : null))
+									foreach(var column in ColumnMap.GetMappedColumns(command0.Row.DataView.Table.Columns.Contains("mapping") ? command0.Row["mapping"].ToString() : null))
 									{
 										// Each backing field is "_" followed by the lower-cased
 										// column key, and the property keeps the key as is. Two
 										// keys that differ only in case would produce the same
 										// field name.
-										cmfConnection = new CodeMemberField(item_.Value.Type, "_" + item_.Key.ToLower());
-										cmfConnection.Attributes = MemberAttributes.Private;
-										ctd3.Members.Add(cmfConnection);
+										var cmfColumn = new CodeMemberField(column.Value.Type, "_" + column.Key.ToLower());
+										cmfColumn.Attributes = MemberAttributes.Private;
+										ctdRow.Members.Add(cmfColumn);
 										cmp = new CodeMemberProperty();
-										if(!String.IsNullOrEmpty(item_.Value.Comment))
-											cmp.Comments.AddRange(SummaryComment(item_.Value.Comment));
-										cmp.Name = item_.Key;
-										cmp.Type = new CodeTypeReference(item_.Value.Type);
+										if(!String.IsNullOrEmpty(column.Value.Comment))
+											cmp.Comments.AddRange(SummaryComment(column.Value.Comment));
+										cmp.Name = column.Key;
+										cmp.Type = new CodeTypeReference(column.Value.Type);
 										cmp.Attributes = MemberAttributes.Public;
 										// Properties are non-virtual unless virtualProperties is
 										// set.
 										if(!virtualProperties)
 											cmp.Attributes |= MemberAttributes.Final;
-										cmp.GetStatements.Add(new CodeMethodReturnStatement(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfConnection.Name)));
-										cmp.SetStatements.Add(new CodeAssignStatement(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfConnection.Name), new CodeVariableReferenceExpression("value")));
+										cmp.GetStatements.Add(new CodeMethodReturnStatement(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfColumn.Name)));
+										cmp.SetStatements.Add(new CodeAssignStatement(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfColumn.Name), new CodeVariableReferenceExpression("value")));
 										if(notify)
 											cmp.SetStatements.Add(new CodeMethodInvokeExpression(new CodeMethodReferenceExpression(new CodeThisReferenceExpression(), "NotifyPropertyChanged"), new CodePrimitiveExpression(cmp.Name)));
-										ctd3.Members.Add(cmp);
+										ctdRow.Members.Add(cmp);
 									}
-									ctd2.Members.Add(ctd3);
-									ctd0.Members.Add(ctd2);
+									ctdCommand.Members.Add(ctdRow);
+									ctdEntity.Members.Add(ctdCommand);
 									// Built from the raw names, spaces included, unlike the type
 									// names, which have spaces stripped. Example:
 									// "Sales.Core.Order Lines.Get" while the type is named
@@ -523,7 +523,7 @@ namespace Explorer
 									// a plain MetaParameterCollection and no nested type is
 									// emitted.
 									constructor.BaseConstructorArgs.AddRange(new CodeExpression[] {
-										new CodeFieldReferenceExpression(null, m_ConnectionProperty),
+										new CodeFieldReferenceExpression(null, m_ConnectionField),
 										new CodePrimitiveExpression(commandTextNamespace),
 										pars.Length > 0 ? new CodeObjectCreateExpression("ParameterCollection") :  new CodeObjectCreateExpression(new CodeTypeReference(typeof(ObnoLia.MetaParameterCollection)))
 									});
