@@ -540,16 +540,16 @@ namespace Explorer
 										cmp.Attributes = MemberAttributes.Public | MemberAttributes.New | MemberAttributes.Final;
 										cmp.GetStatements.Add(new CodeMethodReturnStatement(new CodeCastExpression("ParameterCollection", new CodePropertyReferenceExpression(new CodeBaseReferenceExpression(), "Parameters"))));
 										ctd.Members.Add(cmp);
-										var parsd = new CodeTypeDeclaration("ParameterCollection");
-										parsd.Comments.AddRange(SummaryComment("Represents a collection of parameters"));
-										parsd.BaseTypes.Add(new CodeTypeReference(typeof(ObnoLia.MetaParameterCollection)));
-										ctd.Members.Add(parsd);
+										var ctdParameters = new CodeTypeDeclaration("ParameterCollection");
+										ctdParameters.Comments.AddRange(SummaryComment("Represents a collection of parameters"));
+										ctdParameters.BaseTypes.Add(new CodeTypeReference(typeof(ObnoLia.MetaParameterCollection)));
+										ctd.Members.Add(ctdParameters);
 										constructor = new CodeConstructor();
 										// FamilyAndAssembly keeps the collection constructor out
 										// of reach of code outside the generated assembly.
 										constructor.Attributes = MemberAttributes.FamilyAndAssembly;
-										parsd.Members.Add(constructor);
-										var types = new List<CodeExpression>(pars.Length);
+										ctdParameters.Members.Add(constructor);
+										var parameterFields = new List<CodeExpression>(pars.Length);
 										// The names start out seeded from
 										// MetaParameterCollection's own members, so generated
 										// properties, fields and handlers get unique names that do
@@ -567,7 +567,7 @@ namespace Explorer
 											cmp.Name = NameGenerator.GenerateName(names, parameterPrefix + GetName(par));
 											var cmfVariable = new CodeMemberField(new CodeTypeReference(typeof(ObnoLia.MetaParameter)), NameGenerator.GenerateName(names, '_' + cmp.Name.ToLower()));
 											cmfVariable.Attributes = MemberAttributes.Private;
-											parsd.Members.Add(cmfVariable);
+											ctdParameters.Members.Add(cmfVariable);
 											// Untyped mode, or a type name that does not parse,
 											// yields object. In that case the getter returns Value
 											// uncast.
@@ -598,16 +598,16 @@ namespace Explorer
 													new CodeBinaryOperatorExpression(new CodePropertyReferenceExpression(new CodeVariableReferenceExpression("e"), "PropertyName"), CodeBinaryOperatorType.ValueEquality, new CodePrimitiveExpression("Value")),
 													new CodeExpressionStatement(new CodeMethodInvokeExpression(new CodeMethodReferenceExpression(new CodeThisReferenceExpression(), "NotifyPropertyChanged"), new CodePrimitiveExpression(cmp.Name)))
 												));
-												parsd.Members.Add(cmm);
+												ctdParameters.Members.Add(cmm);
 												constructor.Statements.Add(new CodeAttachEventStatement(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfVariable.Name), "PropertyChanged", new CodeDelegateCreateExpression(new CodeTypeReference(typeof(PropertyChangedEventHandler)), new CodeThisReferenceExpression(), cmm.Name)));
 											}
-											parsd.Members.Add(cmp);
-											types.Add(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfVariable.Name));
+											ctdParameters.Members.Add(cmp);
+											parameterFields.Add(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfVariable.Name));
 										}
 										// The parameters are added in the order of the rows, after
 										// all fields have been assigned above, so none of the
 										// array entries is null.
-										constructor.Statements.Add(new CodeMethodInvokeExpression(new CodeThisReferenceExpression(), "AddRange", new CodeArrayCreateExpression(new CodeTypeReference(typeof(ObnoLia.MetaParameter)), types.ToArray())));
+										constructor.Statements.Add(new CodeMethodInvokeExpression(new CodeThisReferenceExpression(), "AddRange", new CodeArrayCreateExpression(new CodeTypeReference(typeof(ObnoLia.MetaParameter)), parameterFields.ToArray())));
 									}
 								}
 							}
