@@ -88,7 +88,7 @@ namespace Explorer
 			{
 				// Web-service nodes never walk up: the loop stops after one name, so only the
 				// method (or its overload group) is used.
-				var procName = (Parent != null && Parent.Parent != null && Parent.Parent.Parent != null && (AddFrom.Type == AddFromType.Dll || Parent.Parent.Parent.Parent != null) ? Parent : this);
+				var node = (Parent != null && Parent.Parent != null && Parent.Parent.Parent != null && (AddFrom.Type == AddFromType.Dll || Parent.Parent.Parent.Parent != null) ? Parent : this);
 				var text = new StringBuilder();
 				// Builds the dotted path from the command up to the first ancestor with no name;
 				// for SQL Server metadata each part is bracketed, e.g. [db].[dbo].[proc].
@@ -98,11 +98,11 @@ namespace Explorer
 						text.Insert(0, '.');
 					if (AddFrom.Database == DataBase.SQLServer && AddFrom.Type == AddFromType.Metadata)
 						text.Insert(0, ']');
-					text.Insert(0, procName.Name);
+					text.Insert(0, node.Name);
 					if (AddFrom.Database == DataBase.SQLServer && AddFrom.Type == AddFromType.Metadata)
 						text.Insert(0, '[');
-					procName = procName.Parent;
-				} while (AddFrom.Type != AddFromType.WebService && procName != null && !string.IsNullOrEmpty(procName.Name));
+					node = node.Parent;
+				} while (AddFrom.Type != AddFromType.WebService && node != null && !string.IsNullOrEmpty(node.Name));
 				return text.ToString();
 			}
 		}
@@ -130,33 +130,33 @@ namespace Explorer
 						// under the lock see a non-null value and do not start a second query.
 						m_Parameters = new DataView();
 						NotifyPropertyChanged("Parameters");
-						string file = null;
+						string query = null;
 						string[] values = new string[0];
 						if (Parent != null && IsCommand && AddFrom.Type == AddFromType.Metadata)
 						{
 							if (AddFrom.Database == DataBase.Oracle)
 							{
-								file = "select lower(nvl(argument_name, 'result')) as name, nvl(argument_name, 'result') as servername, 'Normal' as behavior, null as note, null as value, decode(in_out, 'IN/OUT', 'InputOutput', 'IN', 'Input', 'OUT', decode(argument_name, null, 'ReturnValue', 'Output'), 'Input') as direction, decode(data_type, 'VARCHAR2', 'AnsiString', 'NVARCHAR2', 'String', 'FLOAT', 'Number', 'NUMBER', 'Number', 'NATIVE INTEGER', 'Number', 'REF CURSOR', 'Cursor', 'LONG', 'Blob', 'VARCHAR', 'AnsiString', 'NCHAR VARYING', 'String', 'ROWID', 'Guid', 'DATE', 'DateTime', 'RAW', 'Blob', 'LONG RAW', 'Blob', 'BINARY_INTEGER', 'Number', 'NCHAR', 'StringFixedLength', 'CHAR', 'AnsiStringFixedLength', 'BINARY_FLOAT', 'Number', 'BINARY_DOUBLE', 'Number', 'UROWID', 'Guid', 'NCLOB', 'NClob', 'CLOB', 'Clob', 'BLOB', 'Blob', 'BFILE', 'Blob', 'CFILE', 'Blob', 'OBJECT', 'Object', 'TABLE', 'Array', 'VARRAY', 'Array', 'TIME', 'DateTime', 'TIME WITH TIME ZONE', 'DateTime', 'TIMESTAMP', 'DateTime', 'TIMESTAMP WITH TIME ZONE', 'DateTime', 'TIMESTAMP WITH LOCAL TIME ZONE', 'DateTime', 'INTERVAL YEAR TO MONTH', 'DateTime', 'INTERVAL DAY TO SECOND', 'DateTime', 'PL/SQL RECORD', 'Array', 'PL/SQL TABLE', 'Array', 'PL/SQL BOOLEAN', 'Boolean', 'String' ) as type from all_arguments t where owner = :p0 and object_name = :p1 and data_level = 0 ";
+								query = "select lower(nvl(argument_name, 'result')) as name, nvl(argument_name, 'result') as servername, 'Normal' as behavior, null as note, null as value, decode(in_out, 'IN/OUT', 'InputOutput', 'IN', 'Input', 'OUT', decode(argument_name, null, 'ReturnValue', 'Output'), 'Input') as direction, decode(data_type, 'VARCHAR2', 'AnsiString', 'NVARCHAR2', 'String', 'FLOAT', 'Number', 'NUMBER', 'Number', 'NATIVE INTEGER', 'Number', 'REF CURSOR', 'Cursor', 'LONG', 'Blob', 'VARCHAR', 'AnsiString', 'NCHAR VARYING', 'String', 'ROWID', 'Guid', 'DATE', 'DateTime', 'RAW', 'Blob', 'LONG RAW', 'Blob', 'BINARY_INTEGER', 'Number', 'NCHAR', 'StringFixedLength', 'CHAR', 'AnsiStringFixedLength', 'BINARY_FLOAT', 'Number', 'BINARY_DOUBLE', 'Number', 'UROWID', 'Guid', 'NCLOB', 'NClob', 'CLOB', 'Clob', 'BLOB', 'Blob', 'BFILE', 'Blob', 'CFILE', 'Blob', 'OBJECT', 'Object', 'TABLE', 'Array', 'VARRAY', 'Array', 'TIME', 'DateTime', 'TIME WITH TIME ZONE', 'DateTime', 'TIMESTAMP', 'DateTime', 'TIMESTAMP WITH TIME ZONE', 'DateTime', 'TIMESTAMP WITH LOCAL TIME ZONE', 'DateTime', 'INTERVAL YEAR TO MONTH', 'DateTime', 'INTERVAL DAY TO SECOND', 'DateTime', 'PL/SQL RECORD', 'Array', 'PL/SQL TABLE', 'Array', 'PL/SQL BOOLEAN', 'Boolean', 'String' ) as type from all_arguments t where owner = :p0 and object_name = :p1 and data_level = 0 ";
 								// Depth decides the bind values: an overload node passes owner,
 								// procedure, package and overload number; a packaged procedure
 								// passes owner, procedure and package; a standalone one passes
 								// owner and name with no package.
 								if (Parent.Parent != null && Parent.Parent.Parent != null && Parent.Parent.Parent.Parent != null)
 								{
-									file = file + " and package_name = :p2 and overload = :p3 order by position";
+									query = query + " and package_name = :p2 and overload = :p3 order by position";
 									values = new[] { Parent.Parent.Parent.Name, Parent.Name, Parent.Parent.Name, m_Name };
 								}
 								else if (Parent.Parent != null && Parent.Parent.Parent != null)
 								{
-									file = file + " and package_name = :p2 order by position";
+									query = query + " and package_name = :p2 order by position";
 									// The order must match :p0 owner, :p1 object_name, :p2
 									// package_name, since the binds are named by position in the
 									// array.
-									values = new[] { ((Node)Parent).Parent.Name, m_Name, Parent.Name };
+									values = new[] { Parent.Parent.Name, m_Name, Parent.Name };
 								}
 								else
 								{
-									file = file + " and package_name is null order by position";
+									query = query + " and package_name is null order by position";
 									values = new[] { Parent.Name, m_Name };
 								}
 							}
@@ -182,7 +182,7 @@ namespace Explorer
 								var table = new DataTable();
 								if (AddFrom.Database == DataBase.Oracle)
 								{
-									var adapter = new OracleDataAdapter(file, AddFrom.ConnectionString);
+									var adapter = new OracleDataAdapter(query, AddFrom.ConnectionString);
 									for (int i = 0; i < values.Length; i++)
 										adapter.SelectCommand.Parameters.AddWithValue("p" + i, values[i]);
 									adapter.Fill(table);
@@ -358,56 +358,56 @@ namespace Explorer
 				Items = new ObservableCollection<Node>();
 				try
 				{
-					string file = null;
+					string query = null;
 					string[] values = new string[0];
 					if (AddFrom.Type == AddFromType.Metadata)
 					{
 						if (AddFrom.Database == DataBase.Oracle)
 						{
 							if (Parent == null)
-								file = "select owner as name, 1 as children from all_procedures group by owner order by name";
+								query = "select owner as name, 1 as children from all_procedures group by owner order by name";
 							else if (Parent.Parent == null && m_HasChildren)
 							{
 								// Packages sort after standalone procedures and functions because
 								// children is 1 for them.
-								file = "select object_name as name, case when object_type = 'PACKAGE' then 1 else 0 end as children from all_objects where owner = :p0 and object_type in ('PACKAGE', 'PROCEDURE', 'FUNCTION') order by children, name";
+								query = "select object_name as name, case when object_type = 'PACKAGE' then 1 else 0 end as children from all_objects where owner = :p0 and object_type in ('PACKAGE', 'PROCEDURE', 'FUNCTION') order by children, name";
 								values = new[] { m_Name };
 							}
 							else if (Parent.Parent.Parent == null && m_HasChildren)
 							{
 								// A procedure name that appears more than once inside a package is
 								// overloaded and gets child nodes for each overload.
-								file = "select procedure_name as name, case when count(*) > 1 then 1 else 0 end as children from all_procedures where owner = :p0 and object_name = :p1 and procedure_name is not null group by procedure_name order by name";
+								query = "select procedure_name as name, case when count(*) > 1 then 1 else 0 end as children from all_procedures where owner = :p0 and object_name = :p1 and procedure_name is not null group by procedure_name order by name";
 								values = new[] { Parent.Name, m_Name };
 							}
 							else if (m_HasChildren)
 							{
-								file = "select a.overload as name, 0 as children from all_procedures p left join all_arguments a on a.owner = :p0 and a.package_name = :p1 and a.object_name = :p2 where p.owner = :p0 and p.object_name = :p1 and p.procedure_name = :p2 group by a.overload order by a.overload";
+								query = "select a.overload as name, 0 as children from all_procedures p left join all_arguments a on a.owner = :p0 and a.package_name = :p1 and a.object_name = :p2 where p.owner = :p0 and p.object_name = :p1 and p.procedure_name = :p2 group by a.overload order by a.overload";
 								values = new[] { Parent.Parent.Name, Parent.Name, m_Name };
 							}
 						}
 						else
 						{
 							if (Parent == null)
-								file = "select NAME, 1 as CHILDREN from master.dbo.sysdatabases";
+								query = "select NAME, 1 as CHILDREN from master.dbo.sysdatabases";
 							else if (Parent.Parent == null)
 							{
 								// The catalog name is placed in brackets with ']' doubled so it
 								// cannot end the identifier; the catalog is also passed as @p0.
-								file = string.Format("select ROUTINE_SCHEMA as NAME, 1 as CHILDREN from [{0}].INFORMATION_SCHEMA.ROUTINES where ROUTINE_CATALOG = @p0 group by ROUTINE_SCHEMA order by ROUTINE_SCHEMA", m_Name.Replace("]", "]]"));
+								query = string.Format("select ROUTINE_SCHEMA as NAME, 1 as CHILDREN from [{0}].INFORMATION_SCHEMA.ROUTINES where ROUTINE_CATALOG = @p0 group by ROUTINE_SCHEMA order by ROUTINE_SCHEMA", m_Name.Replace("]", "]]"));
 								values = new[] { m_Name };
 							}
 							else if (Parent.Parent.Parent == null)
 							{
 								// At this depth the database is the parent and the schema is this
 								// node.
-								file = string.Format("select ROUTINE_NAME as NAME, 0 as CHILDREN from [{0}].INFORMATION_SCHEMA.ROUTINES where ROUTINE_CATALOG = @p0 and ROUTINE_SCHEMA=@p1 order by ROUTINE_NAME", Parent.Name.Replace("]", "]]"));
+								query = string.Format("select ROUTINE_NAME as NAME, 0 as CHILDREN from [{0}].INFORMATION_SCHEMA.ROUTINES where ROUTINE_CATALOG = @p0 and ROUTINE_SCHEMA=@p1 order by ROUTINE_NAME", Parent.Name.Replace("]", "]]"));
 								values = new[] { Parent.Name, m_Name };
 							}
 						}
 						// Nothing is queried without a connection string or at depths with no
 						// query; the node just stays empty.
-						if (file != null && !string.IsNullOrEmpty(AddFrom.ConnectionString))
+						if (query != null && !string.IsNullOrEmpty(AddFrom.ConnectionString))
 						{
 							if (Interlocked.Increment(ref m_PoolSize) == 1)
 							{
@@ -425,14 +425,14 @@ namespace Explorer
 								var table = new DataTable();
 								if (AddFrom.Database == DataBase.Oracle)
 								{
-									var adapter = new OracleDataAdapter(file, AddFrom.ConnectionString);
+									var adapter = new OracleDataAdapter(query, AddFrom.ConnectionString);
 									for (int i = 0; i < values.Length; i++)
 										adapter.SelectCommand.Parameters.AddWithValue("p" + i, values[i]);
 									adapter.Fill(table);
 								}
 								else
 								{
-									var adapter = new SqlDataAdapter(file, AddFrom.ConnectionString);
+									var adapter = new SqlDataAdapter(query, AddFrom.ConnectionString);
 									for (int i = 0; i < values.Length; i++)
 										adapter.SelectCommand.Parameters.AddWithValue("@p" + i, values[i]);
 									try
