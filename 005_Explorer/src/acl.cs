@@ -374,16 +374,16 @@ namespace Explorer {
                     PrivNode parent = Parent as PrivNode;
                     if (parent != null) {
                         if (!value) {
-                            bool set = false;
+                            bool anyChecked = false;
                             foreach(PrivNode child in parent.Items) {
                                 if (child.IsChecked) {
-                                    set = true;
+                                    anyChecked = true;
                                     break;
                                 }
                             }
                             // The update flag is false, so the parent's change does not cascade
                             // back down to its children.
-                            parent.SetChecked(set, false);
+                            parent.SetChecked(anyChecked, false);
                         }
                         else {
                             parent.SetChecked(true, false);
@@ -530,8 +530,8 @@ namespace Explorer {
                 PrivItems users = new PrivItems(this);
                 PrivItems privs = new PrivItems(this);
                 int i = 0;
-                bool set = true;
-                bool rset = false;
+                bool firstUser = true;
+                bool refAclSet = false;
                 object id_user = DBNull.Value;
                 PrivNode user = null;
                 PrivNode child = null;
@@ -543,7 +543,7 @@ namespace Explorer {
                     if (!id_user.Equals(row["id_user"])) {
                         i = 0;
                         if (id_user != DBNull.Value) {
-                            set = false;
+                            firstUser = false;
                         }
                         users.AddChild(user = new PrivNode(row["name"].ToString(), row["note"].ToString()));
                         user.Data = id_user = row["id_user"];
@@ -557,18 +557,18 @@ namespace Explorer {
                     user.AddChild(priv = new PrivNode(row["priv_name"].ToString(), row["priv_note"].ToString()));
                     if (row["priv"] != DBNull.Value) {
                         priv.IsChecked = true;
-                        if (!rset) {
+                        if (!refAclSet) {
                             // Only the first non-null priv value in the result is copied to
                             // ref_acl, and the row edit is committed at once.
                             m_Node.Row["ref_acl"] = row["priv"];
                             m_Node.Row.EndEdit();
-                            rset = true;
+                            refAclSet = true;
                         }
                     }
                     // List is assigned only after the initial tick, so loaded grants do not run
                     // the cross-list update.
                     priv.List = ListPrivs;
-                    if (set) {
+                    if (firstUser) {
                         privs.AddChild(child = new PrivNode(row["priv_name"].ToString(), row["priv_note"].ToString()));
                         if (privs.Items.Count == 1) {
                             child.IsSelected = true;
@@ -618,19 +618,19 @@ namespace Explorer {
                 // granted.
                 foreach(PrivNode user in ((Node)ListUsers.DataContext).Items) {
                     if (user.IsChecked) {
-                        System.Text.StringBuilder sb2 = new System.Text.StringBuilder();
+                        System.Text.StringBuilder privNames = new System.Text.StringBuilder();
                         foreach(PrivNode priv in user.Items) {
                             if (priv.IsChecked) {
-                                sb2.Append(priv.Name);
+                                privNames.Append(priv.Name);
                             }
                         }
-                        if (sb2.Length > 0) {
+                        if (privNames.Length > 0) {
                             if (sb.Length > 0) {
                                 sb.Append('|');
                             }
                             sb.Append(user.Data);
                             sb.Append(';');
-                            sb.Append(sb2);
+                            sb.Append(privNames);
                         }
                     }
                 }
