@@ -7,21 +7,20 @@ namespace Explorer
     public partial class NameDialog : System.Windows.Window, System.Windows.Markup.IComponentConnector
     {
         /// <summary>
-        /// Registered as "CommandName", which is the path the XAML binding uses; the field name
-        /// plays no part in binding.
+        /// Registered as "CommandName", which is the path the XAML binding uses.
         /// </summary>
-        public static readonly DependencyProperty FileNameProperty =
+        public static readonly DependencyProperty CommandNameProperty =
             DependencyProperty.Register("CommandName", typeof(String), typeof(NameDialog));
 
         public String CommandName
         {
             get
             {
-                return (String)this.GetValue(FileNameProperty);
+                return (String)this.GetValue(CommandNameProperty);
             }
             set
             {
-                this.SetValue(FileNameProperty, value);
+                this.SetValue(CommandNameProperty, value);
             }
         }
 
