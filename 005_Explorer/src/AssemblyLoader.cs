@@ -413,20 +413,20 @@ namespace Explorer
 										PropertyInfo propertyInfo = memberInfo as PropertyInfo;
 										// A property or field becomes one "result" row of its
 										// type, or Object when it is neither.
-										ObnoLia.DbType type2 = ObnoLia.DbType.Object;
+										ObnoLia.DbType resultType = ObnoLia.DbType.Object;
 										if (propertyInfo != null)
 										{
-											type2 = MapType(propertyInfo.PropertyType);
+											resultType = MapType(propertyInfo.PropertyType);
 										}
 										else
 										{
 											FieldInfo fieldInfo = memberInfo as FieldInfo;
 											if (fieldInfo != null)
 											{
-												type2 = MapType(fieldInfo.FieldType);
+												resultType = MapType(fieldInfo.FieldType);
 											}
 										}
-										dt.LoadDataRow(new object[]{ "result", "result", DBNull.Value, DBNull.Value, System.Data.ParameterDirection.ReturnValue, "Normal", type2 }, true);
+										dt.LoadDataRow(new object[]{ "result", "result", DBNull.Value, DBNull.Value, System.Data.ParameterDirection.ReturnValue, "Normal", resultType }, true);
 									}
 									commandList.Add(commandEntry);
 								}
