@@ -362,21 +362,21 @@ namespace Explorer
 							{
 								if(!(entity is CheckedNode) || !((CheckedNode)entity).IsChecked.GetValueOrDefault(true))
 									continue;
-								Node entity0 = entity;
+								Node sourceEntity = entity;
 								// An entity with a URL takes its commands from the referenced
 								// entity. The generated class is still named after this entity. An
 								// unresolved URL shows a warning and skips only this entity.
 								var url = entity.Row["url"].ToString().Trim();
 								if(!String.IsNullOrEmpty(url))
 								{
-									entity0 = GetNode(root.Root, url, 4);
-									if(entity0 == null)
+									sourceEntity = GetNode(root.Root, url, 4);
+									if(sourceEntity == null)
 									{
 										context.Post((arg) => MessageBox.Show(Application.Current.MainWindow, "Entity '" + url + "' not found.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning), null);
 										continue;
 									}
 								}
-								var commands = entity0.Items;
+								var commands = sourceEntity.Items;
 								var ctdEntity = new CodeTypeDeclaration(entityPrefix + GetName(entity.Row));
 								ctdEntity.Comments.AddRange(SummaryComment("Entity " + entity.Row["name"], entity.Row["note"]));
 								ctdEntity.Attributes = MemberAttributes.Static | MemberAttributes.Public;
@@ -394,23 +394,23 @@ namespace Explorer
 									// Tick marks on commands are honoured only for a local entity.
 									// For a referenced entity, every command of the target is
 									// generated.
-									if(entity == entity0 && (!(command is CheckedNode) || !((CheckedNode)command).IsChecked.GetValueOrDefault(true)))
+									if(entity == sourceEntity && (!(command is CheckedNode) || !((CheckedNode)command).IsChecked.GetValueOrDefault(true)))
 										continue;
-									Node command0 = command;
+									Node sourceCommand = command;
 									url = command.Row["url"].ToString().Trim();
 									if(!String.IsNullOrEmpty(url))
 									{
 										// A command URL is resolved the same way, at level 5. The
 										// parameter list and column mapping then come from the
 										// target, while names and comments come from this command.
-										command0 = GetNode(root.Root, url, 5);
-										if(command0 == null)
+										sourceCommand = GetNode(root.Root, url, 5);
+										if(sourceCommand == null)
 										{
 											context.Post((arg) => MessageBox.Show(Application.Current.MainWindow, "Command '" + arg + "' not found.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning), url);
 											continue;
 										}
 									}
-									mr["command"] = command0.Row["id_object"];
+									mr["command"] = sourceCommand.Row["id_object"];
 									// The parameter query for this command is started here and is
 									// awaited by EndExecuteByOwner further down. The type
 									// declarations are built in between, so mr.Table must not be
@@ -461,7 +461,7 @@ namespace Explorer
 									// The columns come from the "mapping" column when the
 									// catalogue table has one. Otherwise a null mapping is passed
 									// to ColumnMap.
-									foreach(var column in ColumnMap.GetMappedColumns(command0.Row.DataView.Table.Columns.Contains("mapping") ? command0.Row["mapping"].ToString() : null))
+									foreach(var column in ColumnMap.GetMappedColumns(sourceCommand.Row.DataView.Table.Columns.Contains("mapping") ? sourceCommand.Row["mapping"].ToString() : null))
 									{
 										// Each backing field is "_" followed by the lower-cased
 										// column key, and the property keeps the key as is. Two
