@@ -163,12 +163,12 @@ namespace Explorer
 				summary += '.';
 			// A null or blank note adds nothing. Otherwise the trimmed note is closed with a dot
 			// and appended inside a para element.
-			var note_ = note != null ? note.ToString().Trim() : string.Empty;
-			if(note_.Length > 0)
+			var noteText = note != null ? note.ToString().Trim() : string.Empty;
+			if(noteText.Length > 0)
 			{
-				if(note_[note_.Length - 1] != '.')
-					note_ += '.';
-				summary += "<para>" + note_ + "</para>";
+				if(noteText[noteText.Length - 1] != '.')
+					noteText += '.';
+				summary += "<para>" + noteText + "</para>";
 			}
 			comment[1] = new CodeCommentStatement(summary, true);
 			comment[2] = new CodeCommentStatement("</" + tag + ">", true);
