@@ -233,7 +233,7 @@ namespace Explorer
                 // so the next call can ask again.
                 if (e.Exception is MessageSecurityException || e.Exception is SecurityNegotiationException || e.Exception is SecurityAccessDeniedException)
                 {
-                    Meta.RemoveCredentialFromCache(((System.ServiceModel.ClientBase<IDbService>)MetaRequest.DefaultClient).Endpoint.Address.Uri);
+                    Meta.RemoveCredentialFromCache(MetaRequest.DefaultClient.Endpoint.Address.Uri);
                 }
 
                 Exception exception = e.Exception;

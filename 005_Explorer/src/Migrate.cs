@@ -310,7 +310,7 @@ namespace Explorer
 
 				// All requests share one owner, so EndExecuteByOwner(owner) covers every one of
 				// them.
-				var owner = exportParameters.Owner = (FrameworkElement)root.Root.Owner;
+				var owner = exportParameters.Owner = root.Root.Owner;
 
 				exportParameters.Privs.Owner = parameterList.Owner = commandInfo.Owner = exportParameters.DataSourceInfo.Owner = exportParameters.RoleInfo.Owner = owner;
 
