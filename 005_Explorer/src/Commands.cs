@@ -163,12 +163,12 @@ namespace Explorer
 				summary += '.';
 			// A null or blank note adds nothing. Otherwise the trimmed note is closed with a dot
 			// and appended inside a para element.
-			var note_ = note != null ? note.ToString().Trim() : string.Empty;
-			if(note_.Length > 0)
+			var noteText = note != null ? note.ToString().Trim() : string.Empty;
+			if(noteText.Length > 0)
 			{
-				if(note_[note_.Length - 1] != '.')
-					note_ += '.';
-				summary += "<para>" + note_ + "</para>";
+				if(noteText[noteText.Length - 1] != '.')
+					noteText += '.';
+				summary += "<para>" + noteText + "</para>";
 			}
 			comment[1] = new CodeCommentStatement(summary, true);
 			comment[2] = new CodeCommentStatement("</" + tag + ">", true);
@@ -225,7 +225,7 @@ namespace Explorer
 			{
 				// Only top-level items whose "type" is 0 are searched. Names are matched by exact,
 				// case-sensitive comparison, and the first match at each level wins.
-				if(Convert.ToInt32(item.Row["type"]) != 0)
+				if(Convert.ToInt32(item.Row["type"]) != SYS.OBJ_METABASE)
 					continue;
 				var insts = item.Items;
 				ObnoLia.MetaRequest.EndExecuteByOwner(owner);
@@ -270,7 +270,7 @@ namespace Explorer
 		/// <summary>
 		/// The connection field name used by the generation method.
 		/// </summary>
-		static private readonly string m_ConnectionProperty = "m_Connection";
+		static private readonly string m_ConnectionField = "m_Connection";
 
 		/// <summary>
 		/// Generates META classes from meta information.
@@ -295,11 +295,11 @@ namespace Explorer
 				var mr = new ObnoLia.MetaRequest(Meta.Connection, "metabase.parameter.list");
 				var owner = root.Root.Owner;
 				mr.Owner = owner;
-				var invosts = root.Items;
+				var areas = root.Items;
 				ObnoLia.MetaRequest.EndExecuteByOwner(owner);
-				foreach(Node item in invosts)
+				foreach(Node item in areas)
 				{
-					if(Convert.ToInt32(item.Row["type"]) != 0)
+					if(Convert.ToInt32(item.Row["type"]) != SYS.OBJ_METABASE)
 						continue;
 					var solutions = item.Items;
 					var gen = codeProvider.CreateGenerator(fileName);
@@ -315,102 +315,102 @@ namespace Explorer
 						if(!(solution is CheckedNode) || !((CheckedNode)solution).IsChecked.GetValueOrDefault(true))
 							continue;
 						var projects = solution.Items;
-						var ctd__ = new CodeTypeDeclaration(solutionPrefix + GetName(solution.Row));
-						ctd__.Attributes = MemberAttributes.Static | MemberAttributes.Public;
-						ctd__.Comments.AddRange(SummaryComment("Solution " + solution.Row["name"], solution.Row["note"]));
-						cn.Types.Add(ctd__);
-						var cmfConnection = new CodeMemberField(new CodeTypeReference(typeof(MetaConnection)), m_ConnectionProperty);
+						var ctdSolution = new CodeTypeDeclaration(solutionPrefix + GetName(solution.Row));
+						ctdSolution.Attributes = MemberAttributes.Static | MemberAttributes.Public;
+						ctdSolution.Comments.AddRange(SummaryComment("Solution " + solution.Row["name"], solution.Row["note"]));
+						cn.Types.Add(ctdSolution);
+						var cmfConnection = new CodeMemberField(new CodeTypeReference(typeof(MetaConnection)), m_ConnectionField);
 						cmfConnection.Attributes = MemberAttributes.Static | MemberAttributes.Private;
 						// Every generated solution class owns its own static connection, created
 						// with the "*.*" argument. Command constructors pass this field to their
 						// base class.
 						cmfConnection.InitExpression = new CodeObjectCreateExpression(new CodeTypeReference(typeof(MetaConnection)), new CodePrimitiveExpression("*.*"));
-						ctd__.Members.Add(cmfConnection);
+						ctdSolution.Members.Add(cmfConnection);
 						var cmpConnection = new CodeMemberProperty();
 						cmpConnection.Comments.AddRange(SummaryComment("Gets the ObnoLia.MetaConnection used by this Solution"));
 						cmpConnection.Name = "Connection";
 						cmpConnection.Type = new CodeTypeReference(typeof(MetaConnection));
 						cmpConnection.Attributes = MemberAttributes.Static | MemberAttributes.Public;
-						cmpConnection.GetStatements.Add(new CodeMethodReturnStatement(new CodeFieldReferenceExpression(null, m_ConnectionProperty)));
-						ctd__.Members.Add(cmpConnection);
+						cmpConnection.GetStatements.Add(new CodeMethodReturnStatement(new CodeFieldReferenceExpression(null, m_ConnectionField)));
+						ctdSolution.Members.Add(cmpConnection);
 						var cmp = new CodeMemberProperty();
 						cmp.Name = "Name";
 						cmp.Type = new CodeTypeReference(typeof(string));
 						cmp.Attributes = MemberAttributes.Static | MemberAttributes.Public;
 						cmp.Comments.AddRange(SummaryComment("Gets the Solution name"));
 						cmp.GetStatements.Add(new CodeMethodReturnStatement(new CodePrimitiveExpression(solution.Row["name"].ToString())));
-						ctd__.Members.Add(cmp);
+						ctdSolution.Members.Add(cmp);
 						ObnoLia.MetaRequest.EndExecuteByOwner(owner);
 						foreach(Node project in projects)
 						{
 							if(!(project is CheckedNode) || !((CheckedNode)project).IsChecked.GetValueOrDefault(true))
 								continue;
 							var entities = project.Items;
-							var ctd_ = new CodeTypeDeclaration(projectPrefix + GetName(project.Row));
-							ctd_.Comments.AddRange(SummaryComment("Project " + project.Row["name"], project.Row["note"]));
-							ctd_.Attributes = MemberAttributes.Static | MemberAttributes.Public;
-							ctd__.Members.Add(ctd_);
+							var ctdProject = new CodeTypeDeclaration(projectPrefix + GetName(project.Row));
+							ctdProject.Comments.AddRange(SummaryComment("Project " + project.Row["name"], project.Row["note"]));
+							ctdProject.Attributes = MemberAttributes.Static | MemberAttributes.Public;
+							ctdSolution.Members.Add(ctdProject);
 							cmp = new CodeMemberProperty();
 							cmp.Name = "Name";
 							cmp.Type = new CodeTypeReference(typeof(string));
 							cmp.Attributes = MemberAttributes.Static | MemberAttributes.Public;
 							cmp.Comments.AddRange(SummaryComment("Gets the Project name"));
 							cmp.GetStatements.Add(new CodeMethodReturnStatement(new CodePrimitiveExpression(project.Row["name"].ToString())));
-							ctd_.Members.Add(cmp);
+							ctdProject.Members.Add(cmp);
 							ObnoLia.MetaRequest.EndExecuteByOwner(owner);
 							foreach(Node entity in entities)
 							{
 								if(!(entity is CheckedNode) || !((CheckedNode)entity).IsChecked.GetValueOrDefault(true))
 									continue;
-								Node entity0 = entity;
+								Node sourceEntity = entity;
 								// An entity with a URL takes its commands from the referenced
 								// entity. The generated class is still named after this entity. An
 								// unresolved URL shows a warning and skips only this entity.
 								var url = entity.Row["url"].ToString().Trim();
 								if(!String.IsNullOrEmpty(url))
 								{
-									entity0 = GetNode(root.Root, url, 4);
-									if(entity0 == null)
+									sourceEntity = GetNode(root.Root, url, 4);
+									if(sourceEntity == null)
 									{
 										context.Post((arg) => MessageBox.Show(Application.Current.MainWindow, "Entity '" + url + "' not found.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning), null);
 										continue;
 									}
 								}
-								var commands = entity0.Items;
-								var ctd0 = new CodeTypeDeclaration(entityPrefix + GetName(entity.Row));
-								ctd0.Comments.AddRange(SummaryComment("Entity " + entity.Row["name"], entity.Row["note"]));
-								ctd0.Attributes = MemberAttributes.Static | MemberAttributes.Public;
-								ctd_.Members.Add(ctd0);
+								var commands = sourceEntity.Items;
+								var ctdEntity = new CodeTypeDeclaration(entityPrefix + GetName(entity.Row));
+								ctdEntity.Comments.AddRange(SummaryComment("Entity " + entity.Row["name"], entity.Row["note"]));
+								ctdEntity.Attributes = MemberAttributes.Static | MemberAttributes.Public;
+								ctdProject.Members.Add(ctdEntity);
 								cmp = new CodeMemberProperty();
 								cmp.Name = "Name";
 								cmp.Type = new CodeTypeReference(typeof(string));
 								cmp.Attributes = MemberAttributes.Static | MemberAttributes.Public;
 								cmp.Comments.AddRange(SummaryComment("Gets the Entity name"));
 								cmp.GetStatements.Add(new CodeMethodReturnStatement(new CodePrimitiveExpression(entity.Row["name"].ToString())));
-								ctd0.Members.Add(cmp);
+								ctdEntity.Members.Add(cmp);
 								ObnoLia.MetaRequest.EndExecuteByOwner(owner);
 								foreach(Node command in commands)
 								{
 									// Tick marks on commands are honoured only for a local entity.
 									// For a referenced entity, every command of the target is
 									// generated.
-									if(entity == entity0 && (!(command is CheckedNode) || !((CheckedNode)command).IsChecked.GetValueOrDefault(true)))
+									if(entity == sourceEntity && (!(command is CheckedNode) || !((CheckedNode)command).IsChecked.GetValueOrDefault(true)))
 										continue;
-									Node command0 = command;
+									Node sourceCommand = command;
 									url = command.Row["url"].ToString().Trim();
 									if(!String.IsNullOrEmpty(url))
 									{
 										// A command URL is resolved the same way, at level 5. The
 										// parameter list and column mapping then come from the
 										// target, while names and comments come from this command.
-										command0 = GetNode(root.Root, url, 5);
-										if(command0 == null)
+										sourceCommand = GetNode(root.Root, url, 5);
+										if(sourceCommand == null)
 										{
 											context.Post((arg) => MessageBox.Show(Application.Current.MainWindow, "Command '" + arg + "' not found.", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning), url);
 											continue;
 										}
 									}
-									mr["command"] = command0.Row["id_object"];
+									mr["command"] = sourceCommand.Row["id_object"];
 									// The parameter query for this command is started here and is
 									// awaited by EndExecuteByOwner further down. The type
 									// declarations are built in between, so mr.Table must not be
@@ -427,20 +427,20 @@ namespace Explorer
 									ctd.BaseTypes.Add(typeof(ObnoLia.MetaQRequest<>));
 									ctd.BaseTypes[0].TypeArguments.Add("T");
 									ctd.TypeParameters.Add("T");
-									ctd0.Members.Add(ctd);
-									var ctd2 = new CodeTypeDeclaration(ctd.Name);
-									ctd2.Comments.AddRange(comments);
-									ctd2.BaseTypes.Add(ctd.Name);
-									ctd2.BaseTypes[0].TypeArguments.Add(ctd.Name + ".Entity");
-									var ctd3 = new CodeTypeDeclaration("Entity");
+									ctdEntity.Members.Add(ctd);
+									var ctdCommand = new CodeTypeDeclaration(ctd.Name);
+									ctdCommand.Comments.AddRange(comments);
+									ctdCommand.BaseTypes.Add(ctd.Name);
+									ctdCommand.BaseTypes[0].TypeArguments.Add(ctd.Name + ".Entity");
+									var ctdRow = new CodeTypeDeclaration("Entity");
 									if(notify)
 									{
-										ctd3.BaseTypes.Add(typeof(INotifyPropertyChanged));
+										ctdRow.BaseTypes.Add(typeof(INotifyPropertyChanged));
 										var cme = new CodeMemberEvent();
 										cme.Type = new CodeTypeReference(typeof(PropertyChangedEventHandler));
 										cme.Attributes = MemberAttributes.Public | MemberAttributes.Final;
 										cme.Name = "PropertyChanged";
-										ctd3.Members.Add(cme);
+										ctdRow.Members.Add(cme);
 										var cmm = new CodeMemberMethod();
 										cmm.Name = "NotifyPropertyChanged";
 										cmm.Attributes = MemberAttributes.Family | MemberAttributes.Final;
@@ -449,45 +449,45 @@ namespace Explorer
 											new CodeBinaryOperatorExpression(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cme.Name), CodeBinaryOperatorType.IdentityInequality, new CodePrimitiveExpression(null)),
 											new CodeExpressionStatement(new CodeDelegateInvokeExpression(new CodeEventReferenceExpression(new CodeThisReferenceExpression(), cme.Name), new CodeExpression[] { new CodeThisReferenceExpression(), new CodeObjectCreateExpression(new CodeTypeReference(typeof(PropertyChangedEventArgs)), new CodeExpression[] { new CodeVariableReferenceExpression("property") }) }))
 										));
-										ctd3.Members.Add(cmm);
+										ctdRow.Members.Add(cmm);
 									}
-									ctd3.Comments.AddRange(SummaryComment("The type of elements in the result set"));
+									ctdRow.Comments.AddRange(SummaryComment("The type of elements in the result set"));
 									// Every generated result type is serialised under the XML type
 									// name "Entity" with an empty namespace, whatever command it
 									// belongs to.
-									ctd3.CustomAttributes.Add(new CodeAttributeDeclaration(new CodeTypeReference(typeof(System.Xml.Serialization.XmlTypeAttribute)),
+									ctdRow.CustomAttributes.Add(new CodeAttributeDeclaration(new CodeTypeReference(typeof(System.Xml.Serialization.XmlTypeAttribute)),
 										new CodeAttributeArgument("TypeName", new CodePrimitiveExpression("Entity")),
 										new CodeAttributeArgument("Namespace", new CodePrimitiveExpression(""))));
 									// The columns come from the "mapping" column when the
 									// catalogue table has one. Otherwise a null mapping is passed
 									// to ColumnMap.
-									foreach(var item_ in ColumnMap.GetMappedColumns(command0.Row.DataView.Table.Columns.Contains("mapping") ? command0.Row["mapping"].ToString() : null))
+									foreach(var column in ColumnMap.GetMappedColumns(sourceCommand.Row.DataView.Table.Columns.Contains("mapping") ? sourceCommand.Row["mapping"].ToString() : null))
 									{
 										// Each backing field is "_" followed by the lower-cased
 										// column key, and the property keeps the key as is. Two
 										// keys that differ only in case would produce the same
 										// field name.
-										cmfConnection = new CodeMemberField(item_.Value.Type, "_" + item_.Key.ToLower());
-										cmfConnection.Attributes = MemberAttributes.Private;
-										ctd3.Members.Add(cmfConnection);
+										var cmfColumn = new CodeMemberField(column.Value.Type, "_" + column.Key.ToLower());
+										cmfColumn.Attributes = MemberAttributes.Private;
+										ctdRow.Members.Add(cmfColumn);
 										cmp = new CodeMemberProperty();
-										if(!String.IsNullOrEmpty(item_.Value.Comment))
-											cmp.Comments.AddRange(SummaryComment(item_.Value.Comment));
-										cmp.Name = item_.Key;
-										cmp.Type = new CodeTypeReference(item_.Value.Type);
+										if(!String.IsNullOrEmpty(column.Value.Comment))
+											cmp.Comments.AddRange(SummaryComment(column.Value.Comment));
+										cmp.Name = column.Key;
+										cmp.Type = new CodeTypeReference(column.Value.Type);
 										cmp.Attributes = MemberAttributes.Public;
 										// Properties are non-virtual unless virtualProperties is
 										// set.
 										if(!virtualProperties)
 											cmp.Attributes |= MemberAttributes.Final;
-										cmp.GetStatements.Add(new CodeMethodReturnStatement(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfConnection.Name)));
-										cmp.SetStatements.Add(new CodeAssignStatement(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfConnection.Name), new CodeVariableReferenceExpression("value")));
+										cmp.GetStatements.Add(new CodeMethodReturnStatement(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfColumn.Name)));
+										cmp.SetStatements.Add(new CodeAssignStatement(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfColumn.Name), new CodeVariableReferenceExpression("value")));
 										if(notify)
 											cmp.SetStatements.Add(new CodeMethodInvokeExpression(new CodeMethodReferenceExpression(new CodeThisReferenceExpression(), "NotifyPropertyChanged"), new CodePrimitiveExpression(cmp.Name)));
-										ctd3.Members.Add(cmp);
+										ctdRow.Members.Add(cmp);
 									}
-									ctd2.Members.Add(ctd3);
-									ctd0.Members.Add(ctd2);
+									ctdCommand.Members.Add(ctdRow);
+									ctdEntity.Members.Add(ctdCommand);
 									// Built from the raw names, spaces included, unlike the type
 									// names, which have spaces stripped. Example:
 									// "Sales.Core.Order Lines.Get" while the type is named
@@ -523,7 +523,7 @@ namespace Explorer
 									// a plain MetaParameterCollection and no nested type is
 									// emitted.
 									constructor.BaseConstructorArgs.AddRange(new CodeExpression[] {
-										new CodeFieldReferenceExpression(null, m_ConnectionProperty),
+										new CodeFieldReferenceExpression(null, m_ConnectionField),
 										new CodePrimitiveExpression(commandTextNamespace),
 										pars.Length > 0 ? new CodeObjectCreateExpression("ParameterCollection") :  new CodeObjectCreateExpression(new CodeTypeReference(typeof(ObnoLia.MetaParameterCollection)))
 									});
@@ -540,16 +540,16 @@ namespace Explorer
 										cmp.Attributes = MemberAttributes.Public | MemberAttributes.New | MemberAttributes.Final;
 										cmp.GetStatements.Add(new CodeMethodReturnStatement(new CodeCastExpression("ParameterCollection", new CodePropertyReferenceExpression(new CodeBaseReferenceExpression(), "Parameters"))));
 										ctd.Members.Add(cmp);
-										var parsd = new CodeTypeDeclaration("ParameterCollection");
-										parsd.Comments.AddRange(SummaryComment("Represents a collection of parameters"));
-										parsd.BaseTypes.Add(new CodeTypeReference(typeof(ObnoLia.MetaParameterCollection)));
-										ctd.Members.Add(parsd);
+										var ctdParameters = new CodeTypeDeclaration("ParameterCollection");
+										ctdParameters.Comments.AddRange(SummaryComment("Represents a collection of parameters"));
+										ctdParameters.BaseTypes.Add(new CodeTypeReference(typeof(ObnoLia.MetaParameterCollection)));
+										ctd.Members.Add(ctdParameters);
 										constructor = new CodeConstructor();
 										// FamilyAndAssembly keeps the collection constructor out
 										// of reach of code outside the generated assembly.
 										constructor.Attributes = MemberAttributes.FamilyAndAssembly;
-										parsd.Members.Add(constructor);
-										var types = new List<CodeExpression>(pars.Length);
+										ctdParameters.Members.Add(constructor);
+										var parameterFields = new List<CodeExpression>(pars.Length);
 										// The names start out seeded from
 										// MetaParameterCollection's own members, so generated
 										// properties, fields and handlers get unique names that do
@@ -567,7 +567,7 @@ namespace Explorer
 											cmp.Name = NameGenerator.GenerateName(names, parameterPrefix + GetName(par));
 											var cmfVariable = new CodeMemberField(new CodeTypeReference(typeof(ObnoLia.MetaParameter)), NameGenerator.GenerateName(names, '_' + cmp.Name.ToLower()));
 											cmfVariable.Attributes = MemberAttributes.Private;
-											parsd.Members.Add(cmfVariable);
+											ctdParameters.Members.Add(cmfVariable);
 											// Untyped mode, or a type name that does not parse,
 											// yields object. In that case the getter returns Value
 											// uncast.
@@ -598,16 +598,16 @@ namespace Explorer
 													new CodeBinaryOperatorExpression(new CodePropertyReferenceExpression(new CodeVariableReferenceExpression("e"), "PropertyName"), CodeBinaryOperatorType.ValueEquality, new CodePrimitiveExpression("Value")),
 													new CodeExpressionStatement(new CodeMethodInvokeExpression(new CodeMethodReferenceExpression(new CodeThisReferenceExpression(), "NotifyPropertyChanged"), new CodePrimitiveExpression(cmp.Name)))
 												));
-												parsd.Members.Add(cmm);
+												ctdParameters.Members.Add(cmm);
 												constructor.Statements.Add(new CodeAttachEventStatement(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfVariable.Name), "PropertyChanged", new CodeDelegateCreateExpression(new CodeTypeReference(typeof(PropertyChangedEventHandler)), new CodeThisReferenceExpression(), cmm.Name)));
 											}
-											parsd.Members.Add(cmp);
-											types.Add(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfVariable.Name));
+											ctdParameters.Members.Add(cmp);
+											parameterFields.Add(new CodeFieldReferenceExpression(new CodeThisReferenceExpression(), cmfVariable.Name));
 										}
 										// The parameters are added in the order of the rows, after
 										// all fields have been assigned above, so none of the
 										// array entries is null.
-										constructor.Statements.Add(new CodeMethodInvokeExpression(new CodeThisReferenceExpression(), "AddRange", new CodeArrayCreateExpression(new CodeTypeReference(typeof(ObnoLia.MetaParameter)), types.ToArray())));
+										constructor.Statements.Add(new CodeMethodInvokeExpression(new CodeThisReferenceExpression(), "AddRange", new CodeArrayCreateExpression(new CodeTypeReference(typeof(ObnoLia.MetaParameter)), parameterFields.ToArray())));
 									}
 								}
 							}

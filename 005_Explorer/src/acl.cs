@@ -51,9 +51,9 @@ namespace Explorer {
         public FontStyle FontStyle {
             get {
                 int type = Convert.ToInt32(m_Row["type"]);
-                // Italic marks type 7 or 8 entries that carry a non-blank url.
+                // Italic marks entity or command entries that carry a non-blank url.
                 return 
-                    ((type == 7 || type == 8) && 
+                    ((type == SYS.OBJ_ENTITY || type == SYS.OBJ_COMMAND) && 
                         !String.IsNullOrEmpty(m_Row["url"].ToString().Trim())) ? 
                             FontStyles.Italic : 
                             FontStyles.Normal;
@@ -70,7 +70,7 @@ namespace Explorer {
                 int type = Convert.ToInt32(m_Row["type"]);
                 string note = m_Row["note"].ToString().Trim();
                 string link =
-                    (type == 2 || type == 3 || type == 6 || type == 7 || type == 8) ? m_Row["url"].ToString().Trim() :
+                    (type == SYS.OBJ_DATASOURCE || type == SYS.OBJ_SUBST || type == SYS.OBJ_ARM || type == SYS.OBJ_ENTITY || type == SYS.OBJ_COMMAND) ? m_Row["url"].ToString().Trim() :
                         String.Empty;
                 // Note and link are separated by a newline only when both are present.
                 if (note.Length > 0 && link.Length > 0) {
@@ -374,16 +374,16 @@ namespace Explorer {
                     PrivNode parent = Parent as PrivNode;
                     if (parent != null) {
                         if (!value) {
-                            bool set = false;
+                            bool anyChecked = false;
                             foreach(PrivNode child in parent.Items) {
                                 if (child.IsChecked) {
-                                    set = true;
+                                    anyChecked = true;
                                     break;
                                 }
                             }
                             // The update flag is false, so the parent's change does not cascade
                             // back down to its children.
-                            parent.SetChecked(set, false);
+                            parent.SetChecked(anyChecked, false);
                         }
                         else {
                             parent.SetChecked(true, false);
@@ -510,8 +510,8 @@ namespace Explorer {
                 // The sub-item option is hidden for the listed type codes. It is unticked for
                 // every new object.
                 UpdateSubitems.Visibility = 
-                    (type == 2 || type == 5 || type == 9 || type == 10 || 
-                     type == 11 || type == 13 || type == 14 || type == 15) ? 
+                    (type == SYS.OBJ_DATASOURCE || type == SYS.OBJ_CONNECTION || type == SYS.OBJ_PARAMETER || type == SYS.OBJ_GROUP || 
+                     type == SYS.OBJ_SERVICE || type == SYS.OBJ_CACHE || type == SYS.OBJ_LOG || type == SYS.OBJ_STAT) ? 
                         Visibility.Collapsed : Visibility.Visible;
                 this.Load();
                 CommandManager.InvalidateRequerySuggested();
@@ -530,8 +530,8 @@ namespace Explorer {
                 PrivItems users = new PrivItems(this);
                 PrivItems privs = new PrivItems(this);
                 int i = 0;
-                bool set = true;
-                bool rset = false;
+                bool firstUser = true;
+                bool refAclSet = false;
                 object id_user = DBNull.Value;
                 PrivNode user = null;
                 PrivNode child = null;
@@ -543,7 +543,7 @@ namespace Explorer {
                     if (!id_user.Equals(row["id_user"])) {
                         i = 0;
                         if (id_user != DBNull.Value) {
-                            set = false;
+                            firstUser = false;
                         }
                         users.AddChild(user = new PrivNode(row["name"].ToString(), row["note"].ToString()));
                         user.Data = id_user = row["id_user"];
@@ -557,18 +557,18 @@ namespace Explorer {
                     user.AddChild(priv = new PrivNode(row["priv_name"].ToString(), row["priv_note"].ToString()));
                     if (row["priv"] != DBNull.Value) {
                         priv.IsChecked = true;
-                        if (!rset) {
+                        if (!refAclSet) {
                             // Only the first non-null priv value in the result is copied to
                             // ref_acl, and the row edit is committed at once.
                             m_Node.Row["ref_acl"] = row["priv"];
                             m_Node.Row.EndEdit();
-                            rset = true;
+                            refAclSet = true;
                         }
                     }
                     // List is assigned only after the initial tick, so loaded grants do not run
                     // the cross-list update.
                     priv.List = ListPrivs;
-                    if (set) {
+                    if (firstUser) {
                         privs.AddChild(child = new PrivNode(row["priv_name"].ToString(), row["priv_note"].ToString()));
                         if (privs.Items.Count == 1) {
                             child.IsSelected = true;
@@ -618,19 +618,19 @@ namespace Explorer {
                 // granted.
                 foreach(PrivNode user in ((Node)ListUsers.DataContext).Items) {
                     if (user.IsChecked) {
-                        System.Text.StringBuilder sb2 = new System.Text.StringBuilder();
+                        System.Text.StringBuilder privNames = new System.Text.StringBuilder();
                         foreach(PrivNode priv in user.Items) {
                             if (priv.IsChecked) {
-                                sb2.Append(priv.Name);
+                                privNames.Append(priv.Name);
                             }
                         }
-                        if (sb2.Length > 0) {
+                        if (privNames.Length > 0) {
                             if (sb.Length > 0) {
                                 sb.Append('|');
                             }
                             sb.Append(user.Data);
                             sb.Append(';');
-                            sb.Append(sb2);
+                            sb.Append(privNames);
                         }
                     }
                 }
