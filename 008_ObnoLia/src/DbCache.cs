@@ -659,7 +659,7 @@ namespace ObnoLia
                 }
                 catch (Exception ex)
                 {
-                    DbLog.Log(ex, 8);
+                    DbLog.Log(ex, DbLog.FinalizeErrorEvent);
                 }
                 finally
                 {
@@ -678,7 +678,7 @@ namespace ObnoLia
                     catch (Exception ex)
                     {
                         DbLog.HasPerformanceCounter = false;
-                        DbLog.Log(ex, 13);
+                        DbLog.Log(ex, DbLog.DiagnosticsErrorEvent);
                     }
                 }
             }
@@ -710,7 +710,7 @@ namespace ObnoLia
                 catch (Exception ex)
                 {
                     DbLog.HasPerformanceCounter = false;
-                    DbLog.Log(ex, 13);
+                    DbLog.Log(ex, DbLog.DiagnosticsErrorEvent);
                 }
             }
             object param = new ClearCreditsParam(request, credits, wait);
@@ -747,7 +747,7 @@ namespace ObnoLia
             }
             catch (Exception ex)
             {
-                DbLog.Log(ex, 8);
+                DbLog.Log(ex, DbLog.FinalizeErrorEvent);
             }
             finally
             {
@@ -760,7 +760,7 @@ namespace ObnoLia
                     catch (Exception ex)
                     {
                         DbLog.HasPerformanceCounter = false;
-                        DbLog.Log(ex, 13);
+                        DbLog.Log(ex, DbLog.DiagnosticsErrorEvent);
                     }
                 }
             }
@@ -780,7 +780,7 @@ namespace ObnoLia
                 catch (Exception ex)
                 {
                     DbLog.HasPerformanceCounter = false;
-                    DbLog.Log(ex, 13);
+                    DbLog.Log(ex, DbLog.DiagnosticsErrorEvent);
                 }
             }
             new Thread(ClearProvidersThread).Start(arg);
@@ -796,7 +796,7 @@ namespace ObnoLia
             }
             catch (Exception ex)
             {
-                DbLog.Log(ex, 8);
+                DbLog.Log(ex, DbLog.FinalizeErrorEvent);
             }
             finally
             {
@@ -809,7 +809,7 @@ namespace ObnoLia
                     catch (Exception ex)
                     {
                         DbLog.HasPerformanceCounter = false;
-                        DbLog.Log(ex, 13);
+                        DbLog.Log(ex, DbLog.DiagnosticsErrorEvent);
                     }
                 }
             }
@@ -884,7 +884,7 @@ namespace ObnoLia
                                     catch (Exception ex)
                                     {
                                         DbLog.HasPerformanceCounter = false;
-                                        DbLog.Log(ex, 13);
+                                        DbLog.Log(ex, DbLog.DiagnosticsErrorEvent);
                                     }
                                 }
                             }
@@ -898,7 +898,7 @@ namespace ObnoLia
                         if (removed > 0)
                             DbLog.Log(EventLogEntryType.Information,
                                 String.Format("{0} requests alive, {1} removed, {2} active{3}", remain, removed, executing,
-                                    message == null ? String.Empty : message.ToString()), 10);
+                                    message == null ? String.Empty : message.ToString()), DbLog.CleanupEvent);
                     }
                 }
             }
@@ -922,7 +922,7 @@ namespace ObnoLia
                         LoadServiceProfile();
                     m_PrimaryMetabase = primary;
                     DbLog.Log(EventLogEntryType.Warning,
-                        String.Format("Switch to {0} Metabase", m_PrimaryMetabase ? "Primary" : "Standby"), 3);
+                        String.Format("Switch to {0} Metabase", m_PrimaryMetabase ? "Primary" : "Standby"), DbLog.SwitchMetaBaseEvent);
                 }
         }
 
@@ -940,11 +940,11 @@ namespace ObnoLia
                     xml.LoadXml(section.RawXml);
                 else
                     DbLog.Log(EventLogEntryType.Error,
-                        "Can not load ObnoLia Service configuration section.", 19);
+                        "Can not load ObnoLia Service configuration section.", DbLog.ConfigErrorEvent);
             }
             catch (Exception ex)
             {
-                DbLog.Log("Can not load ObnoLia Service configuration section.", ex, 19);
+                DbLog.Log("Can not load ObnoLia Service configuration section.", ex, DbLog.ConfigErrorEvent);
             }
             return xml;
         }
@@ -1222,7 +1222,7 @@ namespace ObnoLia
             }
             catch (Exception ex)
             {
-                DbLog.Log(ex, 5);
+                DbLog.Log(ex, DbLog.ServiceErrorEvent);
             }
 
             return result;
@@ -1496,7 +1496,7 @@ namespace ObnoLia
                     }
                     catch (Exception ex)
                     {
-                        DbLog.Log(ex, 4);
+                        DbLog.Log(ex, DbLog.MetaErrorEvent);
                     }
                     finally
                     {
@@ -1531,7 +1531,7 @@ namespace ObnoLia
             lock (m_SyncRoot)
                 LoadServiceProfile();
             GC.Collect();
-            DbLog.Log(EventLogEntryType.Information, "Service is reseted.", 11);
+            DbLog.Log(EventLogEntryType.Information, "Service is reseted.", DbLog.ResetEvent);
         }
 
         /// <summary>
@@ -1570,7 +1570,7 @@ namespace ObnoLia
                             }
                             catch (Exception ex)
                             {
-                                DbLog.Log("Clear cache at: " + endpoint.Address.AbsoluteUri, ex, 5);
+                                DbLog.Log("Clear cache at: " + endpoint.Address.AbsoluteUri, ex, DbLog.ServiceErrorEvent);
                             }
                         }).Start();
                     }
@@ -1578,7 +1578,7 @@ namespace ObnoLia
             }
             catch (Exception ex)
             {
-                DbLog.Log(ex, 19);
+                DbLog.Log(ex, DbLog.ConfigErrorEvent);
             }
         }
 
@@ -1637,7 +1637,7 @@ namespace ObnoLia
                 lock (m_Providers)
                     foreach (IDbProvider provider in providers)
                         provider.Reset();
-            DbLog.Log(EventLogEntryType.Information, "Cache is empty.", 2);
+            DbLog.Log(EventLogEntryType.Information, "Cache is empty.", DbLog.EmptyCacheEvent);
         }
 
         /// <summary>
@@ -1735,7 +1735,7 @@ namespace ObnoLia
                 catch (Exception ex)
                 {
                     DbLog.HasPerformanceCounter = false;
-                    DbLog.Log(ex, 13);
+                    DbLog.Log(ex, DbLog.DiagnosticsErrorEvent);
                 }
             }
             // Cancel and Close run on a pool thread, so the cleanup loop, which holds m_SyncRoot,
@@ -1762,7 +1762,7 @@ namespace ObnoLia
                 catch (Exception ex)
                 {
                     DbLog.HasPerformanceCounter = false;
-                    DbLog.Log(ex, 13);
+                    DbLog.Log(ex, DbLog.DiagnosticsErrorEvent);
                 }
             }
         }
@@ -1783,7 +1783,7 @@ namespace ObnoLia
                 catch (Exception ex)
                 {
                     DbLog.HasPerformanceCounter = false;
-                    DbLog.Log(ex, 13);
+                    DbLog.Log(ex, DbLog.DiagnosticsErrorEvent);
                 }
             }
         }

@@ -598,7 +598,7 @@ namespace ObnoLia
                     }
                     catch (Exception exception)
                     {
-                        Log(exception, 4);
+                        Log(exception, DbLog.MetaErrorEvent);
                         if (retry == 0)
                             DbCache.SwitchMetabase(primaryMetabase = !primaryMetabase);
                     }
@@ -674,7 +674,7 @@ namespace ObnoLia
                 }
                 catch (Exception exception)
                 {
-                    Log(exception, 4);
+                    Log(exception, DbLog.MetaErrorEvent);
                 }
                 finally
                 {
@@ -1419,7 +1419,7 @@ namespace ObnoLia
                 {
                     if (!m_Meta && DbLog.HasPerformanceCounter)
                         try { DbLog.RequestsExecuting.Increment(); }
-                        catch (Exception exception2) { DbLog.HasPerformanceCounter = false; Log(exception2, 13); }
+                        catch (Exception exception2) { DbLog.HasPerformanceCounter = false; Log(exception2, DbLog.DiagnosticsErrorEvent); }
                     SetCommand(command);
                     m_Accessed = m_Executed = Environment.TickCount & Int32.MaxValue;
                     m_Executing = true;
@@ -1625,7 +1625,7 @@ namespace ObnoLia
                                 // Errors of cached commands are not written to the event log here;
                                 // they are counted below and recorded in the audit log instead.
                                 if (m_CachedCommand == null)
-                                    Log(text, exception2, m_CachedCommand, 6);
+                                    Log(text, exception2, m_CachedCommand, DbLog.ExecuteErrorEvent);
                                 if (!m_Canceled)
                                 {
                                     m_Canceled = true;
@@ -1635,7 +1635,7 @@ namespace ObnoLia
                         }
                         catch (Exception exception1)
                         {
-                            Log(exception1, 12);
+                            Log(exception1, DbLog.ProviderErrorEvent);
                             result.Exception = new DbException(exception1.Message, String.Empty);
                         }
                     }
@@ -1653,7 +1653,7 @@ namespace ObnoLia
 
                     if (!m_Meta && DbLog.HasPerformanceCounter)
                         try { DbLog.RequestsExecuting.Decrement(); }
-                        catch (Exception exception2) { DbLog.HasPerformanceCounter = false; Log(exception2, 13); }
+                        catch (Exception exception2) { DbLog.HasPerformanceCounter = false; Log(exception2, DbLog.DiagnosticsErrorEvent); }
 
                     LogParams logParams = null;
                     // Canceled non-metabase commands are logged even without timing, so failures
@@ -1776,7 +1776,7 @@ namespace ObnoLia
             {
                 if (!m_Meta && DbLog.HasPerformanceCounter)
                     try { DbLog.RequestsExecuting.Increment(); }
-                    catch (Exception exception) { DbLog.HasPerformanceCounter = false; Log(exception, 13); }
+                    catch (Exception exception) { DbLog.HasPerformanceCounter = false; Log(exception, DbLog.DiagnosticsErrorEvent); }
                 m_Accessed = m_Executed = Environment.TickCount & Int32.MaxValue;
                 m_Executing = true;
                 m_ReturnData = true;
@@ -1938,7 +1938,7 @@ namespace ObnoLia
                                                     }
                                                 }
                                             }
-                                            catch (Exception exception) { Log(exception, 18); }
+                                            catch (Exception exception) { Log(exception, DbLog.SchemaErrorEvent); }
                                     
                                     String result = String.Empty;
                                     if (exit)
@@ -2078,7 +2078,7 @@ namespace ObnoLia
                         if (m_Provider == null || !m_Provider.HandleException(exception1, ref text))
                         {
                             if (m_CachedCommand == null)
-                                Log(text, exception1, 17);
+                                Log(text, exception1, DbLog.ReadErrorEvent);
                             if (!m_Canceled)
                             {
                                 m_Canceled = true;
@@ -2088,7 +2088,7 @@ namespace ObnoLia
                     }
                     catch (Exception exception2)
                     {
-                        Log(exception2, 12);
+                        Log(exception2, DbLog.ProviderErrorEvent);
                     }
                 }
                 finally
@@ -2105,7 +2105,7 @@ namespace ObnoLia
 
                     if (!m_Meta && DbLog.HasPerformanceCounter)
                         try { DbLog.RequestsExecuting.Decrement(); }
-                        catch (Exception exception) { DbLog.HasPerformanceCounter = false; Log(exception, 13); }
+                        catch (Exception exception) { DbLog.HasPerformanceCounter = false; Log(exception, DbLog.DiagnosticsErrorEvent); }
                     packet.HasRows = exit;
                     // The reader closes when reading ends or the call gave no data.
                     Finalize(packet, !exit || (!stat && packet.DataSet == null) || (stat && packet.ResultSet == null));
@@ -2194,7 +2194,7 @@ namespace ObnoLia
                     // rethrown.
                     if (m_Executing && m_DbCommand != null && m_DbConnection != null && m_Provider.CanCancel && (m_DbConnection.State & ConnectionState.Open) == ConnectionState.Open)
                         try { m_DbCommand.Cancel(); }
-                        catch (Exception exception) { Log(exception, 8); }
+                        catch (Exception exception) { Log(exception, DbLog.FinalizeErrorEvent); }
                 }
         }
 
@@ -2217,7 +2217,7 @@ namespace ObnoLia
                                     m_DbReader = null;
                                 }
                             }
-                            catch (Exception exception) { m_DbReader = null; Log(exception, 8); }
+                            catch (Exception exception) { m_DbReader = null; Log(exception, DbLog.FinalizeErrorEvent); }
                             // Only a canceled request rolls back its open transaction here; an
                             // uncanceled one keeps it for the next command.
                             if (request.m_Canceled && request.m_DbTransaction != null && request.m_DbConnection != null)
@@ -2226,7 +2226,7 @@ namespace ObnoLia
                                     if ((request.m_DbConnection.State & ConnectionState.Open) == ConnectionState.Open)
                                         request.m_DbTransaction.Rollback();
                                 }
-                                catch (Exception exception) { Log(exception, 8); }
+                                catch (Exception exception) { Log(exception, DbLog.FinalizeErrorEvent); }
                                 finally
                                 {
                                     m_DbTransaction.Dispose();
@@ -2279,7 +2279,7 @@ namespace ObnoLia
                                 }
                         }
                     }
-                    catch (Exception exception) { m_DbCommand = null; m_DbReader = null; Log(exception, 8); }
+                    catch (Exception exception) { m_DbCommand = null; m_DbReader = null; Log(exception, DbLog.FinalizeErrorEvent); }
                 }
             }
         }
