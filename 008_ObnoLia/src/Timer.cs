@@ -28,7 +28,7 @@ namespace ObnoLia
                 m_Frequency = 0;
                 return;
             }
-            m_Frequency = ((double)10000000);
+            m_Frequency = TimeSpan.TicksPerSecond;
             m_Frequency /= frequency;
         }
 
