@@ -25,11 +25,11 @@ namespace ObnoLia
             if(!counter)
             {
                 // Zero means no counter, and both methods then fall back to DateTime.UtcNow ticks.
-                m_Frequency = 0;
+                m_TicksPerCount = 0;
                 return;
             }
-            m_Frequency = TimeSpan.TicksPerSecond;
-            m_Frequency /= frequency;
+            m_TicksPerCount = TimeSpan.TicksPerSecond;
+            m_TicksPerCount /= frequency;
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace ObnoLia
         /// </summary>
         public static long Current()
         {
-            if (m_Frequency == 0)
+            if (m_TicksPerCount == 0)
             {
                 return DateTime.UtcNow.Ticks;
             }
@@ -49,7 +49,7 @@ namespace ObnoLia
 
         public static long Duration(long start)
         {
-            if (m_Frequency == 0)
+            if (m_TicksPerCount == 0)
             {
                 return DateTime.UtcNow.Ticks - start;
             }
@@ -57,9 +57,9 @@ namespace ObnoLia
             long value;   
             QueryPerformanceCounter(out value);
             double current = value - start;
-            return (long)(current * m_Frequency);
+            return (long)(current * m_TicksPerCount);
         }
 
-        private static double m_Frequency;
+        private static double m_TicksPerCount;
     }
 }
