@@ -89,7 +89,7 @@ namespace ObnoLia
 		}
 
 		public static byte ParseByte(this XmlNode node, string name)
-		{ return ParseByte(node, name, (byte)0); }
+		{ return ParseByte(node, name, 0); }
 
 		public static byte ParseByte(this XmlNode node, string name, byte defaultValue)
 		{
@@ -155,7 +155,7 @@ namespace ObnoLia
 		}
 
 		public static byte ToByte(object value)
-		{ return ToByte(value, (byte)0); }
+		{ return ToByte(value, 0); }
 
 		/// <summary>
 		/// Unlike ConvertValue, the To* helpers use the invariant culture. Null, DBNull and
