@@ -1769,7 +1769,6 @@ namespace ObnoLia
             long time = 0L;
             Nullable<DateTime> start2 = null;
             StringBuilder output = null;
-            DbRequest request = this;
             Boolean exit, stat;
             Monitor.Enter(m_SyncExecute);
             try
@@ -1803,15 +1802,15 @@ namespace ObnoLia
                                 {
                                     if (start-- <= 0)
                                         break;
-                                    flag = request.m_DbReader.Read();
+                                    flag = m_DbReader.Read();
                                     exit = flag;
                                 }
-                                while (flag && !request.m_Canceled);
+                                while (flag && !m_Canceled);
                             }
                             // The timeout of this call counts from after the skipped rows.
                             start = Environment.TickCount & Int32.MaxValue;
                             int fieldCount = m_DbReader.FieldCount;
-                            if (!request.m_Canceled && (exit && (exit = m_DbReader.Read()) || (m_RecordsAffected == 0 && !stat)))
+                            if (!m_Canceled && (exit && (exit = m_DbReader.Read()) || (m_RecordsAffected == 0 && !stat)))
                                 if (!m_Canceled && fieldCount > 0)
                                 {
                                     int findings = 0;
@@ -1959,14 +1958,14 @@ namespace ObnoLia
                                                         values[i] = m_DbReader.GetValue(targetIndexes[i]);
                                                 else
                                                     m_DbReader.GetValues(values);
-                                                if (request.m_Canceled)
+                                                if (m_Canceled)
                                                     break;
                                                 if (stat)
                                                     serializer.SerializeElement(values);
                                                 else
                                                     table.LoadDataRow(values, true);
-                                                request.m_Executed = request.m_Accessed = Environment.TickCount & Int32.MaxValue;
-                                                request.m_RecordsAffected++;
+                                                m_Executed = m_Accessed = Environment.TickCount & Int32.MaxValue;
+                                                m_RecordsAffected++;
                                                 if (!m_Meta)
                                                 {
                                                     // TickCount was masked to non-negative values, so a
@@ -1974,14 +1973,14 @@ namespace ObnoLia
                                                     // Int32.MaxValue brings it back into range. For
                                                     // example, accessed 5 and start Int32.MaxValue - 10
                                                     // gives -Int32.MaxValue + 15, corrected to 14 ms.
-                                                    int span = request.m_Accessed - start;
+                                                    int span = m_Accessed - start;
                                                     if (span < 0)
                                                         span += Int32.MaxValue;
                                                     // m_MaxRecords counts down over the whole request
                                                     // across calls; reaching zero ends reading for good,
                                                     // while the per-call limit and the reader timeout
                                                     // only end this batch and leave the reader open.
-                                                    if (--request.m_MaxRecords <= 0)
+                                                    if (--m_MaxRecords <= 0)
                                                     {
                                                         exit = false;
                                                         break;
@@ -1990,7 +1989,7 @@ namespace ObnoLia
                                                         break;
                                                 }
                                             }
-                                            while ((exit = request.m_DbReader.Read()) && !request.m_Canceled);
+                                            while ((exit = m_DbReader.Read()) && !m_Canceled);
                                         }
                                         finally
                                         {
@@ -1998,10 +1997,10 @@ namespace ObnoLia
                                                 result = serializer.EndSerialize();
                                             else
                                                 table.EndLoadData();
-                                            request.m_CallRecordsAffected = request.m_RecordsAffected - count;
+                                            m_CallRecordsAffected = m_RecordsAffected - count;
                                         }
                                     }
-                                    packet.Value = request.m_RecordsAffected;
+                                    packet.Value = m_RecordsAffected;
                                     if (stat)
                                         packet.ResultSet = result;
                                     else
@@ -2181,11 +2180,10 @@ namespace ObnoLia
 
         public void Cancel(bool returnData)
         {
-            DbRequest request = this;
             // The m_Canceled check is done without the lock, so a second Cancel does nothing; the
             // lock on the instance works together with the one taken in Close.
-            if (!request.m_Canceled)
-                lock (request)
+            if (!m_Canceled)
+                lock (this)
                 {
                     m_Canceled = true;
                     m_ReturnData = returnData;
@@ -2202,8 +2200,7 @@ namespace ObnoLia
         {
             lock (m_SyncExecute)
             {
-                DbRequest request = this;
-                lock (request)
+                lock (this)
                 {
                     try
                     {
@@ -2220,11 +2217,11 @@ namespace ObnoLia
                             catch (Exception exception) { m_DbReader = null; Log(exception, DbLog.FinalizeErrorEvent); }
                             // Only a canceled request rolls back its open transaction here; an
                             // uncanceled one keeps it for the next command.
-                            if (request.m_Canceled && request.m_DbTransaction != null && request.m_DbConnection != null)
+                            if (m_Canceled && m_DbTransaction != null && m_DbConnection != null)
                                 try
                                 {
-                                    if ((request.m_DbConnection.State & ConnectionState.Open) == ConnectionState.Open)
-                                        request.m_DbTransaction.Rollback();
+                                    if ((m_DbConnection.State & ConnectionState.Open) == ConnectionState.Open)
+                                        m_DbTransaction.Rollback();
                                 }
                                 catch (Exception exception) { Log(exception, DbLog.FinalizeErrorEvent); }
                                 finally
@@ -2232,11 +2229,11 @@ namespace ObnoLia
                                     m_DbTransaction.Dispose();
                                     m_DbTransaction = null;
                                 }
-                            if (request.m_DbCommand != null)
+                            if (m_DbCommand != null)
                             {
                                 // A command that is still executing is cancelled first, before its
                                 // parameters and the command itself are disposed.
-                                if (!request.m_Canceled && request.m_Executing)
+                                if (!m_Canceled && m_Executing)
                                     Cancel();
                                 try
                                 {
