@@ -1767,9 +1767,9 @@ namespace ObnoLia
         {
             int count = m_RecordsAffected;
             long time = 0L;
-            Nullable<DateTime> start2 = null;
+            Nullable<DateTime> executed = null;
             StringBuilder output = null;
-            Boolean exit, stat;
+            Boolean hasRows, isQuery;
             Monitor.Enter(m_SyncExecute);
             try
             {
@@ -1782,42 +1782,42 @@ namespace ObnoLia
                 // Reading continues only with a positive record budget or for metadata requests.
                 // Otherwise a non-query read that has not yet returned any rows still produces one
                 // pass, which builds the schema without rows.
-                exit = m_MaxRecords > 0 || m_Meta;
-                stat = m_Command != null && m_Command.Operation == DbOperation.ExecuteQuery;
+                hasRows = m_MaxRecords > 0 || m_Meta;
+                isQuery = m_Command != null && m_Command.Operation == DbOperation.ExecuteQuery;
 
                 try
                 {
                     if (!m_Canceled && m_DbReader != null && !m_DbReader.IsClosed)
                     {
-                        if (exit || (m_RecordsAffected == 0 && !stat))
+                        if (hasRows || (m_RecordsAffected == 0 && !isQuery))
                         {
                             if (m_CachedCommand != null)
                                 if (m_CachedCommand.m_Audit || m_CachedCommand.m_Stat)
-                                    start2 = DateTime.Now;
+                                    executed = DateTime.Now;
                             time = Timer.Current();
                             if (start > 0)
                             {
-                                bool flag;
+                                bool read;
                                 do
                                 {
                                     if (start-- <= 0)
                                         break;
-                                    flag = m_DbReader.Read();
-                                    exit = flag;
+                                    read = m_DbReader.Read();
+                                    hasRows = read;
                                 }
-                                while (flag && !m_Canceled);
+                                while (read && !m_Canceled);
                             }
                             // The timeout of this call counts from after the skipped rows.
                             start = Environment.TickCount & Int32.MaxValue;
                             int fieldCount = m_DbReader.FieldCount;
-                            if (!m_Canceled && (exit && (exit = m_DbReader.Read()) || (m_RecordsAffected == 0 && !stat)))
+                            if (!m_Canceled && (hasRows && (hasRows = m_DbReader.Read()) || (m_RecordsAffected == 0 && !isQuery)))
                                 if (!m_Canceled && fieldCount > 0)
                                 {
                                     int findings = 0;
-                                    DataTable table = stat ? null : new DataTable();
-                                    DataColumnCollection columns = stat ? null : table.Columns;
-                                    List<String> finalFields = stat ? new List<String>(fieldCount) : null;
-                                    List<Type> finalTypes = stat ? new List<Type>(fieldCount) : null;
+                                    DataTable table = isQuery ? null : new DataTable();
+                                    DataColumnCollection columns = isQuery ? null : table.Columns;
+                                    List<String> finalFields = isQuery ? new List<String>(fieldCount) : null;
+                                    List<Type> finalTypes = isQuery ? new List<Type>(fieldCount) : null;
                                     Dictionary<String, int> hash = new Dictionary<String, int>(fieldCount);
                                     bool needMapping = m_CachedCommand != null && m_CachedCommand.m_ColumnMapping != null && m_MaxRecords != -2;
                                     int[] sourceIndexes = null, targetIndexes = null;
@@ -1845,7 +1845,7 @@ namespace ObnoLia
                                             if (sourceIndexes[sourceIndex] == 0)
                                             {
                                                 Type type = pair.Value.Type ?? m_DbReader.GetFieldType(sourceIndex);
-                                                if (stat)
+                                                if (isQuery)
                                                 {
                                                     String name = pair.Key;
                                                     GenerateColumn(hash, ref name);
@@ -1857,7 +1857,7 @@ namespace ObnoLia
                                                 sourceIndexes[sourceIndex] = ++findings;
                                             }
                                         }
-                                        // When no mapping matches any reader column, exit is
+                                        // When no mapping matches any reader column, hasRows is
                                         // cleared so that the reader is closed and no rows are
                                         // produced.
                                         if (findings > 0)
@@ -1869,14 +1869,14 @@ namespace ObnoLia
                                                     targetIndexes[--p] = i;
                                         }
                                         else
-                                            exit = false;
+                                            hasRows = false;
                                     }
                                     else
                                         for (int i = 0; i < fieldCount; i++)
                                         {
                                             String name = m_DbReader.GetName(i);
                                             Type type = m_DbReader.GetFieldType(i);
-                                            if (stat)
+                                            if (isQuery)
                                             {
                                                 GenerateColumn(hash, ref name);
                                                 finalFields.Add(name);
@@ -1885,7 +1885,7 @@ namespace ObnoLia
                                             else
                                                 GenerateColumn(hash, columns, name, type);
                                         }
-                                    m_ColumnsAffected = stat ? finalFields.Count : columns.Count;
+                                    m_ColumnsAffected = isQuery ? finalFields.Count : columns.Count;
 
                                     // Schema details are applied only on the first read call, when
                                     // count (records before this call) is zero; with mapping they
@@ -1908,7 +1908,7 @@ namespace ObnoLia
                                                 {
                                                     DataRow row = rows[j];
                                                     int p;
-                                                    DataColumn que;
+                                                    DataColumn column;
                                                     if (needMapping)
                                                     {
                                                         if ((p = sourceIndexes[j]) <= 0)
@@ -1916,36 +1916,36 @@ namespace ObnoLia
                                                         // sourceIndexes holds positions plus one, so 0 means
                                                         // "not mapped"; subtracting one gives the target
                                                         // column index.
-                                                        que = columns[--p];
+                                                        column = columns[--p];
                                                     }
                                                     else
-                                                        que = columns[j];
-                                                    Type type = que.DataType;
+                                                        column = columns[j];
+                                                    Type type = column.DataType;
                                                     if (type == typeof(String) && columnSizeIndex >= 0 && !Convert.IsDBNull(row[columnSizeIndex]) && (int)row[columnSizeIndex] > 0)
-                                                        que.MaxLength = (int)row[columnSizeIndex];
+                                                        column.MaxLength = (int)row[columnSizeIndex];
                                                     if (readOnlyColumnIndex >= 0 && !Convert.IsDBNull(row[readOnlyColumnIndex]) && (Boolean)row[readOnlyColumnIndex])
-                                                        que.ReadOnly = true;
+                                                        column.ReadOnly = true;
                                                     // NOT NULL is set only on writable columns, so that
                                                     // a read-only column with no value can still be
                                                     // loaded.
-                                                    if (allowDBNullColumnIndex >= 0 && !Convert.IsDBNull(row[allowDBNullColumnIndex]) && !(Boolean)row[allowDBNullColumnIndex] && !que.ReadOnly)
-                                                        que.AllowDBNull = false;
+                                                    if (allowDBNullColumnIndex >= 0 && !Convert.IsDBNull(row[allowDBNullColumnIndex]) && !(Boolean)row[allowDBNullColumnIndex] && !column.ReadOnly)
+                                                        column.AllowDBNull = false;
                                                     if (uniqueColumnIndex >= 0 && !Convert.IsDBNull(row[uniqueColumnIndex]) && (Boolean)row[uniqueColumnIndex] && !type.IsArray)
                                                     {
-                                                        que.Unique = true;
-                                                        que.AllowDBNull = false;
+                                                        column.Unique = true;
+                                                        column.AllowDBNull = false;
                                                     }
                                                 }
                                             }
                                             catch (Exception exception) { Log(exception, DbLog.SchemaErrorEvent); }
                                     
                                     String result = String.Empty;
-                                    if (exit)
+                                    if (hasRows)
                                     {
                                         int readerTimeout = m_ReaderTimeout, maxRecordsPerCall = m_MaxRecordsPerCall;
                                         object[] values = new Object[needMapping ? findings : fieldCount];
-                                        Serializer serializer = stat ? new Serializer(finalTypes, finalFields) : null;
-                                        if (stat)
+                                        Serializer serializer = isQuery ? new Serializer(finalTypes, finalFields) : null;
+                                        if (isQuery)
                                             serializer.StartSerialize();
                                         else
                                             table.BeginLoadData();
@@ -1960,7 +1960,7 @@ namespace ObnoLia
                                                     m_DbReader.GetValues(values);
                                                 if (m_Canceled)
                                                     break;
-                                                if (stat)
+                                                if (isQuery)
                                                     serializer.SerializeElement(values);
                                                 else
                                                     table.LoadDataRow(values, true);
@@ -1982,18 +1982,18 @@ namespace ObnoLia
                                                     // only end this batch and leave the reader open.
                                                     if (--m_MaxRecords <= 0)
                                                     {
-                                                        exit = false;
+                                                        hasRows = false;
                                                         break;
                                                     }
                                                     if (--maxRecordsPerCall <= 0 || span >= readerTimeout)
                                                         break;
                                                 }
                                             }
-                                            while ((exit = m_DbReader.Read()) && !m_Canceled);
+                                            while ((hasRows = m_DbReader.Read()) && !m_Canceled);
                                         }
                                         finally
                                         {
-                                            if (stat)
+                                            if (isQuery)
                                                 result = serializer.EndSerialize();
                                             else
                                                 table.EndLoadData();
@@ -2001,7 +2001,7 @@ namespace ObnoLia
                                         }
                                     }
                                     packet.Value = m_RecordsAffected;
-                                    if (stat)
+                                    if (isQuery)
                                         packet.ResultSet = result;
                                     else
                                         if (columns.Count > 0)
@@ -2011,12 +2011,12 @@ namespace ObnoLia
                                         }
                                 }
                             if (fieldCount <= 0)
-                                exit = false;
+                                hasRows = false;
                         }
                     }
                     if (m_CachedCommand != null && m_CachedCommand.m_Audit)
                         DbLog.AddValue(output = new StringBuilder().Append("\t\t\t"), packet.Value);
-                    if (m_Canceled || !exit)
+                    if (m_Canceled || !hasRows)
                         try
                         {
                             if (m_DbReader != null)
@@ -2031,18 +2031,18 @@ namespace ObnoLia
                         }
                     if (m_NeedCached)
                     {
-                        if (stat)
+                        if (isQuery)
                         {
                             if (packet.ResultSet != null)
                                 if (m_CachedResultSet != null)
                                 {
-                                    int start3 = packet.ResultSet.IndexOf(Serializer.EntityTag);
+                                    int index = packet.ResultSet.IndexOf(Serializer.EntityTag);
                                     // Appends the entity elements of this page inside the root
                                     // element of the accumulated XML, just before its closing
                                     // ArrayOfEntity tag, so repeated reads build one result set.
                                     // Both strings must contain the tags, otherwise IndexOf
                                     // returns -1 and Substring or Insert throws.
-                                    m_CachedResultSet = m_CachedResultSet.Insert(m_CachedResultSet.LastIndexOf(Serializer.ArrayOfEntityTag), packet.ResultSet.Substring(start3, packet.ResultSet.LastIndexOf(Serializer.ArrayOfEntityTag) - start3));
+                                    m_CachedResultSet = m_CachedResultSet.Insert(m_CachedResultSet.LastIndexOf(Serializer.ArrayOfEntityTag), packet.ResultSet.Substring(index, packet.ResultSet.LastIndexOf(Serializer.ArrayOfEntityTag) - index));
                                 }
                                 else
                                     m_CachedResultSet = packet.ResultSet;
@@ -2105,14 +2105,14 @@ namespace ObnoLia
                     if (!m_Meta && DbLog.HasPerformanceCounter)
                         try { DbLog.RequestsExecuting.Decrement(); }
                         catch (Exception exception) { DbLog.HasPerformanceCounter = false; Log(exception, DbLog.DiagnosticsErrorEvent); }
-                    packet.HasRows = exit;
+                    packet.HasRows = hasRows;
                     // The reader closes when reading ends or the call gave no data.
-                    Finalize(packet, !exit || (!stat && packet.DataSet == null) || (stat && packet.ResultSet == null));
-                    if (start2 != null || (m_CachedCommand != null && stopped && m_CachedCommand.m_Id != null && !m_CachedCommand.m_Id.StartsWith("*.*.obnolia.metabase.")))
+                    Finalize(packet, !hasRows || (!isQuery && packet.DataSet == null) || (isQuery && packet.ResultSet == null));
+                    if (executed != null || (m_CachedCommand != null && stopped && m_CachedCommand.m_Id != null && !m_CachedCommand.m_Id.StartsWith("*.*.obnolia.metabase.")))
                     {
-                        if (start2 == null)
-                            start2 = DateTime.Now.Subtract(TimeSpan.FromMilliseconds(DbCache.Time(m_Executed)));
-                        LogParams logParams = (m_CachedCommand.m_Audit || stopped) ? new LogParams(start2.Value, m_Id, m_User, m_CachedCommand.m_Id, null, packet.Exception != null ? String.IsNullOrEmpty(packet.Exception.ExtendedErrorMessage) ? packet.Exception.Message : packet.Exception.ExtendedErrorMessage : null, null, output == null ? null : output.ToString(), m_CachedCommand.m_Stat ? 2 : 0, 0) : new LogParams(start2.Value, 0L, null, m_CachedCommand.m_Id, null, null, null, null, 1, 0);
+                        if (executed == null)
+                            executed = DateTime.Now.Subtract(TimeSpan.FromMilliseconds(DbCache.Time(m_Executed)));
+                        LogParams logParams = (m_CachedCommand.m_Audit || stopped) ? new LogParams(executed.Value, m_Id, m_User, m_CachedCommand.m_Id, null, packet.Exception != null ? String.IsNullOrEmpty(packet.Exception.ExtendedErrorMessage) ? packet.Exception.Message : packet.Exception.ExtendedErrorMessage : null, null, output == null ? null : output.ToString(), m_CachedCommand.m_Stat ? 2 : 0, 0) : new LogParams(executed.Value, 0L, null, m_CachedCommand.m_Id, null, null, null, null, 1, 0);
                         logParams.Time = Timer.Duration(time);
                         logParams.SetState(this, null, m_DbTransaction != null, packet);
                         DbLog.Log(logParams);
