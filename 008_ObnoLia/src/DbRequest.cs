@@ -1413,13 +1413,12 @@ namespace ObnoLia
                 m_CachedResultSet = null;
                 CachedResult cachedResult = null;
                 DbResult result = new DbResult(m_Id);
-                Exception 
-                    exception = null;
+                Exception error = null;
                 try
                 {
                     if (!m_Meta && DbLog.HasPerformanceCounter)
                         try { DbLog.RequestsExecuting.Increment(); }
-                        catch (Exception exception2) { DbLog.HasPerformanceCounter = false; Log(exception2, DbLog.DiagnosticsErrorEvent); }
+                        catch (Exception exception) { DbLog.HasPerformanceCounter = false; Log(exception, DbLog.DiagnosticsErrorEvent); }
                     SetCommand(command);
                     m_Accessed = m_Executed = Environment.TickCount & Int32.MaxValue;
                     m_Executing = true;
@@ -1437,12 +1436,12 @@ namespace ObnoLia
                         // command with no text, which continues the open transaction without
                         // building a new command.
                         if (m_DbConnection == null || (m_Command != null && ((m_Command.Transaction == DbTransaction.None) || !String.IsNullOrEmpty(m_Command.Text))))
-                            if ((m_CachedCommand = Initialize(ref input, ref cachedResult, ref exception)) != null)
+                            if ((m_CachedCommand = Initialize(ref input, ref cachedResult, ref error)) != null)
                                 if (m_CachedCommand.m_Audit && cachedResult == null || m_CachedCommand.m_Stat)
                                     time = DateTime.Now;
                         start = Timer.Current();
-                        if (exception != null)
-                            result.Exception = new DbException(exception.Message, null);
+                        if (error != null)
+                            result.Exception = new DbException(error.Message, null);
 
                         // A cached result fills the reply and no database work follows.
                         if (cachedResult != null)
@@ -1615,28 +1614,28 @@ namespace ObnoLia
                                     success = false;
                                 }
                     }
-                    catch (Exception exception2)
+                    catch (Exception exception)
                     {
                         String text = null;
                         try
                         {
-                            if (m_Provider == null || !m_Provider.HandleException(exception2, ref text))
+                            if (m_Provider == null || !m_Provider.HandleException(exception, ref text))
                             {
                                 // Errors of cached commands are not written to the event log here;
                                 // they are counted below and recorded in the audit log instead.
                                 if (m_CachedCommand == null)
-                                    Log(text, exception2, m_CachedCommand, DbLog.ExecuteErrorEvent);
+                                    Log(text, exception, m_CachedCommand, DbLog.ExecuteErrorEvent);
                                 if (!m_Canceled)
                                 {
                                     m_Canceled = true;
-                                    result.Exception = new DbException(text == null ? DbLog.GetExceptionMessage(exception2) : text, text == null ? String.Empty : DbLog.GetExceptionMessage(exception2));
+                                    result.Exception = new DbException(text == null ? DbLog.GetExceptionMessage(exception) : text, text == null ? String.Empty : DbLog.GetExceptionMessage(exception));
                                 }
                             }
                         }
-                        catch (Exception exception1)
+                        catch (Exception handlerException)
                         {
-                            Log(exception1, DbLog.ProviderErrorEvent);
-                            result.Exception = new DbException(exception1.Message, String.Empty);
+                            Log(handlerException, DbLog.ProviderErrorEvent);
+                            result.Exception = new DbException(handlerException.Message, String.Empty);
                         }
                     }
                 }
@@ -1653,7 +1652,7 @@ namespace ObnoLia
 
                     if (!m_Meta && DbLog.HasPerformanceCounter)
                         try { DbLog.RequestsExecuting.Decrement(); }
-                        catch (Exception exception2) { DbLog.HasPerformanceCounter = false; Log(exception2, DbLog.DiagnosticsErrorEvent); }
+                        catch (Exception exception) { DbLog.HasPerformanceCounter = false; Log(exception, DbLog.DiagnosticsErrorEvent); }
 
                     LogParams logParams = null;
                     // Canceled non-metabase commands are logged even without timing, so failures
