@@ -2068,25 +2068,25 @@ namespace ObnoLia
                             }
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
                     String text = null;
                     try
                     {
-                        if (m_Provider == null || !m_Provider.HandleException(exception1, ref text))
+                        if (m_Provider == null || !m_Provider.HandleException(exception, ref text))
                         {
                             if (m_CachedCommand == null)
-                                Log(text, exception1, DbLog.ReadErrorEvent);
+                                Log(text, exception, DbLog.ReadErrorEvent);
                             if (!m_Canceled)
                             {
                                 m_Canceled = true;
-                                packet.Exception = new DbException(text == null ? DbLog.GetExceptionMessage(exception1) : text, text == null ? String.Empty : DbLog.GetExceptionMessage(exception1));
+                                packet.Exception = new DbException(text == null ? DbLog.GetExceptionMessage(exception) : text, text == null ? String.Empty : DbLog.GetExceptionMessage(exception));
                             }
                         }
                     }
-                    catch (Exception exception2)
+                    catch (Exception handlerException)
                     {
-                        Log(exception2, DbLog.ProviderErrorEvent);
+                        Log(handlerException, DbLog.ProviderErrorEvent);
                     }
                 }
                 finally
