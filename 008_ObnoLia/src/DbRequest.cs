@@ -485,14 +485,14 @@ namespace ObnoLia
                 else
                 {
                     DbConnection connection;
-                    DbCommand command2;
-                    DbCache.GetMetaCommand(primaryMetabase, "GetCommand", DbOperation.ExecuteReader, out connection, out command2);
-                    if (command2 == null)
+                    DbCommand metaCommand;
+                    DbCache.GetMetaCommand(primaryMetabase, "GetCommand", DbOperation.ExecuteReader, out connection, out metaCommand);
+                    if (metaCommand == null)
                         return null;
                     DbRequest dbRequest = new DbRequest(true, connection);
                     try
                     {
-                        DbResult result = dbRequest.Execute(command2, new MetaParameter("p_id_credits", creditsId), new MetaParameter("p_param_string", requestString));
+                        DbResult result = dbRequest.Execute(metaCommand, new MetaParameter("p_id_credits", creditsId), new MetaParameter("p_param_string", requestString));
                         if ((result.State & DbState.Canceled) == DbState.Canceled)
                         {
                             if (retry == 0)
@@ -649,9 +649,9 @@ namespace ObnoLia
                         else
                         {
                             DbConnection connection;
-                            DbCommand command2;
-                            DbCache.GetMetaCommand(primaryMetabase, "CheckAccess", DbOperation.ExecuteNonQuery, out connection, out command2);
-                            if (command2 == null)
+                            DbCommand metaCommand;
+                            DbCache.GetMetaCommand(primaryMetabase, "CheckAccess", DbOperation.ExecuteNonQuery, out connection, out metaCommand);
+                            if (metaCommand == null)
                                 return false;
 
                             m_Connection = connection;
@@ -659,7 +659,7 @@ namespace ObnoLia
                             // restored in finally.
                             m_Meta = true;
 
-                            DbResult result = Execute(command2, new MetaParameter("p_param_string", command), new MetaParameter("p_id_credits", id));
+                            DbResult result = Execute(metaCommand, new MetaParameter("p_param_string", command), new MetaParameter("p_id_credits", id));
                             if ((result.State & DbState.Canceled) == DbState.Canceled)
                             {
                                 if (retry == 0)
