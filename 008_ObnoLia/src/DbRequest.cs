@@ -1277,11 +1277,11 @@ namespace ObnoLia
                             ParameterDirection direction = parameter.Direction;
                             if (direction == ParameterDirection.Output || direction == ParameterDirection.InputOutput || direction == ParameterDirection.ReturnValue)
                             {
-                                IDbDataParameter parameter2;
+                                IDbDataParameter dbParameter;
                                 try
                                 {
                                     // A name the driver does not know skips this parameter.
-                                    parameter2 = !String.IsNullOrEmpty(parameter.Name) ? (IDbDataParameter)parameters[parameter.Name] : null;
+                                    dbParameter = !String.IsNullOrEmpty(parameter.Name) ? (IDbDataParameter)parameters[parameter.Name] : null;
                                 }
                                 catch (ArgumentOutOfRangeException) { continue; }
                                 catch (IndexOutOfRangeException) { continue; }
@@ -1296,8 +1296,8 @@ namespace ObnoLia
                                         result.Value = null;
                                     }
                                     else
-                                        if (parameter2 != null)
-                                            GetCursor(parameter2.Value, result);
+                                        if (dbParameter != null)
+                                            GetCursor(dbParameter.Value, result);
                                 }
                                 else
                                 {
@@ -1312,7 +1312,7 @@ namespace ObnoLia
                                                 if (m_CachedCommand.GetSystemValue(system, this, out value))
                                                     list.Add(new MetaParameter(parameter.ParameterName, value));
                                                 else
-                                                    if (doCache && parameter2 == null && m_CachedCommand.m_Id.StartsWith("*.*.obnolia.metabase."))
+                                                    if (doCache && dbParameter == null && m_CachedCommand.m_Id.StartsWith("*.*.obnolia.metabase."))
                                                     {
                                                         switch (system)
                                                         {
@@ -1338,14 +1338,14 @@ namespace ObnoLia
                                             if (parameter.System == false && direction != ParameterDirection.InputOutput)
                                                 list.Add(new MetaParameter(parameter.ParameterName, value = parameter.Value));
                                             else
-                                                if (parameter2 != null && m_Provider.MapValue(parameter2, out value))
+                                                if (dbParameter != null && m_Provider.MapValue(dbParameter, out value))
                                                 {
                                                     GetValue(ref value);
                                                     list.Add(new MetaParameter(parameter.ParameterName, value));
                                                 }
 
                                         if (parameter.Audit)
-                                            DbLog.AddParameter(output, parameter, parameter2, value, true);
+                                            DbLog.AddParameter(output, parameter, dbParameter, value, true);
                                     }
                                 }
                             }
