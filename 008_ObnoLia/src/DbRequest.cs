@@ -1164,14 +1164,14 @@ namespace ObnoLia
                 }
                 else
                 {
-                    int source = m_CachedCommand != null && m_CachedCommand.m_ColumnMapping != null && m_MaxRecords != -2 ? 1 : 0,
-                        start = (m_CachedCommand == null ? 0 : m_CachedCommand.m_StartRecord) + m_Command.StartRecord;
+                    bool needMapping = m_CachedCommand != null && m_CachedCommand.m_ColumnMapping != null && m_MaxRecords != -2;
+                    int start = (m_CachedCommand == null ? 0 : m_CachedCommand.m_StartRecord) + m_Command.StartRecord;
                     // XML is copied as it is when no mapping, limit or offset applies.
-                    if (source != 0 || m_MaxRecords != 0 || start != 0)
+                    if (needMapping || m_MaxRecords != 0 || start != 0)
                     {
                         int startRecord = m_MaxRecords;
-                        Dictionary<String, ColumnMap> mapping = source != 0 ? new Dictionary<String, ColumnMap>(m_CachedCommand.m_ColumnMapping.Count) : null;
-                        if (source != 0)
+                        Dictionary<String, ColumnMap> mapping = needMapping ? new Dictionary<String, ColumnMap>(m_CachedCommand.m_ColumnMapping.Count) : null;
+                        if (needMapping)
                             foreach (KeyValuePair<String, ColumnMap> pair in m_CachedCommand.m_ColumnMapping)
                             {
                                 ColumnMap map = new ColumnMap();
@@ -1212,7 +1212,7 @@ namespace ObnoLia
                                                 readRecord = true;
                                                 break;
                                             }
-                                            else if (readRecord && reader.Depth == 2 && source != 0)
+                                            else if (readRecord && reader.Depth == 2 && needMapping)
                                             {
                                                 ColumnMap map;
                                                 if (mapping.TryGetValue(reader.LocalName.ToLower(), out map))
