@@ -1180,9 +1180,9 @@ namespace ObnoLia
                                 mapping[pair.Value.Name.ToString().ToLower()] = map;
                             }
                         bool readStart = false, readElement = false, readRecord = false, reread = false;
-                        StringBuilder result2 = new StringBuilder();
+                        StringBuilder resultSet = new StringBuilder();
                         using (XmlReader reader = XmlReader.Create(new StringReader(result.ResultSet), Serializer.XmlReaderSettings))
-                        using (XmlWriter writer = XmlWriter.Create(result2, Serializer.XmlWriterSettings))
+                        using (XmlWriter writer = XmlWriter.Create(resultSet, Serializer.XmlWriterSettings))
                             while (reread || reader.Read())
                             {
                                 reread = false;
@@ -1250,7 +1250,7 @@ namespace ObnoLia
                                 Serializer.WriteShallowNode(reader, writer);
                             }
                         result.Value = m_CallRecordsAffected = m_MaxRecords - startRecord;
-                        result.ResultSet = result2.ToString();
+                        result.ResultSet = resultSet.ToString();
                     }
                 }
             }
