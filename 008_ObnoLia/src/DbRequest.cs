@@ -740,7 +740,7 @@ namespace ObnoLia
             if (count > 0)
             {
                 int columnsCount = 0;
-                int[] array = new int[count];
+                int[] sourceIndexes = new int[count];
                 Dictionary<String, int> hash = new Dictionary<String, int>(count);
                 foreach (KeyValuePair<String, ColumnMap> pair in m_CachedCommand.m_ColumnMapping)
                 {
@@ -755,16 +755,16 @@ namespace ObnoLia
                     }
                     else
                         ordinal = columns.IndexOf(pair.Value.Name.ToString());
-                    // Each source column is taken by the first mapping only; array holds the order
-                    // plus one.
-                    if (ordinal >= 0 && array[ordinal] == 0)
+                    // Each source column is taken by the first mapping only; sourceIndexes holds
+                    // the order plus one.
+                    if (ordinal >= 0 && sourceIndexes[ordinal] == 0)
                     {
                         String columnName = pair.Key;
                         GenerateColumn(hash, ref columnName);
                         DataColumn column = columns[columnName];
                         if (column != null)
                             column.ColumnName = Guid.NewGuid().ToString();
-                        array[ordinal] = ++columnsCount;
+                        sourceIndexes[ordinal] = ++columnsCount;
                         columns[ordinal].ColumnName = columnName;
                     }
                 }
@@ -773,7 +773,7 @@ namespace ObnoLia
                     int p = 0, deletedCount = count - columnsCount;
                     DataColumn[] deleteList = new DataColumn[deletedCount];
                     for (int i = 0; i < count; i++)
-                        if (array[i] < 1)
+                        if (sourceIndexes[i] < 1)
                             deleteList[p++] = columns[i];
                     for (int i = 0; i < deletedCount; i++)
                         columns.Remove(deleteList[i]);
