@@ -1873,8 +1873,8 @@ namespace ObnoLia
                             }
                         // The reverse case: if some earlier command named this command's id as a
                         // trigger, the new command is marked as a trigger too.
-                        foreach (string id2 in m_Triggers.Keys)
-                            if (command.m_Id == id2)
+                        foreach (string trigger in m_Triggers.Keys)
+                            if (command.m_Id == trigger)
                             {
                                 command.m_IsTrigger = true;
                                 break;
