@@ -913,7 +913,7 @@ namespace ObnoLia
                                     mapping[pair.Value.Name.ToString().ToLower()] = map;
                                 }
 
-                            int startRecord = m_MaxRecords;
+                            int recordsLeft = m_MaxRecords;
                             table.BeginLoadData();
                             try
                             {
@@ -930,7 +930,7 @@ namespace ObnoLia
                                                     // An entity with no end element is added as an empty
                                                     // row, and reading stops when the budget runs out.
                                                     table.Rows.Add(new Object[] { });
-                                                    if (--startRecord <= 0)
+                                                    if (--recordsLeft <= 0)
                                                     {
                                                         exit = true;
                                                         continue;
@@ -1016,7 +1016,7 @@ namespace ObnoLia
                                                         m_ColumnsAffected = columns.Count;
                                                         if (m_MaxRecords == -2)
                                                             break;
-                                                        if (startRecord < 0)
+                                                        if (recordsLeft < 0)
                                                         {
                                                             exit = true;
                                                             continue;
@@ -1033,7 +1033,7 @@ namespace ObnoLia
                                                         fields[i] = fieldValue;
                                                     }
                                                     table.LoadDataRow(fields, true);
-                                                    if (--startRecord <= 0)
+                                                    if (--recordsLeft <= 0)
                                                     {
                                                         exit = true;
                                                         continue;
@@ -1047,7 +1047,7 @@ namespace ObnoLia
                                 if (isEntryRead)
                                 {
                                     table.Rows.Add(new Object[] { });
-                                    startRecord--;
+                                    recordsLeft--;
                                 }
                             }
                             finally
@@ -1058,7 +1058,7 @@ namespace ObnoLia
                             {
                                 // Rows returned equal the starting budget minus what is left, e.g.
                                 // 100 - 97 = 3.
-                                result.Value = m_CallRecordsAffected = m_MaxRecords - startRecord;
+                                result.Value = m_CallRecordsAffected = m_MaxRecords - recordsLeft;
                                 result.DataSet = new DataSet();
                                 result.DataSet.Tables.Add(table);
                             }
@@ -1133,7 +1133,7 @@ namespace ObnoLia
                             }
                         }
                         m_ColumnsAffected = finalFields.Count;
-                        int startRecord = m_MaxRecords;
+                        int recordsLeft = m_MaxRecords;
                         if (!needMapping || findings > 0)
                         {
                             int count = rows.Count;
@@ -1142,14 +1142,14 @@ namespace ObnoLia
                             Object[] nativeValues = needMapping ? new Object[findings] : null;
                             try
                             {
-                                for (int index = (m_CachedCommand == null ? 0 : m_CachedCommand.m_StartRecord) + m_Command.StartRecord; index < count && startRecord-- > 0; index++)
+                                for (int index = (m_CachedCommand == null ? 0 : m_CachedCommand.m_StartRecord) + m_Command.StartRecord; index < count && recordsLeft-- > 0; index++)
                                 {
                                     if (needMapping)
                                         for (int i = 0; i < findings; i++)
                                             nativeValues[i] = rows[index][targetIndexes[i]];
                                     // Only start indexes below the row count are serialized; a
                                     // start of 3 on a 2-row table writes nothing and the count
-                                    // stays m_MaxRecords - startRecord = 0.
+                                    // stays m_MaxRecords - recordsLeft = 0.
                                     serializer.SerializeElement(needMapping ? nativeValues : rows[index].ItemArray);
                                 }
                             }
@@ -1158,7 +1158,7 @@ namespace ObnoLia
                                 result.ResultSet = serializer.EndSerialize();
                             }
                         }
-                        result.Value = m_CallRecordsAffected = m_MaxRecords - startRecord;
+                        result.Value = m_CallRecordsAffected = m_MaxRecords - recordsLeft;
                         return;
                     }
                 }
@@ -1169,7 +1169,7 @@ namespace ObnoLia
                     // XML is copied as it is when no mapping, limit or offset applies.
                     if (needMapping || m_MaxRecords != 0 || start != 0)
                     {
-                        int startRecord = m_MaxRecords;
+                        int recordsLeft = m_MaxRecords;
                         Dictionary<String, ColumnMap> mapping = needMapping ? new Dictionary<String, ColumnMap>(m_CachedCommand.m_ColumnMapping.Count) : null;
                         if (needMapping)
                             foreach (KeyValuePair<String, ColumnMap> pair in m_CachedCommand.m_ColumnMapping)
@@ -1202,7 +1202,7 @@ namespace ObnoLia
                                             {
                                                 if (readRecord)
                                                 {
-                                                    if (--startRecord > 0)
+                                                    if (--recordsLeft > 0)
                                                         break;
                                                     Serializer.WriteShallowNode(reader, writer);
                                                     while (!reader.EOF && reader.Depth == 1)
@@ -1237,7 +1237,7 @@ namespace ObnoLia
                                                 if (readRecord)
                                                 {
                                                     readRecord = false;
-                                                    if (--startRecord <= 0)
+                                                    if (--recordsLeft <= 0)
                                                     {
                                                         Serializer.WriteShallowNode(reader, writer);
                                                         while (!reader.EOF && reader.Depth == 1)
@@ -1249,7 +1249,7 @@ namespace ObnoLia
                                     }
                                 Serializer.WriteShallowNode(reader, writer);
                             }
-                        result.Value = m_CallRecordsAffected = m_MaxRecords - startRecord;
+                        result.Value = m_CallRecordsAffected = m_MaxRecords - recordsLeft;
                         result.ResultSet = resultSet.ToString();
                     }
                 }
