@@ -485,14 +485,14 @@ namespace ObnoLia
                 else
                 {
                     DbConnection connection;
-                    DbCommand command2;
-                    DbCache.GetMetaCommand(primaryMetabase, "GetCommand", DbOperation.ExecuteReader, out connection, out command2);
-                    if (command2 == null)
+                    DbCommand metaCommand;
+                    DbCache.GetMetaCommand(primaryMetabase, "GetCommand", DbOperation.ExecuteReader, out connection, out metaCommand);
+                    if (metaCommand == null)
                         return null;
                     DbRequest dbRequest = new DbRequest(true, connection);
                     try
                     {
-                        DbResult result = dbRequest.Execute(command2, new MetaParameter("p_id_credits", creditsId), new MetaParameter("p_param_string", requestString));
+                        DbResult result = dbRequest.Execute(metaCommand, new MetaParameter("p_id_credits", creditsId), new MetaParameter("p_param_string", requestString));
                         if ((result.State & DbState.Canceled) == DbState.Canceled)
                         {
                             if (retry == 0)
@@ -598,7 +598,7 @@ namespace ObnoLia
                     }
                     catch (Exception exception)
                     {
-                        Log(exception, 4);
+                        Log(exception, DbLog.MetaErrorEvent);
                         if (retry == 0)
                             DbCache.SwitchMetabase(primaryMetabase = !primaryMetabase);
                     }
@@ -649,9 +649,9 @@ namespace ObnoLia
                         else
                         {
                             DbConnection connection;
-                            DbCommand command2;
-                            DbCache.GetMetaCommand(primaryMetabase, "CheckAccess", DbOperation.ExecuteNonQuery, out connection, out command2);
-                            if (command2 == null)
+                            DbCommand metaCommand;
+                            DbCache.GetMetaCommand(primaryMetabase, "CheckAccess", DbOperation.ExecuteNonQuery, out connection, out metaCommand);
+                            if (metaCommand == null)
                                 return false;
 
                             m_Connection = connection;
@@ -659,7 +659,7 @@ namespace ObnoLia
                             // restored in finally.
                             m_Meta = true;
 
-                            DbResult result = Execute(command2, new MetaParameter("p_param_string", command), new MetaParameter("p_id_credits", id));
+                            DbResult result = Execute(metaCommand, new MetaParameter("p_param_string", command), new MetaParameter("p_id_credits", id));
                             if ((result.State & DbState.Canceled) == DbState.Canceled)
                             {
                                 if (retry == 0)
@@ -674,7 +674,7 @@ namespace ObnoLia
                 }
                 catch (Exception exception)
                 {
-                    Log(exception, 4);
+                    Log(exception, DbLog.MetaErrorEvent);
                 }
                 finally
                 {
@@ -740,7 +740,7 @@ namespace ObnoLia
             if (count > 0)
             {
                 int columnsCount = 0;
-                int[] array = new int[count];
+                int[] sourceIndexes = new int[count];
                 Dictionary<String, int> hash = new Dictionary<String, int>(count);
                 foreach (KeyValuePair<String, ColumnMap> pair in m_CachedCommand.m_ColumnMapping)
                 {
@@ -755,16 +755,16 @@ namespace ObnoLia
                     }
                     else
                         ordinal = columns.IndexOf(pair.Value.Name.ToString());
-                    // Each source column is taken by the first mapping only; array holds the order
-                    // plus one.
-                    if (ordinal >= 0 && array[ordinal] == 0)
+                    // Each source column is taken by the first mapping only; sourceIndexes holds
+                    // the order plus one.
+                    if (ordinal >= 0 && sourceIndexes[ordinal] == 0)
                     {
                         String columnName = pair.Key;
                         GenerateColumn(hash, ref columnName);
                         DataColumn column = columns[columnName];
                         if (column != null)
                             column.ColumnName = Guid.NewGuid().ToString();
-                        array[ordinal] = ++columnsCount;
+                        sourceIndexes[ordinal] = ++columnsCount;
                         columns[ordinal].ColumnName = columnName;
                     }
                 }
@@ -773,7 +773,7 @@ namespace ObnoLia
                     int p = 0, deletedCount = count - columnsCount;
                     DataColumn[] deleteList = new DataColumn[deletedCount];
                     for (int i = 0; i < count; i++)
-                        if (array[i] < 1)
+                        if (sourceIndexes[i] < 1)
                             deleteList[p++] = columns[i];
                     for (int i = 0; i < deletedCount; i++)
                         columns.Remove(deleteList[i]);
@@ -913,7 +913,7 @@ namespace ObnoLia
                                     mapping[pair.Value.Name.ToString().ToLower()] = map;
                                 }
 
-                            int startRecord = m_MaxRecords;
+                            int recordsLeft = m_MaxRecords;
                             table.BeginLoadData();
                             try
                             {
@@ -930,7 +930,7 @@ namespace ObnoLia
                                                     // An entity with no end element is added as an empty
                                                     // row, and reading stops when the budget runs out.
                                                     table.Rows.Add(new Object[] { });
-                                                    if (--startRecord <= 0)
+                                                    if (--recordsLeft <= 0)
                                                     {
                                                         exit = true;
                                                         continue;
@@ -1016,7 +1016,7 @@ namespace ObnoLia
                                                         m_ColumnsAffected = columns.Count;
                                                         if (m_MaxRecords == -2)
                                                             break;
-                                                        if (startRecord < 0)
+                                                        if (recordsLeft < 0)
                                                         {
                                                             exit = true;
                                                             continue;
@@ -1033,7 +1033,7 @@ namespace ObnoLia
                                                         fields[i] = fieldValue;
                                                     }
                                                     table.LoadDataRow(fields, true);
-                                                    if (--startRecord <= 0)
+                                                    if (--recordsLeft <= 0)
                                                     {
                                                         exit = true;
                                                         continue;
@@ -1047,7 +1047,7 @@ namespace ObnoLia
                                 if (isEntryRead)
                                 {
                                     table.Rows.Add(new Object[] { });
-                                    startRecord--;
+                                    recordsLeft--;
                                 }
                             }
                             finally
@@ -1058,7 +1058,7 @@ namespace ObnoLia
                             {
                                 // Rows returned equal the starting budget minus what is left, e.g.
                                 // 100 - 97 = 3.
-                                result.Value = m_CallRecordsAffected = m_MaxRecords - startRecord;
+                                result.Value = m_CallRecordsAffected = m_MaxRecords - recordsLeft;
                                 result.DataSet = new DataSet();
                                 result.DataSet.Tables.Add(table);
                             }
@@ -1133,7 +1133,7 @@ namespace ObnoLia
                             }
                         }
                         m_ColumnsAffected = finalFields.Count;
-                        int startRecord = m_MaxRecords;
+                        int recordsLeft = m_MaxRecords;
                         if (!needMapping || findings > 0)
                         {
                             int count = rows.Count;
@@ -1142,14 +1142,14 @@ namespace ObnoLia
                             Object[] nativeValues = needMapping ? new Object[findings] : null;
                             try
                             {
-                                for (int index = (m_CachedCommand == null ? 0 : m_CachedCommand.m_StartRecord) + m_Command.StartRecord; index < count && startRecord-- > 0; index++)
+                                for (int index = (m_CachedCommand == null ? 0 : m_CachedCommand.m_StartRecord) + m_Command.StartRecord; index < count && recordsLeft-- > 0; index++)
                                 {
                                     if (needMapping)
                                         for (int i = 0; i < findings; i++)
                                             nativeValues[i] = rows[index][targetIndexes[i]];
                                     // Only start indexes below the row count are serialized; a
                                     // start of 3 on a 2-row table writes nothing and the count
-                                    // stays m_MaxRecords - startRecord = 0.
+                                    // stays m_MaxRecords - recordsLeft = 0.
                                     serializer.SerializeElement(needMapping ? nativeValues : rows[index].ItemArray);
                                 }
                             }
@@ -1158,20 +1158,20 @@ namespace ObnoLia
                                 result.ResultSet = serializer.EndSerialize();
                             }
                         }
-                        result.Value = m_CallRecordsAffected = m_MaxRecords - startRecord;
+                        result.Value = m_CallRecordsAffected = m_MaxRecords - recordsLeft;
                         return;
                     }
                 }
                 else
                 {
-                    int source = m_CachedCommand != null && m_CachedCommand.m_ColumnMapping != null && m_MaxRecords != -2 ? 1 : 0,
-                        start = (m_CachedCommand == null ? 0 : m_CachedCommand.m_StartRecord) + m_Command.StartRecord;
+                    bool needMapping = m_CachedCommand != null && m_CachedCommand.m_ColumnMapping != null && m_MaxRecords != -2;
+                    int start = (m_CachedCommand == null ? 0 : m_CachedCommand.m_StartRecord) + m_Command.StartRecord;
                     // XML is copied as it is when no mapping, limit or offset applies.
-                    if (source != 0 || m_MaxRecords != 0 || start != 0)
+                    if (needMapping || m_MaxRecords != 0 || start != 0)
                     {
-                        int startRecord = m_MaxRecords;
-                        Dictionary<String, ColumnMap> mapping = source != 0 ? new Dictionary<String, ColumnMap>(m_CachedCommand.m_ColumnMapping.Count) : null;
-                        if (source != 0)
+                        int recordsLeft = m_MaxRecords;
+                        Dictionary<String, ColumnMap> mapping = needMapping ? new Dictionary<String, ColumnMap>(m_CachedCommand.m_ColumnMapping.Count) : null;
+                        if (needMapping)
                             foreach (KeyValuePair<String, ColumnMap> pair in m_CachedCommand.m_ColumnMapping)
                             {
                                 ColumnMap map = new ColumnMap();
@@ -1180,9 +1180,9 @@ namespace ObnoLia
                                 mapping[pair.Value.Name.ToString().ToLower()] = map;
                             }
                         bool readStart = false, readElement = false, readRecord = false, reread = false;
-                        StringBuilder result2 = new StringBuilder();
+                        StringBuilder resultSet = new StringBuilder();
                         using (XmlReader reader = XmlReader.Create(new StringReader(result.ResultSet), Serializer.XmlReaderSettings))
-                        using (XmlWriter writer = XmlWriter.Create(result2, Serializer.XmlWriterSettings))
+                        using (XmlWriter writer = XmlWriter.Create(resultSet, Serializer.XmlWriterSettings))
                             while (reread || reader.Read())
                             {
                                 reread = false;
@@ -1202,7 +1202,7 @@ namespace ObnoLia
                                             {
                                                 if (readRecord)
                                                 {
-                                                    if (--startRecord > 0)
+                                                    if (--recordsLeft > 0)
                                                         break;
                                                     Serializer.WriteShallowNode(reader, writer);
                                                     while (!reader.EOF && reader.Depth == 1)
@@ -1212,7 +1212,7 @@ namespace ObnoLia
                                                 readRecord = true;
                                                 break;
                                             }
-                                            else if (readRecord && reader.Depth == 2 && source != 0)
+                                            else if (readRecord && reader.Depth == 2 && needMapping)
                                             {
                                                 ColumnMap map;
                                                 if (mapping.TryGetValue(reader.LocalName.ToLower(), out map))
@@ -1237,7 +1237,7 @@ namespace ObnoLia
                                                 if (readRecord)
                                                 {
                                                     readRecord = false;
-                                                    if (--startRecord <= 0)
+                                                    if (--recordsLeft <= 0)
                                                     {
                                                         Serializer.WriteShallowNode(reader, writer);
                                                         while (!reader.EOF && reader.Depth == 1)
@@ -1249,8 +1249,8 @@ namespace ObnoLia
                                     }
                                 Serializer.WriteShallowNode(reader, writer);
                             }
-                        result.Value = m_CallRecordsAffected = m_MaxRecords - startRecord;
-                        result.ResultSet = result2.ToString();
+                        result.Value = m_CallRecordsAffected = m_MaxRecords - recordsLeft;
+                        result.ResultSet = resultSet.ToString();
                     }
                 }
             }
@@ -1277,11 +1277,11 @@ namespace ObnoLia
                             ParameterDirection direction = parameter.Direction;
                             if (direction == ParameterDirection.Output || direction == ParameterDirection.InputOutput || direction == ParameterDirection.ReturnValue)
                             {
-                                IDbDataParameter parameter2;
+                                IDbDataParameter dbParameter;
                                 try
                                 {
                                     // A name the driver does not know skips this parameter.
-                                    parameter2 = !String.IsNullOrEmpty(parameter.Name) ? (IDbDataParameter)parameters[parameter.Name] : null;
+                                    dbParameter = !String.IsNullOrEmpty(parameter.Name) ? (IDbDataParameter)parameters[parameter.Name] : null;
                                 }
                                 catch (ArgumentOutOfRangeException) { continue; }
                                 catch (IndexOutOfRangeException) { continue; }
@@ -1296,8 +1296,8 @@ namespace ObnoLia
                                         result.Value = null;
                                     }
                                     else
-                                        if (parameter2 != null)
-                                            GetCursor(parameter2.Value, result);
+                                        if (dbParameter != null)
+                                            GetCursor(dbParameter.Value, result);
                                 }
                                 else
                                 {
@@ -1312,7 +1312,7 @@ namespace ObnoLia
                                                 if (m_CachedCommand.GetSystemValue(system, this, out value))
                                                     list.Add(new MetaParameter(parameter.ParameterName, value));
                                                 else
-                                                    if (doCache && parameter2 == null && m_CachedCommand.m_Id.StartsWith("*.*.obnolia.metabase."))
+                                                    if (doCache && dbParameter == null && m_CachedCommand.m_Id.StartsWith("*.*.obnolia.metabase."))
                                                     {
                                                         switch (system)
                                                         {
@@ -1338,14 +1338,14 @@ namespace ObnoLia
                                             if (parameter.System == false && direction != ParameterDirection.InputOutput)
                                                 list.Add(new MetaParameter(parameter.ParameterName, value = parameter.Value));
                                             else
-                                                if (parameter2 != null && m_Provider.MapValue(parameter2, out value))
+                                                if (dbParameter != null && m_Provider.MapValue(dbParameter, out value))
                                                 {
                                                     GetValue(ref value);
                                                     list.Add(new MetaParameter(parameter.ParameterName, value));
                                                 }
 
                                         if (parameter.Audit)
-                                            DbLog.AddParameter(output, parameter, parameter2, value, true);
+                                            DbLog.AddParameter(output, parameter, dbParameter, value, true);
                                     }
                                 }
                             }
@@ -1413,13 +1413,12 @@ namespace ObnoLia
                 m_CachedResultSet = null;
                 CachedResult cachedResult = null;
                 DbResult result = new DbResult(m_Id);
-                Exception 
-                    exception = null;
+                Exception error = null;
                 try
                 {
                     if (!m_Meta && DbLog.HasPerformanceCounter)
                         try { DbLog.RequestsExecuting.Increment(); }
-                        catch (Exception exception2) { DbLog.HasPerformanceCounter = false; Log(exception2, 13); }
+                        catch (Exception exception) { DbLog.HasPerformanceCounter = false; Log(exception, DbLog.DiagnosticsErrorEvent); }
                     SetCommand(command);
                     m_Accessed = m_Executed = Environment.TickCount & Int32.MaxValue;
                     m_Executing = true;
@@ -1437,12 +1436,12 @@ namespace ObnoLia
                         // command with no text, which continues the open transaction without
                         // building a new command.
                         if (m_DbConnection == null || (m_Command != null && ((m_Command.Transaction == DbTransaction.None) || !String.IsNullOrEmpty(m_Command.Text))))
-                            if ((m_CachedCommand = Initialize(ref input, ref cachedResult, ref exception)) != null)
+                            if ((m_CachedCommand = Initialize(ref input, ref cachedResult, ref error)) != null)
                                 if (m_CachedCommand.m_Audit && cachedResult == null || m_CachedCommand.m_Stat)
                                     time = DateTime.Now;
                         start = Timer.Current();
-                        if (exception != null)
-                            result.Exception = new DbException(exception.Message, null);
+                        if (error != null)
+                            result.Exception = new DbException(error.Message, null);
 
                         // A cached result fills the reply and no database work follows.
                         if (cachedResult != null)
@@ -1615,28 +1614,28 @@ namespace ObnoLia
                                     success = false;
                                 }
                     }
-                    catch (Exception exception2)
+                    catch (Exception exception)
                     {
                         String text = null;
                         try
                         {
-                            if (m_Provider == null || !m_Provider.HandleException(exception2, ref text))
+                            if (m_Provider == null || !m_Provider.HandleException(exception, ref text))
                             {
                                 // Errors of cached commands are not written to the event log here;
                                 // they are counted below and recorded in the audit log instead.
                                 if (m_CachedCommand == null)
-                                    Log(text, exception2, m_CachedCommand, 6);
+                                    Log(text, exception, m_CachedCommand, DbLog.ExecuteErrorEvent);
                                 if (!m_Canceled)
                                 {
                                     m_Canceled = true;
-                                    result.Exception = new DbException(text == null ? DbLog.GetExceptionMessage(exception2) : text, text == null ? String.Empty : DbLog.GetExceptionMessage(exception2));
+                                    result.Exception = new DbException(text == null ? DbLog.GetExceptionMessage(exception) : text, text == null ? String.Empty : DbLog.GetExceptionMessage(exception));
                                 }
                             }
                         }
-                        catch (Exception exception1)
+                        catch (Exception handlerException)
                         {
-                            Log(exception1, 12);
-                            result.Exception = new DbException(exception1.Message, String.Empty);
+                            Log(handlerException, DbLog.ProviderErrorEvent);
+                            result.Exception = new DbException(handlerException.Message, String.Empty);
                         }
                     }
                 }
@@ -1653,7 +1652,7 @@ namespace ObnoLia
 
                     if (!m_Meta && DbLog.HasPerformanceCounter)
                         try { DbLog.RequestsExecuting.Decrement(); }
-                        catch (Exception exception2) { DbLog.HasPerformanceCounter = false; Log(exception2, 13); }
+                        catch (Exception exception) { DbLog.HasPerformanceCounter = false; Log(exception, DbLog.DiagnosticsErrorEvent); }
 
                     LogParams logParams = null;
                     // Canceled non-metabase commands are logged even without timing, so failures
@@ -1767,58 +1766,57 @@ namespace ObnoLia
         {
             int count = m_RecordsAffected;
             long time = 0L;
-            Nullable<DateTime> start2 = null;
+            Nullable<DateTime> executed = null;
             StringBuilder output = null;
-            DbRequest request = this;
-            Boolean exit, stat;
+            Boolean hasRows, isQuery;
             Monitor.Enter(m_SyncExecute);
             try
             {
                 if (!m_Meta && DbLog.HasPerformanceCounter)
                     try { DbLog.RequestsExecuting.Increment(); }
-                    catch (Exception exception) { DbLog.HasPerformanceCounter = false; Log(exception, 13); }
+                    catch (Exception exception) { DbLog.HasPerformanceCounter = false; Log(exception, DbLog.DiagnosticsErrorEvent); }
                 m_Accessed = m_Executed = Environment.TickCount & Int32.MaxValue;
                 m_Executing = true;
                 m_ReturnData = true;
                 // Reading continues only with a positive record budget or for metadata requests.
                 // Otherwise a non-query read that has not yet returned any rows still produces one
                 // pass, which builds the schema without rows.
-                exit = m_MaxRecords > 0 || m_Meta;
-                stat = m_Command != null && m_Command.Operation == DbOperation.ExecuteQuery;
+                hasRows = m_MaxRecords > 0 || m_Meta;
+                isQuery = m_Command != null && m_Command.Operation == DbOperation.ExecuteQuery;
 
                 try
                 {
                     if (!m_Canceled && m_DbReader != null && !m_DbReader.IsClosed)
                     {
-                        if (exit || (m_RecordsAffected == 0 && !stat))
+                        if (hasRows || (m_RecordsAffected == 0 && !isQuery))
                         {
                             if (m_CachedCommand != null)
                                 if (m_CachedCommand.m_Audit || m_CachedCommand.m_Stat)
-                                    start2 = DateTime.Now;
+                                    executed = DateTime.Now;
                             time = Timer.Current();
                             if (start > 0)
                             {
-                                bool flag;
+                                bool read;
                                 do
                                 {
                                     if (start-- <= 0)
                                         break;
-                                    flag = request.m_DbReader.Read();
-                                    exit = flag;
+                                    read = m_DbReader.Read();
+                                    hasRows = read;
                                 }
-                                while (flag && !request.m_Canceled);
+                                while (read && !m_Canceled);
                             }
                             // The timeout of this call counts from after the skipped rows.
                             start = Environment.TickCount & Int32.MaxValue;
                             int fieldCount = m_DbReader.FieldCount;
-                            if (!request.m_Canceled && (exit && (exit = m_DbReader.Read()) || (m_RecordsAffected == 0 && !stat)))
+                            if (!m_Canceled && (hasRows && (hasRows = m_DbReader.Read()) || (m_RecordsAffected == 0 && !isQuery)))
                                 if (!m_Canceled && fieldCount > 0)
                                 {
                                     int findings = 0;
-                                    DataTable table = stat ? null : new DataTable();
-                                    DataColumnCollection columns = stat ? null : table.Columns;
-                                    List<String> finalFields = stat ? new List<String>(fieldCount) : null;
-                                    List<Type> finalTypes = stat ? new List<Type>(fieldCount) : null;
+                                    DataTable table = isQuery ? null : new DataTable();
+                                    DataColumnCollection columns = isQuery ? null : table.Columns;
+                                    List<String> finalFields = isQuery ? new List<String>(fieldCount) : null;
+                                    List<Type> finalTypes = isQuery ? new List<Type>(fieldCount) : null;
                                     Dictionary<String, int> hash = new Dictionary<String, int>(fieldCount);
                                     bool needMapping = m_CachedCommand != null && m_CachedCommand.m_ColumnMapping != null && m_MaxRecords != -2;
                                     int[] sourceIndexes = null, targetIndexes = null;
@@ -1846,7 +1844,7 @@ namespace ObnoLia
                                             if (sourceIndexes[sourceIndex] == 0)
                                             {
                                                 Type type = pair.Value.Type ?? m_DbReader.GetFieldType(sourceIndex);
-                                                if (stat)
+                                                if (isQuery)
                                                 {
                                                     String name = pair.Key;
                                                     GenerateColumn(hash, ref name);
@@ -1858,7 +1856,7 @@ namespace ObnoLia
                                                 sourceIndexes[sourceIndex] = ++findings;
                                             }
                                         }
-                                        // When no mapping matches any reader column, exit is
+                                        // When no mapping matches any reader column, hasRows is
                                         // cleared so that the reader is closed and no rows are
                                         // produced.
                                         if (findings > 0)
@@ -1870,14 +1868,14 @@ namespace ObnoLia
                                                     targetIndexes[--p] = i;
                                         }
                                         else
-                                            exit = false;
+                                            hasRows = false;
                                     }
                                     else
                                         for (int i = 0; i < fieldCount; i++)
                                         {
                                             String name = m_DbReader.GetName(i);
                                             Type type = m_DbReader.GetFieldType(i);
-                                            if (stat)
+                                            if (isQuery)
                                             {
                                                 GenerateColumn(hash, ref name);
                                                 finalFields.Add(name);
@@ -1886,7 +1884,7 @@ namespace ObnoLia
                                             else
                                                 GenerateColumn(hash, columns, name, type);
                                         }
-                                    m_ColumnsAffected = stat ? finalFields.Count : columns.Count;
+                                    m_ColumnsAffected = isQuery ? finalFields.Count : columns.Count;
 
                                     // Schema details are applied only on the first read call, when
                                     // count (records before this call) is zero; with mapping they
@@ -1909,7 +1907,7 @@ namespace ObnoLia
                                                 {
                                                     DataRow row = rows[j];
                                                     int p;
-                                                    DataColumn que;
+                                                    DataColumn column;
                                                     if (needMapping)
                                                     {
                                                         if ((p = sourceIndexes[j]) <= 0)
@@ -1917,36 +1915,36 @@ namespace ObnoLia
                                                         // sourceIndexes holds positions plus one, so 0 means
                                                         // "not mapped"; subtracting one gives the target
                                                         // column index.
-                                                        que = columns[--p];
+                                                        column = columns[--p];
                                                     }
                                                     else
-                                                        que = columns[j];
-                                                    Type type = que.DataType;
+                                                        column = columns[j];
+                                                    Type type = column.DataType;
                                                     if (type == typeof(String) && columnSizeIndex >= 0 && !Convert.IsDBNull(row[columnSizeIndex]) && (int)row[columnSizeIndex] > 0)
-                                                        que.MaxLength = (int)row[columnSizeIndex];
+                                                        column.MaxLength = (int)row[columnSizeIndex];
                                                     if (readOnlyColumnIndex >= 0 && !Convert.IsDBNull(row[readOnlyColumnIndex]) && (Boolean)row[readOnlyColumnIndex])
-                                                        que.ReadOnly = true;
+                                                        column.ReadOnly = true;
                                                     // NOT NULL is set only on writable columns, so that
                                                     // a read-only column with no value can still be
                                                     // loaded.
-                                                    if (allowDBNullColumnIndex >= 0 && !Convert.IsDBNull(row[allowDBNullColumnIndex]) && !(Boolean)row[allowDBNullColumnIndex] && !que.ReadOnly)
-                                                        que.AllowDBNull = false;
+                                                    if (allowDBNullColumnIndex >= 0 && !Convert.IsDBNull(row[allowDBNullColumnIndex]) && !(Boolean)row[allowDBNullColumnIndex] && !column.ReadOnly)
+                                                        column.AllowDBNull = false;
                                                     if (uniqueColumnIndex >= 0 && !Convert.IsDBNull(row[uniqueColumnIndex]) && (Boolean)row[uniqueColumnIndex] && !type.IsArray)
                                                     {
-                                                        que.Unique = true;
-                                                        que.AllowDBNull = false;
+                                                        column.Unique = true;
+                                                        column.AllowDBNull = false;
                                                     }
                                                 }
                                             }
-                                            catch (Exception exception) { Log(exception, 18); }
+                                            catch (Exception exception) { Log(exception, DbLog.SchemaErrorEvent); }
                                     
                                     String result = String.Empty;
-                                    if (exit)
+                                    if (hasRows)
                                     {
                                         int readerTimeout = m_ReaderTimeout, maxRecordsPerCall = m_MaxRecordsPerCall;
                                         object[] values = new Object[needMapping ? findings : fieldCount];
-                                        Serializer serializer = stat ? new Serializer(finalTypes, finalFields) : null;
-                                        if (stat)
+                                        Serializer serializer = isQuery ? new Serializer(finalTypes, finalFields) : null;
+                                        if (isQuery)
                                             serializer.StartSerialize();
                                         else
                                             table.BeginLoadData();
@@ -1959,14 +1957,14 @@ namespace ObnoLia
                                                         values[i] = m_DbReader.GetValue(targetIndexes[i]);
                                                 else
                                                     m_DbReader.GetValues(values);
-                                                if (request.m_Canceled)
+                                                if (m_Canceled)
                                                     break;
-                                                if (stat)
+                                                if (isQuery)
                                                     serializer.SerializeElement(values);
                                                 else
                                                     table.LoadDataRow(values, true);
-                                                request.m_Executed = request.m_Accessed = Environment.TickCount & Int32.MaxValue;
-                                                request.m_RecordsAffected++;
+                                                m_Executed = m_Accessed = Environment.TickCount & Int32.MaxValue;
+                                                m_RecordsAffected++;
                                                 if (!m_Meta)
                                                 {
                                                     // TickCount was masked to non-negative values, so a
@@ -1974,35 +1972,35 @@ namespace ObnoLia
                                                     // Int32.MaxValue brings it back into range. For
                                                     // example, accessed 5 and start Int32.MaxValue - 10
                                                     // gives -Int32.MaxValue + 15, corrected to 14 ms.
-                                                    int span = request.m_Accessed - start;
+                                                    int span = m_Accessed - start;
                                                     if (span < 0)
                                                         span += Int32.MaxValue;
                                                     // m_MaxRecords counts down over the whole request
                                                     // across calls; reaching zero ends reading for good,
                                                     // while the per-call limit and the reader timeout
                                                     // only end this batch and leave the reader open.
-                                                    if (--request.m_MaxRecords <= 0)
+                                                    if (--m_MaxRecords <= 0)
                                                     {
-                                                        exit = false;
+                                                        hasRows = false;
                                                         break;
                                                     }
                                                     if (--maxRecordsPerCall <= 0 || span >= readerTimeout)
                                                         break;
                                                 }
                                             }
-                                            while ((exit = request.m_DbReader.Read()) && !request.m_Canceled);
+                                            while ((hasRows = m_DbReader.Read()) && !m_Canceled);
                                         }
                                         finally
                                         {
-                                            if (stat)
+                                            if (isQuery)
                                                 result = serializer.EndSerialize();
                                             else
                                                 table.EndLoadData();
-                                            request.m_CallRecordsAffected = request.m_RecordsAffected - count;
+                                            m_CallRecordsAffected = m_RecordsAffected - count;
                                         }
                                     }
-                                    packet.Value = request.m_RecordsAffected;
-                                    if (stat)
+                                    packet.Value = m_RecordsAffected;
+                                    if (isQuery)
                                         packet.ResultSet = result;
                                     else
                                         if (columns.Count > 0)
@@ -2012,12 +2010,12 @@ namespace ObnoLia
                                         }
                                 }
                             if (fieldCount <= 0)
-                                exit = false;
+                                hasRows = false;
                         }
                     }
                     if (m_CachedCommand != null && m_CachedCommand.m_Audit)
                         DbLog.AddValue(output = new StringBuilder().Append("\t\t\t"), packet.Value);
-                    if (m_Canceled || !exit)
+                    if (m_Canceled || !hasRows)
                         try
                         {
                             if (m_DbReader != null)
@@ -2032,18 +2030,18 @@ namespace ObnoLia
                         }
                     if (m_NeedCached)
                     {
-                        if (stat)
+                        if (isQuery)
                         {
                             if (packet.ResultSet != null)
                                 if (m_CachedResultSet != null)
                                 {
-                                    int start3 = packet.ResultSet.IndexOf(Serializer.EntityTag);
+                                    int index = packet.ResultSet.IndexOf(Serializer.EntityTag);
                                     // Appends the entity elements of this page inside the root
                                     // element of the accumulated XML, just before its closing
                                     // ArrayOfEntity tag, so repeated reads build one result set.
                                     // Both strings must contain the tags, otherwise IndexOf
                                     // returns -1 and Substring or Insert throws.
-                                    m_CachedResultSet = m_CachedResultSet.Insert(m_CachedResultSet.LastIndexOf(Serializer.ArrayOfEntityTag), packet.ResultSet.Substring(start3, packet.ResultSet.LastIndexOf(Serializer.ArrayOfEntityTag) - start3));
+                                    m_CachedResultSet = m_CachedResultSet.Insert(m_CachedResultSet.LastIndexOf(Serializer.ArrayOfEntityTag), packet.ResultSet.Substring(index, packet.ResultSet.LastIndexOf(Serializer.ArrayOfEntityTag) - index));
                                 }
                                 else
                                     m_CachedResultSet = packet.ResultSet;
@@ -2070,25 +2068,25 @@ namespace ObnoLia
                             }
                     }
                 }
-                catch (Exception exception1)
+                catch (Exception exception)
                 {
                     String text = null;
                     try
                     {
-                        if (m_Provider == null || !m_Provider.HandleException(exception1, ref text))
+                        if (m_Provider == null || !m_Provider.HandleException(exception, ref text))
                         {
                             if (m_CachedCommand == null)
-                                Log(text, exception1, 17);
+                                Log(text, exception, DbLog.ReadErrorEvent);
                             if (!m_Canceled)
                             {
                                 m_Canceled = true;
-                                packet.Exception = new DbException(text == null ? DbLog.GetExceptionMessage(exception1) : text, text == null ? String.Empty : DbLog.GetExceptionMessage(exception1));
+                                packet.Exception = new DbException(text == null ? DbLog.GetExceptionMessage(exception) : text, text == null ? String.Empty : DbLog.GetExceptionMessage(exception));
                             }
                         }
                     }
-                    catch (Exception exception2)
+                    catch (Exception handlerException)
                     {
-                        Log(exception2, 12);
+                        Log(handlerException, DbLog.ProviderErrorEvent);
                     }
                 }
                 finally
@@ -2105,15 +2103,15 @@ namespace ObnoLia
 
                     if (!m_Meta && DbLog.HasPerformanceCounter)
                         try { DbLog.RequestsExecuting.Decrement(); }
-                        catch (Exception exception) { DbLog.HasPerformanceCounter = false; Log(exception, 13); }
-                    packet.HasRows = exit;
+                        catch (Exception exception) { DbLog.HasPerformanceCounter = false; Log(exception, DbLog.DiagnosticsErrorEvent); }
+                    packet.HasRows = hasRows;
                     // The reader closes when reading ends or the call gave no data.
-                    Finalize(packet, !exit || (!stat && packet.DataSet == null) || (stat && packet.ResultSet == null));
-                    if (start2 != null || (m_CachedCommand != null && stopped && m_CachedCommand.m_Id != null && !m_CachedCommand.m_Id.StartsWith("*.*.obnolia.metabase.")))
+                    Finalize(packet, !hasRows || (!isQuery && packet.DataSet == null) || (isQuery && packet.ResultSet == null));
+                    if (executed != null || (m_CachedCommand != null && stopped && m_CachedCommand.m_Id != null && !m_CachedCommand.m_Id.StartsWith("*.*.obnolia.metabase.")))
                     {
-                        if (start2 == null)
-                            start2 = DateTime.Now.Subtract(TimeSpan.FromMilliseconds(DbCache.Time(m_Executed)));
-                        LogParams logParams = (m_CachedCommand.m_Audit || stopped) ? new LogParams(start2.Value, m_Id, m_User, m_CachedCommand.m_Id, null, packet.Exception != null ? String.IsNullOrEmpty(packet.Exception.ExtendedErrorMessage) ? packet.Exception.Message : packet.Exception.ExtendedErrorMessage : null, null, output == null ? null : output.ToString(), m_CachedCommand.m_Stat ? 2 : 0, 0) : new LogParams(start2.Value, 0L, null, m_CachedCommand.m_Id, null, null, null, null, 1, 0);
+                        if (executed == null)
+                            executed = DateTime.Now.Subtract(TimeSpan.FromMilliseconds(DbCache.Time(m_Executed)));
+                        LogParams logParams = (m_CachedCommand.m_Audit || stopped) ? new LogParams(executed.Value, m_Id, m_User, m_CachedCommand.m_Id, null, packet.Exception != null ? String.IsNullOrEmpty(packet.Exception.ExtendedErrorMessage) ? packet.Exception.Message : packet.Exception.ExtendedErrorMessage : null, null, output == null ? null : output.ToString(), m_CachedCommand.m_Stat ? 2 : 0, 0) : new LogParams(executed.Value, 0L, null, m_CachedCommand.m_Id, null, null, null, null, 1, 0);
                         logParams.Time = Timer.Duration(time);
                         logParams.SetState(this, null, m_DbTransaction != null, packet);
                         DbLog.Log(logParams);
@@ -2181,11 +2179,10 @@ namespace ObnoLia
 
         public void Cancel(bool returnData)
         {
-            DbRequest request = this;
             // The m_Canceled check is done without the lock, so a second Cancel does nothing; the
             // lock on the instance works together with the one taken in Close.
-            if (!request.m_Canceled)
-                lock (request)
+            if (!m_Canceled)
+                lock (this)
                 {
                     m_Canceled = true;
                     m_ReturnData = returnData;
@@ -2194,7 +2191,7 @@ namespace ObnoLia
                     // rethrown.
                     if (m_Executing && m_DbCommand != null && m_DbConnection != null && m_Provider.CanCancel && (m_DbConnection.State & ConnectionState.Open) == ConnectionState.Open)
                         try { m_DbCommand.Cancel(); }
-                        catch (Exception exception) { Log(exception, 8); }
+                        catch (Exception exception) { Log(exception, DbLog.FinalizeErrorEvent); }
                 }
         }
 
@@ -2202,8 +2199,7 @@ namespace ObnoLia
         {
             lock (m_SyncExecute)
             {
-                DbRequest request = this;
-                lock (request)
+                lock (this)
                 {
                     try
                     {
@@ -2217,26 +2213,26 @@ namespace ObnoLia
                                     m_DbReader = null;
                                 }
                             }
-                            catch (Exception exception) { m_DbReader = null; Log(exception, 8); }
+                            catch (Exception exception) { m_DbReader = null; Log(exception, DbLog.FinalizeErrorEvent); }
                             // Only a canceled request rolls back its open transaction here; an
                             // uncanceled one keeps it for the next command.
-                            if (request.m_Canceled && request.m_DbTransaction != null && request.m_DbConnection != null)
+                            if (m_Canceled && m_DbTransaction != null && m_DbConnection != null)
                                 try
                                 {
-                                    if ((request.m_DbConnection.State & ConnectionState.Open) == ConnectionState.Open)
-                                        request.m_DbTransaction.Rollback();
+                                    if ((m_DbConnection.State & ConnectionState.Open) == ConnectionState.Open)
+                                        m_DbTransaction.Rollback();
                                 }
-                                catch (Exception exception) { Log(exception, 8); }
+                                catch (Exception exception) { Log(exception, DbLog.FinalizeErrorEvent); }
                                 finally
                                 {
                                     m_DbTransaction.Dispose();
                                     m_DbTransaction = null;
                                 }
-                            if (request.m_DbCommand != null)
+                            if (m_DbCommand != null)
                             {
                                 // A command that is still executing is cancelled first, before its
                                 // parameters and the command itself are disposed.
-                                if (!request.m_Canceled && request.m_Executing)
+                                if (!m_Canceled && m_Executing)
                                     Cancel();
                                 try
                                 {
@@ -2279,7 +2275,7 @@ namespace ObnoLia
                                 }
                         }
                     }
-                    catch (Exception exception) { m_DbCommand = null; m_DbReader = null; Log(exception, 8); }
+                    catch (Exception exception) { m_DbCommand = null; m_DbReader = null; Log(exception, DbLog.FinalizeErrorEvent); }
                 }
             }
         }
