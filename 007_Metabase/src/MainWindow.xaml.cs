@@ -170,10 +170,10 @@ namespace Metabase
                                                 
                         string database = SQLSchema.Database.Trim();
                         string user = SQLSchema.User.Trim();
-                        // SQLSchemaPassword2 keeps the raw password for the service installer;
+                        // SQLSchemaRawPassword keeps the raw password for the service installer;
                         // SQLSchemaPassword has single quotes doubled for use inside T-SQL string
                         // literals.
-                        SQLSchemaPassword = (SQLSchemaPassword2 = SQLSchema.Password).Replace("'", "''");
+                        SQLSchemaPassword = (SQLSchemaRawPassword = SQLSchema.Password).Replace("'", "''");
                         SqlConnection connection = null;
                         SqlCommand command = null;
                         try
@@ -448,7 +448,7 @@ namespace Metabase
                                 // Upper-cased to match the quoted identifier used in create user
                                 // and the later logon.
                                 string user = OracleSchema.User.Trim().ToUpper().Replace("\"", "\"\"");
-                                OracleSchemaPassword = (OracleSchemaPassword2 =
+                                OracleSchemaPassword = (OracleSchemaRawPassword =
                                     OracleSchema.Password).Replace("\"", "\"\"");
                                 System.Data.OracleClient.OracleConnection connection = null;
                                 System.Data.OracleClient.OracleCommand command = null;
@@ -660,8 +660,8 @@ namespace Metabase
                             OracleSchema.User.Trim().Replace("\"", "\"\"\"") :
                             SQLSchema.User.Trim().Replace("\"", "\"\"\"")) + "\" /password=\"" +
                         (Welcome.Database == 0 ?
-                            OracleSchemaPassword2.Replace("\"", "\"\"\"") :
-                            SQLSchemaPassword2.Replace("\"", "\"\"\"")) +
+                            OracleSchemaRawPassword.Replace("\"", "\"\"\"") :
+                            SQLSchemaRawPassword.Replace("\"", "\"\"\"")) +
                         "\" /catalog=\"" +
                         (Welcome.Database == 0 ?
                             String.Empty :
@@ -728,13 +728,13 @@ namespace Metabase
         private string OracleSysUser;
         private string OracleSysPassword;
         private string OracleSchemaPassword;
-        private string OracleSchemaPassword2;
+        private string OracleSchemaRawPassword;
 
         private string SQLConnection;
         private string SQLSysUser;
         private string SQLSysPassword;
         private string SQLSchemaPassword;
-        private string SQLSchemaPassword2;
+        private string SQLSchemaRawPassword;
 
         /// <summary>
         /// Static so the lists outlive this call and stay reachable from outside the window.
