@@ -111,9 +111,7 @@ namespace Metabase
                             ";Pooling=false");
                         connection.Open();
 
-                        SqlCommand command = null;
-                        
-                        command = connection.CreateCommand();
+                        SqlCommand command = connection.CreateCommand();
                         command.CommandType = CommandType.Text;
                         // Lists the server collations so the schema page can offer them; the
                         // chosen one is later appended unquoted to create database.
@@ -312,7 +310,7 @@ namespace Metabase
                                         command.ExecuteNonQuery();
 
                                         text.Length = 0;
-                                        Progress.ProgressBar.Value = (double)reader.BaseStream.Position;
+                                        Progress.ProgressBar.Value = reader.BaseStream.Position;
                                         DoEvents();
                                         continue;
                                     }
@@ -566,7 +564,7 @@ namespace Metabase
                                                     command.ExecuteNonQuery();
 
                                                     text.Length = 0;
-                                                    Progress.ProgressBar.Value = (double)reader.BaseStream.Position;
+                                                    Progress.ProgressBar.Value = reader.BaseStream.Position;
                                                     DoEvents();
                                                 }
                                             }
