@@ -145,7 +145,7 @@ namespace Service {
 			e.CanExecute = (Frame != Welcome) && (Frame != Finish);
 		}
 
-		private void UpdateSampleConfig (string name, string address, string address2) {
+		private void UpdateSampleConfig (string name, string address, string basicHttpAddress) {
 			try {
 				string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples\\Northwind\\Web.config");
 
@@ -165,7 +165,7 @@ namespace Service {
 
 				foreach (XmlNode node in config.SelectNodes("configuration/appSettings/add")) {
 					if (node.Attributes["key"].Value == "ObnoLiaProxy.ObnoLia") {
-						node.Attributes["value"].Value = address2;
+						node.Attributes["value"].Value = basicHttpAddress;
 
 						break;
 					}
@@ -183,7 +183,7 @@ namespace Service {
 				config.Load(file);
 
 				foreach (XmlNode node in config.SelectNodes("configuration/system.serviceModel/client/endpoint")) {
-					node.Attributes["address"].Value = address2;
+					node.Attributes["address"].Value = basicHttpAddress;
 
 					break;
 				}
@@ -204,13 +204,13 @@ namespace Service {
 					metabase.Attributes["Connection"].Value = ConnectionString;
 				}
 
-				foreach (XmlNode profiles in configuration.SelectNodes("configuration/ObnoLia/Service/Profiles/ServiceProfiles/Profile")) {
-					foreach (XmlElement roles in profiles.SelectNodes("Map/Role")) {
+				foreach (XmlNode profile in configuration.SelectNodes("configuration/ObnoLia/Service/Profiles/ServiceProfiles/Profile")) {
+					foreach (XmlElement role in profile.SelectNodes("Map/Role")) {
 						// RemoveAll clears both the child nodes and the attributes, so Name has to
 						// be set again straight after.
-						if (roles.Attributes["Name"].Value == "ObnoLia Administrators") {
-							roles.RemoveAll();
-							roles.SetAttribute("Name", "ObnoLia Administrators");
+						if (role.Attributes["Name"].Value == "ObnoLia Administrators") {
+							role.RemoveAll();
+							role.SetAttribute("Name", "ObnoLia Administrators");
 
 							XmlElement allow = configuration.CreateElement("Allow");
 
@@ -220,16 +220,16 @@ namespace Service {
 							// system languages.
 							allow.SetAttribute("Roles", ".\\ObnoLia Administrators, " + new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null).Translate(typeof(NTAccount)).Value + ", " + WindowsIdentity.GetCurrent().Name);
 
-							roles.AppendChild(allow);
+							role.AppendChild(allow);
 
 							break;
 						}
 					}
 				}
 
-				foreach (XmlNode profiles in configuration.SelectNodes("configuration/ObnoLia/Service/Profiles/ProviderProfiles/Profile")) {
-					if (profiles.Attributes["Name"].Value == "SQL") {
-						foreach (XmlElement command in profiles.SelectNodes("Commands/Command")) {
+				foreach (XmlNode profile in configuration.SelectNodes("configuration/ObnoLia/Service/Profiles/ProviderProfiles/Profile")) {
+					if (profile.Attributes["Name"].Value == "SQL") {
+						foreach (XmlElement command in profile.SelectNodes("Commands/Command")) {
 							if (command.Attributes["Name"].Value == "GetCommand") {
 								foreach (XmlElement parameter in command.SelectNodes("Parameters/Parameter")) {
 									switch (parameter.Attributes["Name"].Value) {
@@ -380,49 +380,49 @@ namespace Service {
 
 					DirectoryEntry machine = new DirectoryEntry("WinNT://" + System.Environment.MachineName + ",computer");
 
-					DirectoryEntry users = null;
+					DirectoryEntry group = null;
 
 					try {
-						// Find throws when the group is missing, so users stays null and the group
+						// Find throws when the group is missing, so group stays null and the group
 						// is created. Failures to create it are ignored.
-						users = machine.Children.Find("ObnoLia Users", "group");
+						group = machine.Children.Find("ObnoLia Users", "group");
 					} catch {
 					}
 
-					if (users == null) {
+					if (group == null) {
 						try {
-							users = machine.Children.Add("ObnoLia Users", "group");
+							group = machine.Children.Add("ObnoLia Users", "group");
 
-							users.CommitChanges();
+							group.CommitChanges();
 						} catch {
 						}
 					}
 
 					// Reset so the Administrators lookup below does not reuse the Users group
 					// entry.
-					users = null;
+					group = null;
 
 					try {
-						users = machine.Children.Find("ObnoLia Administrators", "group");
+						group = machine.Children.Find("ObnoLia Administrators", "group");
 					} catch {
 					}
 
-					if (users == null) {
+					if (group == null) {
 						try {
-							users = machine.Children.Add("ObnoLia Administrators", "group");
+							group = machine.Children.Add("ObnoLia Administrators", "group");
 
-							users.CommitChanges();
+							group.CommitChanges();
 						} catch {
 						}
 					}
 
-					if (users != null) {
+					if (group != null) {
 						try {
 							string user = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
 
-							users.Invoke("Add", new object[] { "WinNT://" + user.Replace('\\', '/')});
+							group.Invoke("Add", new object[] { "WinNT://" + user.Replace('\\', '/')});
 
-							users.CommitChanges();
+							group.CommitChanges();
 						} catch {
 						}
 					}
@@ -461,11 +461,11 @@ namespace Service {
 
 								// Only IIsWebServer children are sites. Each one's Root virtual
 								// directory gives the physical path.
-								foreach (DirectoryEntry machine in iis.Children) {
-									if (machine.SchemaClassName == "IIsWebServer") {
-										DirectoryEntry document = new DirectoryEntry(machine.Path + "/Root");
+								foreach (DirectoryEntry site in iis.Children) {
+									if (site.SchemaClassName == "IIsWebServer") {
+										DirectoryEntry document = new DirectoryEntry(site.Path + "/Root");
 
-										Sites.Add(new Site(machine.Properties["ServerComment"].Value.ToString(), document.Path + " - " + machine.Properties["ServerComment"].Value.ToString(), document.Properties["Path"].Value.ToString(), machine.Path));
+										Sites.Add(new Site(site.Properties["ServerComment"].Value.ToString(), document.Path + " - " + site.Properties["ServerComment"].Value.ToString(), document.Properties["Path"].Value.ToString(), site.Path));
 
 										document.Close();
 									}
@@ -553,11 +553,11 @@ namespace Service {
 										// exists when its location path is looked up.
 										manager.CommitChanges();
 
-										var serverManager = manager.GetApplicationHostConfiguration();
+										var hostConfiguration = manager.GetApplicationHostConfiguration();
 
 										// Windows authentication is enabled only at the location
 										// of this application, not for the whole site.
-										var authentication = serverManager.GetSection("system.webServer/security/authentication/windowsAuthentication", site.Name + "/" + IIS.VDirName);
+										var authentication = hostConfiguration.GetSection("system.webServer/security/authentication/windowsAuthentication", site.Name + "/" + IIS.VDirName);
 
 										authentication.SetAttributeValue("enabled", true);
 
@@ -588,28 +588,28 @@ namespace Service {
 						} catch {
 						}
 
-						DirectoryEntry child1 = parent.Children.Add(IIS.VDirName, "IIsWebVirtualDir");
+						DirectoryEntry virtualDirectory = parent.Children.Add(IIS.VDirName, "IIsWebVirtualDir");
 
-						child1.Properties["AccessRead"][0] = true;
-						child1.Properties["AccessWrite"][0] = false;
-						child1.Properties["AccessExecute"][0] = false;
-						child1.Properties["AccessScript"][0] = true;
-						child1.Properties["EnableDirBrowsing"][0] = false;
-						child1.Properties["EnableDefaultDoc"][0] = false;
-						child1.Properties["AuthNTLM"][0] = true;
-						child1.Properties["AspEnableParentPaths"][0] = true;
-						child1.Properties["Path"][0] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "iis");
+						virtualDirectory.Properties["AccessRead"][0] = true;
+						virtualDirectory.Properties["AccessWrite"][0] = false;
+						virtualDirectory.Properties["AccessExecute"][0] = false;
+						virtualDirectory.Properties["AccessScript"][0] = true;
+						virtualDirectory.Properties["EnableDirBrowsing"][0] = false;
+						virtualDirectory.Properties["EnableDefaultDoc"][0] = false;
+						virtualDirectory.Properties["AuthNTLM"][0] = true;
+						virtualDirectory.Properties["AspEnableParentPaths"][0] = true;
+						virtualDirectory.Properties["Path"][0] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "iis");
 
 						// The directory has to be committed before AppCreate can turn it into an
 						// application.
-						child1.CommitChanges();
+						virtualDirectory.CommitChanges();
 
-						child1.Invoke("AppCreate", new object[] { 1});
+						virtualDirectory.Invoke("AppCreate", new object[] { 1});
 
 						// AppFriendlyName is set and committed after AppCreate.
-						child1.Properties["AppFriendlyName"][0] = IIS.VDirName;
+						virtualDirectory.Properties["AppFriendlyName"][0] = IIS.VDirName;
 
-						child1.CommitChanges();
+						virtualDirectory.CommitChanges();
 
 						entry.Close();
 					}
@@ -653,17 +653,17 @@ namespace Service {
 			// The explorer is launched only when the wizard closes on the last page with
 			// Finish.Setup set. It is told to use the binding that matches the chosen host.
 			if ((Frame == Finish) && Finish.Setup) {
-				using (Process service = new Process()) {
+				using (Process explorer = new Process()) {
 					string folder = AppDomain.CurrentDomain.BaseDirectory;
 
-					service.StartInfo = new ProcessStartInfo(Path.Combine(folder, "ObnoLia.Explorer.exe"));
+					explorer.StartInfo = new ProcessStartInfo(Path.Combine(folder, "ObnoLia.Explorer.exe"));
 
-					service.StartInfo.Arguments = Host.HostType == 0 ? "/d=wsHttpBinding" : "/d=netTcpBinding";
+					explorer.StartInfo.Arguments = Host.HostType == 0 ? "/d=wsHttpBinding" : "/d=netTcpBinding";
 
-					service.StartInfo.WorkingDirectory = folder;
+					explorer.StartInfo.WorkingDirectory = folder;
 
 					try {
-						service.Start();
+						explorer.Start();
 					} catch {
 					}
 				}
