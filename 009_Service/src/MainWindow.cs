@@ -131,7 +131,7 @@ namespace Service {
 
 		private void BackExecuted (object sender, ExecutedRoutedEventArgs e) {
 			if (Frame == Host) {
-				Frame = Welcome.Database == 0 ? OracleConnect as Page : SQLConnect as Page;
+				Frame = Welcome.Database == 0 ? OracleConnect as Page : SQLConnect;
 			} else if ((Frame == SQLConnect) || (Frame == OracleConnect)) {
 				Frame = Welcome;
 			} else if (Frame == IIS) {
@@ -270,7 +270,7 @@ namespace Service {
 
 		private void NextExecuted (object sender, ExecutedRoutedEventArgs e) {
 			if (Frame == Welcome) {
-				Frame = Welcome.Database == 0 ? OracleConnect as Page : SQLConnect as Page;
+				Frame = Welcome.Database == 0 ? OracleConnect as Page : SQLConnect;
 				return;
 			}
 
